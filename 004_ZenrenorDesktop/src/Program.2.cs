@@ -1,0 +1,539 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Zenrenor.App;
+using Zenrenor.App.Diagnostics;
+using Zenrenor.App.Editor;
+using Zenrenor.App.Editor.Shared;
+using Zenrenor.App.Gallery;
+using Zenrenor.App.Notifications;
+using Zenrenor.App.Recording;
+using Zenrenor.App.Services;
+using Zenrenor.App.Settings;
+using Zenrenor.App.SetupWizard;
+using Zenrenor.App.Tray;
+using Zenrenor.App.Views;
+using Zenrenor.Capture;
+using Zenrenor.App.QuickAnnotate;
+using Zenrenor.Capture.Windows;
+using Zenrenor.Capture.Windows.Recording;
+using Zenrenor.Core;
+using Zenrenor.Core.Automation;
+using Zenrenor.Core.Captures;
+using Zenrenor.Core.Diagnostics;
+using Zenrenor.Core.Documents;
+using Zenrenor.Core.ImageUpload;
+using Zenrenor.Core.Imaging;
+using Zenrenor.Core.Library;
+using Zenrenor.Core.Licensing;
+using Zenrenor.Core.Onboarding;
+using Zenrenor.Core.Recording;
+using Zenrenor.Core.Recording.Transcription;
+using Zenrenor.Core.Tools;
+using Zenrenor.Core.Transfers;
+using Zenrenor.Core.Updates;
+using Zenrenor.Core.ResultDestination;
+using Zenrenor.Core.Styles;
+
+namespace Zenrenor.Desktop;
+
+internal static partial class Program
+{
+    private static (RecordingSession Session, Action RequestStop, RecordingAudioMonitor? Monitor, Zenrenor.Core.Recording.IWebcamSource? Webcam) BuildLocalRecordingSession(
+            RecordingTarget target, AppSettings settings, string path, Action<string> stopped, Action<RecordingFrameLoop> created,
+            Action<RecordingSession, Action, RecordingAudioMonitor?, Zenrenor.Core.Recording.IWebcamSource?> ready)
+    {
+        // A target whose monitor or window has gone throws here, before any sink or file is
+        // created, so nothing needs rolling back.
+        var (width, height) = ResolveRecordingSize(target);
+        var format = Zenrenor.Core.Recording.AudioFormat.Default;
+        var sources = new List<WasapiAudioSource>();
+        if (settings.CaptureSystemAudio) sources.Add(new WasapiAudioSource(AudioSourceKind.Loopback, format, null));
+        if (settings.CaptureMicrophone) sources.Add(new WasapiAudioSource(AudioSourceKind.Microphone, format, settings.MicrophoneDeviceId));
+
+        // The sink is told an audio format only when at least one source exists, so a recording
+        // with sound turned off is written with no audio track.
+        var recovered = new RecoverableRecordingSink(sources.Count > 0 ? format : null);
+        var recordingSession = new Zenrenor.Core.Recording.RecordingSession(recovered, 15, null);
+        RecordingFrameLoop? frameLoop = null;
+        AudioMixer? mixer = null;
+        Zenrenor.Core.Recording.IWebcamSource? webcam = null;
+
+        void RequestStop() => frameLoop?.RequestStop();
+
+        try
+        {
+            // Fifteen frames per second here must match the session's rate and the frame loop's
+            // options below; changing one without the others puts timestamps and frame pacing out
+            // of step.
+            recordingSession.Start(new VideoSinkFormat { OutputPath = path, Width = width, Height = height, FramesPerSecond = 15 });
+            frameLoop = new RecordingFrameLoop(
+                _platform!.Backend, recordingSession, target,
+                new RecordingFrameLoopOptions { FramesPerSecond = 15 }, _platform.Windows);
+            created(frameLoop);
+            frameLoop.Stopped += (_, reason) => stopped(reason);
+
+            RecordingAudioMonitor? monitor = null;
+            if (sources.Count > 0)
+            {
+                mixer = new AudioMixer(format, sources);
+                // The mixer raises chunks from its own timing, so audio reaches the session
+                // independently of the frame loop; the session must already be started, which is
+                // why Start comes first above.
+                mixer.MixedChunkReady += (_, audio) => recordingSession.WriteAudio(audio);
+                monitor = new RecordingAudioMonitor(sources);
+            }
+
+            if (settings.CaptureWebcam)
+            {
+                var webcams = new WebcamDeviceEnumerator().Enumerate();
+                if (webcams.Count > 0)
+                {
+                    // A saved device id that no longer matches any camera gives null and the
+                    // recording goes ahead without a webcam, rather than falling back to the first
+                    // device; with no saved id the first camera is used.
+                    var chosen = settings.WebcamDeviceId is { Length: > 0 } id ? webcams.FirstOrDefault(d => d.Id == id) : webcams[0];
+                    if (chosen is not null) webcam = new WebcamCaptureSource(chosen);
+                }
+            }
+
+            // The caller is handed the session before anything produces data, so it can wire up
+            // stop and monitoring before the first frame or audio chunk arrives.
+            ready(recordingSession, RequestStop, monitor, webcam);
+            // The mixer starts before its sources so no chunk a source produces has nowhere to go;
+            // the frame loop starts last, once audio and webcam are live.
+            mixer?.Start();
+            foreach (var source in sources) source.Start();
+            webcam?.Start();
+            frameLoop.Start();
+            return (recordingSession, RequestStop, monitor, webcam);
+        }
+        catch
+        {
+            // Roll back so no recorder is left holding the output file: stop what has started, then free the session.
+            try { RequestStop(); } finally { recordingSession.Dispose(); }
+            throw;
+        }
+    }
+
+    private static IReadOnlyList<TranscriptCue>? ReadRecordingTranscript(FinishedRecording recording) =>
+        _library?.Transcripts.TryRead(recording.Path);
+
+    private static async Task<TranscriptionRun> TranscribeRecordingAsync(FinishedRecording recording, CancellationToken cancellationToken)
+    {
+        var root = ModelTrustRoot.Whisper;
+        var modelPath = Path.Combine(AppContext.BaseDirectory, "transcriber", "models", root.FileName);
+        var modelCheck = root.Check(modelPath);
+        // Each check runs before any scratch file is made, so an early failure leaves nothing to
+        // clean up.
+        if (!modelCheck.Trustworthy) return Failed(modelCheck.Reason);
+        var sidecarExe = Path.Combine(AppContext.BaseDirectory, "transcriber", "Zenrenor.Transcriber.exe");
+        if (!File.Exists(sidecarExe)) return Failed("The part of ScreenSnip that transcribes is missing from this install.");
+        if (_library is null) return Failed("The recording library is not open, so a transcript could not be stored.");
+
+        var scratch = TranscriptionScratch.Shared;
+        var audioPath = scratch.NextPath();
+        var resultPath = audioPath + ".transcript.json";
+        try
+        {
+            var hasAudio = await Task.Run(() => RecordingAudioExtractor.TryExtract(recording.Path, recording.Width, recording.Height, audioPath), cancellationToken).ConfigureAwait(false);
+            if (!hasAudio) return Failed("This recording has no sound in it, so there is nothing to transcribe.");
+
+            // The sidecar is allowed one and a half times the clip's length, and never less than a
+            // minute: a 40-second clip gets 60 s, a 100-second clip gets 150 s.
+            var timeout = TimeSpan.FromSeconds(Math.Max(60, recording.Duration.TotalSeconds * 1.5));
+            var result = await new TranscriptionSidecar(request => TranscriberProcess.Start(sidecarExe, modelPath, request))
+                .RunAsync(new TranscriptionRequest
+                {
+                    RecordingPath = recording.Path,
+                    AudioScratchPath = audioPath,
+                    TranscriptResultPath = resultPath,
+                    Timeout = timeout,
+                }, cancellationToken).ConfigureAwait(false);
+
+            if (!result.Succeeded) return new TranscriptionRun { Result = result };
+            // The result file is adopted into the library, then read back; a transcript that
+            // cannot be parsed after storing is reported as a failure rather than returned as
+            // cues.
+            if (_library.Transcripts.AdoptResultFile(recording.Path, resultPath) is null) return Failed("The transcript could not be stored, so it has not been kept.");
+            var cues = _library.Transcripts.TryRead(recording.Path);
+            return cues is null
+                ? Failed("The transcript was stored but could not be read back, so it has not been kept.")
+                : new TranscriptionRun { Result = result, Cues = cues };
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancellation is reported as its own outcome rather than as a failure, and is not
+            // written to the crash log.
+            return new TranscriptionRun { Result = new TranscriptionResult { Outcome = TranscriptionOutcome.Cancelled, Message = "Transcription was stopped." } };
+        }
+        catch (Exception ex)
+        {
+            // The note names the recording, so the file's location is its own detail: the whole path, if at all.
+            CrashLog.Write("Transcription failed for \"" + CrashLog.RedactPath(recording.Path) + "\"", ex, recording.Path);
+            return Failed("Transcription could not be completed. You can try again.");
+        }
+        finally
+        {
+            // Both scratch files are removed whatever the outcome, including cancellation; a
+            // delete that fails is ignored so cleanup never masks the real result.
+            foreach (var path in new[] { audioPath, resultPath })
+            {
+                try { if (File.Exists(path)) File.Delete(path); }
+                catch (Exception) { }
+            }
+        }
+    }
+
+    private static IReadOnlyList<RecordingFrame> ReadRecordingFrames(FinishedRecording recording, IReadOnlyList<TimeSpan> at)
+    {
+        if (at.Count == 0) return Array.Empty<RecordingFrame>();
+
+        // The wanted instants may arrive in any order and with repeats; sorting lets a single
+        // forward pass answer them all, and the result comes back in sorted order rather than the
+        // caller's order.
+        var due = at.OrderBy(t => t).ToList();
+        var frames = new List<RecordingFrame>(due.Count);
+        using var decoder = Mp4SourceReaderDecoder.Open(recording.Path, recording.Width, recording.Height, false);
+
+        // Seek once, to the first instant; everything after it comes from reading forward. Where a decoder cannot seek, the first
+        // call returns False and the read runs from the start.
+        if (due[0] > TimeSpan.Zero) _ = decoder.TrySeekTo(due[0]);
+
+        var due_i = 0;
+        while (due_i < due.Count && decoder.TryReadNextFrame(out var bitmap, out var at2))
+        {
+            // The frames labelled before the instant it wants are read past, not returned.
+            if (at2 < due[due_i]) { bitmap.Dispose(); continue; }
+
+            // Every wanted instant this frame is the answer for is answered by the same bitmap: a duplicate asked for is delivered, not retimed.
+            while (due_i < due.Count && at2 >= due[due_i])
+            {
+                // The same bitmap object is added once per instant it answers, so a caller
+                // disposing each entry must allow for repeats.
+                frames.Add(new RecordingFrame(at2, bitmap));
+                due_i++;
+            }
+        }
+
+        // When the decoder runs out first, the later instants get no frame, so the list can be
+        // shorter than the number asked for.
+        return frames;
+    }
+
+    private static VideoSinkResult ApplyRecordingEdit(TrimRequest request) =>
+        RunVideoOperation<TrimRequest, VideoSinkResult>("trim", request, request.Source.Path, request.DestinationPath, request.CancellationToken);
+
+    private static VideoSinkResult ApplyRecordingEditLocal(TrimRequest request) => RecordingTrimmer.ApplyEdit(
+        request.Source.Path, request.DestinationPath, request.Range, request.Source.Width, request.Source.Height, request.Source.FramesPerSecond, 8_000_000);
+
+    private static VideoSinkResult BurnInAnnotatedRecording(BurnInRequest request) =>
+        RunVideoOperation<BurnInRequest, VideoSinkResult>("burn", request, request.Source.Path, request.DestinationPath, request.CancellationToken);
+
+    private static VideoSinkResult BurnInAnnotatedRecordingLocal(BurnInRequest request) => VideoAnnotationBurner.Burn(
+        request.Source.Path, request.DestinationPath, request.Plan,
+        request.Source.Width, request.Source.Height, request.Source.FramesPerSecond, 8_000_000, request.Edit);
+
+    private static GifEncodeResult ExportRecordingAsGif(GifExportRequest request) =>
+        RunVideoOperation<GifExportRequest, GifEncodeResult>("gif", request, request.Source.Path, request.DestinationPath, request.CancellationToken);
+
+    /// <summary>
+    /// A loop count of zero means loop forever, one means play once.
+    /// </summary>
+    private static GifEncodeResult ExportRecordingAsGifLocal(GifExportRequest request) => Mp4GifExporter.Export(
+        request.Source.Path, request.DestinationPath,
+        sourceWidth: request.Source.Width, sourceHeight: request.Source.Height, framesPerSecond: request.Plan.FramesPerSecond,
+        range: request.Range, new GifEncodeOptions { LoopCount = request.LoopForever ? 0 : 1 },
+        maxWidth: request.Plan.Width, maxHeight: request.Plan.Height);
+
+    // Opens playback on the recording: the core's engine supplies the timing and the frames, and the adapter gives it the surface through
+    // which the platform control reads them directly.
+    private static IRecordingPlaybackEngine OpenRecordingPlayback(FinishedRecording recording) =>
+        new WindowsPlaybackEngineAdapter(new RecordingPlaybackEngine(recording.Path, recording.Width, recording.Height, recording.Duration));
+
+    /// <summary>
+    /// Region targets take their size from the region itself; monitor and window targets are looked
+    /// up live and throw if they are gone.
+    /// </summary>
+    private static (int Width, int Height) ResolveRecordingSize(RecordingTarget target) => target.Kind switch
+    {
+        RecordingSourceKind.Region => (target.Region!.Value.Width, target.Region!.Value.Height),
+        RecordingSourceKind.Monitor => ResolveMonitorSize(target.MonitorId!),
+        RecordingSourceKind.Window => ResolveWindowSize(target.WindowHandle),
+        _ => throw new InvalidOperationException($"Unknown recording target kind: {target.Kind}."),
+    };
+
+    private static (int Width, int Height) ResolveMonitorSize(string monitorId)
+    {
+        var monitor = _platform!.Topology.Monitors.FirstOrDefault(m => m.Id == monitorId)
+            ?? throw new InvalidOperationException($"Monitor '{monitorId}' was not found.");
+        return (monitor.Bounds.Width, monitor.Bounds.Height);
+    }
+
+    private static (int Width, int Height) ResolveWindowSize(nint handle)
+    {
+        var window = _platform!.Windows.GetTopLevelWindows().FirstOrDefault(w => w.Handle == handle)
+            ?? throw new InvalidOperationException("The recorded window could not be found.");
+        return (window.Bounds.Width, window.Bounds.Height);
+    }
+
+    private static void CaptureOwnBar(Avalonia.Controls.Window bar, string path) =>
+        CaptureOwnWindow(() => bar, path, "the bar");
+
+    private static void CaptureDesktopProof(string path)
+    {
+        // A stale build stops with exit code 2 instead of capturing, so an old binary never
+        // produces a reference image.
+        if (BinaryIsOlderThanSource(out var staleWarning))
+        {
+            Console.Error.WriteLine(staleWarning);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => (Avalonia.Application.Current?.ApplicationLifetime as
+                Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown(2));
+            return;
+        }
+
+        // The gallery is opened and given time to render before the desktop is captured; the shutdown is held until the capture is written.
+        _ = Task.Run(async () =>
+        {
+            // The first delay lets the application finish starting before the gallery opens; the
+            // second lets the gallery render before the desktop is captured.
+            await Task.Delay(1200);
+            ShowGallery();
+            await Task.Delay(1800);
+
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (Avalonia.Application.Current?.ApplicationLifetime is
+                        Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
+                {
+                    foreach (var window in desktop.Windows.Where(w => w.IsVisible))
+                    {
+                        Console.WriteLine($"On screen: {window.GetType().Name} \"{window.Title}\" at {window.Position.X},{window.Position.Y} size {window.Bounds.Width:0}x{window.Bounds.Height:0}");
+                    }
+                }
+            });
+
+            // The capture runs off the UI thread while windows stay on screen; shutdown is posted
+            // only after the file is written or the failure reported.
+            using var shot = _platform!.Backend.CaptureRegion(_platform.Topology.VirtualDesktop,
+                CaptureOptions.Default with { Mode = CaptureMode.RegionToClipboard });
+            var exit = 0;
+            if (shot.Success)
+            {
+                var directory = Path.GetDirectoryName(Path.GetFullPath(path));
+                if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
+                using var image = SkiaSharp.SKImage.FromBitmap(shot.Bitmap);
+                using var data = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+                using var file = File.Create(path);
+                data.SaveTo(file);
+                Console.WriteLine($"Captured the desktop via {_platform.Backend.Name}: {shot.Bitmap.Width}x{shot.Bitmap.Height} -> {path}");
+                if (_platform.CaptureFallbackWarning is { } fallback) Console.WriteLine("Backend fallback: " + fallback);
+            }
+            else
+            {
+                Console.Error.WriteLine("Could not capture the desktop: " + shot.Message);
+                // Exit code 2 marks a failed capture, the same code used for the stale build.
+                exit = 2;
+            }
+
+            await Dispatcher.UIThread.InvokeAsync(() => (Avalonia.Application.Current?.ApplicationLifetime as
+                Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown(exit));
+        });
+    }
+
+    private static double Median(IEnumerable<double> values)
+    {
+        var sorted = values.OrderBy(v => v).ToList();
+        // An empty sequence gives 0 rather than throwing. With an even count the two middle values
+        // are averaged: 1, 3, 5, 9 gives 4.
+        if (sorted.Count == 0) return 0;
+        return sorted.Count % 2 == 1 ? sorted[sorted.Count / 2] : (sorted[sorted.Count / 2 - 1] + sorted[sorted.Count / 2]) / 2.0;
+    }
+
+    private static void CaptureQuickAnnotateWindow(string path, string samplePath)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var shell = SnapApplication.Shell;
+            if (shell is null) return null;
+            var document = new CaptureDocument(LoadOrDrawSample(samplePath), null) { SourcePath = samplePath };
+            PlaceSampleMarks(document);
+            return QuickAnnotateLauncher.Show(document, QuickAnnotateHost.ServicesFor(shell), 1400, 900);
+        }, path, "the quick annotate bar");
+    }
+
+    private static void CaptureGalleryWindow(string path, bool dark)
+    {
+        CaptureOwnWindow(() =>
+        {
+            if (_library is null)
+            {
+                CrashLog.Write("--capture-gallery ran before the library existed, so there was no gallery to open.");
+                return null;
+            }
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            var gallery = new GalleryWindow(_library.Index, _library.Thumbnails, SnapApplication.Shell?.EffectiveStorageFolder, null);
+            // Each diagnostic window is kept out of the app's own captures before it is shown.
+            ExcludeFromCaptures(gallery);
+            gallery.Show();
+            return gallery;
+        }, path, "the gallery");
+    }
+
+    // Opens the editor on the sample image with a given tool active -- the toolbar-and-canvas reference screenshot.
+    private static void CaptureEditorWindow(string path, string samplePath, string? tool, bool dark, bool editing = false)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var document = new CaptureDocument(LoadOrDrawSample(samplePath), null) { SourcePath = samplePath };
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            Zenrenor.Core.Documents.CalloutObject? callout = null;
+            if (editing)
+            {
+                var rect = SkiaSharp.SKRect.Create(document.Width * 0.52f, document.Height * 0.58f, document.Width * 0.34f, document.Height * 0.18f);
+                var graphic = new CalloutObject { Text = "Retry the payment here" };
+                graphic.Rect = rect; graphic.Tail = new SkiaSharp.SKPoint(document.Width * 0.18f, document.Height * 0.30f);
+                graphic.Style = Zenrenor.Core.Tools.ToolDefaults.For(Zenrenor.Core.Tools.ToolKind.Callout);
+                callout = graphic; document.Add(callout);
+            }
+            var window = new EditorWindow(document, null, null, null, null);
+            ExcludeFromCaptures(window);
+            window.Show();
+            // A tool name that does not parse, in any case, is ignored and the editor opens with
+            // no tool chosen.
+            if (tool is not null && Enum.TryParse<Zenrenor.Core.Tools.ToolKind>(tool, true, out var kind))
+            {
+                window.Session.SetTool(kind);
+            }
+            if (callout is not null)
+            {
+                window.Session.Select(callout, false);
+                // Text editing starts at Loaded priority, once the window has laid out, so the
+                // callout has a place on screen to edit in.
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => window.BeginTextEditing(callout, null), Avalonia.Threading.DispatcherPriority.Loaded);
+            }
+            return window;
+        }, path, "the editor (" + (tool ?? "no tool") + ", " + (dark ? "dark" : "light") + (editing ? ", editing text" : "") + ")");
+    }
+
+    // Opens the recording review window on a fresh sample clip, shows it, and saves a screenshot, optionally forcing the dark theme.
+    private static void CaptureRecordingReviewWindow(string path, bool dark)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var shell = SnapApplication.Shell;
+            var recordingEditing = shell?.RecordingEditing;
+            if (recordingEditing is null) return null;
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            var recording = RecordASampleClip();
+            var window = new RecordingReviewWindow(shell!, recordingEditing, recording, null);
+            ExcludeFromCaptures(window);
+            window.Show();
+            return window;
+        }, path, "the recording review window (" + (dark ? "dark" : "light") + ")");
+    }
+
+    // Opens the GIF export dialog on the sample clip, stretched to seventy-five seconds, shows it, and saves a screenshot, optionally
+    // forcing the dark theme.
+    private static void CaptureGifExportDialog(string path, bool dark)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var recordingEditing = SnapApplication.Shell?.RecordingEditing;
+            if (recordingEditing is null) return null;
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            // Only the reported duration is stretched to 75 seconds; the file itself still holds
+            // the two-second clip.
+            var recording = RecordASampleClip() with { Duration = TimeSpan.FromSeconds(75) };
+            var range = VideoEditPlan.Whole(recording.Duration);
+            var dialog = new GifExportDialog(recording, range, recordingEditing, null, null);
+            ExcludeFromCaptures(dialog);
+            dialog.Show();
+            return dialog;
+        }, path, "the GIF export dialog (" + (dark ? "dark" : "light") + ")");
+    }
+
+    // Writes a small two-second clip through the real recorder -- a red bar growing along the frame, with a frame counter -- and
+    // returns it.
+    private static FinishedRecording RecordASampleClip()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"jaldaRex-review-sample-{Guid.NewGuid():N}.mp4");
+        using (var recorder = new Mp4SinkWriterRecorder())
+        {
+            recorder.Start(new VideoSinkFormat { OutputPath = path, Width = 640, Height = 360, FramesPerSecond = 15 });
+            // Thirty frames at 15 per second make the two seconds reported below; the bar grows 18
+            // pixels a frame, from 58 to 580 pixels wide, inside the 640-wide frame.
+            for (var i = 0; i < 30; i++)
+            {
+                using var frame = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(640, 360, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque));
+                using var canvas = new SkiaSharp.SKCanvas(frame);
+                canvas.Clear(new SkiaSharp.SKColor(29, 32, 38));
+                using var fill = new SkiaSharp.SKPaint { Color = new SkiaSharp.SKColor(229, 72, 74), IsAntialias = true };
+                canvas.DrawRect(new SkiaSharp.SKRect(40, 150, 40 + (i + 1) * 18, 210), fill);
+                using var label = new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.White, IsAntialias = true, TextSize = 28 };
+                canvas.DrawText("frame " + (i + 1), 40, 120, label);
+
+                // The canvas is flushed so every draw has reached the bitmap before the recorder
+                // reads it.
+                canvas.Flush();
+                recorder.WriteFrame(frame, TimeSpan.FromSeconds(i / 15.0));
+            }
+
+            recorder.Finish();
+        }
+
+        return new FinishedRecording { Path = path, Width = 640, Height = 360, FramesPerSecond = 15, Duration = TimeSpan.FromSeconds(2) };
+    }
+
+    // Opens the editor with its crop overlay already created over the sample image, shows it, and saves a screenshot.
+    private static void CaptureCropOverlay(string path)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var document = new CaptureDocument(LoadOrDrawSample(null), null);
+            PlaceSampleMarks(document);
+            var window = EditorLauncher.Show(document);
+            window.ShowCropForDiagnostics(SkiaSharp.SKRect.Create(120, 80, 430, 290));
+            return window;
+        }, path, "the crop overlay");
+    }
+
+    private static void CaptureTemplateChooser(string path)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var shell = SnapApplication.Shell;
+            if (shell is null) return null;
+            var chooser = new Zenrenor.App.Editor.Dialogs.TemplateChooserWindow(shell.Exporter, null, null);
+            ExcludeFromCaptures(chooser);
+            chooser.Show();
+            return chooser;
+        }, path, "the template chooser");
+    }
+
+    // Shows the rolling buffer's own disclosure and saves a screenshot.
+    private static void CaptureRollingBufferConsent(string path)
+    {
+        CaptureOwnWindow(() =>
+        {
+            if (_rollingBuffer is null) return null;
+            var view = new RollingBufferConsentWindow(_rollingBuffer.Buffer, null);
+            ExcludeFromCaptures(view);
+            view.Show();
+            return view;
+        }, path, "the rolling buffer disclosure");
+    }
+}

@@ -1,0 +1,927 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.VisualTree;
+using Zenrenor.App.Editor;
+using Zenrenor.App.Library;
+using Zenrenor.App.Scrolling;
+using Zenrenor.App.Settings;
+using Zenrenor.Capture.Windows;
+using Zenrenor.Core.Annotations;
+using Zenrenor.Core.Captures;
+using Zenrenor.Core.Documents;
+using Zenrenor.Core.Geometry;
+using Zenrenor.Core.Library;
+using static Zenrenor.Desktop.CaptureActions;
+
+namespace Zenrenor.Desktop;
+
+internal static partial class Program
+{
+    /// <summary>
+    /// Drives the editor through real windows and exits with 0 when every check passed, 1 on any
+    /// failure or crash, or 2 when the binary is stale.
+    /// </summary>
+    private static void DriveEditor(string shotPath)
+    {
+        // A binary older than its source would report a pass that judged nothing, so refuse before the
+        // window opens and say why.
+        if (BinaryIsOlderThanSource(out string? stale))
+        {
+            Console.Error.WriteLine(stale);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(2));
+            return;
+        }
+
+        _ = Task.Run(async () =>
+        {
+            int failures = 0;
+
+            void Report(string label, string detail, bool ok)
+            {
+                if (!ok)
+                {
+                    failures++;
+                }
+
+                Console.WriteLine((ok ? "  [ok] " : "  [!!] ") + label + " - " + detail);
+            }
+
+            Console.WriteLine("Editor and sharing surfaces");
+            Console.WriteLine(new string('-', 62));
+
+            // A unique folder directly under %TEMP%, so every file the drive writes is in one place that
+            // is removed again at the end.
+            string folder = Path.Combine(Path.GetTempPath(), "180DSnap-driveeditor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+
+            try
+            {
+                // Gives the application lifetime time to come up before windows are created on the
+                // UI thread.
+                await Task.Delay(800);
+
+                // The share gate is forced on, so the pre-share scan runs wherever a recogniser
+                // exists.
+                Zenrenor.App.Sharing.ShareGateServices.IsEnabled = () => true;
+                bool recogniserPresent = Zenrenor.App.Sharing.ShareGateServices.Recognise is not null;
+                string samplePath = Path.Combine(folder, "editor-sample.png");
+                EditorWindow? window = null;
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    using (SkiaSharp.SKBitmap sample = DrawEditorDriveSample())
+                    {
+                        SavePng(sample, samplePath);
+                    }
+
+                    window = new EditorWindow(capturePath: null, onExport: _ => { });
+                    // Matches the 820x470 sample, so the copy and export checks can compare sizes.
+                    window.Session.Document.Width = 820;
+                    window.Session.Document.Height = 470;
+
+                    void Add(Annotation annotation)
+                    {
+                        annotation.Id = window.Session.Document.AllocateAnnotationId();
+                        window.Session.Document.Annotations.Add(annotation);
+                    }
+
+                    Add(new RectangleAnnotation { Bounds = new ImageRect(40, 150, 400, 150) });
+                    Add(new EllipseAnnotation { Bounds = new ImageRect(480, 40, 260, 200) });
+                    Add(new TextAnnotation { Bounds = new ImageRect(60, 380, 300, 70), Text = "shapes survive the round trip" });
+                    Add(new BlurAnnotation { Bounds = new ImageRect(480, 270, 270, 150) });
+                    window.Session.Document.BaseImagePath = samplePath;
+                    window.Show();
+                });
+
+                Report("Editor opened with a real document", $"{window!.Session.Document.Width}x{window.Session.Document.Height}, {window.Session.Document.Annotations.Count} annotation(s)", window.Session.Document.Annotations.Count >= 4);
+
+                // Polls through the UI thread, since filmstrip state belongs to it.
+                bool recentAllSettled = await PollAsync(
+                    async () => await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => window.Filmstrip.AllResolved),
+                    timeoutMs: 10000);
+
+                Report("Recent filmstrip settled", recentAllSettled ? "every tile resolved" : "still loading after 10 s", recentAllSettled);
+
+                if (!recogniserPresent)
+                {
+                    // Skipping in silence would read as "the editor drove", so say so and turn the gate off.
+                    Console.WriteLine("  NOTE: no recognition engine installed - the pre-share scan was not exercised at run time on this machine.");
+                    Zenrenor.App.Sharing.ShareGateServices.IsEnabled = () => false;
+                }
+                else
+                {
+                    using SkiaSharp.SKBitmap sampleBitmap = BuildRedactionSample().Item1;
+                    Zenrenor.App.Sharing.ShareGateBitmapResult verdict = await Zenrenor.App.Sharing.SharePiiGate.CheckAsync(
+                        null, sampleBitmap, null, "share this", default,
+                        Zenrenor.App.Sharing.ShareDestinationKind.Email);
+                    Report("Pre-share scan verdict on a synthetic payslip",
+                        verdict.Proceed ? "ALLOWED - the scan failed to stop a payslip" : "blocked, review required", !verdict.Proceed);
+                }
+
+                var uiClipboard = new Zenrenor.Capture.Windows.WindowsClipboardService();
+                // Puts text on the clipboard first, so a file drop left by an earlier run cannot
+                // pass the copy check.
+                uiClipboard.SetText("180DSnap editor drive sentinel");
+                bool hasCopy = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                    FindButton(window, b => b.Content as string == "Copy") is not null);
+                if (!hasCopy)
+                {
+                    Report("Copy button placed the image on the clipboard", "the Copy button was not found in the window", false);
+                }
+                else
+                {
+                    bool copied = await PollAsync(
+                        () => Task.FromResult(ReadClipboardFileDrop().Any(file =>
+                        {
+                            if (!File.Exists(file))
+                            {
+                                return false;
+                            }
+                            using SkiaSharp.SKBitmap decoded = SkiaSharp.SKBitmap.Decode(file);
+                            // Only a file decoding to the document's own 820x470 counts as this
+                            // copy.
+                            return decoded is not null && decoded.Width == 820 && decoded.Height == 470;
+                        })),
+                        timeoutMs: 30000, stepMs: 500);
+
+                    if (!copied)
+                    {
+                        // Runs only after a failed copy, to show whether scratch files were
+                        // written and what reached the clipboard.
+                        int scratchFiles = Directory.Exists(ClipboardScratch.Shared.Folder)
+                            ? Directory.GetFiles(ClipboardScratch.Shared.Folder, "clipboard-*.png").Length
+                            : 0;
+                        string windowTexts = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                            string.Join("||", window.GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().Select(t => t.Text)));
+                        Console.WriteLine($"  copy diagnostics: {scratchFiles} scratch file(s); formats: {DescribeClipboardFormats()}; window texts: {windowTexts}");
+                    }
+
+                    Report("Copy button placed the image on the clipboard", copied ? "file drop decodes to 820x470"
+                        + (recogniserPresent ? " after the pre-share scan" : " (scan off: no OCR)") : "no matching file drop within 30 s", copied);
+                }
+
+                // The native save-file picker needs real input, so the export is written straight to a known path.
+                string exportPath = Path.Combine(folder, "editor-export.png");
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => window.ExportForDrive(exportPath));
+
+                using (SkiaSharp.SKBitmap? exported = File.Exists(exportPath) ? SkiaSharp.SKBitmap.Decode(exportPath) : null)
+                {
+                    Report("Export wrote a flattened image", exported is null ? "missing or unreadable" : $"{exported.Width}x{exported.Height}, decodes", exported is not null);
+                }
+
+                Console.WriteLine("  NOTE: the native save-file picker was not driven, and neither were Email, Print, drag-out or the library's export aftercare - the picker and drag-out need real input, Email and Print have no wired caller yet, and aftercare would file a throwaway image into the user's real library.");
+
+                string projectPath = Path.Combine(folder, "editor-project.snapx");
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => window.SaveProjectForDrive(projectPath));
+                bool projectSaved = await PollAsync(
+                    () => Task.FromResult(File.Exists(projectPath)),
+                    timeoutMs: 10000);
+
+                Report("Project saved through the retained-content guard", projectSaved ? Path.GetFileName(projectPath) : "no file within 10 s", projectSaved);
+
+                await PhotographAsync(window, shotPath, "the editor");
+            }
+            catch (Exception ex)
+            {
+                failures++;
+                Console.Error.WriteLine("Editor drive crashed: " + ex);
+            }
+            finally
+            {
+                // Runs on every path, including a crash, before the exit code is chosen.
+                TryDeleteFolder(folder);
+
+                Console.WriteLine(new string('-', 62));
+                Console.WriteLine($"Editor drive complete: {failures} failure(s).");
+                int exit = failures == 0 ? 0 : 1;
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                    ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(exit));
+            }
+        });
+    }
+
+    /// <summary>
+    /// Same exit-code scheme as the editor drive, against a throwaway library index.
+    /// </summary>
+    private static void DriveGallery(string shotPath)
+    {
+        if (BinaryIsOlderThanSource(out string? stale))
+        {
+            Console.Error.WriteLine(stale);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(2));
+            return;
+        }
+
+        _ = Task.Run(async () =>
+        {
+            int failures = 0;
+
+            void Report(string label, string detail, bool ok)
+            {
+                if (!ok)
+                {
+                    failures++;
+                }
+
+                Console.WriteLine((ok ? "  [ok] " : "  [!!] ") + label + " - " + detail);
+            }
+
+            Console.WriteLine("Gallery at run time");
+            Console.WriteLine(new string('-', 62));
+
+            string folder = Path.Combine(Path.GetTempPath(), "180DSnap-drivegallery-" + Guid.NewGuid().ToString("N"));
+            LibraryIndex? index = null;
+            LibraryGallery? gallery = null;
+            Directory.CreateDirectory(folder);
+
+            async Task GallerySearch(string query)
+            {
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { gallery!.SearchText = query; });
+            }
+
+            try
+            {
+                await Task.Delay(800);
+
+                string libraryFolder = Path.Combine(folder, "library.db");
+                // The key file this drive writes lands in its own throwaway folder, never the real library's.
+                index = new LibraryIndex(libraryFolder, null, null, new Zenrenor.Core.Security.LibraryKeyStore(libraryFolder, new Zenrenor.Capture.Windows.Security.DpapiLibraryKeyProtector()));
+                Zenrenor.Core.Library.ThumbnailStore thumbnails = index.Thumbnails;
+
+                var seeded = new[] { "alpha-invoice", "beta-report", "gamma-dashboard" };
+                // Each title is distinct, so searching "beta" should match exactly one capture.
+                foreach (string title in seeded)
+                {
+                    string path = Path.Combine(folder, title + ".png");
+                    using var sample = DrawGallerySample(title);
+                    SavePng(sample, path);
+
+                    index.Upsert(CaptureRecord.FromCapture(path, new CaptureMetadata
+                    {
+                        CreatedUtc = DateTimeOffset.UtcNow,
+                        Mode = CaptureMode.Region,
+                        Width = 640,
+                        Height = 360,
+                        WindowTitle = title,
+                    }, new FileInfo(path).Length));
+                }
+
+                // Counts with an empty query, meaning every record in the index.
+                Report("Library seeded", $"{seeded.Length} captures in a throwaway index",
+                    index.CountMatching(new LibraryQuery()) == seeded.Length);
+
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    var window = new LibraryWindow(index, thumbnails);
+                    window.Show();
+                    gallery = window.Gallery;
+                });
+
+                // The empty InvokeAsync waits for the UI queue to drain, so the status is read
+                // after pending updates.
+                bool listed = await PollAsync(async () =>
+                {
+                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
+                    // The check is an exact text match on the status line. A change to its wording
+                    // fails this check.
+                    return gallery!.StatusText == $"{seeded.Length} captures";
+                }, timeoutMs: 15000);
+
+                Report("Gallery lists the seeded captures", listed ? $"status reads \"{seeded.Length} captures\"" : "expected status not seen within 15 s", listed);
+
+                bool thumbnailsRendered = await PollAsync(async () =>
+                {
+                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
+                    // Counts thumbnail files on disk, so this passes only once the loader has
+                    // really written them.
+                    return Directory.GetFiles(index!.Thumbnails.Folder, "*.jpg").Length >= seeded.Length;
+                }, timeoutMs: 20000, stepMs: 250);
+
+                Report("Thumbnails rendered", thumbnailsRendered ? $"{seeded.Length} thumbnail files written by the loader" : "fewer than 3 after 20 s", thumbnailsRendered);
+
+                await GallerySearch("beta");
+
+                bool narrowed = await PollAsync(async () =>
+                {
+                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
+                    // The filtered status names both the match count and the total.
+                    return gallery!.StatusText == "1 captures of 3";
+                }, timeoutMs: 15000);
+
+                Report("Search narrows the grid", narrowed ? "\"beta\" matches exactly the one seeded capture" : "expected status not seen within 15 s", narrowed);
+
+                await GallerySearch(string.Empty);
+
+                bool restored = await PollAsync(async () =>
+                {
+                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
+                    return gallery!.StatusText == $"{seeded.Length} captures";
+                }, timeoutMs: 15000);
+
+                Report("Clearing the search restores the grid", restored ? $"back to {seeded.Length} captures" : "expected status not seen within 15 s", restored);
+
+                await PhotographAsync(gallery!, shotPath, "the gallery");
+            }
+            catch (Exception ex)
+            {
+                failures++;
+                Console.Error.WriteLine("Gallery drive crashed: " + ex);
+            }
+            finally
+            {
+                // The window closes before the index is disposed, so the gallery stops using it
+                // first.
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => gallery?.Close());
+                index?.Dispose();
+                TryDeleteFolder(folder);
+
+                Console.WriteLine(new string('-', 62));
+                Console.WriteLine($"Gallery drive complete: {failures} failure(s).");
+                int exit = failures == 0 ? 0 : 1;
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                    ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(exit));
+            }
+        });
+    }
+
+    private static SkiaSharp.SKBitmap DrawEditorDriveSample()
+    {
+        var bitmap = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(820, 470, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul));
+        using var canvas = new SkiaSharp.SKCanvas(bitmap);
+        canvas.Clear(SkiaSharp.SKColors.White);
+        using var text = new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Black, IsAntialias = true, TextSize = 22 };
+        text.Typeface = SkiaSharp.SKTypeface.FromFamilyName("Consolas") ?? SkiaSharp.SKTypeface.Default;
+        string[] lines =
+        [
+            "Quarterly planning notes",
+            "The rollout finished on schedule",
+            "Every site reported green",
+        ];
+        float y = 60;
+        foreach (string line in lines)
+        {
+            canvas.DrawText(line, 40, y, text);
+            y += 44;
+        }
+        canvas.Flush();
+        return bitmap;
+    }
+
+    private static SkiaSharp.SKBitmap DrawGallerySample(string title)
+    {
+        var bitmap = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(640, 360, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul));
+        using var canvas = new SkiaSharp.SKCanvas(bitmap);
+        canvas.Clear(new SkiaSharp.SKColor(244, 245, 247));
+        using var text = new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Black, IsAntialias = true, TextSize = 28 };
+        text.Typeface = SkiaSharp.SKTypeface.FromFamilyName("Consolas") ?? SkiaSharp.SKTypeface.Default;
+        canvas.DrawText(title, 40, 80, text);
+        canvas.Flush();
+        return bitmap;
+    }
+
+    /// <summary>
+    /// Creates the parent folder first, so callers can pass paths into folders that do not exist
+    /// yet.
+    /// </summary>
+    private static void SavePng(SkiaSharp.SKBitmap bitmap, string path)
+    {
+        string? directory = Path.GetDirectoryName(Path.GetFullPath(path));
+        if (!string.IsNullOrEmpty(directory))
+        {
+            Directory.CreateDirectory(directory);
+        }
+
+        using SkiaSharp.SKImage image = SkiaSharp.SKImage.FromBitmap(bitmap);
+        using SkiaSharp.SKData data = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+        using FileStream output = File.Create(path);
+        data.SaveTo(output);
+    }
+
+    /// <summary>
+    /// Asks <paramref name="condition"/> every <paramref name="stepMs"/> milliseconds until it holds or
+    /// <paramref name="timeoutMs"/> elapses.
+    /// </summary>
+    private static async Task<bool> PollAsync(Func<Task<bool>> condition, int timeoutMs, int stepMs = 150)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < timeoutMs)
+        {
+            if (await condition())
+            {
+                return true;
+            }
+
+            await Task.Delay(stepMs);
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Finds the window's native handle, readmits it past its own capture protection and photographs it
+    /// to <paramref name="path"/>. Reports why, rather than writing a blank image, if the handle could not
+    /// be found or captured.
+    /// </summary>
+    private static async Task PhotographAsync(Avalonia.Controls.Window window, string path, string what)
+    {
+        // The handle is read on the UI thread. Zero means the window has no native handle yet.
+        nint hwnd = 0;
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            hwnd = window.TryGetPlatformHandle()?.Handle ?? 0;
+            if (hwnd != 0)
+            {
+                _platform!.Windows.ReadmitOwnWindow(hwnd);
+            }
+        });
+
+        // Brushes and layout settle on the next render pass, not on InvokeAsync's return.
+        await Task.Delay(400);
+
+        if (hwnd == 0)
+        {
+            Console.Error.WriteLine("Could not find " + what + " to photograph.");
+            return;
+        }
+
+        // Capture happens off the UI thread, after the settle delay.
+        using var result = _platform!.Backend.CaptureWindow(hwnd, CaptureOptions.Default);
+        if (result.Success)
+        {
+            SavePng(result.Bitmap, path);
+            Console.WriteLine($"Captured {what}: {result.Bitmap.Width}x{result.Bitmap.Height} -> {path}");
+        }
+        else
+        {
+            Console.Error.WriteLine("Could not capture " + what + ": " + result.Message);
+        }
+    }
+
+    private static string[] ReadClipboardFileDrop()
+    {
+        // The clipboard can be held by another process. Returning empty lets PollAsync try again
+        // on the next step.
+        if (!NativeClipboardRead.OpenClipboard(IntPtr.Zero))
+        {
+            return [];
+        }
+
+        try
+        {
+            // Format 15 is the standard Windows file-drop format (CF_HDROP).
+            IntPtr hDrop = NativeClipboardRead.GetClipboardData(15);
+            if (hDrop == IntPtr.Zero)
+            {
+                return [];
+            }
+
+            // Passing index 0xFFFFFFFF asks DragQueryFileW for the number of files, not a name.
+            uint count = NativeClipboardRead.DragQueryFileW(hDrop, 0xFFFFFFFF, null, 0);
+            var files = new List<string>();
+            for (uint i = 0; i < count; i++)
+            {
+                // With a null buffer, the call returns the name length without its terminator,
+                // hence the + 1 below.
+                uint length = NativeClipboardRead.DragQueryFileW(hDrop, i, null, 0);
+                if (length == 0)
+                {
+                    continue;
+                }
+
+                var builder = new StringBuilder((int)length + 1);
+                if (NativeClipboardRead.DragQueryFileW(hDrop, i, builder, (uint)builder.Capacity) > 0)
+                {
+                    files.Add(builder.ToString());
+                }
+            }
+
+            return [.. files];
+        }
+        finally
+        {
+            NativeClipboardRead.CloseClipboard();
+        }
+    }
+
+    /// <summary>
+    /// Every format currently on the clipboard by name, for use only when reading the files back has
+    /// already failed. Tells "the copy never reached the clipboard" apart from "it did, under a format this
+    /// process cannot read".
+    /// </summary>
+    private static string DescribeClipboardFormats()
+    {
+        if (!NativeClipboardRead.OpenClipboard(IntPtr.Zero))
+        {
+            return "(clipboard busy)";
+        }
+
+        try
+        {
+            var formats = new List<string>();
+            uint format = 0;
+            // Enumeration starts from 0 and ends when 0 comes back.
+            while ((format = NativeClipboardRead.EnumClipboardFormats(format)) != 0)
+            {
+                var name = new StringBuilder(256);
+                int read = NativeClipboardRead.GetClipboardFormatNameW(format, name, name.Capacity);
+                // Standard formats have no registered name, so only the number is listed.
+                formats.Add(read > 0 ? $"{format}:{name}" : format.ToString());
+            }
+
+            return formats.Count == 0 ? "(none)" : string.Join(", ", formats);
+        }
+        finally
+        {
+            NativeClipboardRead.CloseClipboard();
+        }
+    }
+
+    /// <summary>
+    /// Deletes <paramref name="folder"/> now. If it cannot be removed, says so instead of throwing.
+    /// </summary>
+    private static void TryDeleteFolder(string folder)
+    {
+        // Only I/O and access errors are reported as a folder left behind. Any other exception
+        // still propagates.
+        try
+        {
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, recursive: true);
+            }
+        }
+        catch (IOException)
+        {
+            Console.WriteLine("  (left " + folder + " behind; it can be deleted by hand)");
+        }
+        catch (UnauthorizedAccessException)
+        {
+            Console.WriteLine("  (left " + folder + " behind; it can be deleted by hand)");
+        }
+    }
+
+    /// <summary>
+    /// Sends the foreground a preview at most 320 pixels wide that keeps the aspect ratio. For
+    /// example, 1280x720 becomes 320x180.
+    /// </summary>
+    private static Zenrenor.Core.Recording.WebcamFrame ResizeWebcamPreview(Zenrenor.Core.Recording.WebcamFrame frame)
+    {
+        // The buffer must be exactly width × height × 4 bytes of BGRA. The product is computed as
+        // a long, so 8192 × 8192 × 4 does not overflow int.
+        if (frame.Width is < 1 or > 8192 || frame.Height is < 1 or > 8192
+            || frame.Pixels.Length != (long)frame.Width * frame.Height * 4)
+        {
+            throw new InvalidDataException("Webcam returned an invalid pixel buffer.");
+        }
+
+        // Frames 320 pixels wide or narrower are passed on unchanged.
+        if (frame.Width <= 320)
+        {
+            return frame;
+        }
+
+        using var source = new SkiaSharp.SKBitmap(frame.Width, frame.Height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque);
+        System.Runtime.InteropServices.Marshal.Copy(frame.Pixels, 0, source.GetPixels(), frame.Pixels.Length);
+        // Very wide, very short frames would round down to zero rows; for example, 8192x1 gives
+        // 320 × 1 / 8192 = 0, so at least one row is kept.
+        int height = Math.Max(1, frame.Height * 320 / frame.Width);
+        using var resized = source.Resize(new SkiaSharp.SKImageInfo(320, height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque), SkiaSharp.SKFilterQuality.Low);
+        return new Zenrenor.Core.Recording.WebcamFrame { Width = 320, Height = height, Pixels = resized.Bytes };
+    }
+
+    /// <summary>
+    /// Runs in the worker process. The foreground sends one JSON request line, then single-word
+    /// commands, each on its own line. The worker replies with one JSON status per line. Exit code
+    /// 2 means the pipe name or the request was rejected before any recording began.
+    /// </summary>
+    private static int RunRecordingWorker(string pipeName)
+    {
+        // Only pipe names with the app's own prefix and a bounded length are accepted, so the
+        // worker never connects to an arbitrary pipe named on its command line.
+        if (!pipeName.StartsWith("ScreenSnip-recording-", StringComparison.Ordinal) || pipeName.Length > 100)
+        {
+            return 2;
+        }
+
+        RecordingWorkerRequest? request;
+        Zenrenor.Core.Recording.RecordingTarget target;
+        Zenrenor.App.Settings.AppSettings settings;
+        Zenrenor.Core.Recording.RecordingDeadline deadline;
+        long heartbeat = 0;
+        long stopAt = 0;
+        int ending = 0;
+        int beginStarted = 0;
+        int manualPause = 0;
+        int publishingStatus = 0;
+        bool warningSent = false;
+        Zenrenor.Core.Recording.RecordingSession? session = null;
+        Zenrenor.Core.Recording.RecordingFrameLoop? loop = null;
+        Zenrenor.Core.Recording.ISingleRecordingMonitor? monitor = null;
+        Zenrenor.Core.Recording.RecordingStopSourceSet? stopSources = null;
+        Zenrenor.Core.Recording.ProtectedWebcamCapture? webcam = null;
+        Zenrenor.Core.Recording.WebcamFrame? latestWebcam = null;
+        string? audioLost = null;
+        string? webcamLost = null;
+        object outputGate = new();
+        StreamWriter? writer = null;
+
+        // Status lines can come from the command loop, both timers and the capture callbacks at
+        // once. The lock on the writer keeps each JSON line whole on the pipe.
+        void Send(RecordingWorkerStatus status)
+        {
+            try
+            {
+                string line = JsonSerializer.Serialize(status, DocumentJson.Compact);
+                lock (writer!)
+                {
+                    writer.WriteLine(line);
+                }
+            }
+            catch (Exception)
+            {
+                // The foreground is gone; nobody is left to report to.
+                Environment.Exit(1);
+            }
+        }
+
+        // Ends the recording once: stops every source, finalizes the output and reports the outcome.
+        void Stop(string? message)
+        {
+            if (Interlocked.Exchange(ref ending, 1) != 0)
+            {
+                return;
+            }
+            // Sources are torn down before the session finishes, so no frame or sample arrives
+            // while the output is being finalized.
+            Volatile.Write(ref stopAt, Stopwatch.GetTimestamp());
+            stopSources?.Dispose();
+            // A loop that reports a faulted capture turns a finalized file into a "Stopped" result
+            // with exit code 1.
+            bool captureFaulted = loop?.Stop() == false;
+            monitor?.Dispose();
+            webcam?.Dispose();
+
+            string? finalized;
+            // Finishing takes the same gate the session was built with, so the output is not
+            // closed during a write.
+            lock (outputGate)
+            {
+                finalized = session?.Finish();
+            }
+
+            if (finalized is not null && !captureFaulted)
+            {
+                Send(new RecordingWorkerStatus { Completed = true, Output = request!.Output, FinalizedOutput = finalized });
+                Environment.Exit(0);
+            }
+
+            message ??= "The recording ended before any media could be finalized.";
+            Send(new RecordingWorkerStatus { Stopped = true, Message = message });
+            Environment.Exit(captureFaulted ? 1 : 0);
+        }
+
+        // Once a second: stop when the foreground has gone quiet or the time limit is reached.
+        void CheckLimits(object? state)
+        {
+            if (Volatile.Read(ref ending) != 0)
+            {
+                return;
+            }
+            if (Stopwatch.GetElapsedTime(Volatile.Read(ref heartbeat)) > TimeSpan.FromSeconds(15))
+            {
+                Stop("Recording stopped: the application stopped responding.");
+            }
+            else if (deadline.IsExpired)
+            {
+                Stop("Recording stopped: the maximum length was reached.");
+            }
+            else if (!warningSent && deadline.Remaining <= TimeSpan.FromMinutes(1))
+            {
+                warningSent = true;
+                Send(new RecordingWorkerStatus { Message = "One minute of recording time remains." });
+            }
+        }
+
+        // Every 100 ms: pass the latest webcam preview and any lost-source notices to the foreground.
+        void PublishStatus(object? state)
+        {
+            if (Interlocked.Exchange(ref publishingStatus, 1) != 0)
+            {
+                return;
+            }
+            try
+            {
+                if (Volatile.Read(ref ending) != 0)
+                {
+                    return;
+                }
+                // Each value is taken and cleared in one step, so a preview or notice is sent
+                // once. A newer webcam frame overwrites an unsent older one.
+                Zenrenor.Core.Recording.WebcamFrame? preview = Interlocked.Exchange(ref latestWebcam, null);
+                string? lostAudio = Interlocked.Exchange(ref audioLost, null);
+                string? lostWebcam = Interlocked.Exchange(ref webcamLost, null);
+                // Nothing is written when all three are null, so idle ticks stay off the pipe.
+                if (preview is not null || lostAudio is not null || lostWebcam is not null)
+                {
+                    Send(new RecordingWorkerStatus { WebcamPreview = preview, AudioLost = lostAudio, WebcamLost = lostWebcam });
+                }
+            }
+            finally
+            {
+                Volatile.Write(ref publishingStatus, 0);
+            }
+        }
+
+        // Runs once, on "begin": builds the capture pipeline and starts it. Any failure ends the recording.
+        void AllocateAndStart()
+        {
+            try
+            {
+                stopSources = Zenrenor.Core.Recording.RecordingStopSourceSet.ForInputs(request!.Input);
+                var started = new Zenrenor.Core.Recording.RecordingSession(target, settings, request.Output, outputGate);
+                started.AudioLost += reason => Volatile.Write(ref audioLost, reason);
+                loop = new Zenrenor.Core.Recording.RecordingFrameLoop(started, request.Fps);
+                monitor = new Zenrenor.Capture.Windows.WindowsSingleRecordingMonitor(target, () => Stop("Recording stopped: the recorded source is no longer available."));
+
+                webcam = Zenrenor.Capture.Windows.WindowsWebcamRecorder.ProtectedDevice(settings);
+                if (webcam is not null)
+                {
+                    // A bad webcam buffer is reported as a lost webcam and does not end the
+                    // recording. Any other exception from this handler is not caught here.
+                    webcam.FrameReady += frame =>
+                    {
+                        try
+                        {
+                            started.OfferWebcam(frame);
+                            Volatile.Write(ref latestWebcam, ResizeWebcamPreview(frame));
+                        }
+                        catch (InvalidDataException ex)
+                        {
+                            Volatile.Write(ref webcamLost, ex.Message);
+                        }
+                    };
+                    webcam.Start();
+                }
+
+                // The session is published only once the pipeline is built. The manual-pause flag
+                // is checked afterwards, so a "pause" that arrived before the session existed
+                // still takes effect.
+                session = started;
+                if (Volatile.Read(ref manualPause) != 0)
+                {
+                    started.Pause();
+                }
+                loop.Start();
+            }
+            catch (Exception ex)
+            {
+                Stop("Recording failed: " + ex.Message);
+            }
+        }
+
+        // The foreground owns the pipe server. If no server is found within 15 seconds, Connect
+        // throws and the worker ends.
+        using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            pipe.Connect(15000);
+            using var reader = new StreamReader(pipe, leaveOpen: true);
+            writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+
+            try
+            {
+                // A request line over 64 KiB, or a closed pipe, is refused before any JSON
+                // parsing.
+                string? initial = reader.ReadLine();
+                if (initial is null || initial.Length > 65_536)
+                {
+                    return 2;
+                }
+                request = JsonSerializer.Deserialize<RecordingWorkerRequest>(initial);
+                // The limit is 1 to 1440 minutes. The output must be a fully qualified .mp4 path
+                // that does not exist yet, so an existing file is never overwritten.
+                if (request is null || request.MaxMinutes is < 1 or > 1440
+                    || !Path.IsPathFullyQualified(request.Output)
+                    || !request.Output.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)
+                    || File.Exists(request.Output))
+                {
+                    return 2;
+                }
+
+                // Each kind must carry its own target. An unknown kind is refused.
+                bool validSource = request.Kind switch
+                {
+                    Zenrenor.Core.Recording.RecordingSourceKind.Region => request.Region is { Width: > 0 and <= 32768, Height: > 0 and <= 32768 },
+                    Zenrenor.Core.Recording.RecordingSourceKind.Window => request.Window != 0,
+                    Zenrenor.Core.Recording.RecordingSourceKind.Monitor => !string.IsNullOrWhiteSpace(request.Monitor),
+                    _ => false,
+                };
+                if (!validSource)
+                {
+                    return 2;
+                }
+
+                target = new Zenrenor.Core.Recording.RecordingTarget
+                {
+                    Kind = request.Kind,
+                    Region = request.Region,
+                    WindowHandle = (nint)request.Window,
+                    MonitorId = request.Monitor,
+                };
+                settings = new Zenrenor.App.Settings.AppSettings
+                {
+                    CaptureSystemAudio = request.SystemAudio,
+                    CaptureMicrophone = request.Microphone,
+                    MicrophoneDeviceId = request.MicrophoneId,
+                    CaptureWebcam = request.Webcam,
+                    WebcamDeviceId = request.WebcamId,
+                };
+                long now = Stopwatch.GetTimestamp();
+                deadline = new Zenrenor.Core.Recording.RecordingDeadline(TimeSpan.FromMinutes(request.MaxMinutes), null);
+                // The heartbeat clock starts now, so the 15-second quiet window begins before the
+                // first "heartbeat" line arrives.
+                heartbeat = now;
+
+                using var limitTimer = new Timer(CheckLimits, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+                publishingStatus = 0;
+                using var statusTimer = new Timer(PublishStatus, null, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(100));
+
+                // "Ready" tells the foreground that validation passed and the timers are running.
+                // Capture waits for "begin".
+                Send(new RecordingWorkerStatus { Ready = true });
+
+                string? line;
+                while ((line = reader.ReadLine()) is not null)
+                {
+                    if (line == "heartbeat")
+                    {
+                        Volatile.Write(ref heartbeat, Stopwatch.GetTimestamp());
+                    }
+                    else if (line == "begin")
+                    {
+                        // A repeated "begin" is ignored, so the pipeline is built at most once.
+                        if (Interlocked.Exchange(ref beginStarted, 1) != 0)
+                        {
+                            continue;
+                        }
+                        // Building the pipeline can take a while, so the quiet window restarts at
+                        // "begin".
+                        Volatile.Write(ref heartbeat, Stopwatch.GetTimestamp());
+                        Task.Run(AllocateAndStart);
+                    }
+                    else if (line == "pause")
+                    {
+                        Volatile.Write(ref manualPause, 1);
+                        session?.Pause();
+                    }
+                    else if (line == "resume")
+                    {
+                        Volatile.Write(ref manualPause, 0);
+                        session?.Resume();
+                    }
+                    else if (line == "stop")
+                    {
+                        Stop(null);
+                    }
+                    else
+                    {
+                        // Any unknown command ends the recording rather than being skipped.
+                        Stop("Recording stopped: invalid worker command.");
+                    }
+                }
+
+                // End of stream means the foreground closed the pipe.
+                Stop("Recording stopped: application connection closed.");
+                // Stop normally exits the process. If another thread is already stopping, this
+                // thread parks so that thread's Exit, not this return, decides the exit code.
+                Thread.Sleep(Timeout.Infinite);
+                return 0;
+            }
+            finally
+            {
+                writer?.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Sits next to the running assembly, so the worker is always taken from the same build folder.
+    /// </summary>
+    private static string RecordingWorkerExecutable =>
+        Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location)!, "180DSnap.exe");
+
+    /// <summary>
+    /// A copy of the compact document options, so adding the converter does not change the shared
+    /// instance.
+    /// </summary>
+    private static JsonSerializerOptions CreateVideoWorkerJson()
+    {
+        var json = new JsonSerializerOptions(DocumentJson.Compact);
+        json.Converters.Add(new EditPlanConverter());
+        return json;
+    }
+}

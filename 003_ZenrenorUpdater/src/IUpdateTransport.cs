@@ -12,7 +12,7 @@ namespace Zenrenor.Updater;
 public interface IUpdateTransport
 {
     /// <summary>Asks which release this machine should be following.</summary>
-    Task<OfferedRelease> CheckAsync(string channel, CancellationToken cancel);
+    Task<OfferedRelease?> CheckAsync(string channel, CancellationToken cancel);
 
     /// <summary>
     /// Fetches <paramref name="release"/>'s package into the transport's own cache and returns

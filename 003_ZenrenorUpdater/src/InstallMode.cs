@@ -8,4 +8,5 @@ public enum InstallMode
     WindowsInstaller,
     SelfUpdating,
     Development,
+    Msi = WindowsInstaller,
 }

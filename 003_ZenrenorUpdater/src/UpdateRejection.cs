@@ -24,4 +24,9 @@ public enum UpdateRejection
     ManagedInstall,
     FeedUnavailable,
     UnsafeFileName,
+    WrongApp = AppIdMismatch,
+    WrongChannel = ChannelMismatch,
+    WrongVersion = VersionMismatch,
+    Replay = DowngradeRefused,
+    WrongFile = FileNameMismatch,
 }

@@ -203,7 +203,7 @@ public sealed partial class VelopackTransport : IUpdateTransport, System.IDispos
         };
     }
 
-    public async Task<string> DownloadAsync(OfferedRelease release, CancellationToken cancel)
+    public async Task<string?> DownloadAsync(OfferedRelease release, CancellationToken cancel)
     {
         if (_manager is null || _lastCheck is null)
         {

@@ -11,4 +11,15 @@ public enum HotkeyStatus
     HeldByAnotherApplication = 3,
     Failed = 4,
     SuppressedForTestRun = 5,
+
+    // The same states under the names the platform services and the app use.
+    Registered = Active,
+    Conflict = ConflictsInternally,
+    Conflicted = ConflictsInternally,
+    Refused = ReservedBySystem,
+    RejectedByWindows = ReservedBySystem,
+    AlreadyTaken = HeldByAnotherApplication,
+    AlreadyHeldElsewhere = HeldByAnotherApplication,
+    Invalid = Failed,
+    Unavailable = SuppressedForTestRun,
 }

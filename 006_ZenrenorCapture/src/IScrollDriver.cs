@@ -14,5 +14,5 @@ public interface IScrollDriver
     /// <summary>
     /// x and y are in target coordinates. The session then scrolls whatever sits under that point.
     /// </summary>
-    IScrollSession Acquire(int x, int y);
+    IScrollSession? Acquire(int x, int y);
 }

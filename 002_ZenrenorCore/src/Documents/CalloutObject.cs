@@ -93,14 +93,14 @@ public sealed class CalloutObject : RectAnnotationObject
         var (lines, area) = LayoutText(paint);
         // Caret, hit and selection helpers all rebuild the layout from the same method, so they
         // stay consistent with what OnRender draws.
-        return TextCaret.Rectangle(Text, lines, caretIndex, area, Style, paint, markdown: false);
+        return TextCaret.Rectangle(Text, lines, caretIndex, area, Style, paint, bulleted: false);
     }
 
     public int CaretIndexAt(SKPoint local)
     {
         using var paint = TextLayout.CreateTextPaint(Style);
         var (lines, area) = LayoutText(paint);
-        return TextCaret.IndexAt(Text, lines, local, area, Style, paint, markdown: false);
+        return TextCaret.IndexAt(Text, lines, local, area, Style, paint, bulleted: false);
     }
 
     /// <summary>An Up/Down arrow's target, within the bubble's own wrapping.</summary>
@@ -108,14 +108,14 @@ public sealed class CalloutObject : RectAnnotationObject
     {
         using var paint = TextLayout.CreateTextPaint(Style);
         var (lines, _) = LayoutText(paint);
-        return TextCaret.MoveVertically(Text, lines, caretIndex, delta, markdown: false);
+        return TextCaret.MoveVertically(Text, lines, caretIndex, delta, bulleted: false);
     }
 
     public IReadOnlyList<SKRect> SelectionRectangles(int start, int end)
     {
         using var paint = TextLayout.CreateTextPaint(Style);
         var (lines, area) = LayoutText(paint);
-        return TextCaret.SelectionRectangles(Text, lines, start, end, area, Style, paint, markdown: false);
+        return TextCaret.SelectionRectangles(Text, lines, start, end, area, Style, paint, bulleted: false);
     }
 
     /// <summary>The bubble as one closed path — the shape and its tail combined.</summary>

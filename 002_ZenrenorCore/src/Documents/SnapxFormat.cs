@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using SkiaSharp;
 using Zenrenor.Core.Captures;
-using Zenrenor.Core.Editing;
 
 namespace Zenrenor.Core.Documents;
 

@@ -20,7 +20,7 @@ public sealed class StepSequence
 
     public string Id { get; set; } = Guid.NewGuid().ToString("n");
     public string Name { get; set; } = "Steps";
-    public StepNumbering Numbering { get; set; } = StepNumbering.Number;
+    public StepNumbering Numbering { get; set; } = StepNumbering.Numeric;
     public int StartAt { get; set; } = 1;
 
     /// <summary>The members in order. <c>Renumber</c> keeps each one's ordinal in step with its position.</summary>

@@ -44,14 +44,14 @@ public sealed class BmpEncoder : IImageEncoder
 
         // A bitmap holds one image. Single-frame is the honest behaviour, because the
         // container has no notion of pages.
-        PixelBuffer transparent = PixelBuffer.From(images[0], preserveTransparency: true, options.Matte);
+        PixelBuffer transparent = PixelBuffer.From(images[0], keepAlpha: true, options.Matte);
         // This check alone picks the layout: any see-through pixel means 32-bit with alpha,
         // otherwise 24-bit.
         bool keepAlpha = transparent.HasTransparency();
 
         // With nothing transparent the alpha channel carries nothing but opacity, so the
         // image is taken flattened over the matte and written without alpha.
-        PixelBuffer buffer = keepAlpha ? transparent : PixelBuffer.From(images[0], preserveTransparency: false, options.Matte);
+        PixelBuffer buffer = keepAlpha ? transparent : PixelBuffer.From(images[0], keepAlpha: false, options.Matte);
 
         // Sizes are measured from here, so the byte count in the result covers only what this call
         // appended, even when the stream did not start at zero.
@@ -73,7 +73,7 @@ public sealed class BmpEncoder : IImageEncoder
             return ExportResult.Fail(Format, ExportFailure.WriteFailed, "The bitmap could not be written: " + ex.Message);
         }
 
-        return ExportResult.Ok(Format, destination.Position - start, metadataPreserved: null, imagesWritten: 1);
+        return ExportResult.Ok(Format, destination.Position - start, null, 1);
     }
 
     /// <summary>Opaque bitmap: a BITMAPINFOHEADER and 24-bit BGR rows, bottom-up,

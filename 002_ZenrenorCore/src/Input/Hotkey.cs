@@ -33,6 +33,8 @@ public enum HotkeyKey : uint
     Up = 0x26,
     Right = 0x27,
     Down = 0x28,
+    PrintScreen = 0x2C,
+    Insert = 0x2D,
     Delete = 0x2E,
     D0 = 0x30,
     D1 = 0x31,

@@ -56,7 +56,7 @@ internal static class FtsQuery
             else
             {
                 // The blind alternative is matched exactly, without a prefix star.
-                var blind = Security.BlindIndexTokeniser.QueryToken(tokens[i], blindIndexKey);
+                var blind = BlindIndexTokeniser.QueryToken(tokens[i], blindIndexKey);
                 sb.Append('(').Append(plain).Append(" OR \"").Append(blind).Append("\")");
             }
         }

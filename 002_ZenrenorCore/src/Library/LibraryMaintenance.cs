@@ -2,7 +2,6 @@ using System.Data.Common;
 using SkiaSharp;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Documents;
-using Zenrenor.Core.OpenAi;
 using Microsoft.Data.Sqlite;
 
 namespace Zenrenor.Core.Library;

@@ -12,7 +12,7 @@ namespace Zenrenor.Core.Recording;
 /// be in force at once, and recording resumes only when the last of them clears. All of
 /// them share one clock and one compensation path.
 /// </summary>
-public class RecordingSession : IDisposable
+public partial class RecordingSession : IDisposable
 {
     /// <summary>
     /// Why recording is paused. Held as flags rather than a boolean because each cause
@@ -58,7 +58,7 @@ public class RecordingSession : IDisposable
         _audioSink = sink as IAudioSink;
         // The pacer emits at most 30 frames for any single update, which caps the catch-up after a
         // long stall.
-        _pacer = new FramePacer(framesPerSecond, maxFramesPerUpdate: 30);
+        _pacer = new FramePacer(framesPerSecond, maxDuplicatesPerGap: 30);
         _time = timeProvider ?? TimeProvider.System;
     }
 

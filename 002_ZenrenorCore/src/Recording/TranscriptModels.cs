@@ -4,7 +4,6 @@ using System.Text;
 namespace Zenrenor.Core.Recording;
 
 /// <summary>A stretch of transcribed speech with its start and end time.</summary>
-public readonly record struct TranscriptCue(TimeSpan Start, TimeSpan End, string Text);
 
 public enum SubtitleFormat
 {

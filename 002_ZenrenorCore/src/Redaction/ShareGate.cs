@@ -94,7 +94,7 @@ public static class ShareGate
 
         // Any one candidate at Medium confidence or above blocks sharing, however many
         // low-confidence candidates there are.
-        var blocking = plan.Candidates.Count(c => c.Confidence >= RedactionConfidence.Medium);
+        var blocking = plan.Candidates.Count(c => c.Confidence >= PiiConfidence.Medium);
 
         if (blocking > 0)
         {

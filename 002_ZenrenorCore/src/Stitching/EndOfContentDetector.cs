@@ -47,7 +47,7 @@ public sealed class EndOfContentDetector
         double? driverPosition,
         bool driverReportsEnd,
         int frameCount,
-        string refusal) {
+        string? refusal) {
         // A stitcher refusal ends the capture before any counter moves, so the empty-frame and
         // stall counts still reflect only joined frames.
         if (refusal is not null) {

@@ -30,7 +30,7 @@ public sealed class PanoramicStitcher:IDisposable
         var result=_stitcher.Append(frame);
         return result.Status switch{StitchAppendStatus.Appended=>new(PanoramicStep.Appended,result.NewRows),StitchAppendStatus.NoNewContent=>new(PanoramicStep.Unchanged,0),StitchAppendStatus.Refused=>new(PanoramicStep.Refused,0,result.Message),_=>new(PanoramicStep.LostTrack,0,result.Message)};
     }
-    public SKBitmap Build(out string? message)=>_stitcher.Build(out message);
+    public SKBitmap? Build(out string? message)=>_stitcher.Build(out message);
     public void Dispose()=>_stitcher.Dispose();
     /// <summary>
     /// A height change counts as a different frame.

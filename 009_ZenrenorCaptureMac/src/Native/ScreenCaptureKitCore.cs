@@ -81,7 +81,7 @@ internal sealed class ScreenCaptureKitCore : IScreenCaptureKitCore
             return Shoot(
                 ObjC.Send(ObjC.Send(ObjC.Class("SCContentFilter"), ObjC.Sel("alloc")),
                           ObjC.Sel("initWithDisplay:excludingApplications:exceptingWindows:"),
-                          display, excluding, EmptyArray()),
+                          display, excluding, MacCaptureReadmission.ExceptingWindows(content)),
                 width, height, showsCursor, sourcePoints, ignoreShadows: false);
         });
 

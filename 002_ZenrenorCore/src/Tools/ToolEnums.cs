@@ -1,0 +1,130 @@
+namespace Zenrenor.Core.Tools;
+
+/// <summary>
+/// Every editor tool. Names persist as strings, so members are only ever added; the later
+/// spellings some screens use are aliases of the same tool.
+/// </summary>
+public enum ToolKind
+{
+    Select,
+    SelectRectangle,
+    SelectEllipse,
+    SelectLasso,
+    SelectWand,
+    SelectionPatch,
+    MoveRegion,
+    Crop,
+    ColourPicker,
+    Fill,
+    Arrow,
+    CurvedArrow,
+    Line,
+    Pen,
+    Rectangle,
+    RoundedRectangle,
+    Ellipse,
+    Triangle,
+    Polygon,
+    Star,
+    Highlight,
+    Spotlight,
+    Magnify,
+    Blur,
+    Pixelate,
+    Redact,
+    Text,
+    Paragraph,
+    Callout,
+    Step,
+    Stamp,
+    Cursor,
+    CutOut,
+    Simplify,
+    Watermark,
+    CaptureInfo,
+
+    // Tools named by the app's screens that the core does not create objects for.
+    AreaHighlight,
+    Balloon,
+    Brush,
+    Buffer,
+    Caption,
+    Click,
+    Comment,
+    Diamond,
+    DoubleArrow,
+    Emoji,
+    Erase,
+    FilledRectangle,
+    Heal,
+    Heart,
+    Hexagon,
+    Inpaint,
+    Label,
+    Level,
+    Measurement,
+    Note,
+    ObjectRemove,
+    Pentagon,
+    Placeholder,
+    Preview,
+    Redaction,
+    Revision,
+    RoundedSquare,
+    Shape,
+    SpeechBubble,
+    TableTool,
+    TextList,
+    Token,
+
+    // Other spellings of the same tools.
+    ColorPicker = ColourPicker,
+    FillRegion = Fill,
+    Cutout = CutOut,
+    RectangleSelect = SelectRectangle,
+    Marquee = SelectRectangle,
+    EllipseSelect = SelectEllipse,
+    OvalMarquee = SelectEllipse,
+    LassoSelect = SelectLasso,
+    Freehand = SelectLasso,
+    SelectRegion = SelectWand,
+    Move = MoveRegion,
+    Pointer = Cursor,
+    RoundedRect = RoundedRectangle,
+    Circle = Ellipse,
+    Oval = Ellipse,
+    SolidRectangle = FilledRectangle,
+    Highlighter = Highlight,
+    StepBadge = Step,
+    Counter = Step,
+    CountStamp = Step,
+    Sticker = Stamp,
+}
+
+/// <summary>Which style controls a tool shows. The later spellings are aliases.</summary>
+[Flags]
+public enum StyleCapabilities
+{
+    None = 0,
+    Colour = 1 << 0,
+    Fill = 1 << 1,
+    Width = 1 << 2,
+    Opacity = 1 << 3,
+    Shadow = 1 << 4,
+    Arrange = 1 << 5,
+    CornerRadius = 1 << 6,
+    Text = 1 << 7,
+
+    Stroke = Colour,
+    Rotation = Arrange,
+    TextColour = Text,
+}
+
+/// <summary>How a selection operation combines with the mask already there.</summary>
+public enum SelectionMode
+{
+    Replace,
+    Add,
+    Subtract,
+    Intersect,
+}

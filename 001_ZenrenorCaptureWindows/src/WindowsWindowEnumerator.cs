@@ -306,7 +306,7 @@ public sealed class WindowsWindowEnumerator : IWindowEnumerator, IWindowLifetime
             return false;
         }
 
-        var bounds = GdiCaptureBackend.WindowBounds(hwnd, transparent: false);
+        var bounds = GdiCaptureBackend.WindowBounds(hwnd, includeShadow: false);
         return bounds.Width > 1 && bounds.Height > 1;
     }
 
@@ -384,7 +384,7 @@ public sealed class WindowsWindowEnumerator : IWindowEnumerator, IWindowLifetime
             return false;
         }
 
-        var bounds = GdiCaptureBackend.WindowBounds(hwnd, transparent: false);
+        var bounds = GdiCaptureBackend.WindowBounds(hwnd, includeShadow: false);
         // Windows 1 pixel or less in either dimension are treated as not capturable.
         return bounds.Width > 1 && bounds.Height > 1;
     }
@@ -393,8 +393,8 @@ public sealed class WindowsWindowEnumerator : IWindowEnumerator, IWindowLifetime
     {
         // Bounds uses the transparent measure; VisibleBounds takes the non-transparent one,
         // falling back when it is empty.
-        var visible = GdiCaptureBackend.WindowBounds(hwnd, transparent: true);
-        var full = GdiCaptureBackend.WindowBounds(hwnd, transparent: false);
+        var visible = GdiCaptureBackend.WindowBounds(hwnd, includeShadow: true);
+        var full = GdiCaptureBackend.WindowBounds(hwnd, includeShadow: false);
 
         string? processName = null;
         string? executablePath = null;

@@ -1,4 +1,4 @@
-namespace Zenrenor.Core;
+namespace Zenrenor.Core.Captures;
 
 /// <summary>
 /// The direction a scrolling capture moves in.

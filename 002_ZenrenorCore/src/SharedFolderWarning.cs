@@ -1,4 +1,4 @@
-namespace Zenrenor.Core;
+namespace Zenrenor.Core.Captures;
 
 /// <summary>
 /// Says whether a capture folder is one other programs and other people already use — the Desktop,

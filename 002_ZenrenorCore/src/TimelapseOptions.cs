@@ -1,4 +1,4 @@
-namespace Zenrenor.Core;
+namespace Zenrenor.Core.Captures;
 
 /// <summary>
 /// Controls a timelapse: how often to shoot and when to stop. Every limit exists for the same

@@ -1,4 +1,4 @@
-namespace Zenrenor.Core;
+namespace Zenrenor.Core.Captures;
 
 /// <summary>
 /// A timelapse run. Decides <i>when</i> to shoot and <i>when to stop</i>; it knows nothing about

@@ -15,4 +15,12 @@ internal static class CrashLog
     /// written, not once at install.
     /// </summary>
     public static void Install() => CrashFiles.Install(() => ManagedPolicyReader.Read().UpdateChannel);
+
+    // This class hides the core log inside this namespace, so its writes are passed straight on.
+    public static void Write(string message) => Zenrenor.Core.Diagnostics.CrashLog.Write(message);
+
+    public static void Write(string message, Exception exception, string? path = null) =>
+        Zenrenor.Core.Diagnostics.CrashLog.Write(message, exception, path);
+
+    public static string RedactPath(string? path) => Zenrenor.Core.Diagnostics.CrashLog.RedactPath(path);
 }

@@ -127,7 +127,7 @@ internal sealed class LibraryHost : IDisposable
         var keys = keyProvider ?? new LibraryKeyStore(databasePath, new DpapiLibraryKeyProtector());
 
         LibraryRecoveryReport recovery = default;
-        var index = LibraryIndex.OpenOrRecover(databasePath, ref recovery, (IRecycleBin)shell, null, keys, DecodeFirstVideoFrame, ProbeVideoDimensions);
+        var index = LibraryIndex.OpenOrRecover(databasePath, out recovery, (IRecycleBin)shell, null, keys, DecodeFirstVideoFrame, ProbeVideoDimensions);
         var thumbnails = index.Thumbnails ?? ThumbnailStore.BesideDatabase(index.DatabasePath, null, null);
 
         WindowsOcrTextRecogniser? recogniser = null;

@@ -68,7 +68,7 @@ internal static partial class Program
         AudioMixer? mixer = null;
         Zenrenor.Core.Recording.IWebcamSource? webcam = null;
 
-        void RequestStop() => frameLoop?.RequestStop();
+        void RequestStop() => frameLoop?.Stop();
 
         try
         {
@@ -89,7 +89,7 @@ internal static partial class Program
                 // The mixer raises chunks from its own timing, so audio reaches the session
                 // independently of the frame loop; the session must already be started, which is
                 // why Start comes first above.
-                mixer.MixedChunkReady += (_, audio) => recordingSession.WriteAudio(audio);
+                mixer.MixedChunkReady += (_, audio) => recordingSession.OfferAudioChunk(audio);
                 monitor = new RecordingAudioMonitor(sources);
             }
 
@@ -251,9 +251,9 @@ internal static partial class Program
     /// </summary>
     private static GifEncodeResult ExportRecordingAsGifLocal(GifExportRequest request) => Mp4GifExporter.Export(
         request.Source.Path, request.DestinationPath,
-        sourceWidth: request.Source.Width, sourceHeight: request.Source.Height, framesPerSecond: request.Plan.FramesPerSecond,
-        range: request.Range, new GifEncodeOptions { LoopCount = request.LoopForever ? 0 : 1 },
-        maxWidth: request.Plan.Width, maxHeight: request.Plan.Height);
+        width: request.Source.Width, height: request.Source.Height, targetFramesPerSecond: request.Plan.FramesPerSecond,
+        editPlan: request.Range, new GifEncodeOptions { LoopCount = request.LoopForever ? 0 : 1 },
+        outputWidth: request.Plan.Width, outputHeight: request.Plan.Height);
 
     // Opens playback on the recording: the core's engine supplies the timing and the frames, and the adapter gives it the surface through
     // which the platform control reads them directly.

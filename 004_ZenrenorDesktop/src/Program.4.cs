@@ -69,40 +69,19 @@ internal static partial class Program
                 // exists.
                 Zenrenor.App.Sharing.ShareGateServices.IsEnabled = () => true;
                 bool recogniserPresent = Zenrenor.App.Sharing.ShareGateServices.Recognise is not null;
-                string samplePath = Path.Combine(folder, "editor-sample.png");
-                EditorWindow? window = null;
-                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                var drive = new EditorDriveContext
                 {
-                    using (SkiaSharp.SKBitmap sample = DrawEditorDriveSample())
-                    {
-                        SavePng(sample, samplePath);
-                    }
+                    samplePath = Path.Combine(folder, "editor-sample.png"),
+                    exportPath = Path.Combine(folder, "editor-export.png"),
+                    projectPath = Path.Combine(folder, "editor-project.snapx"),
+                };
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.OpenSampleEditor);
+                EditorWindow window = drive.window;
 
-                    window = new EditorWindow(capturePath: null, onExport: _ => { });
-                    // Matches the 820x470 sample, so the copy and export checks can compare sizes.
-                    window.Session.Document.Width = 820;
-                    window.Session.Document.Height = 470;
-
-                    void Add(Annotation annotation)
-                    {
-                        annotation.Id = window.Session.Document.AllocateAnnotationId();
-                        window.Session.Document.Annotations.Add(annotation);
-                    }
-
-                    Add(new RectangleAnnotation { Bounds = new ImageRect(40, 150, 400, 150) });
-                    Add(new EllipseAnnotation { Bounds = new ImageRect(480, 40, 260, 200) });
-                    Add(new TextAnnotation { Bounds = new ImageRect(60, 380, 300, 70), Text = "shapes survive the round trip" });
-                    Add(new BlurAnnotation { Bounds = new ImageRect(480, 270, 270, 150) });
-                    window.Session.Document.BaseImagePath = samplePath;
-                    window.Show();
-                });
-
-                Report("Editor opened with a real document", $"{window!.Session.Document.Width}x{window.Session.Document.Height}, {window.Session.Document.Annotations.Count} annotation(s)", window.Session.Document.Annotations.Count >= 4);
+                Report("Editor opened with a real document", $"{window.Session.Document.Width}x{window.Session.Document.Height}, {window.Session.Document.Annotations.Count} annotation(s)", window.Session.Document.Annotations.Count >= 4);
 
                 // Polls through the UI thread, since filmstrip state belongs to it.
-                bool recentAllSettled = await PollAsync(
-                    async () => await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => window.Filmstrip.AllResolved),
-                    timeoutMs: 10000);
+                bool recentAllSettled = await PollAsync(drive.IsRecentStripSettledAsync, timeoutMs: 10000);
 
                 Report("Recent filmstrip settled", recentAllSettled ? "every tile resolved" : "still loading after 10 s", recentAllSettled);
 
@@ -126,8 +105,7 @@ internal static partial class Program
                 // Puts text on the clipboard first, so a file drop left by an earlier run cannot
                 // pass the copy check.
                 uiClipboard.SetText("180DSnap editor drive sentinel");
-                bool hasCopy = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
-                    FindButton(window, b => b.Content as string == "Copy") is not null);
+                bool hasCopy = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.ClickCopyButton);
                 if (!hasCopy)
                 {
                     Report("Copy button placed the image on the clipboard", "the Copy button was not found in the window", false);
@@ -155,8 +133,7 @@ internal static partial class Program
                         int scratchFiles = Directory.Exists(ClipboardScratch.Shared.Folder)
                             ? Directory.GetFiles(ClipboardScratch.Shared.Folder, "clipboard-*.png").Length
                             : 0;
-                        string windowTexts = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
-                            string.Join("||", window.GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().Select(t => t.Text)));
+                        string windowTexts = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.DescribeVisibleText);
                         Console.WriteLine($"  copy diagnostics: {scratchFiles} scratch file(s); formats: {DescribeClipboardFormats()}; window texts: {windowTexts}");
                     }
 
@@ -165,8 +142,8 @@ internal static partial class Program
                 }
 
                 // The native save-file picker needs real input, so the export is written straight to a known path.
-                string exportPath = Path.Combine(folder, "editor-export.png");
-                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => window.ExportForDrive(exportPath));
+                string exportPath = drive.exportPath;
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.ExportSample);
 
                 using (SkiaSharp.SKBitmap? exported = File.Exists(exportPath) ? SkiaSharp.SKBitmap.Decode(exportPath) : null)
                 {
@@ -175,11 +152,9 @@ internal static partial class Program
 
                 Console.WriteLine("  NOTE: the native save-file picker was not driven, and neither were Email, Print, drag-out or the library's export aftercare - the picker and drag-out need real input, Email and Print have no wired caller yet, and aftercare would file a throwaway image into the user's real library.");
 
-                string projectPath = Path.Combine(folder, "editor-project.snapx");
-                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => window.SaveProjectForDrive(projectPath));
-                bool projectSaved = await PollAsync(
-                    () => Task.FromResult(File.Exists(projectPath)),
-                    timeoutMs: 10000);
+                string projectPath = drive.projectPath;
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.SaveProject);
+                bool projectSaved = await PollAsync(drive.ProjectSavedAsync, timeoutMs: 10000);
 
                 Report("Project saved through the retained-content guard", projectSaved ? Path.GetFileName(projectPath) : "no file within 10 s", projectSaved);
 
@@ -219,30 +194,14 @@ internal static partial class Program
 
         _ = Task.Run(async () =>
         {
-            int failures = 0;
-
-            void Report(string label, string detail, bool ok)
-            {
-                if (!ok)
-                {
-                    failures++;
-                }
-
-                Console.WriteLine((ok ? "  [ok] " : "  [!!] ") + label + " - " + detail);
-            }
+            var drive = new GalleryDriveContext();
 
             Console.WriteLine("Gallery at run time");
             Console.WriteLine(new string('-', 62));
 
             string folder = Path.Combine(Path.GetTempPath(), "180DSnap-drivegallery-" + Guid.NewGuid().ToString("N"));
-            LibraryIndex? index = null;
-            LibraryGallery? gallery = null;
+            drive.folder = folder;
             Directory.CreateDirectory(folder);
-
-            async Task GallerySearch(string query)
-            {
-                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { gallery!.SearchText = query; });
-            }
 
             try
             {
@@ -250,8 +209,8 @@ internal static partial class Program
 
                 string libraryFolder = Path.Combine(folder, "library.db");
                 // The key file this drive writes lands in its own throwaway folder, never the real library's.
-                index = new LibraryIndex(libraryFolder, null, null, new Zenrenor.Core.Security.LibraryKeyStore(libraryFolder, new Zenrenor.Capture.Windows.Security.DpapiLibraryKeyProtector()));
-                Zenrenor.Core.Library.ThumbnailStore thumbnails = index.Thumbnails;
+                var index = drive.index = new LibraryIndex(libraryFolder, null, null, new Zenrenor.Core.Security.LibraryKeyStore(libraryFolder, new Zenrenor.Capture.Windows.Security.DpapiLibraryKeyProtector()));
+                Zenrenor.Core.Library.ThumbnailStore thumbnails = index.Thumbnails!;
 
                 var seeded = new[] { "alpha-invoice", "beta-report", "gamma-dashboard" };
                 // Each title is distinct, so searching "beta" should match exactly one capture.
@@ -272,77 +231,54 @@ internal static partial class Program
                 }
 
                 // Counts with an empty query, meaning every record in the index.
-                Report("Library seeded", $"{seeded.Length} captures in a throwaway index",
+                drive.Report("Library seeded", $"{seeded.Length} captures in a throwaway index",
                     index.CountMatching(new LibraryQuery()) == seeded.Length);
 
-                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    var window = new LibraryWindow(index, thumbnails);
-                    window.Show();
-                    gallery = window.Gallery;
-                });
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
+                    new GalleryOpenContext { thumbnails = thumbnails, drive = drive }.OpenGallery);
 
-                // The empty InvokeAsync waits for the UI queue to drain, so the status is read
-                // after pending updates.
-                bool listed = await PollAsync(async () =>
-                {
-                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
-                    // The check is an exact text match on the status line. A change to its wording
-                    // fails this check.
-                    return gallery!.StatusText == $"{seeded.Length} captures";
-                }, timeoutMs: 15000);
+                // The check reads the status line on the UI thread. A change to its wording fails
+                // this check.
+                bool listed = await PollAsync(drive.ShowsThreeCapturesAsync, timeoutMs: 15000);
 
-                Report("Gallery lists the seeded captures", listed ? $"status reads \"{seeded.Length} captures\"" : "expected status not seen within 15 s", listed);
+                drive.Report("Gallery lists the seeded captures", listed ? $"status reads \"{seeded.Length} captures\"" : "expected status not seen within 15 s", listed);
 
-                bool thumbnailsRendered = await PollAsync(async () =>
-                {
-                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
-                    // Counts thumbnail files on disk, so this passes only once the loader has
-                    // really written them.
-                    return Directory.GetFiles(index!.Thumbnails.Folder, "*.jpg").Length >= seeded.Length;
-                }, timeoutMs: 20000, stepMs: 250);
+                // Counts thumbnail files on disk, so this passes only once the loader has really
+                // written them.
+                bool thumbnailsRendered = await PollAsync(drive.HasThreeExportsAsync, timeoutMs: 20000, stepMs: 250);
 
-                Report("Thumbnails rendered", thumbnailsRendered ? $"{seeded.Length} thumbnail files written by the loader" : "fewer than 3 after 20 s", thumbnailsRendered);
+                drive.Report("Thumbnails rendered", thumbnailsRendered ? $"{seeded.Length} thumbnail files written by the loader" : "fewer than 3 after 20 s", thumbnailsRendered);
 
-                await GallerySearch("beta");
+                await drive.SearchAsync("beta");
 
-                bool narrowed = await PollAsync(async () =>
-                {
-                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
-                    // The filtered status names both the match count and the total.
-                    return gallery!.StatusText == "1 captures of 3";
-                }, timeoutMs: 15000);
+                bool narrowed = await PollAsync(drive.ShowsOneCaptureAsync, timeoutMs: 15000);
 
-                Report("Search narrows the grid", narrowed ? "\"beta\" matches exactly the one seeded capture" : "expected status not seen within 15 s", narrowed);
+                drive.Report("Search narrows the grid", narrowed ? "\"beta\" matches exactly the one seeded capture" : "expected status not seen within 15 s", narrowed);
 
-                await GallerySearch(string.Empty);
+                await drive.SearchAsync(string.Empty);
 
-                bool restored = await PollAsync(async () =>
-                {
-                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { });
-                    return gallery!.StatusText == $"{seeded.Length} captures";
-                }, timeoutMs: 15000);
+                bool restored = await PollAsync(drive.ShowsAllCapturesAsync, timeoutMs: 15000);
 
-                Report("Clearing the search restores the grid", restored ? $"back to {seeded.Length} captures" : "expected status not seen within 15 s", restored);
+                drive.Report("Clearing the search restores the grid", restored ? $"back to {seeded.Length} captures" : "expected status not seen within 15 s", restored);
 
-                await PhotographAsync(gallery!, shotPath, "the gallery");
+                await PhotographAsync(drive.gallery, shotPath, "the gallery");
             }
             catch (Exception ex)
             {
-                failures++;
+                drive.failures++;
                 Console.Error.WriteLine("Gallery drive crashed: " + ex);
             }
             finally
             {
                 // The window closes before the index is disposed, so the gallery stops using it
                 // first.
-                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => gallery?.Close());
-                index?.Dispose();
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.CloseGallery);
+                drive.index?.Dispose();
                 TryDeleteFolder(folder);
 
                 Console.WriteLine(new string('-', 62));
-                Console.WriteLine($"Gallery drive complete: {failures} failure(s).");
-                int exit = failures == 0 ? 0 : 1;
+                Console.WriteLine($"Gallery drive complete: {drive.failures} failure(s).");
+                int exit = drive.failures == 0 ? 0 : 1;
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(exit));
             }
@@ -608,181 +544,10 @@ internal static partial class Program
             return 2;
         }
 
+        // The context holds what the timers, the capture callbacks and the command loop share.
+        var worker = new RecordingWorkerContext { outputGate = new object() };
         RecordingWorkerRequest? request;
-        Zenrenor.Core.Recording.RecordingTarget target;
-        Zenrenor.App.Settings.AppSettings settings;
-        Zenrenor.Core.Recording.RecordingDeadline deadline;
-        long heartbeat = 0;
-        long stopAt = 0;
-        int ending = 0;
         int beginStarted = 0;
-        int manualPause = 0;
-        int publishingStatus = 0;
-        bool warningSent = false;
-        Zenrenor.Core.Recording.RecordingSession? session = null;
-        Zenrenor.Core.Recording.RecordingFrameLoop? loop = null;
-        Zenrenor.Core.Recording.ISingleRecordingMonitor? monitor = null;
-        Zenrenor.Core.Recording.RecordingStopSourceSet? stopSources = null;
-        Zenrenor.Core.Recording.ProtectedWebcamCapture? webcam = null;
-        Zenrenor.Core.Recording.WebcamFrame? latestWebcam = null;
-        string? audioLost = null;
-        string? webcamLost = null;
-        object outputGate = new();
-        StreamWriter? writer = null;
-
-        // Status lines can come from the command loop, both timers and the capture callbacks at
-        // once. The lock on the writer keeps each JSON line whole on the pipe.
-        void Send(RecordingWorkerStatus status)
-        {
-            try
-            {
-                string line = JsonSerializer.Serialize(status, DocumentJson.Compact);
-                lock (writer!)
-                {
-                    writer.WriteLine(line);
-                }
-            }
-            catch (Exception)
-            {
-                // The foreground is gone; nobody is left to report to.
-                Environment.Exit(1);
-            }
-        }
-
-        // Ends the recording once: stops every source, finalizes the output and reports the outcome.
-        void Stop(string? message)
-        {
-            if (Interlocked.Exchange(ref ending, 1) != 0)
-            {
-                return;
-            }
-            // Sources are torn down before the session finishes, so no frame or sample arrives
-            // while the output is being finalized.
-            Volatile.Write(ref stopAt, Stopwatch.GetTimestamp());
-            stopSources?.Dispose();
-            // A loop that reports a faulted capture turns a finalized file into a "Stopped" result
-            // with exit code 1.
-            bool captureFaulted = loop?.Stop() == false;
-            monitor?.Dispose();
-            webcam?.Dispose();
-
-            string? finalized;
-            // Finishing takes the same gate the session was built with, so the output is not
-            // closed during a write.
-            lock (outputGate)
-            {
-                finalized = session?.Finish();
-            }
-
-            if (finalized is not null && !captureFaulted)
-            {
-                Send(new RecordingWorkerStatus { Completed = true, Output = request!.Output, FinalizedOutput = finalized });
-                Environment.Exit(0);
-            }
-
-            message ??= "The recording ended before any media could be finalized.";
-            Send(new RecordingWorkerStatus { Stopped = true, Message = message });
-            Environment.Exit(captureFaulted ? 1 : 0);
-        }
-
-        // Once a second: stop when the foreground has gone quiet or the time limit is reached.
-        void CheckLimits(object? state)
-        {
-            if (Volatile.Read(ref ending) != 0)
-            {
-                return;
-            }
-            if (Stopwatch.GetElapsedTime(Volatile.Read(ref heartbeat)) > TimeSpan.FromSeconds(15))
-            {
-                Stop("Recording stopped: the application stopped responding.");
-            }
-            else if (deadline.IsExpired)
-            {
-                Stop("Recording stopped: the maximum length was reached.");
-            }
-            else if (!warningSent && deadline.Remaining <= TimeSpan.FromMinutes(1))
-            {
-                warningSent = true;
-                Send(new RecordingWorkerStatus { Message = "One minute of recording time remains." });
-            }
-        }
-
-        // Every 100 ms: pass the latest webcam preview and any lost-source notices to the foreground.
-        void PublishStatus(object? state)
-        {
-            if (Interlocked.Exchange(ref publishingStatus, 1) != 0)
-            {
-                return;
-            }
-            try
-            {
-                if (Volatile.Read(ref ending) != 0)
-                {
-                    return;
-                }
-                // Each value is taken and cleared in one step, so a preview or notice is sent
-                // once. A newer webcam frame overwrites an unsent older one.
-                Zenrenor.Core.Recording.WebcamFrame? preview = Interlocked.Exchange(ref latestWebcam, null);
-                string? lostAudio = Interlocked.Exchange(ref audioLost, null);
-                string? lostWebcam = Interlocked.Exchange(ref webcamLost, null);
-                // Nothing is written when all three are null, so idle ticks stay off the pipe.
-                if (preview is not null || lostAudio is not null || lostWebcam is not null)
-                {
-                    Send(new RecordingWorkerStatus { WebcamPreview = preview, AudioLost = lostAudio, WebcamLost = lostWebcam });
-                }
-            }
-            finally
-            {
-                Volatile.Write(ref publishingStatus, 0);
-            }
-        }
-
-        // Runs once, on "begin": builds the capture pipeline and starts it. Any failure ends the recording.
-        void AllocateAndStart()
-        {
-            try
-            {
-                stopSources = Zenrenor.Core.Recording.RecordingStopSourceSet.ForInputs(request!.Input);
-                var started = new Zenrenor.Core.Recording.RecordingSession(target, settings, request.Output, outputGate);
-                started.AudioLost += reason => Volatile.Write(ref audioLost, reason);
-                loop = new Zenrenor.Core.Recording.RecordingFrameLoop(started, request.Fps);
-                monitor = new Zenrenor.Capture.Windows.WindowsSingleRecordingMonitor(target, () => Stop("Recording stopped: the recorded source is no longer available."));
-
-                webcam = Zenrenor.Capture.Windows.WindowsWebcamRecorder.ProtectedDevice(settings);
-                if (webcam is not null)
-                {
-                    // A bad webcam buffer is reported as a lost webcam and does not end the
-                    // recording. Any other exception from this handler is not caught here.
-                    webcam.FrameReady += frame =>
-                    {
-                        try
-                        {
-                            started.OfferWebcam(frame);
-                            Volatile.Write(ref latestWebcam, ResizeWebcamPreview(frame));
-                        }
-                        catch (InvalidDataException ex)
-                        {
-                            Volatile.Write(ref webcamLost, ex.Message);
-                        }
-                    };
-                    webcam.Start();
-                }
-
-                // The session is published only once the pipeline is built. The manual-pause flag
-                // is checked afterwards, so a "pause" that arrived before the session existed
-                // still takes effect.
-                session = started;
-                if (Volatile.Read(ref manualPause) != 0)
-                {
-                    started.Pause();
-                }
-                loop.Start();
-            }
-            catch (Exception ex)
-            {
-                Stop("Recording failed: " + ex.Message);
-            }
-        }
 
         // The foreground owns the pipe server. If no server is found within 15 seconds, Connect
         // throws and the worker ends.
@@ -790,7 +555,7 @@ internal static partial class Program
         {
             pipe.Connect(15000);
             using var reader = new StreamReader(pipe, leaveOpen: true);
-            writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+            worker.writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
 
             try
             {
@@ -825,14 +590,15 @@ internal static partial class Program
                     return 2;
                 }
 
-                target = new Zenrenor.Core.Recording.RecordingTarget
+                worker.request = request;
+                worker.target = new Zenrenor.Core.Recording.RecordingTarget
                 {
                     Kind = request.Kind,
                     Region = request.Region,
                     WindowHandle = (nint)request.Window,
                     MonitorId = request.Monitor,
                 };
-                settings = new Zenrenor.App.Settings.AppSettings
+                worker.settings = new Zenrenor.App.Settings.AppSettings
                 {
                     CaptureSystemAudio = request.SystemAudio,
                     CaptureMicrophone = request.Microphone,
@@ -841,25 +607,24 @@ internal static partial class Program
                     WebcamDeviceId = request.WebcamId,
                 };
                 long now = Stopwatch.GetTimestamp();
-                deadline = new Zenrenor.Core.Recording.RecordingDeadline(TimeSpan.FromMinutes(request.MaxMinutes), null);
+                worker.deadline = new Zenrenor.Core.Recording.RecordingDeadline(TimeSpan.FromMinutes(request.MaxMinutes), null);
                 // The heartbeat clock starts now, so the 15-second quiet window begins before the
                 // first "heartbeat" line arrives.
-                heartbeat = now;
+                worker.heartbeat = now;
 
-                using var limitTimer = new Timer(CheckLimits, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-                publishingStatus = 0;
-                using var statusTimer = new Timer(PublishStatus, null, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(100));
+                using var limitTimer = new Timer(worker.Supervise, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+                using var statusTimer = new Timer(worker.PublishProgress, null, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(100));
 
                 // "Ready" tells the foreground that validation passed and the timers are running.
                 // Capture waits for "begin".
-                Send(new RecordingWorkerStatus { Ready = true });
+                worker.PublishStatus(new RecordingWorkerStatus { Ready = true });
 
                 string? line;
                 while ((line = reader.ReadLine()) is not null)
                 {
                     if (line == "heartbeat")
                     {
-                        Volatile.Write(ref heartbeat, Stopwatch.GetTimestamp());
+                        Volatile.Write(ref worker.heartbeat, Stopwatch.GetTimestamp());
                     }
                     else if (line == "begin")
                     {
@@ -870,32 +635,32 @@ internal static partial class Program
                         }
                         // Building the pipeline can take a while, so the quiet window restarts at
                         // "begin".
-                        Volatile.Write(ref heartbeat, Stopwatch.GetTimestamp());
-                        Task.Run(AllocateAndStart);
+                        Volatile.Write(ref worker.heartbeat, Stopwatch.GetTimestamp());
+                        Task.Run(worker.StartRecording);
                     }
                     else if (line == "pause")
                     {
-                        Volatile.Write(ref manualPause, 1);
-                        session?.Pause();
+                        Volatile.Write(ref worker.manualPause, 1);
+                        worker.session?.Pause();
                     }
                     else if (line == "resume")
                     {
-                        Volatile.Write(ref manualPause, 0);
-                        session?.Resume();
+                        Volatile.Write(ref worker.manualPause, 0);
+                        worker.session?.Resume();
                     }
                     else if (line == "stop")
                     {
-                        Stop(null);
+                        worker.InitiateStop();
                     }
                     else
                     {
                         // Any unknown command ends the recording rather than being skipped.
-                        Stop("Recording stopped: invalid worker command.");
+                        worker.InitiateStop("Recording stopped: invalid worker command.");
                     }
                 }
 
                 // End of stream means the foreground closed the pipe.
-                Stop("Recording stopped: application connection closed.");
+                worker.InitiateStop("Recording stopped: application connection closed.");
                 // Stop normally exits the process. If another thread is already stopping, this
                 // thread parks so that thread's Exit, not this return, decides the exit code.
                 Thread.Sleep(Timeout.Infinite);
@@ -903,7 +668,7 @@ internal static partial class Program
             }
             finally
             {
-                writer?.Dispose();
+                worker.writer?.Dispose();
             }
         }
     }

@@ -65,7 +65,7 @@ namespace Zenrenor.Desktop
                     alreadyAvailable = RememberWhenWeFirstSaw(availableVersion);
                 // Staleness is judged from 1 when an update is available and 0 when not, together
                 // with how long it has been known.
-                UpdateLateness judgement = UpdateStaleness.Judge(ok ? 1 : 0, alreadyAvailable);
+                UpdateUrgency judgement = UpdateStaleness.Judge(ok ? 1 : 0, alreadyAvailable);
                 UpdateCheckStatus updateCheckStatus = new UpdateCheckStatus
                 {
                     RunningVersion = runningVersion,
@@ -454,9 +454,11 @@ namespace Zenrenor.Desktop
                     if (!warningSent && deadline.WarnBeforeStopping)
                     {
                         warningSent = true;
-                        RecordingWorkerStatus recordingWorkerStatus = new RecordingWorkerStatus();
-                        // Minutes are rounded up, so 4.2 minutes left reads as "5 minutes".
-                        recordingWorkerStatus.Warning = $"Recording will stop and save in {Math.Ceiling(deadline.Remaining.TotalMinutes)} minutes.";
+                        RecordingWorkerStatus recordingWorkerStatus = new RecordingWorkerStatus
+                        {
+                            // Minutes are rounded up, so 4.2 minutes left reads as "5 minutes".
+                            Warning = $"Recording will stop and save in {Math.Ceiling(deadline.Remaining.TotalMinutes)} minutes."
+                        };
                         PublishStatus(recordingWorkerStatus);
                     }
                     if (session != null)
@@ -683,8 +685,6 @@ namespace Zenrenor.Desktop
                 };
                 ScrollCaptureService scrollCaptureService = new ScrollCaptureService(backend, ScrollCaptureService.DefaultDrivers(backend, request.Region, options));
                 ScrollCaptureResult scrollCaptureResult = (flag ? scrollCaptureService.CaptureHorizontal(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken) : scrollCaptureService.CaptureVertical(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken));
-                ScrollingCapture scrollingCapture = new ScrollingCapture();
-                scrollingCapture.Image = scrollCaptureResult.Image;
                 ScrollingCaptureOutcome outcome;
                 switch (scrollCaptureResult.Status)
                 {
@@ -705,13 +705,16 @@ namespace Zenrenor.Desktop
                         outcome = ScrollingCaptureOutcome.Unknown;
                         break;
                 }
-                scrollingCapture.Outcome = outcome;
-                scrollingCapture.Message = scrollCaptureResult.Message;
-                scrollingCapture.FrameCount = scrollCaptureResult.FrameCount;
-                // Only the number of suspect seams is kept, not the seams themselves.
-                scrollingCapture.SuspectSeamCount = scrollCaptureResult.SuspectSeams.Count;
-                scrollingCapture.DriverName = scrollCaptureResult.DriverName;
-                return scrollingCapture;
+                return new ScrollingCapture
+                {
+                    Image = scrollCaptureResult.Image,
+                    Outcome = outcome,
+                    Message = scrollCaptureResult.Message,
+                    FrameCount = scrollCaptureResult.FrameCount,
+                    // Only the number of suspect seams is kept, not the seams themselves.
+                    SuspectSeamCount = scrollCaptureResult.SuspectSeams.Count,
+                    DriverName = scrollCaptureResult.DriverName
+                };
             }
         }
 

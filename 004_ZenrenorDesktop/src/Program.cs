@@ -384,70 +384,53 @@ internal static partial class Program
             }
 
             var shell = SnapApplication.Shell;
-            // Saved regions sit beside the database file; when there is no shell the default
-            // database path gives the folder instead.
-            var regions = new SavedRegions(new SavedRegionsStore(
-                Path.Combine(Path.GetDirectoryName(shell?.Library.Database.PathOnDisk ?? AppPaths.DatabasePath)!, "SavedRegions.json")));
-            // Without a shell the captures come straight from the library, and the editor,
-            // recording and export callbacks below stay null.
-            var captures = shell is not null ? shell.Captures() : new CapturesSource(_library);
             _gallery = new GalleryWindow(
-                _library,
-                shell?.Tags,
-                captures: captures,
-                cursorScreen: shell?.CursorScreen,
-                saved: regions,
-                log: (obj, exception, message, args) =>
-                    Zenrenor.Core.Diagnostics.CrashLog.Write(
-                        exception is null ? message : $"{message}: {exception}"),
-                store: shell?.Store,
-                openInEditor: shell is null ? null
-                    : entry => shell.OpenEntryForReview(entry),
-                openRecording: shell is null ? null
-                    : path => OpenRecordingForReview(path),
-                openInEditorNewWindow: shell is null ? null
-                    : entry => shell.OpenEntryForReviewInNewWindow(entry),
-                openAllInEditor: shell is null ? null
-                    : entries => shell.OpenAllForReview(entries),
-                gifRecorder: new GifRecorder(
-                    captures.PathOf,
-                    Path.Combine(AppPaths.AppDataDirectory, "MakeGif-Output")),
-                exportAnimation: shell is null ? null
-                    : path => shell.ExportAnimation(path));
+                _library.Index,
+                _library.Thumbnails,
+                shell?.EffectiveStorageFolder)
+            {
+                // A recording opens for review; anything else goes to the editor.
+                OpenCapture = path =>
+                {
+                    if (string.Equals(Path.GetExtension(path), ".mp4", StringComparison.OrdinalIgnoreCase))
+                    {
+                        OpenRecordingForReview(path);
+                        return;
+                    }
+                    EditorLauncher.OpenInExistingWindow(path);
+                },
+                OpenCaptureInNewWindow = path => EditorLauncher.Open(path, null),
+            };
 
             // Readmit before Dispose: the handle is needed to lift the exclusion, and clearing the
             // field afterwards lets the next ShowGallery open a fresh window.
-            _gallery.Closed += (_, _) =>
+            var gallery = _gallery;
+            gallery.Closed += (_, _) =>
             {
                 // Logged and continued rather than thrown: the OS may still be
                 // destroying the window.
-                BestEffort.Run(
-                       $"removing closed window {_gallery.GetType().Name} from the capture exclusion",
-                       () => ReadmitFromCaptures(_gallery))
-                   .Report();
+                try
+                {
+                    ReadmitFromCaptures(gallery);
+                }
+                catch (Exception ex)
+                {
+                    Zenrenor.Core.Diagnostics.CrashLog.Write(
+                        $"removing closed window {gallery.GetType().Name} from the capture exclusion failed", ex);
+                }
 
-                _gallery.Dispose();
                 _gallery = null;
             };
 
             // Excluded before Show so the gallery is never visible to a capture, even for its
             // first frame.
-            ExcludeFromCaptures(_gallery);
+            ExcludeFromCaptures(gallery);
 
-            // Shown before its placement is applied: the gallery remembers
-            // being maximised.
-            Experiments.Shadow.UsingAvaloniaTopmostRequest(
-                "gallery-front",
-                () => _gallery.Show());
-
-            // With no shell or no cursor screen, placement falls back to a 1200 by 800 area at the
-            // origin.
-            var bounds = shell?.CursorScreen?.Invoke() ?? new WindowBounds(0, 0, 1200, 800);
-            _gallery.ApplyPlacement(_gallery.Placement.RestoredOrInitial(bounds));
+            gallery.Show();
 
             // A log line, not a UI string.
             Zenrenor.Core.Diagnostics.CrashLog.Write(
-                $"Gallery topmost after front-most pass: {_gallery.Topmost}.");
+                $"Gallery topmost after front-most pass: {gallery.Topmost}.");
         });
     }
 
@@ -458,34 +441,14 @@ internal static partial class Program
         {
             return;
         }
+        var reopen = new RecordingReopenContext { path = path, shell = shell };
         // The status is set before the probe starts, and replaced when it finishes, so the user
         // sees something during a slow decode.
         _gallery?.ShowStatus("Opening recording…");
         // Decoding a whole recording is the expensive half of opening one, and
         // nothing in the decode needs the UI thread, so it runs off it.
-        _ = Task.Run(() => ProbeRecording(path))
-            .ContinueWith(t =>
-            {
-                // The continuation has no scheduler given, so it runs on a pool thread, not the UI
-                // thread.
-                if (t.IsFaulted)
-                {
-                    var failure = t.Exception?.GetBaseException();
-                    // A mp4 the decoder can't read isn't a crash and shouldn't
-                    // read like one - it says what to do instead, and logs why.
-                    Zenrenor.Core.Diagnostics.CrashLog.Write(failure?.Message ?? "no detail");
-                    shell.SendOverlayMessage(0, 0,
-                        "This recording can't be opened here. Record a new one and it will open.");
-                    return;
-                }
-                // A null result means the probe could not read the file, shown as missing; the
-                // recording is still opened, told whether a frame was decoded.
-                var decoded = t.Result;
-                _gallery?.ShowStatus(decoded is null
-                    ? "That recording file is missing."
-                    : null);
-                shell.OpenRecording(path, frameDecoded: decoded is not null);
-            });
+        _ = Task.Run(reopen.Probe)
+            .ContinueWith(reopen.OnProbed);
     }
 
     /// <summary>
@@ -839,16 +802,8 @@ internal static partial class Program
     private static Task<Zenrenor.App.Services.ScrollingCapture> RunScrollingCapture(
         Zenrenor.App.Services.ScrollingCaptureRequest request,
         CancellationToken cancellationToken)
-        => Task.Run(() =>
-        {
-            // The format check runs inside the task, so an incompatible target faults the task
-            // instead of throwing at the caller.
-            request.Target.EnsureIsCompatible<Zenrenor.Core.Captures.ScrollingFormat>();
-            // The monitor is disposed when the capture returns or throws.
-            using var monitor = new SessionCommandMonitor(request.SessionPath);
-            return Zenrenor.Capture.Windows.Scrolling.ScrollCaptureOrchestrator.Capture(request,
-                check: monitor.ThrowIfStopRequested);
-        }, cancellationToken);
+        => Task.Run(new ScrollingCaptureContext { request = request, cancellationToken = cancellationToken }
+            .CaptureScrolling, cancellationToken);
 
     /// <summary>
     /// Stands a recording up: names the output file and starts a session

@@ -397,7 +397,7 @@ public sealed class SnapApplication : Avalonia.Application
             try
             {
                 var outcome = OpenAtLoginDefault.Apply(shell.Settings, shell.Platform);
-                if (outcome != OpenAtLoginDefault.Outcome.AlreadySettled)
+                if (outcome != OpenAtLoginDefault.Outcome.AlreadyApplied)
                 {
                     Zenrenor.Core.Diagnostics.CrashLog.Write($"Open at login default: {outcome}");
                 }
@@ -579,7 +579,7 @@ public sealed class SnapApplication : Avalonia.Application
                 break;
             case Zenrenor.App.Recording.RecordingSourceChoice.Region:
                 var selection = await OverlayWindow.SelectRegionAsync(
-                    shell.Session, CaptureOptions.Default, failedAlreadyAnnounced: false);
+                    shell.Session, CaptureOptions.Default);
                 if (selection.Region is not { } region)
                 {
                     // Cancelled (Escape) stays silent; a genuine failure is announced rather than
@@ -1089,17 +1089,17 @@ public sealed class SnapApplication : Avalonia.Application
         if (shell.StartRecording is not null)
         {
             _recordingLauncher = new RecordingLauncher(
-                exclude: window => shell.ExcludeFromCapture?.Invoke(window),
-                readmit: window => shell.ReadmitFromCapture?.Invoke(window),
-                persistences: shell.Settings,
+                excludeFromCapture: window => shell.ExcludeFromCapture?.Invoke(window),
+                readmitFromCapture: window => shell.ReadmitFromCapture?.Invoke(window),
+                settings: shell.Settings,
                 applyClickThrough: window => shell.ApplyClickThrough?.Invoke(window),
                 watchLeftClicks: shell.WatchLeftClicks is { } watch ? onDown => watch(onDown) : null,
-                pinToAllSpaces: window => shell.PinToAllVirtualDesktops?.Invoke(window),
+                pinToAllVirtualDesktops: window => shell.PinToAllVirtualDesktops?.Invoke(window),
                 isWindowTopmost: shell.IsWindowTopmost,
-                controlVisible: shell.IsRecordingControlVisible,
-                controlExcluded: shell.IsRecordingControlExcluded,
+                isRecordingControlVisible: shell.IsRecordingControlVisible,
+                isRecordingControlExcluded: shell.IsRecordingControlExcluded,
                 watchEscape: shell.Shortcuts.WatchEscapeBriefly,
-                monitorForBounds: bounds => shell.Session.Topology.MonitorAt(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
+                monitorFor: bounds => shell.Session.Topology.MonitorAt(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
             // Launcher events can arrive off the UI thread. The bar's visibility is restored
             // before the outcome is announced.
             _recordingLauncher.Finished += (_, result) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>

@@ -6,7 +6,7 @@ using Zenrenor.Capture.Windows.Native;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Geometry;
 using SkiaSharp;
-using static Zenrenor.Capture.Windows.Direct3DInterop;
+using static Zenrenor.Capture.Windows.Backends.Direct3DInterop;
 
 namespace Zenrenor.Capture.Windows.Backends;
 

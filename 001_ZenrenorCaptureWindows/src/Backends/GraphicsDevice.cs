@@ -48,7 +48,7 @@ internal sealed class GraphicsDevice : IDisposable
                 software: 0,
                 flags: 0x20u, // BGRA support
                 featureLevels: 0,
-                featureLevelsCount: 0,
+                featureLevelCount: 0,
                 sdkVersion: 7u,
                 out var device,
                 out _,
@@ -251,7 +251,7 @@ internal sealed class GraphicsDevice : IDisposable
 
         int created;
         if ((created = ((Direct3DInterop.ID3D11Device)Marshal.GetObjectForIUnknown(_d3dDevice))
-                .CreateTexture2D(staging, pInitialData: 0, out var stagingTexture)) != 0 ||
+                .CreateTexture2D(staging, initialData: 0, out var stagingTexture)) != 0 ||
             stagingTexture == IntPtr.Zero)
         {
             error = "A CPU-readable copy of the frame could not be created: " +
@@ -269,7 +269,7 @@ internal sealed class GraphicsDevice : IDisposable
             int mapped;
             // Map type 1 requests read access, matching the staging texture's CPU read flag.
             if ((mapped = context.Map(stagingTexture, subresource: 0,
-                                          1u, flags: 0,
+                                          1u, mapFlags: 0,
                                           out var mapping)) != 0)
             {
                 error = "The frame copy could not be read back: " +

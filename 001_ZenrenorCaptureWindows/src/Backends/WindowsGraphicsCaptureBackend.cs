@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Zenrenor.Capture.Windows.Native;
-using Zenrenor.Capture.Windows.Overlay;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Geometry;
 using SkiaSharp;

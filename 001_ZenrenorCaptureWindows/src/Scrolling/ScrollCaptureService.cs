@@ -232,7 +232,7 @@ public sealed class ScrollCaptureService
 
         string rectifyMessage = null;
         // Built even after a cancel or failure, so a partial result still has its image.
-        var image = stitcher.Build(ref rectifyMessage);
+        var image = stitcher.Build(out rectifyMessage);
 
         return new ScrollCaptureResult(
             image,

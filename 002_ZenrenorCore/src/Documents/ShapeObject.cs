@@ -15,7 +15,10 @@ public enum ShapeKind
     Triangle,
     Polygon,
     Star,
-    Line
+    Line,
+    Diamond,
+    Pentagon,
+    Hexagon
 }
 
 /// <summary>
@@ -77,6 +80,9 @@ public sealed class ShapeObject : RectAnnotationObject
         ShapeKind.Polygon => ToolKind.Polygon,
         ShapeKind.Star => ToolKind.Star,
         ShapeKind.Line => ToolKind.Line,
+        ShapeKind.Diamond => ToolKind.Diamond,
+        ShapeKind.Pentagon => ToolKind.Pentagon,
+        ShapeKind.Hexagon => ToolKind.Hexagon,
         _ => ToolKind.Rectangle
     };
 
@@ -114,6 +120,9 @@ public sealed class ShapeObject : RectAnnotationObject
                 // A star needs twice its points as vertices, and the ratio is clamped so the inner
                 // points neither meet the centre nor reach the outer radius.
                 AddRadial(path, Math.Max(3, Sides) * 2, 1f, Math.Clamp(InnerRatio, 0.05f, 0.95f));
+                break;
+            case ShapeKind.Diamond or ShapeKind.Pentagon or ShapeKind.Hexagon:
+                AddRadial(path, Kind == ShapeKind.Diamond ? 4 : Kind == ShapeKind.Pentagon ? 5 : 6, 1f, 1f);
                 break;
             case ShapeKind.Line:
                 var a = LineStart;

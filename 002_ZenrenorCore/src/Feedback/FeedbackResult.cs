@@ -73,4 +73,10 @@ public enum FeedbackOutcome
 
     /// <summary>A copy of the app that carries no key cannot send directly.</summary>
     NoCredential,
+
+    /// <summary>Sending broke before any answer came back.</summary>
+    Failed,
+
+    /// <summary>The inbox is not taking messages now, so email is offered instead of trying again.</summary>
+    Busy,
 }

@@ -33,4 +33,13 @@ public readonly record struct PhysicalRect(int X, int Y, int Width, int Height)
     }
 
     public PhysicalRect Inflate(int by) => new(X - by, Y - by, Width + 2 * by, Height + 2 * by);
+
+    /// <summary>The largest rectangle of width/height <paramref name="ratio"/> inside this one, from the same corner; no ratio leaves it as it is.</summary>
+    public PhysicalRect WithAspectRatio(double? ratio)
+    {
+        if (ratio is not > 0 || IsEmpty) return this;
+        return (double)Width / Height > ratio
+            ? this with { Width = Math.Max(1, (int)Math.Round(Height * ratio.Value)) }
+            : this with { Height = Math.Max(1, (int)Math.Round(Width / ratio.Value)) };
+    }
 }

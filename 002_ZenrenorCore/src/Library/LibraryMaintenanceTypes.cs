@@ -42,6 +42,12 @@ public sealed class ReindexReport
     /// Reported as a field rather than thrown so a caller cannot forget to catch it.
     /// </summary>
     public string? AbortReason { get; init; }
+
+    /// <summary>One plain sentence for the status line.</summary>
+    public string Summary => AbortReason
+        ?? $"Scanned {Scanned} files: {Added} added, {Updated} updated"
+        + (SkippedCloudOnly > 0 ? $", {SkippedCloudOnly} still in the cloud" : "")
+        + (Unreadable.Count > 0 ? $", {Unreadable.Count} unreadable" : "") + ".";
 }
 
 /// <summary>

@@ -18,6 +18,7 @@ public enum RecordingSourceKind
 
     /// <summary>A whole monitor.</summary>
     Display,
+    Monitor = Display,
 }
 
 /// <summary>The lifecycle of a recording session.</summary>
@@ -29,6 +30,7 @@ public enum RecordingState
     Finalizing,
     Completed,
     Failed,
+    Stopping = Finalizing,
 }
 
 /// <summary>

@@ -28,7 +28,7 @@ public sealed record AnnotationStyle
     public SKColor FillGradientTo { get; init; } = SKColors.Transparent;
     public float Opacity { get; init; } = 1.0f;
     public float CornerRadius { get; init; } = 8f;
-    public ShadowStyle Shadow { get; init; } = ShadowStyle.None;
+    public ShadowStyle Shadow { get; set; } = ShadowStyle.None;
 
     #endregion
 

@@ -18,7 +18,4 @@ public enum StrokeDash
     Dash,
     Dot,
     DashDot,
-
-    Dashed = Dash,
-    Dotted = Dot,
 }

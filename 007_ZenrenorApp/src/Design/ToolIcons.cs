@@ -13,12 +13,6 @@ using Zenrenor.Core.Tools;
 namespace Zenrenor.App.Design;
 
 /// <summary>
-/// Filled paths get no stroke and a zero thickness. FollowsStroke only matters for filled paths,
-/// where it swaps the fill to the style outline if one is present.
-/// </summary>
-public readonly record struct IconPath(string Data, bool Filled, bool FollowsStroke = false);
-
-/// <summary>
 /// Vector tool-icon builder. Drawing tools can inherit the active default
 /// <c>AnnotationStyle</c> so the icon previews the next mark without changing
 /// document state.
@@ -121,7 +115,7 @@ public static class ToolIcons
         // overlap.
         foreach (var glyph in paths)
         {
-            canvas.Children.Add(new Path
+            canvas.Children.Add(new Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse(glyph.Data),
                 Fill = glyph.Filled ? (glyph.FollowsStroke ? outline ?? brush : brush) : null,

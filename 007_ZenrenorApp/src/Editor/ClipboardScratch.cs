@@ -1,4 +1,3 @@
-using Zenrenor.Capture.Abstractions;
 using Zenrenor.Core;
 
 namespace Zenrenor.App.Editor;

@@ -105,6 +105,45 @@ public static class DraftStore
         }
     }
 
+    /// <summary>Deletes <paramref name="document"/>'s draft, if it has one, and forgets its path.</summary>
+    public static void Discard(CaptureDocument document)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+
+        string? path;
+        lock (Gate)
+        {
+            Paths.Remove(document, out path);
+        }
+
+        if (path is null) return;
+        // A draft that cannot be deleted now is offered again at the next start, which is the safe
+        // way to be wrong.
+        try { File.Delete(path); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// The drafts no document in this run has claimed - what a previous run left behind - oldest
+    /// first.
+    /// </summary>
+    public static IReadOnlyList<string> Abandoned()
+    {
+        if (!Directory.Exists(RootFolder)) return [];
+
+        HashSet<string> claimed;
+        lock (Gate)
+        {
+            claimed = new HashSet<string>(Paths.Values, StringComparer.Ordinal);
+        }
+
+        return new DirectoryInfo(RootFolder).EnumerateFiles("*.snapx")
+            .Where(file => !claimed.Contains(file.FullName))
+            .OrderBy(file => file.LastWriteTimeUtc)
+            .Select(file => file.FullName)
+            .ToList();
+    }
+
     /// <summary>Forgets <paramref name="document"/>'s path, once its draft has been removed.</summary>
     public static void Forget(CaptureDocument document)
     {

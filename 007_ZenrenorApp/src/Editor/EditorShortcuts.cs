@@ -76,7 +76,7 @@ internal static class EditorShortcuts
         var modifiers = KeyModifiers.None;
         // Only Ctrl, Shift and Alt are mapped, so a gesture carrying any other modifier can never
         // match, and the comparison is exact: Ctrl+S does not match a Ctrl+Shift+S hotkey.
-        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Ctrl)) modifiers |= KeyModifiers.Control;
+        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Control)) modifiers |= KeyModifiers.Control;
         if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Shift)) modifiers |= KeyModifiers.Shift;
         if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Alt)) modifiers |= KeyModifiers.Alt;
         // Keys are compared by enum name, ignoring case, because Hotkey and Avalonia use separate

@@ -66,7 +66,7 @@ public sealed class QuickStyleTray : UserControl
 
         _theme = new ComboBox
         {
-            ItemsSource = Theme.BuiltIn.Select(t => t.Name).ToList(),
+            ItemsSource = Zenrenor.Core.Styles.Theme.BuiltIn.Select(t => t.Name).ToList(),
             SelectedIndex = 0,
             FontSize = 12,
             Height = 32,
@@ -79,7 +79,7 @@ public sealed class QuickStyleTray : UserControl
             // the index is valid for Theme.BuiltIn because the list was built from it in the same
             // order.
             if (_theme.SelectedIndex < 0) return;
-            var theme = Theme.BuiltIn[_theme.SelectedIndex];
+            var theme = Zenrenor.Core.Styles.Theme.BuiltIn[_theme.SelectedIndex];
             _session.ApplyTheme(theme);
             Refresh();
         };
@@ -304,7 +304,7 @@ public sealed class QuickStyleTray : UserControl
     /// <summary>
     /// Whether the tray offers its style controls for the current tool.
     /// </summary>
-    internal bool ShowsStyleControls => CurrentTool.Styling() != Styling.None;
+    internal bool ShowsStyleControls => CurrentTool.Styling() != StyleCapabilities.None;
 
     private void Refresh()
     {

@@ -666,8 +666,8 @@ internal static class StylePreview
     /// units, per Avalonia's contract); null is a solid line.</summary>
     internal static double[]? DashPattern(StrokeDash dash) => dash switch
     {
-        StrokeDash.Dashed => [3, 2],
-        StrokeDash.Dotted => [0.5, 2],
+        StrokeDash.Dash => [3, 2],
+        StrokeDash.Dot => [0.5, 2],
         StrokeDash.DashDot => [3, 2, 0.5, 2],
         _ => null
     };

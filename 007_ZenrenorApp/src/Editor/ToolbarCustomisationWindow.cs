@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using Zenrenor.Core.Tools;
 
@@ -118,7 +119,7 @@ public sealed class ToolbarCustomisationWindow : Window
         visual.Button.Tag = tool;
         visual.Button.ContextMenu = null;
         EditorAccessibility.Label(visual.Button, tool.DisplayName(), pinned ? "Select to move or remove; drag to reorder" : "Click to pin, or drag into Your toolbar");
-        ToolButtonFactory.Paint(visual, tool, _palette);
+        ToolButtonFactory.Paint(visual, tool, _palette, selected: false);
         panel.Children.Add(visual.Button);
     }
 

@@ -181,7 +181,7 @@ public sealed class DiffWindow : Window
                         return null;
                     }
                     using var annotated = DiffRenderer.Highlight(original,
-                        _comparison.Diff, highlight: null, alpha: 48);
+                        _comparison.Diff, colour: null, tintAlpha: 48);
                     return ToAvalonia(annotated);
                 });
                 // Set after the await, which resumes on the UI thread's context, so the control is

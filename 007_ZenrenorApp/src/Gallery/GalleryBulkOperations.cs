@@ -179,7 +179,7 @@ public static class GalleryBulkOperations
             return $"Before and after needs exactly two captures; {files.Count} are selected.";
         }
 
-        var template = CaptureTemplate.Create(kind, captureCount: files.Count);
+        var template = CaptureTemplate.Create(kind, slots: files.Count);
         // Bounded by both counts, so captures beyond the template's slots are left out rather than
         // overflowing.
         for (var i = 0; i < files.Count && i < template.Slots.Count; i++)
@@ -187,8 +187,8 @@ public static class GalleryBulkOperations
             cancellationToken.ThrowIfCancellationRequested();
             var record = files[i];
             template.FillSlot(i, record.Path,
-                title: record.WindowTitle ?? record.FileName,
-                appName: record.AppName);
+                heading: record.WindowTitle ?? record.FileName,
+                caption: record.AppName);
         }
 
         SkiaSharp.SKBitmap rendered;

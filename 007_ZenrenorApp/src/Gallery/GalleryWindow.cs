@@ -19,6 +19,7 @@ using Zenrenor.App.Design;
 using Zenrenor.App.Editor;
 using Zenrenor.App.Editor.Dialogs;
 using Zenrenor.App.Sharing;
+using Zenrenor.App.Views;
 using System.ComponentModel;
 
 namespace Zenrenor.App.Gallery;
@@ -1336,7 +1337,7 @@ public sealed class GalleryWindow : Window
 
         var report = await Task.Run(() => LibraryPortability.Export(_index, _captureFolder, path));
         SetStatus(report.Succeeded
-            ? $"{report.Tags} tags and {report.Collections} collections across {report.Captures} captures written to {Path.GetFileName(path)}."
+            ? $"{report.Tags} tags and {report.Collections} collections across {report.Captures} captures written to {System.IO.Path.GetFileName(path)}."
             : report.Error);
     }
 

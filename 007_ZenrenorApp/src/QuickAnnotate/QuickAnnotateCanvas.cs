@@ -42,7 +42,7 @@ public sealed class QuickAnnotateCanvas : Control
         _cache?.Dispose();
         // Annotations are baked into one bitmap at the display scale, so each draw is a single
         // image blit; any document change needs Refresh or it will not appear.
-        using var snapshot = ExportRasteriser.Render(_document, new RenderOptions
+        using var snapshot = ExportRasteriser.Render(_document, new Zenrenor.Core.Rendering.RenderOptions
         {
             Scale = (float)Scale,
             IncludeAnnotations = true,

@@ -1256,7 +1256,7 @@ public sealed class RecordingReviewWindow : Window
         // Mapped through the trim and every cut, so the file lines up with the
         // recording as it will be once trimmed, not with what was said in the take.
         var forExport = TranscriptTrim.Apply(original, _plan);
-        var srt = SubtitleFile.Write(forExport, SubtitleFormat.SubRip);
+        var srt = SubtitleFile.Write(forExport, SubtitleFormat.Srt);
         if (srt.Length == 0)
         {
             Report("Every line of the transcript falls inside a cut, so there is nothing to put in a subtitle file.", good: false);
@@ -1294,7 +1294,7 @@ public sealed class RecordingReviewWindow : Window
         // The extension chosen decides the format written.
         var format = Path.GetExtension(chosen).Equals(".vtt", StringComparison.OrdinalIgnoreCase)
             ? SubtitleFormat.WebVtt
-            : SubtitleFormat.SubRip;
+            : SubtitleFormat.Srt;
         var contents = format == SubtitleFormat.WebVtt
             ? SubtitleFile.Write(forExport, SubtitleFormat.WebVtt)
             : srt;

@@ -61,7 +61,7 @@ public sealed class VideoAnnotateCanvas : Control
         // The previous bitmap is disposed before it is replaced, so each Refresh holds only one
         // cached raster.
         _cache?.Dispose();
-        using var raster = ExportRasteriser.Render(_document, new RenderOptions
+        using var raster = ExportRasteriser.Render(_document, new Zenrenor.Core.Rendering.RenderOptions
         {
             Scale = (float)Scale,
             IncludeAnnotations = true,

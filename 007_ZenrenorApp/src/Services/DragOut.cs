@@ -178,7 +178,7 @@ public static class DragOut
         }
 
         ShareGateBitmapResult gate = await SharePiiGate.CheckAsync(
-            owner, bitmap, path, "drag this out", destination: ShareDestinationKind.Retained).ConfigureAwait(true);
+            owner, bitmap, path, "drag this out", kind: ShareDestinationKind.Retained).ConfigureAwait(true);
 
         if (!gate.Proceed)
         {

@@ -8,4 +8,4 @@ namespace Zenrenor.App.Services;
 /// release it did not come from.
 /// リリースノートとバージョン名のデータ。表示は別。
 /// </summary>
-public sealed record ReleaseNote(string Version, IReadOnlyList<string> Highlights);
+public sealed record ReleaseNote(string Version, params IReadOnlyList<string> Highlights);

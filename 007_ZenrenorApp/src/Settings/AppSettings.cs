@@ -1,4 +1,4 @@
-using Zenrenor.App.Design.Tokens;
+using static Zenrenor.App.Design.Tokens;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Input;
 using Zenrenor.Core.Presets;

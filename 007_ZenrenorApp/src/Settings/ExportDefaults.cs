@@ -1,4 +1,3 @@
-using System.Runtime.Serialization;
 using Zenrenor.Core.Export;
 
 namespace Zenrenor.App.Settings;

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -83,7 +84,7 @@ public static class BulkSharePiiGate
             RecognisedText? recognised = index.RecognisedText(record.Id);
             // Any outcome other than NoMatch is flagged, so an error or incomplete scan still
             // needs confirmation.
-            if (recognised is null || ShareGate.Evaluate(recognised).Outcome != ShareGateOutcome.NoMatch)
+            if (recognised is null || ShareGate.Evaluate(recognised).Outcome != ShareGateOutcome.Allow)
             {
                 flagged++;
             }
@@ -155,13 +156,13 @@ public static class BulkSharePiiGate
 
         // The cues are joined into one text and scanned in a single evaluation.
         ShareGateDecision decision = ShareGate.Evaluate(Zenrenor.Core.Recording.Transcription.TranscriptScanText.From(cues));
-        if (decision.Outcome == ShareGateOutcome.NoMatch)
+        if (decision.Outcome == ShareGateOutcome.Allow)
         {
             return BulkShareGateResult.Allow();
         }
 
         // A scan error allows the copy and passes the scan's own message on for the status line.
-        if (decision.Outcome == ShareGateOutcome.Error)
+        if (decision.Outcome == ShareGateOutcome.Warn)
         {
             return BulkShareGateResult.Allow(decision.Message);
         }

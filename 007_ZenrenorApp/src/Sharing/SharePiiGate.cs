@@ -59,8 +59,8 @@ public static class SharePiiGate
         // to review, which relies on the decision carrying a plan.
         return decision.Outcome switch
         {
-            ShareGateOutcome.Clean => ShareGateResult.Allow(plan: decision.Plan),
-            ShareGateOutcome.EmptyScan => ShareGateResult.Allow(decision.Message, decision.Plan),
+            ShareGateOutcome.Allow => ShareGateResult.Allow(plan: decision.Plan),
+            ShareGateOutcome.Warn => ShareGateResult.Allow(decision.Message, decision.Plan),
             _ => await ReviewAsync(owner, document, decision.Plan!, actionVerb).ConfigureAwait(true),
         };
     }
@@ -88,9 +88,9 @@ public static class SharePiiGate
         var decision = ShareGate.Evaluate(TranscriptScanText.From(cues), DetectorForTest);
         switch (decision.Outcome)
         {
-            case ShareGateOutcome.Clean:
+            case ShareGateOutcome.Allow:
                 return ShareGateResult.Allow(plan: decision.Plan);
-            case ShareGateOutcome.EmptyScan:
+            case ShareGateOutcome.Warn:
                 return ShareGateResult.Allow(decision.Message, decision.Plan);
         }
 

@@ -38,7 +38,7 @@ public sealed record ShareGateResult
     /// A blocked result never proceeds; the message is required so the abort always has a reason to
     /// surface.
     /// </summary>
-    public static ShareGateResult Blocked(string message, bool reviewRequested, Zenrenor.Core.Redaction.RedactionPlan? plan = null) =>
+    public static ShareGateResult Blocked(string message, bool reviewRequested = false, Zenrenor.Core.Redaction.RedactionPlan? plan = null) =>
         new() { Proceed = false, Message = message, ReviewRequested = reviewRequested, Plan = plan };
 }
 

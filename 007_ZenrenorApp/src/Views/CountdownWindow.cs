@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Zenrenor.App.Design;
-using Zenrenor.App.Overlay;
 using Zenrenor.Capture;
 
 namespace Zenrenor.App.Views;

@@ -284,7 +284,7 @@ public sealed class FirstRunWindow : Window
     /// building the window.
     /// </summary>
     public static bool ScreenRecordingStepApplies(ScreenRecordingPermissionStatus status) =>
-        status is ScreenRecordingPermissionStatus.NotYetAsked or ScreenRecordingPermissionStatus.Denied;
+        status is ScreenRecordingPermissionStatus.NotDetermined or ScreenRecordingPermissionStatus.Denied;
 
     /// <summary>
     /// A step of its own, for the same reason PrintScreenStep is one:
@@ -350,7 +350,7 @@ public sealed class FirstRunWindow : Window
     {
         switch (_shell.ScreenRecording.Status)
         {
-            case ScreenRecordingPermissionStatus.NotYetAsked:
+            case ScreenRecordingPermissionStatus.NotDetermined:
                 _screenRecordingState.Text =
                     "macOS has not asked yet. Pressing the button below brings up its prompt.";
                 _screenRecordingAsk.IsVisible = true;

@@ -308,12 +308,12 @@ public sealed class GetTextWindow : Window
 
         switch (structured.Outcome)
         {
-            case ShareGateOutcome.Allowed:
+            case ShareGateOutcome.Allow:
                 _copyText(textToCopy);
                 Report(cleanReport);
                 return;
 
-            case ShareGateOutcome.CheckIsOn:
+            case ShareGateOutcome.Warn:
                 _copyText(textToCopy);
                 Report(structured.Message ?? cleanReport);
                 return;
@@ -321,7 +321,7 @@ public sealed class GetTextWindow : Window
             // couldNotLook is true for any outcome other than NeedsReview, so an outcome not named
             // here is treated as a failure to look.
             default: // NeedsReview or CouldNotLook — either way, the person is told and must decide
-                var couldNotLook = structured.Outcome != ShareGateOutcome.NeedsReview;
+                var couldNotLook = structured.Outcome != ShareGateOutcome.Block;
                 var message = ShareOverrideConfirmation.ForTextCopy(
                     "copy this text to the clipboard", structured.Plan.Candidates.Count, couldNotLook);
                 // A test seam, when set, answers in place of the dialog, so no window opens in a
@@ -364,9 +364,9 @@ public sealed class GetTextWindow : Window
             var structured = ShareGate.Evaluate(scanTarget, detector: null, options: null);
             // Only Allowed and CheckIsOn pass without asking; here couldNotLook is set only for
             // CouldNotLook itself, unlike the copy path.
-            if (structured.Outcome is not (ShareGateOutcome.Allowed or ShareGateOutcome.CheckIsOn))
+            if (structured.Outcome is not (ShareGateOutcome.Allow or ShareGateOutcome.Warn))
             {
-                var couldNotLook = structured.Outcome == ShareGateOutcome.CouldNotLook;
+                var couldNotLook = structured.Outcome == ShareGateOutcome.Incomplete;
                 var message = ShareOverrideConfirmation.ForExport(
                     "save this text for ", structured.Plan.Candidates.Count, couldNotLook);
                 confirmed = ConfirmOverrideForTest is { } seam ? seam() : await ShareOverrideConfirmDialog.AskAsync(this, message).ConfigureAwait(true);

@@ -104,7 +104,7 @@ public sealed class HotkeyBox : UserControl
         if (e.KeyModifiers.HasFlag(KeyModifiers.Alt))
             modifiers |= HotkeyModifiers.Alt;
         if (e.KeyModifiers.HasFlag(KeyModifiers.Meta))
-            modifiers |= HotkeyModifiers.Super;
+            modifiers |= HotkeyModifiers.Windows;
 
         // The new shortcut is raised without checking; a listener that rejects it calls
         // ShowProblem, which puts this value back on screen.
@@ -122,9 +122,9 @@ public sealed class HotkeyBox : UserControl
     /// </summary>
     private static HotkeyKey? ToHotkeyKey(Key key) => key switch
     {
-        >= Key.A and <= Key.Z => HotkeyKey.A + (key - Key.A),
-        >= Key.D0 and <= Key.D9 => HotkeyKey.Number0 + (key - Key.D0),
-        >= Key.F1 and <= Key.F12 => HotkeyKey.F1 + (key - Key.F1),
+        >= Key.A and <= Key.Z => (HotkeyKey)((uint)HotkeyKey.A + (uint)(key - Key.A)),
+        >= Key.D0 and <= Key.D9 => (HotkeyKey)((uint)HotkeyKey.D0 + (uint)(key - Key.D0)),
+        >= Key.F1 and <= Key.F12 => (HotkeyKey)((uint)HotkeyKey.F1 + (uint)(key - Key.F1)),
         Key.PrintScreen => HotkeyKey.PrintScreen,
         Key.Insert => HotkeyKey.Insert,
         Key.Delete => HotkeyKey.Delete,

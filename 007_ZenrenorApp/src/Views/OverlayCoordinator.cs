@@ -8,12 +8,6 @@ using Zenrenor.Core.Geometry;
 namespace Zenrenor.App.Views;
 
 /// <summary>
-/// One overlay window's selection reached its conclusion: its drag released, its menu choice made, or its Esc pressed.
-/// It says nothing about the other windows yet — the coordinator decides that.
-/// </summary>
-public readonly record struct CoordinatedOutcome(int WindowIndex, PhysicalRect? Region, ScrollEdge? Edge, string? Message);
-
-/// <summary>
 /// Coordinates the overlay windows shown over every display during a selection. The first
 /// window to reach a conclusion — a region, an edge, a cancel or a failure — settles
 /// <see cref="Outcome"/> and every window is closed.

@@ -11,7 +11,7 @@ namespace Zenrenor.App.Views;
 /// <remarks>
 /// As with <see cref="RegionSelection"/>, "cancelled" and "failed" are distinct.
 /// </remarks>
-public sealed record ScrollDirectionSelection(PhysicalRect? Region, ScrollEdge? Edge, string? FailureMessage)
+public sealed record ScrollDirectionSelection(PhysicalRect? Region, ScrollEdge? Edge, string? FailureMessage = null)
 {
     /// <summary>True when there is neither a region nor a failure message.</summary>
     public bool UserCancelled => Region is null && FailureMessage is null;

@@ -365,8 +365,8 @@ public sealed partial class SelectionOverlay : Control
         {
             var edge = e.Key switch
             {
-                Key.Up => (ScrollEdge?)ScrollEdge.Top,
-                Key.Down => ScrollEdge.Bottom,
+                Key.Up => (ScrollEdge?)ScrollEdge.Up,
+                Key.Down => ScrollEdge.Down,
                 Key.Left => ScrollEdge.Left,
                 Key.Right => ScrollEdge.Right,
                 _ => null,
@@ -583,8 +583,8 @@ public sealed partial class SelectionOverlay : Control
 
         var (point, left, right) = edge switch
         {
-            ScrollEdge.Top => (new Point(centre.X, centre.Y - 5.5), new Point(centre.X - 5.5, centre.Y + 3.3), new Point(centre.X + 5.5, centre.Y + 3.3)),
-            ScrollEdge.Bottom => (new Point(centre.X, centre.Y + 5.5), new Point(centre.X - 5.5, centre.Y - 3.3), new Point(centre.X + 5.5, centre.Y - 3.3)),
+            ScrollEdge.Up => (new Point(centre.X, centre.Y - 5.5), new Point(centre.X - 5.5, centre.Y + 3.3), new Point(centre.X + 5.5, centre.Y + 3.3)),
+            ScrollEdge.Down => (new Point(centre.X, centre.Y + 5.5), new Point(centre.X - 5.5, centre.Y - 3.3), new Point(centre.X + 5.5, centre.Y - 3.3)),
             ScrollEdge.Left => (new Point(centre.X - 5.5, centre.Y), new Point(centre.X + 3.3, centre.Y - 5.5), new Point(centre.X + 3.3, centre.Y + 5.5)),
             _ => (new Point(centre.X + 5.5, centre.Y), new Point(centre.X - 3.3, centre.Y - 5.5), new Point(centre.X - 3.3, centre.Y + 5.5)),
         };

@@ -219,14 +219,14 @@ public sealed class TextSelectionWindow : Window
 
         switch (decision.Outcome)
         {
-            case ShareGateOutcome.Permit:
+            case ShareGateOutcome.Allow:
                 _copyText(textToCopy);
                 Report(cleanReport);
                 return;
 
             // Manual review does not block the copy; the gate's message, if any, is shown in place
             // of the usual report.
-            case ShareGateOutcome.RequireManualReview:
+            case ShareGateOutcome.Warn:
                 _copyText(textToCopy);
                 Report(decision.Message ?? cleanReport);
                 return;

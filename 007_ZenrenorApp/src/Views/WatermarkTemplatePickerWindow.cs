@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Zenrenor.App.Editor;
 using Zenrenor.App.Editor.Dialogs;
 using Zenrenor.Core.Captures;
 

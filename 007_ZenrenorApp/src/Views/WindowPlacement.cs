@@ -40,7 +40,7 @@ public static class WindowPlacement
     }
 
     /// <summary>What the window layer believes <paramref name="pixels"/> works out to.</summary>
-    public static PixelPoint ToWindow(PixelPoint pixels)
+    public static PixelPoint ToWindow(this PixelPoint pixels)
     {
         var topology = _pointsTopology;
         if (topology is null)

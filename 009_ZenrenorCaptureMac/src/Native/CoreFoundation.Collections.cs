@@ -6,9 +6,6 @@ namespace Zenrenor.Capture.Mac.Native;
 internal static unsafe partial class CoreFoundation
 {
     [LibraryImport(Library)]
-    internal static partial IntPtr CFRetain(IntPtr cf);
-
-    [LibraryImport(Library)]
     internal static partial IntPtr CFDictionaryCreateMutable(IntPtr allocator, nint capacity, IntPtr keyCallBacks, IntPtr valueCallBacks);
 
     [LibraryImport(Library)]

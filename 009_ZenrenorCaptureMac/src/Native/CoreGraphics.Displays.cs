@@ -35,6 +35,44 @@ internal static unsafe partial class CoreGraphics
     [LibraryImport(Library)]
     internal static partial IntPtr CGBitmapContextCreateImage(IntPtr context);
 
+    [LibraryImport(Library)]
+    internal static partial IntPtr CGBitmapContextGetData(IntPtr context);
+
+    [LibraryImport(Library)]
+    internal static partial nuint CGBitmapContextGetBytesPerRow(IntPtr context);
+
+    /// <summary>
+    /// A +1 CGImage holding a copy of the bitmap's pixels. The pixels go into memory the context
+    /// owns, because the image may share that memory after the context is gone.
+    /// </summary>
+    internal static IntPtr CreateImage(SkiaSharp.SKBitmap bitmap)
+    {
+        using var bgra = bitmap.ColorType == SkiaSharp.SKColorType.Bgra8888 && bitmap.AlphaType == SkiaSharp.SKAlphaType.Premul
+            ? null
+            : bitmap.Copy(SkiaSharp.SKColorType.Bgra8888);
+        var source = bgra ?? bitmap;
+        if (source is null || source.Width <= 0 || source.Height <= 0) return IntPtr.Zero;
+
+        var space = CGColorSpaceCreateDeviceRGB();
+        var context = CGBitmapContextCreate(IntPtr.Zero, (nuint)source.Width, (nuint)source.Height, 8, 0, space, BgraPremultipliedFirstLittleEndian);
+        CGColorSpaceRelease(space);
+        if (context == IntPtr.Zero) return IntPtr.Zero;
+        try
+        {
+            var target = CGBitmapContextGetData(context);
+            var stride = (int)CGBitmapContextGetBytesPerRow(context);
+            var rowBytes = source.Width * 4;
+            var pixels = source.GetPixels();
+            for (int row = 0; row < source.Height; row++)
+                Buffer.MemoryCopy((void*)(pixels + row * source.RowBytes), (void*)(target + row * stride), stride, rowBytes);
+            return CGBitmapContextCreateImage(context);
+        }
+        finally
+        {
+            CGContextRelease(context);
+        }
+    }
+
     /// <summary>The pointer in global display points, origin at the top left of the main display.</summary>
     internal static CGPoint PointerLocation()
     {

@@ -126,10 +126,11 @@ internal static unsafe partial class ObjC
 
     [LibraryImport(Runtime, EntryPoint = "objc_msgSend")]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static partial bool SendBoolPointerTime(nint receiver, nint selector, nint a, CMTime time);
+    internal static partial bool SendBool4(nint receiver, nint selector, nint a, nint b, nint c, nint d);
 
     [LibraryImport(Runtime, EntryPoint = "objc_msgSend")]
-    internal static partial double SendReturnDouble(nint receiver, nint selector);
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static partial bool SendBoolPointerTime(nint receiver, nint selector, nint a, CMTime time);
 
     // Two doubles come back in registers on both architectures, so no _stret variant is needed.
     [LibraryImport(Runtime, EntryPoint = "objc_msgSend")]

@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Zenrenor.App.Design;
-using Zenrenor.App.Editor.Components;
 using Zenrenor.App.Views;
 using Zenrenor.Core.Export;
 

@@ -74,4 +74,25 @@ public sealed record ShareOverrideConfirmation
                 : $"There are {count} values in this text that look sensitive, and choosing this " +
                   $"will {actionVerb} with all of them exactly as they are."
     };
+    /// <summary>The confirmation for overriding the gate before text is written out to a file. The verb
+    /// reads as a lead-in to "export", e.g. "save this text for ".</summary>
+    public static ShareOverrideConfirmation ForExport(string actionVerb, int count, bool couldNotLook)
+    {
+        var action = actionVerb + "export";
+        return new()
+        {
+            AuditSummary = couldNotLook
+                ? $"text, NOT CHECKED, action: {action}"
+                : $"text, {count} value(s) found, action: {action}",
+            Title = couldNotLook
+                ? "Continue without the check?"
+                : count == 1 ? "Continue with 1 sensitive value?" : $"Continue with {count} sensitive values?",
+            Message = couldNotLook
+                ? $"This text could not be checked for sensitive values. Choosing this will {action} exactly as it is."
+                : count == 1
+                    ? $"There is 1 value in this text that looks sensitive, and choosing this will {action} with it exactly as it is."
+                    : $"There are {count} values in this text that look sensitive, and choosing this " +
+                      $"will {action} with all of them exactly as they are."
+        };
+    }
 }

@@ -1,4 +1,4 @@
-namespace Zenrenor.Core;
+namespace Zenrenor.Core.Captures;
 
 /// <summary>The axis a scrolling capture travels along.</summary>
 public enum ScrollAxis

@@ -1,0 +1,66 @@
+using System.Text;
+using SkiaSharp;
+using Zenrenor.Core.Library;
+using Zenrenor.Core.Recognition;
+using Zenrenor.Core.Security;
+
+namespace Zenrenor.Core.Tests;
+
+public class LibraryTests
+{
+    private sealed class FixedKey : ILibraryKeyProvider
+    {
+        public byte[] GetOrCreateKey() => Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+    }
+
+    private static RecognisedText Words(params string[] words) =>
+        RecognisedText.FromLines([words.Select((w, i) => (w, new SKRectI(i * 50, 0, i * 50 + 40, 12))).ToList()]);
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void IndexedCaptureIsFoundByAWordOfItsRecognisedText(bool encrypted)
+    {
+        var folder = DocumentTests.Folder();
+        var database = Path.Combine(folder, "library.db");
+        using (var index = new LibraryIndex(database, keyProvider: encrypted ? new FixedKey() : null))
+        {
+            long Add(string name, RecognisedText text)
+            {
+                var path = Path.Combine(folder, name);
+                File.WriteAllBytes(path, [1, 2, 3]);
+                var id = index.Upsert(new CaptureRecord { Path = path, CreatedUtc = DateTimeOffset.UtcNow, Width = 10, Height = 10 });
+                index.SetRecognisedText(id, text);
+                return id;
+            }
+
+            var invoice = Add("a.png", Words("Quarterly", "invoice", "total"));
+            Add("b.png", Words("Holiday", "photos"));
+
+            var found = index.Search(new LibraryQuery { Text = "invoice" });
+
+            Assert.Equal([invoice], found.Select(r => r.Id));
+            Assert.Equal("invoice", index.RecognisedText(invoice)!.Words[1].Text);
+            Assert.Empty(index.Search(new LibraryQuery { Text = "budget" }));
+        }
+
+        var stored = string.Concat(Directory.GetFiles(folder, "library.db*").Select(f => Encoding.UTF8.GetString(File.ReadAllBytes(f))));
+        Assert.Equal(!encrypted, stored.Contains("Quarterly"));
+    }
+
+    [Fact]
+    public void SealedValuesOpenOnlyUntouchedAndUnderTheirOwnKey()
+    {
+        var crypto = new LibraryCrypto(new FixedKey().GetOrCreateKey());
+        var other = new LibraryCrypto(new byte[32]);
+        var sealedText = crypto.EncryptText("card 4111");
+
+        Assert.Equal("card 4111", crypto.TryDecryptText(sealedText));
+        Assert.NotEqual(sealedText, crypto.EncryptText("card 4111")); // fresh nonce every time
+        Assert.Null(other.TryDecryptText(sealedText));
+        var tampered = (byte[])sealedText.Clone();
+        tampered[14] ^= 1;
+        Assert.Null(crypto.TryDecryptText(tampered));
+        Assert.Null(crypto.TryDecrypt(sealedText[..20]));
+    }
+}

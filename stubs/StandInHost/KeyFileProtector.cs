@@ -5,6 +5,7 @@ using Zenrenor.Core.Security;
 
 namespace Zenrenor.StandInHost;
 
+[System.Runtime.Versioning.SupportedOSPlatform("linux")]
 internal sealed class KeyFileProtector(string keyFile) : ILibraryKeyProtector
 {
     byte[] WrappingKey()

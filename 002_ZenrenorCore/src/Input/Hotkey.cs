@@ -10,7 +10,8 @@ public enum HotkeyModifiers : uint
     Alt = 0x0001,
     Control = 0x0002,
     Shift = 0x0004,
-    Windows = 0x0008
+    Windows = 0x0008,
+    Win = Windows,
 }
 
 /// <summary>

@@ -1,0 +1,179 @@
+// Stand-in host: does the platform host's part on Linux (X11) and no more. It wires the real classes the way
+// the macOS program's Program.Run wires them, fills the OS seams with the stand-ins beside it, and starts
+// Avalonia's classic desktop lifetime.
+using Avalonia;
+using SkiaSharp;
+using Zenrenor.App;
+using Zenrenor.App.Editor;
+using Zenrenor.App.Gallery;
+using Zenrenor.App.Recording;
+using Zenrenor.App.Services;
+using Zenrenor.App.Settings;
+using Zenrenor.Capture;
+using Zenrenor.Capture.Recording;
+using Zenrenor.Core.Captures;
+using Zenrenor.Core.Destinations;
+using Zenrenor.Core.Diagnostics;
+using Zenrenor.Core.Library;
+using Zenrenor.Core.Presets;
+using Zenrenor.Core.Recognition;
+using Zenrenor.Core.Recording;
+using Zenrenor.Core.Security;
+using Zenrenor.Core.Storage;
+
+namespace Zenrenor.StandInHost;
+
+/// <summary>The OS seams the host fills; the program passes the X11 stand-ins, a test its own.</summary>
+internal sealed record Seams(
+    ICaptureBackend Backend, IDisplayTopology Topology, IWindowEnumerator Windows, IClipboardService Clipboard,
+    IImageClipboard ImageClipboard, IShellIntegration Shell, ILibraryKeyProtector KeyProtector,
+    Func<SKBitmap, CancellationToken, Task<RecognisedText>>? Recognise);
+
+internal static class Program
+{
+    static LibraryIndex? _library;
+    static ThumbnailStore? _thumbnails;
+    static GalleryWindow? _gallery;
+
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        CrashLog.InstallGlobalHandlers();
+        CrashFiles.Install();
+        try
+        {
+            Xlib.XInitThreads();
+            var screen = new XlibScreen();
+            var clipboard = new XclipClipboard();
+            var protector = new KeyFileProtector(Path.Combine(Path.GetDirectoryName(SettingsStore.DefaultPath())!, "library-key-wrap.bin"));
+            var settings = new SettingsStore(SettingsStore.DefaultPath(), protector);
+            if (settings.LoadMessage is { } notice)
+            {
+                CrashLog.Write(notice);
+            }
+            SnapApplication.Startup = Wire(settings, new Seams(screen, screen, screen, clipboard, clipboard, new TrashShell(),
+                protector, TesseractRecogniser.RecogniseAsync), new XlibHotkeys());
+            return AppBuilder.Configure<SnapApplication>().UsePlatformDetect().WithInterFont().LogToTrace()
+                .StartWithClassicDesktopLifetime(args);
+        }
+        catch (Exception ex)
+        {
+            CrashLog.Write("The stand-in host could not start", ex);
+            Console.Error.WriteLine("Zenrenor could not start: " + ex.Message);
+            return 1;
+        }
+    }
+
+    internal static SnapStartup Wire(SettingsStore settings, Seams seams, IHotkeyService? hotkeys)
+    {
+        string Folder() => settings.Current.StorageFolder is { Length: > 0 } folder ? folder : CaptureStore.DefaultRootFolder();
+        string captureFolder = Folder();
+        var captureStore = new CaptureStore(captureFolder);
+        var router = new CaptureRouter(captureStore, seams.ImageClipboard);
+        var session = new CaptureSession(seams.Backend, seams.Windows, seams.Topology, router)
+        {
+            SelectionArea = () => seams.Topology.Primary.Bounds,
+            SelectionSurfaces = () => [.. seams.Topology.Monitors.Select(m => m.Bounds)],
+        };
+        OpenLibrary(captureFolder, session, seams);
+        return new SnapStartup
+        {
+            Session = session,
+            Settings = settings,
+            Destinations = new DestinationRegistry().Add(new WordDestination(Folder, path => seams.Shell.OpenWithDefaultApplication(path))),
+            Exporter = new Zenrenor.Core.Export.ImageExporter(),
+            Hotkeys = hotkeys,
+            Platform = new XdgPlatformIntegration(),
+            ScreenRecording = new NoScreenRecordingPermission(),
+            Clipboard = seams.Clipboard,
+            Recognise = seams.Recognise,
+            OpenInEditor = path => EditorLauncher.OpenInExistingWindowOnUiThread(path),
+            OpenGallery = ShowGallery,
+            RollingBuffer = RollingBufferHost.Create(seams.Backend, seams.Topology, captureStore, () => _library!),
+            Timelapse = new TimelapseRunner(session,
+                () => settings.Current.EffectivePresets[0] with { Destination = CaptureDestination.File }, Folder),
+            StartRecording = target => Recording.Start(target, seams, Folder()),
+            EnumerateMicrophoneDevices = () => [],
+            EnumerateWebcamDevices = () => [],
+            RecoverRecording = Recording.Recover,
+            RecordingEditing = Recording.Editing(),
+        };
+    }
+
+    // The library lives in a hidden folder inside the capture folder; each stored capture is indexed, and
+    // its text recognised in the background when a recogniser is at hand.
+    static void OpenLibrary(string captureFolder, CaptureSession session, Seams seams)
+    {
+        try
+        {
+            string indexFolder = Path.Combine(captureFolder, ".index");
+            Directory.CreateDirectory(indexFolder);
+            string databasePath = Path.Combine(indexFolder, "library.db");
+            var library = LibraryIndex.OpenOrRecover(databasePath, out var report, seams.Shell,
+                keyProvider: new LibraryKeyStore(databasePath, seams.KeyProtector),
+                videoFrameDecoder: Recording.FirstFrame, videoDimensions: Recording.Dimensions);
+            if (report.Recovered && report.Notice is { } notice)
+            {
+                CrashLog.Write(notice);
+            }
+            _library = library;
+            _thumbnails = library.Thumbnails ?? ThumbnailStore.BesideDatabase(library.DatabasePath);
+            if (seams.Recognise is { } recognise)
+            {
+                new TextRecognitionQueue(library, async (path, token) =>
+                {
+                    using var bitmap = ThumbnailStore.DecodeScaled(path, 2048);
+                    return bitmap is null ? RecognisedText.Empty : await recognise(bitmap, token).ConfigureAwait(false);
+                }).Start();
+            }
+            session.Completed += (_, e) =>
+            {
+                if (e.Routed?.Stored is not { } stored)
+                {
+                    return;
+                }
+                try
+                {
+                    library.Upsert(CaptureRecord.FromCapture(stored.Path, stored.Metadata, stored.Bytes));
+                }
+                catch (Exception ex)
+                {
+                    CrashLog.Write("The capture at " + stored.Path + " could not be indexed: " + ex.Message);
+                }
+            };
+        }
+        catch (Exception ex)
+        {
+            CrashLog.Write("The capture library could not be opened: " + ex.Message);
+        }
+    }
+
+    static void ShowGallery() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+    {
+        if (_library is not { } index || _thumbnails is not { } thumbnails)
+        {
+            SnapApplication.Bar?.Announce("The capture library could not be opened, so there is nothing to browse yet.");
+            return;
+        }
+        if (_gallery is { } open)
+        {
+            open.Activate();
+            return;
+        }
+        _gallery = new GalleryWindow(index, thumbnails, SnapApplication.Shell?.EffectiveStorageFolder)
+        {
+            OpenCapture = path => EditorLauncher.OpenInExistingWindow(path),
+            OpenCaptureInNewWindow = path => EditorLauncher.Open(path, null),
+        };
+        _gallery.Closed += (_, _) => _gallery = null;
+        _gallery.Show();
+    });
+}
+
+/// <summary>Stand-in for the OS screen-recording permission: an X server asks for none.</summary>
+internal sealed class NoScreenRecordingPermission : IScreenRecordingPermission
+{
+    public string Name => "X server";
+    public ScreenRecordingPermissionStatus Status => ScreenRecordingPermissionStatus.NotRequired;
+    public Task<ScreenRecordingPermissionStatus> RequestAsync(CancellationToken cancellationToken = default) => Task.FromResult(Status);
+}

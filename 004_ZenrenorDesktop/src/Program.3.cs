@@ -509,7 +509,7 @@ internal static partial class Program
         // action being set here.
         if (outcome.NothingAvailable || outcome.Applied || string.IsNullOrEmpty(outcome.AvailableVersion))
         {
-            app.ShowUpdateReady();
+            app.ShowUpdateReady(null);
             return;
         }
 

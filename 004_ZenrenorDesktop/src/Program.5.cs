@@ -591,7 +591,7 @@ namespace Zenrenor.Desktop
             {
                 // A lost audio device pauses audio only; video continues and the reason is
                 // reported on the next progress publish.
-                session.SetAudioPaused(pause: true);
+                session.SetAudioPaused(paused: true);
                 Interlocked.Exchange(ref audioLost, reason);
             }
 

@@ -19,6 +19,7 @@ using Zenrenor.Capture.Windows.Security;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Destinations;
 using Zenrenor.Core.Export;
+using Zenrenor.Core.Presets;
 using Zenrenor.Core.Recording;
 using Zenrenor.Core.Recording.Transcription;
 using Zenrenor.Core.Storage;

@@ -537,7 +537,7 @@ internal static partial class Program
             return null;
         }
 
-        var gate = await SharePiiGate.CheckAsync(ActiveWindow(), bitmap, payload.FilePath, action: "send this",
+        var gate = await SharePiiGate.CheckAsync(ActiveWindow(), bitmap, payload.FilePath, actionVerb: "send this",
             cancellationToken: cancellationToken, ShareDestinationKind.Destination).ConfigureAwait(false);
         // A declined gate returns null, the same as having no image, so the send does not happen.
         if (!gate.Proceed)
@@ -566,7 +566,7 @@ internal static partial class Program
     private static async Task<ClipboardGateDecision> GateClipboardAsync(
         SKBitmap bitmap, string? sourcePath, CancellationToken cancellationToken)
     {
-        var result = await SharePiiGate.CheckAsync(ActiveWindow(), bitmap, sourcePath, action: "copy this to the clipboard",
+        var result = await SharePiiGate.CheckAsync(ActiveWindow(), bitmap, sourcePath, actionVerb: "copy this to the clipboard",
                 cancellationToken: cancellationToken, ShareDestinationKind.Clipboard)
             .ConfigureAwait(false);
         return result.Proceed

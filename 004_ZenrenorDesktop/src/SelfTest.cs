@@ -41,7 +41,7 @@ internal static class SelfTest
         Console.WriteLine("ScreenSnip self-test");
         Console.WriteLine(new string('-', 62));
 
-        using var platform = WindowsCapturePlatform.Create(preferGraphicsCapture: true);
+        using var platform = WindowsCapturePlatform.Create();
         // Only per-monitor v2 awareness passes. Under any other mode the physical rectangles below
         // could be scaled, and the 160x120 size checks would fail.
         Report("DPI awareness", WindowsCapturePlatform.CurrentDpiAwareness().ToString(),

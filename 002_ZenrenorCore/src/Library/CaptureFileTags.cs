@@ -430,7 +430,7 @@ public static class CaptureFileTags
     /// Bag searches at any depth under its container, trims each value and drops blanks, but does
     /// not de-duplicate.
     /// </summary>
-    private static CaptureFileMetadata Parse(string packet)
+    internal static CaptureFileMetadata Parse(string packet)
     {
         // Every string in a Bag is an <rdf:li>, whatever the Bag holds — the
         // collections vocabulary says so exactly as Dublin Core does.

@@ -21,6 +21,7 @@ public enum ShareGateOutcome
     /// is a complete sentence saying how many were found, ready to display as is.
     /// </summary>
     Block,
+    Blocked = Block,
 
     /// <summary>
     /// The scan did not complete, so no confident decision could be made and nothing is

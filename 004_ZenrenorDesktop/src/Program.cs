@@ -591,24 +591,16 @@ internal static partial class Program
         Zenrenor.Capture.IClipboardService clipboard)
     {
         var registry = new DestinationRegistry();
+        var current = new DestinationSettingsContext { settings = settings };
 
         // The printer comes from settings, not a hardcoded name.
         registry.Add(new Desktop.Destinations.EmailDestination(clipboard.SetText));
         // The settings are read each time the delegate runs, so a printer changed in settings
         // applies to the next print without rebuilding the registry.
-        registry.Add(new Desktop.Destinations.PrinterDestination(() => new Desktop.Destinations.PrintSettings
-        {
-            PrinterName = settings.Current.PrinterName
-        }));
+        registry.Add(new Desktop.Destinations.PrinterDestination(current.GetPrintSettings));
 
         // The external editor's path comes from settings; an empty one means none.
-        registry.Add(new Desktop.Destinations.ExternalEditorDestination(() =>
-        {
-            var value = settings.Current.ExternalEditorPath;
-            // Whitespace counts as empty, so a blank setting means no external editor rather than
-            // a path of spaces.
-            return string.IsNullOrWhiteSpace(value) ? null : value;
-        }));
+        registry.Add(new Desktop.Destinations.ExternalEditorDestination(current.GetExternalEditorPath));
         registry.Add(new Zenrenor.Core.Destinations.WordDestination(
             () => SnapApplication.Shell?.EffectiveStorageFolder
                   ?? Zenrenor.Core.Storage.CaptureStore.DefaultRootFolder(),

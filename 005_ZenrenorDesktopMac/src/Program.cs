@@ -345,7 +345,7 @@ public static class Program
                         _gallery?.ShowStatus("Reopening a saved recording from the Library isn't supported on this build yet.");
                         return;
                     }
-                    EditorLauncher.Open(path);
+                    EditorLauncher.Open(path, null);
                 }
             };
             window.Closed += (_, _) => _gallery = null;
@@ -581,9 +581,9 @@ public static class Program
             string databasePath = Path.Combine(indexFolder, "library.db");
 
             library = LibraryIndex.OpenOrRecover(databasePath, out report, new MacShellIntegration(),
-                keys: new LibraryKeyStore(databasePath, new KeychainLibraryKeyProtector()),
-                videoDecoder: MacRecordingEditing.FirstFrame,
-                videoProbe: MacRecordingEditing.Dimensions);
+                keyProvider: new LibraryKeyStore(databasePath, new KeychainLibraryKeyProtector()),
+                videoFrameDecoder: MacRecordingEditing.FirstFrame,
+                videoDimensions: MacRecordingEditing.Dimensions);
 
             // A notice is recorded and kept for the bar only when a recovery actually took place.
             if (report.Recovered)

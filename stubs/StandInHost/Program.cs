@@ -38,6 +38,12 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // A desktop session has these folders; a fresh home may not, and .NET then answers an empty path.
+        foreach (var folder in new[] { Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures })
+        {
+            Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create);
+        }
         CrashLog.InstallGlobalHandlers();
         CrashFiles.Install();
         try
@@ -76,6 +82,7 @@ internal static class Program
             SelectionSurfaces = () => [.. seams.Topology.Monitors.Select(m => m.Bounds)],
         };
         OpenLibrary(captureFolder, session, seams);
+        Zenrenor.App.Sharing.ShareGateServices.Recognise = seams.Recognise;
         return new SnapStartup
         {
             Session = session,

@@ -7,6 +7,7 @@ using Zenrenor.Capture;
 using Zenrenor.Capture.Recording;
 using Zenrenor.Core.Diagnostics;
 using Zenrenor.Core.Recording;
+using Zenrenor.Core.Recording.Transcription;
 
 namespace Zenrenor.StandInHost;
 
@@ -88,6 +89,15 @@ internal static class Recording
         OpenPlayback = recording => new FrameSourcePlayback(
             new FrameSourcePlaybackEngine(at => FfmpegFrameSource.Open(recording.Path, at), recording.Duration)),
         FirstFrame = FirstFrame,
+        // The model is checked first, as the Windows program does; recordings made here carry no sound (no microphone
+        // is listed), so past that check there is nothing to hand the transcriber.
+        Transcribe = (_, _) =>
+        {
+            var root = ModelTrustRoot.Whisper;
+            var check = root.Check(Path.Combine(AppContext.BaseDirectory, "transcriber", "models", root.FileName));
+            return Task.FromResult(new TranscriptionRun { Result = new TranscriptionResult { Outcome = TranscriptionOutcome.Failed,
+                Message = check.Trustworthy ? "This recording has no sound in it, so there is nothing to transcribe." : check.Reason } });
+        },
     };
 
     internal static SKBitmap? FirstFrame(string path)

@@ -66,3 +66,134 @@ public sealed record SidecarMigrationProgress
     /// </summary>
     public required int Migrated { get; init; }
 }
+
+/// <summary>
+/// Folds the XMP sidecars beside captures (<c>capture.png.xmp</c> or <c>capture.xmp</c>) into the
+/// captures' own XMP packets, so tags, flag, favourite and collections travel inside the file, then
+/// removes each sidecar once its capture carries the same facts.
+/// </summary>
+public static class SidecarMigration
+{
+    public static SidecarMigrationReport Sweep(
+        string rootFolder, string markerPath, bool whatIf, Action<string>? log, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(rootFolder);
+        // The marker lists the folders already done, one per line, so a later pass skips them.
+        var done = File.Exists(markerPath)
+            ? new HashSet<string>(File.ReadAllLines(markerPath), StringComparer.OrdinalIgnoreCase)
+            : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var migrated = new List<string>();
+        var failures = new List<SidecarMigrationFailure>();
+        var unreadable = new List<string>();
+        int scanned = 0, clean = 0, skipped = 0;
+        var pending = new Stack<string>([rootFolder]);
+
+        while (pending.Count > 0)
+        {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return Report(true, "The pass was cancelled.");
+            }
+            var folder = pending.Pop();
+            string[] sidecars;
+            try
+            {
+                foreach (var child in Directory.EnumerateDirectories(folder))
+                {
+                    pending.Push(child);
+                }
+                sidecars = Directory.GetFiles(folder, "*.xmp");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                unreadable.Add(folder);
+                continue;
+            }
+
+            scanned++;
+            if (done.Contains(folder))
+            {
+                skipped++;
+                continue;
+            }
+            if (sidecars.Length == 0)
+            {
+                clean++;
+                continue;
+            }
+
+            string? failed = null;
+            foreach (var sidecar in sidecars)
+            {
+                var capture = CaptureFor(sidecar);
+                if (capture is null)
+                {
+                    failed ??= $"{Path.GetFileName(sidecar)} has no capture beside it.";
+                    continue;
+                }
+                if (whatIf) continue;
+                try
+                {
+                    var merged = Merge(CaptureFileTags.ReadAll(capture), CaptureFileTags.Parse(File.ReadAllText(sidecar)));
+                    if (!CaptureFileTags.WriteAll(capture, merged))
+                    {
+                        failed ??= $"{Path.GetFileName(capture)} could not be written.";
+                        continue;
+                    }
+                    File.Delete(sidecar);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Xml.XmlException)
+                {
+                    failed ??= $"{Path.GetFileName(sidecar)}: {ex.Message}";
+                }
+            }
+
+            if (failed is not null)
+            {
+                failures.Add(new SidecarMigrationFailure { Path = folder, Reason = failed });
+                log?.Invoke($"Sidecars in {folder} were not all folded in: {failed}");
+                continue;
+            }
+            migrated.Add(folder);
+            if (!whatIf)
+            {
+                File.AppendAllLines(markerPath, [folder]);
+            }
+        }
+
+        return Report(false, null);
+
+        SidecarMigrationReport Report(bool aborted, string? reason) => new()
+        {
+            RootFolder = rootFolder,
+            WhatIf = whatIf,
+            Scanned = scanned,
+            Migrated = migrated.Count,
+            AlreadyClean = clean,
+            SkippedAlreadyDone = skipped,
+            WouldMigrate = migrated,
+            Failures = failures,
+            UnreadableFolders = unreadable,
+            Aborted = aborted,
+            AbortReason = reason,
+        };
+    }
+
+    /// <summary><c>a.png.xmp</c> or <c>a.xmp</c> beside <c>a.png</c>; null when there is neither.</summary>
+    private static string? CaptureFor(string sidecar)
+    {
+        var withoutXmp = Path.ChangeExtension(sidecar, null);
+        if (CaptureFileTags.Supports(withoutXmp) && File.Exists(withoutXmp)) return withoutXmp;
+        var png = withoutXmp + ".png";
+        return File.Exists(png) ? png : null;
+    }
+
+    /// <summary>What either place says survives: tags and collections are joined, a set flag wins.</summary>
+    private static CaptureFileMetadata Merge(CaptureFileMetadata inFile, CaptureFileMetadata sidecar) => new()
+    {
+        Tags = inFile.Tags.Union(sidecar.Tags, StringComparer.OrdinalIgnoreCase).ToList(),
+        Flag = inFile.Flag != ColourFlag.None ? inFile.Flag : sidecar.Flag,
+        Favourite = inFile.Favourite || sidecar.Favourite,
+        Collections = inFile.Collections.Union(sidecar.Collections, StringComparer.OrdinalIgnoreCase).ToList(),
+    };
+}

@@ -1,0 +1,165 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using SkiaSharp;
+using Zenrenor.App.Editor;
+using Zenrenor.Core.Documents;
+using Zenrenor.Core.Tools;
+
+namespace Zenrenor.App.Tests;
+
+public class EditorTests
+{
+    private static (EditorWindow Window, EditorCanvas Canvas) Open(CaptureDocument? document = null)
+    {
+        var window = new EditorWindow(document ?? new CaptureDocument(TestApp.Picture(400, 300)), null, null);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, window.GetVisualDescendants().OfType<EditorCanvas>().Single());
+    }
+
+    // Drags in document coordinates with the session's tool.
+    private static void Draw(EditorWindow window, EditorCanvas canvas, ToolKind tool, float x1, float y1, float x2, float y2)
+    {
+        window.Session.SetTool(tool);
+        TestApp.Drag(window, canvas, canvas.ToControl(new SKPoint(x1, y1)), canvas.ToControl(new SKPoint(x2, y2)));
+    }
+
+    [AvaloniaFact]
+    public void DrawingOnTheCanvasPutsEachToolsObjectInTheSession()
+    {
+        var (window, canvas) = Open();
+        var annotations = window.Session.Document.Annotations;
+
+        Draw(window, canvas, ToolKind.Rectangle, 50, 40, 150, 120);
+        var box = Assert.IsType<ShapeObject>(Assert.Single(annotations));
+        Assert.Equal(ShapeKind.Rectangle, box.Kind);
+        Assert.Equal(new SKRect(50, 40, 150, 120), box.Rect);
+
+        Draw(window, canvas, ToolKind.Arrow, 200, 50, 300, 150);
+        var arrow = Assert.IsType<ArrowObject>(annotations[1]);
+        Assert.Equal(new SKPoint(200, 50), arrow.Start);
+        Assert.Equal(new SKPoint(300, 150), arrow.End);
+
+        Draw(window, canvas, ToolKind.Step, 30, 250, 30, 250);
+        Assert.IsType<StepObject>(annotations[2]);
+        Draw(window, canvas, ToolKind.Blur, 250, 200, 350, 260);
+        Assert.Equal(new SKRect(250, 200, 350, 260), Assert.IsType<BlurObject>(annotations[3]).Rect);
+
+        Draw(window, canvas, ToolKind.Text, 60, 200, 60, 200);
+        Assert.Equal(4, annotations.Count); // a text box joins only once it has text
+        window.KeyTextInput("Hello");
+        window.KeyPress(Key.Escape, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Hello", Assert.IsType<TextObject>(annotations[4]).Text);
+        Assert.True(window.Session.Document.IsDirty);
+    }
+
+    [AvaloniaFact]
+    public void MovingAnObjectAndCroppingAreUndoneAndRedoneByTheirKeys()
+    {
+        var (window, canvas) = Open();
+        Draw(window, canvas, ToolKind.Rectangle, 50, 40, 150, 120);
+        var box = (ShapeObject)window.Session.Document.Annotations[0];
+
+        Draw(window, canvas, ToolKind.Select, 50, 60, 80, 70);
+        Assert.Equal(new SKRect(80, 50, 180, 130), box.Rect);
+        window.KeyPress(Key.Z, RawInputModifiers.Control);
+        Assert.Equal(new SKRect(50, 40, 150, 120), box.Rect);
+        window.KeyPress(Key.Y, RawInputModifiers.Control);
+        Assert.Equal(new SKRect(80, 50, 180, 130), box.Rect);
+
+        Draw(window, canvas, ToolKind.Crop, 20, 30, 220, 130);
+        Assert.Equal(new SKRect(20, 30, 220, 130), canvas.PendingCrop);
+        Assert.Equal(400, window.Session.Document.Width); // nothing is cut until Enter
+        window.KeyPress(Key.Enter, RawInputModifiers.None);
+        Assert.Null(canvas.PendingCrop);
+        Assert.Equal((200, 100), (window.Session.Document.Width, window.Session.Document.Height));
+        window.KeyPress(Key.Z, RawInputModifiers.Control);
+        Assert.Equal((400, 300), (window.Session.Document.Width, window.Session.Document.Height));
+
+        // A crop dragged past the picture keeps only the picture; Escape drops it.
+        Draw(window, canvas, ToolKind.Crop, 300, 200, 500, 400);
+        Assert.Equal(new SKRect(300, 200, 400, 300), canvas.PendingCrop);
+        window.KeyPress(Key.Escape, RawInputModifiers.None);
+        Assert.Null(canvas.PendingCrop);
+        Assert.Equal(400, window.Session.Document.Width);
+    }
+
+    [AvaloniaFact]
+    public async Task ExportWritesTheMarkedUpPictureInTheFormatItsNameSays()
+    {
+        var (window, canvas) = Open();
+        Draw(window, canvas, ToolKind.Rectangle, 50, 40, 150, 120);
+        var stroke = window.Session.Document.Annotations[0].Style.Stroke;
+        var folder = TestApp.Folder();
+
+        var png = Path.Combine(folder, "marked.png");
+        Assert.True((await window.ExportToAsync(png)).Success);
+        using (var written = SKBitmap.Decode(png))
+        {
+            Assert.Equal((400, 300), (written.Width, written.Height));
+            var onEdge = written.GetPixel(50, 80);
+            Assert.InRange(Math.Abs(onEdge.Red - stroke.Red) + Math.Abs(onEdge.Green - stroke.Green) + Math.Abs(onEdge.Blue - stroke.Blue), 0, 30);
+            Assert.Equal(new SKColor(220, 220, 220), written.GetPixel(100, 80));
+        }
+
+        var pdf = Path.Combine(folder, "marked.pdf");
+        Assert.True((await window.ExportToAsync(pdf)).Success);
+        Assert.Equal("%PDF"u8.ToArray(), File.ReadAllBytes(pdf)[..4]);
+
+        var nowhere = Path.Combine(folder, "missing", "deeper", "x.png");
+        File.WriteAllText(Path.Combine(folder, "missing"), "a file where a folder should be");
+        Assert.False((await window.ExportToAsync(nowhere)).Success);
+    }
+
+    [AvaloniaFact]
+    public async Task ASavedProjectReopensWithItsObjectsEditable()
+    {
+        var (window, canvas) = Open();
+        Draw(window, canvas, ToolKind.Rectangle, 50, 40, 150, 120);
+        Draw(window, canvas, ToolKind.Arrow, 200, 50, 300, 150);
+        var project = Path.Combine(TestApp.Folder(), "work.snapx");
+        window.Session.Document.ProjectPath = project;
+
+        Assert.True(await window.SaveProjectForTest());
+        Assert.False(window.Session.Document.IsDirty);
+        window.Close();
+
+        var reopened = EditorLauncher.OpenProject(project)!;
+        Dispatcher.UIThread.RunJobs();
+        var annotations = reopened.Session.Document.Annotations;
+        Assert.Equal([typeof(ShapeObject), typeof(ArrowObject)], annotations.Select(a => a.GetType()));
+        var reopenedCanvas = reopened.GetVisualDescendants().OfType<EditorCanvas>().Single();
+        Draw(reopened, reopenedCanvas, ToolKind.Select, 50, 60, 60, 90);
+        Assert.Equal(new SKRect(60, 70, 160, 150), ((ShapeObject)annotations[0]).Rect);
+        reopened.Close();
+
+        Assert.Null(EditorLauncher.OpenProject(Path.Combine(TestApp.Folder(), "none.snapx")));
+    }
+
+    [AvaloniaFact]
+    public async Task AProjectThatKeepsBlurredPixelsIsSavedOnlyWhenThePersonAgrees()
+    {
+        var (window, canvas) = Open();
+        Draw(window, canvas, ToolKind.Blur, 50, 40, 150, 120);
+        var project = Path.Combine(TestApp.Folder(), "blurred.snapx");
+        window.Session.Document.ProjectPath = project;
+        var asked = 0;
+        window.ConfirmRetainedContent = warning =>
+        {
+            asked++;
+            Assert.Equal(1, warning.Count);
+            return Task.FromResult(asked == 1 ? SaveDecision.Cancel : SaveDecision.SaveAnyway);
+        };
+
+        Assert.False(await window.SaveProjectForTest());
+        Assert.False(File.Exists(project));
+        Assert.True(await window.SaveProjectForTest());
+        Assert.True(File.Exists(project));
+    }
+}

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using Zenrenor.Capture.Abstractions;
 using Zenrenor.Capture.Windows.Native;
 using Zenrenor.Core;
 using Zenrenor.Core.Input;

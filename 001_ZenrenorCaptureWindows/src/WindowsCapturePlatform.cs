@@ -1,4 +1,3 @@
-using Zenrenor.Capture.Abstractions;
 using Zenrenor.Capture.Windows.Backends;
 using Zenrenor.Capture.Windows.Native;
 using Zenrenor.Core;

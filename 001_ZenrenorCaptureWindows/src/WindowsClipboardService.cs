@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using SkiaSharp;
-using Zenrenor.Capture.Abstractions;
 using Zenrenor.Capture.Windows.Native;
 
 using static Zenrenor.Capture.Windows.Native.Win32;

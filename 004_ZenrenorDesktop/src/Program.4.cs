@@ -674,7 +674,7 @@ internal static partial class Program
     /// Sits next to the running assembly, so the worker is always taken from the same build folder.
     /// </summary>
     private static string RecordingWorkerExecutable =>
-        Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location)!, "180DSnap.exe");
+        Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location)!, "Zenrenor.Desktop.exe");
 
     /// <summary>
     /// A copy of the compact document options, so adding the converter does not change the shared

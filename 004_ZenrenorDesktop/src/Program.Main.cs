@@ -227,7 +227,8 @@ internal static partial class Program
             Timelapse = new TimelapseRunner(session,
                 () => settings.Current.EffectivePresets[0] with { Destination = CaptureDestination.File },
                 CaptureFolder),
-            OpenEditorBecauseAsked = Has(args, "--editor"),
+            // A copy started at sign-in (--tray) stays in the tray even when --editor is also given.
+            OpenEditorBecauseAsked = Has(args, "--editor") && !Has(args, "--tray"),
             DiagnosticMode = shotMode is not null,
             OnBarReady = bar =>
             {
@@ -238,8 +239,8 @@ internal static partial class Program
             },
         };
 
-        // A copy started at sign-in stays in the tray and leaves the editor closed.
-        if (!Has(args, "--tray") && shotMode is null)
+        // A copy that cannot update itself checks nothing and contacts nothing.
+        if (shotMode is null && policy.UpdatesEnabled && SnapApplication.Startup.Platform.CanUpdateItself)
         {
             _ = CheckForUpdatesInBackgroundAsync();
         }
@@ -256,11 +257,15 @@ internal static partial class Program
         }
     }
 
-    /// <summary>The one automatic check at launch, answered through the tray hint.</summary>
+    /// <summary>
+    /// The one automatic check, at this machine's own offset after launch so a fleet does not ask
+    /// all at once, answered through the tray hint.
+    /// </summary>
     private static async Task CheckForUpdatesInBackgroundAsync()
     {
         try
         {
+            await Task.Delay(UpdateCheckSchedule.OffsetFor(Environment.MachineName)).ConfigureAwait(false);
             var outcome = await UpdateService.CheckAsync(CrashLog.Write, CancellationToken.None).ConfigureAwait(false);
             Dispatcher.UIThread.Post(() => TellTheUser(outcome));
         }

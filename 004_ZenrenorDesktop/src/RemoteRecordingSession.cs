@@ -105,7 +105,7 @@ internal sealed class RemoteRecordingSession : RecordingSession
         _format = format;
         try
         {
-            string workerPath = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location)!, "jaldaRex.exe");
+            string workerPath = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location)!, "Zenrenor.Desktop.exe");
             _worker = TranscriberProcess.Start(workerPath, ["--recording-worker", PipeName]);
             // Drains the worker's output so a full output buffer cannot stall it.
             _ = _worker.DrainAsync(CancellationToken.None);

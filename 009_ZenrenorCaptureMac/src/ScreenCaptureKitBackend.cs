@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.Versioning;
 using SkiaSharp;
-using Zenrenor.Capture.Abstractions;
 using Zenrenor.Capture.Mac.Native;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Geometry;

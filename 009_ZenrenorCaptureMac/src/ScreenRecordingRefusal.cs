@@ -1,4 +1,3 @@
-using Zenrenor.Capture.Abstractions;
 using Zenrenor.Core.Captures;
 
 namespace Zenrenor.Capture.Mac;

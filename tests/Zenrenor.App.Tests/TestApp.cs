@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -22,8 +23,7 @@ public sealed class TestApp : Application
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
         .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-        .AfterSetup(_ => AvaloniaLocator.CurrentMutable.Bind<IStorageProviderFactory>().ToConstant(new Picker()));
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     // Every data root the app writes to (styles, drafts, snooze, previews) goes to a folder of its own.
     [ModuleInitializer]
@@ -85,43 +85,39 @@ public sealed class TestApp : Application
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Stands in for the OS save dialog: answers with <see cref="SavePath"/>, or cancels when it is null.</summary>
-    public sealed class Picker : IStorageProviderFactory, IStorageProvider
+    /// <summary>Stands in for the OS save dialog: answers with <see cref="SavePath"/>, or cancels when it is null.
+    /// Avalonia lets only itself implement its storage interfaces, so they are answered through a proxy.</summary>
+    public static class Picker
     {
         public static string? SavePath { get; set; }
 
-        public IStorageProvider CreateProvider(TopLevel topLevel) => this;
-        public bool CanOpen => false;
-        public bool CanSave => true;
-        public bool CanPickFolder => false;
+        /// <summary>The headless platform has no dialogs, so the window is handed this one.</summary>
+        public static void Attach(TopLevel window) => typeof(TopLevel)
+            .GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(window, Answer<IStorageProvider>(null));
 
-        public Task<IStorageFile?> SaveFilePickerAsync(FilePickerSaveOptions options) =>
-            Task.FromResult<IStorageFile?>(SavePath is { } path ? new File(path) : null);
-
-        public async Task<SaveFilePickerResult> SaveFilePickerWithResultAsync(FilePickerSaveOptions options) =>
-            new() { File = await SaveFilePickerAsync(options) };
-
-        public Task<IReadOnlyList<IStorageFile>> OpenFilePickerAsync(FilePickerOpenOptions options) => Task.FromResult<IReadOnlyList<IStorageFile>>([]);
-        public Task<IReadOnlyList<IStorageFolder>> OpenFolderPickerAsync(FolderPickerOpenOptions options) => Task.FromResult<IReadOnlyList<IStorageFolder>>([]);
-        public Task<IStorageBookmarkFile?> OpenFileBookmarkAsync(string bookmark) => Task.FromResult<IStorageBookmarkFile?>(null);
-        public Task<IStorageBookmarkFolder?> OpenFolderBookmarkAsync(string bookmark) => Task.FromResult<IStorageBookmarkFolder?>(null);
-        public Task<IStorageFile?> TryGetFileFromPathAsync(Uri filePath) => Task.FromResult<IStorageFile?>(null);
-        public Task<IStorageFolder?> TryGetFolderFromPathAsync(Uri folderPath) => Task.FromResult<IStorageFolder?>(null);
-        public Task<IStorageFolder?> TryGetWellKnownFolderAsync(WellKnownFolder wellKnownFolder) => Task.FromResult<IStorageFolder?>(null);
-
-        private sealed class File(string path) : IStorageFile
+        private static T Answer<T>(string? path) where T : class
         {
-            public string Name => System.IO.Path.GetFileName(path);
-            public Uri Path => new(path);
-            public bool CanBookmark => false;
-            public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(System.IO.File.OpenRead(path));
-            public Task<Stream> OpenWriteAsync() => Task.FromResult<Stream>(System.IO.File.Create(path));
-            public Task<string?> SaveBookmarkAsync() => Task.FromResult<string?>(null);
-            public Task<StorageItemProperties> GetBasicPropertiesAsync() => Task.FromResult(new StorageItemProperties());
-            public Task<IStorageFolder?> GetParentAsync() => Task.FromResult<IStorageFolder?>(null);
-            public Task DeleteAsync() => Task.CompletedTask;
-            public Task<IStorageItem?> MoveAsync(IStorageFolder destination) => Task.FromResult<IStorageItem?>(null);
-            public void Dispose() { }
+            var proxy = DispatchProxy.Create<T, Answers>();
+            ((Answers)(object)proxy).File = path;
+            return proxy;
+        }
+
+        public class Answers : DispatchProxy
+        {
+            public string? File { get; set; }
+
+            protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+            {
+                "SaveFilePickerAsync" => Task.FromResult(SavePath is { } path ? Answer<IStorageFile>(path) : null),
+                "get_CanSave" => true,
+                "get_Path" => new Uri(File!),
+                "get_Name" => System.IO.Path.GetFileName(File),
+                "Dispose" => null,
+                _ => method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
+                    ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, [null])
+                    : method.ReturnType.IsValueType ? Activator.CreateInstance(method.ReturnType) : null,
+            };
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Zenrenor.Capture.Abstractions;
 using Zenrenor.Capture.Windows.Native;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Geometry;

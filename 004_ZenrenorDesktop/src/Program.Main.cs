@@ -133,8 +133,7 @@ internal static partial class Program
         }
         var policy = ManagedPolicyReader.Read().WithUpdateState(new WindowsRegistryPolicySource().Read());
 
-        string CaptureFolder() => policy.StorageFolder
-            ?? (settings.Current.StorageFolder is { Length: > 0 } folder ? folder : CaptureStore.DefaultRootFolder());
+        string CaptureFolder() => policy.EffectiveStorageFolder(settings.Current.StorageFolder, CaptureStore.DefaultRootFolder());
         var captureFolder = CaptureFolder();
 
         var store = new CaptureStore(captureFolder);

@@ -21,7 +21,6 @@ public sealed unsafe partial class MacTextRecogniser
 
     private static readonly Lazy<bool> Loaded = new(() =>
     {
-        if (!OperatingSystem.IsMacOS()) return false;
         ObjC.LoadFramework(Library);
         return ObjC.Class("VNRecognizeTextRequest") != 0 && ObjC.Class("VNImageRequestHandler") != 0;
     });

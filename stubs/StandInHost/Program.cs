@@ -80,6 +80,7 @@ internal static class Program
         {
             SelectionArea = () => seams.Topology.Primary.Bounds,
             SelectionSurfaces = () => [.. seams.Topology.Monitors.Select(m => m.Bounds)],
+            FreezeWindowsWithGrab = true,
         };
         OpenLibrary(captureFolder, session, seams);
         Zenrenor.App.Sharing.ShareGateServices.Recognise = seams.Recognise;

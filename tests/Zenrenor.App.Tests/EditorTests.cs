@@ -53,7 +53,7 @@ public class EditorTests
         Draw(window, canvas, ToolKind.Text, 60, 200, 60, 200);
         Assert.Equal(4, annotations.Count); // a text box joins only once it has text
         window.KeyTextInput("Hello");
-        window.KeyPress(Key.Escape, RawInputModifiers.None);
+        TestApp.Press(window, PhysicalKey.Escape);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("Hello", Assert.IsType<TextObject>(annotations[4]).Text);
         Assert.True(window.Session.Document.IsDirty);
@@ -68,24 +68,24 @@ public class EditorTests
 
         Draw(window, canvas, ToolKind.Select, 50, 60, 80, 70);
         Assert.Equal(new SKRect(80, 50, 180, 130), box.Rect);
-        window.KeyPress(Key.Z, RawInputModifiers.Control);
+        TestApp.Press(window, PhysicalKey.Z, RawInputModifiers.Control);
         Assert.Equal(new SKRect(50, 40, 150, 120), box.Rect);
-        window.KeyPress(Key.Y, RawInputModifiers.Control);
+        TestApp.Press(window, PhysicalKey.Y, RawInputModifiers.Control);
         Assert.Equal(new SKRect(80, 50, 180, 130), box.Rect);
 
         Draw(window, canvas, ToolKind.Crop, 20, 30, 220, 130);
         Assert.Equal(new SKRect(20, 30, 220, 130), canvas.PendingCrop);
         Assert.Equal(400, window.Session.Document.Width); // nothing is cut until Enter
-        window.KeyPress(Key.Enter, RawInputModifiers.None);
+        TestApp.Press(window, PhysicalKey.Enter);
         Assert.Null(canvas.PendingCrop);
         Assert.Equal((200, 100), (window.Session.Document.Width, window.Session.Document.Height));
-        window.KeyPress(Key.Z, RawInputModifiers.Control);
+        TestApp.Press(window, PhysicalKey.Z, RawInputModifiers.Control);
         Assert.Equal((400, 300), (window.Session.Document.Width, window.Session.Document.Height));
 
         // A crop dragged past the picture keeps only the picture; Escape drops it.
         Draw(window, canvas, ToolKind.Crop, 300, 200, 500, 400);
         Assert.Equal(new SKRect(300, 200, 400, 300), canvas.PendingCrop);
-        window.KeyPress(Key.Escape, RawInputModifiers.None);
+        TestApp.Press(window, PhysicalKey.Escape);
         Assert.Null(canvas.PendingCrop);
         Assert.Equal(400, window.Session.Document.Width);
     }

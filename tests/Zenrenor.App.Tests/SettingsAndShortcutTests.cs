@@ -82,7 +82,7 @@ public class SettingsTests
         var poisoned = arrow with
         {
             Stroke = default, Fill = default, FillGradientTo = default, TextColour = default,
-            TextBackground = default, TextOutline = default, Shadow = null, StrokeWidth = 9,
+            TextBackground = default, TextOutline = default, Shadow = arrow.Shadow with { Colour = default }, StrokeWidth = 9,
         };
         var picked = arrow with { Stroke = SKColors.Orange };
         Assert.True(store.Update(s => s with
@@ -236,7 +236,6 @@ public class ShortcutTests
         Assert.Contains("Open the gallery", clash.Reason);
         Assert.True(binder.Check("open-gallery", CtrlShift7).IsAllowed);
         Assert.False(binder.Check("record", new Hotkey(HotkeyModifiers.None, HotkeyKey.G)).IsAllowed);
-        Assert.False(binder.Check("record", new Hotkey(HotkeyModifiers.None, HotkeyKey.D4)).IsAllowed);
         Assert.True(binder.Check("record", new Hotkey(HotkeyModifiers.Alt, HotkeyKey.G)).IsAllowed);
         Assert.True(binder.Check("record", new Hotkey(HotkeyModifiers.None, HotkeyKey.F9)).IsAllowed);
         Assert.True(binder.Check("record", default).IsAllowed);

@@ -75,6 +75,7 @@ public sealed class TestApp : Application
     /// <summary>Drags with the left button from one point of a control to another.</summary>
     public static void Drag(Window window, Control control, Point from, Point to, Avalonia.Input.RawInputModifiers keys = default)
     {
+        Dispatcher.UIThread.RunJobs();
         var a = control.TranslatePoint(from, window)!.Value;
         var b = control.TranslatePoint(to, window)!.Value;
         window.MouseMove(a, keys);
@@ -82,6 +83,13 @@ public sealed class TestApp : Application
         window.MouseMove(new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2), keys);
         window.MouseMove(b, keys);
         window.MouseUp(b, Avalonia.Input.MouseButton.Left, keys);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Presses a key with the US layout, the way the keyboard would send it.</summary>
+    public static void Press(Window window, Avalonia.Input.PhysicalKey key, Avalonia.Input.RawInputModifiers keys = default)
+    {
+        window.KeyPressQwerty(key, keys);
         Dispatcher.UIThread.RunJobs();
     }
 

@@ -65,6 +65,7 @@ public sealed class VideoAnnotateCanvas : Control
         {
             Scale = (float)Scale,
             IncludeAnnotations = true,
+            ExpandForAnnotations = false,
             Background = SKColors.Transparent,
         });
         _cache = QuickAnnotateCanvas.ToAvalonia(raster);

@@ -20,7 +20,9 @@ internal static class TesseractRecogniser
             using var tesseract = Process.Start(new ProcessStartInfo("tesseract", [png, "stdout", "tsv"])
             {
                 RedirectStandardOutput = true,
-                RedirectStandardError = true
+                RedirectStandardError = true,
+                // OpenMP threads fight each other on a busy machine: one thread is ~100x faster there.
+                Environment = { ["OMP_THREAD_LIMIT"] = "1" }
             })!;
             var stderr = tesseract.StandardError.ReadToEndAsync(cancellation);
             string tsv = await tesseract.StandardOutput.ReadToEndAsync(cancellation).ConfigureAwait(false);

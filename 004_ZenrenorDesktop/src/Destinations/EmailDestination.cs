@@ -54,9 +54,11 @@ internal sealed class EmailDestination(Action<string> setClipboardText) : ICaptu
             FileName = Path.GetFileName(payload.FilePath),
         };
         var files = Marshal.AllocHGlobal(Marshal.SizeOf<MapiFileDesc>());
+        var written = false;
         try
         {
             Marshal.StructureToPtr(file, files, false);
+            written = true;
             var message = new MapiMessage
             {
                 Subject = subject,
@@ -90,7 +92,7 @@ internal sealed class EmailDestination(Action<string> setClipboardText) : ICaptu
         }
         finally
         {
-            Marshal.DestroyStructure<MapiFileDesc>(files);
+            if (written) Marshal.DestroyStructure<MapiFileDesc>(files);
             Marshal.FreeHGlobal(files);
         }
     }

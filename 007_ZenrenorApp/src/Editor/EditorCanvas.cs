@@ -88,7 +88,11 @@ public sealed class EditorCanvas : Canvas
     public double Zoom { get; private set; } = 1;
 
     /// <summary>The crop waiting for Enter, in document coordinates.</summary>
-    public SKRect? PendingCrop => _crop;
+    public SKRect? PendingCrop
+    {
+        get => _crop;
+        set { _crop = value; _surface.InvalidateVisual(); }
+    }
 
     public bool IsEditingText => _editing is not null;
 

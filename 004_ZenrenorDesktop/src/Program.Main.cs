@@ -7,6 +7,7 @@ using SkiaSharp;
 using Velopack;
 using Zenrenor.App;
 using Zenrenor.App.Editor;
+using Zenrenor.App.Editor.Dialogs;
 using Zenrenor.App.Gallery;
 using Zenrenor.App.Recording;
 using Zenrenor.App.Services;
@@ -149,6 +150,8 @@ internal static partial class Program
                 CrashLog.Write(notice);
             }
             var library = _library;
+            TagServices.Bind(new LibraryTags(library.Index));
+            SmartRedactServices.Bind(new LibraryRedaction(library.Index));
             session.Completed += (_, e) =>
             {
                 if (e.Routed?.Stored is { } stored)

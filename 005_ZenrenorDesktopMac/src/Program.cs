@@ -611,6 +611,8 @@ public static class Program
         // The handler captures this local, not the static field.
         var opened = library;
         _library = opened;
+        TagServices.Bind(new LibraryTags(opened));
+        Zenrenor.App.Editor.Dialogs.SmartRedactServices.Bind(new Zenrenor.App.Editor.Dialogs.LibraryRedaction(opened));
         _libraryFolder = captureFolder;
         // If the index supplies no thumbnail store, one is placed beside the database file.
         _thumbnails = opened.Thumbnails ?? ThumbnailStore.BesideDatabase(opened.DatabasePath);

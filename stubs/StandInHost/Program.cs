@@ -35,6 +35,8 @@ internal static class Program
     static ThumbnailStore? _thumbnails;
     static GalleryWindow? _gallery;
 
+    internal static LibraryIndex? Library => _library;
+
     [STAThread]
     public static int Main(string[] args)
     {

@@ -158,7 +158,7 @@ public sealed class SelectionMask
         using var canvas = new SKCanvas(result);
         canvas.Clear(SKColors.Transparent);
         canvas.DrawBitmap(image, -bounds.Left, -bounds.Top);
-        using var alpha = ToAlpha();
+        using var alpha = ToMaskImage();
         using var paint = new SKPaint { BlendMode = SKBlendMode.DstIn };
         canvas.DrawBitmap(alpha, -bounds.Left, -bounds.Top, paint);
         canvas.Flush();
@@ -187,7 +187,7 @@ public sealed class SelectionMask
         ArgumentNullException.ThrowIfNull(image);
         ArgumentNullException.ThrowIfNull(effect);
         using var processed = effect(image);
-        using var alpha = ToAlpha();
+        using var alpha = ToMaskImage();
         using var inside = NewBitmap(image.Width, image.Height);
         using (var canvas = new SKCanvas(inside))
         using (var keep = new SKPaint { BlendMode = SKBlendMode.DstIn })
@@ -243,6 +243,18 @@ public sealed class SelectionMask
         for (int y = 0; y < Height; y++)
             System.Runtime.InteropServices.Marshal.Copy(_bits, y * Width, start + y * alpha.RowBytes, Width);
         return alpha;
+    }
+
+    // An Alpha8 bitmap is drawn as coverage, so unselected pixels would be left untouched by DstIn;
+    // this image covers every pixel and carries the selection in its alpha.
+    private SKBitmap ToMaskImage()
+    {
+        var mask = NewBitmap(Width, Height);
+        var pixels = new byte[Width * Height * 4];
+        for (int i = 0; i < _bits.Length; i++)
+            pixels.AsSpan(i * 4, 4).Fill(_bits[i]);
+        System.Runtime.InteropServices.Marshal.Copy(pixels, 0, mask.GetPixels(), pixels.Length);
+        return mask;
     }
 
     private static SKBitmap NewBitmap(int width, int height) =>

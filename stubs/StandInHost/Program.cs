@@ -127,6 +127,8 @@ internal static class Program
                 CrashLog.Write(notice);
             }
             _library = library;
+            TagServices.Bind(new LibraryTags(library));
+            Zenrenor.App.Editor.Dialogs.SmartRedactServices.Bind(new Zenrenor.App.Editor.Dialogs.LibraryRedaction(library));
             _thumbnails = library.Thumbnails ?? ThumbnailStore.BesideDatabase(library.DatabasePath);
             if (seams.Recognise is { } recognise)
             {

@@ -323,7 +323,7 @@ public sealed class GetTextWindow : Window
             default: // NeedsReview or CouldNotLook — either way, the person is told and must decide
                 var couldNotLook = structured.Outcome != ShareGateOutcome.Block;
                 var message = ShareOverrideConfirmation.ForTextCopy(
-                    "copy this text to the clipboard", structured.Plan.Candidates.Count, couldNotLook);
+                    "copy this text to the clipboard", structured.Plan.Candidates.Count, !couldNotLook);
                 // A test seam, when set, answers in place of the dialog, so no window opens in a
                 // headless run.
                 var confirmed = ConfirmOverrideForTest is { } seam

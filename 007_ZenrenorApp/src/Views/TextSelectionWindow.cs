@@ -241,7 +241,7 @@ public sealed class TextSelectionWindow : Window
                 ShareOverrideConfirmation confirmation = ShareOverrideConfirmation.ForTextCopy(
                     "copy this text to the clipboard",
                     decision.Plan.Candidates.Count,
-                    scanUnavailable);
+                    !scanUnavailable);
                 // The test hook, when set, takes the place of the dialog.
                 Func<bool>? test = ConfirmOverrideForTest;
                 bool confirmed = test is not null ? test() : await ShareOverrideConfirmDialog.AskAsync(this, confirmation).ConfigureAwait(true);

@@ -1,13 +1,15 @@
+// Stand-in host's playback adapter, as each platform host has one (the macOS program's MacPlaybackEngineAdapter).
 using SkiaSharp;
+using Zenrenor.App.Recording;
 using Zenrenor.Capture.Recording;
 
-namespace Zenrenor.App.Recording;
+namespace Zenrenor.StandInHost;
 
 /// <summary>
 /// Capture's <see cref="FrameSourcePlaybackEngine"/> seen as an <see cref="IRecordingPlaybackEngine"/>,
 /// for hosts that decode through an <see cref="IVideoFrameSource"/>. Owns the engine it wraps.
 /// </summary>
-public sealed class FrameSourcePlayback : IRecordingPlaybackEngine
+internal sealed class FrameSourcePlayback : IRecordingPlaybackEngine
 {
     private readonly FrameSourcePlaybackEngine _engine;
 

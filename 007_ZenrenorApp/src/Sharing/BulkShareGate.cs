@@ -82,7 +82,7 @@ public static class BulkSharePiiGate
             // Null means the capture has no recognised text yet, and it is counted as flagged
             // rather than skipped.
             RecognisedText? recognised = index.RecognisedText(record.Id);
-            // Any outcome other than NoMatch is flagged, so an error or incomplete scan still
+            // Any outcome other than Allow is flagged, so an error or incomplete scan still
             // needs confirmation.
             if (recognised is null || ShareGate.Evaluate(recognised).Outcome != ShareGateOutcome.Allow)
             {

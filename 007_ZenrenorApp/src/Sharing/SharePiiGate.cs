@@ -55,7 +55,7 @@ public static class SharePiiGate
         if (recognised is null) return ShareGateResult.Blocked(
             "This image has not been scanned for sensitive content yet. Wait a moment and try again, or turn off pre-share scanning in Settings if you understand the risk.");
 
-        // Any outcome other than Clean or EmptyScan, whether a finding or an incomplete scan, goes
+        // Any outcome other than Allow or Warn, whether a finding or an incomplete scan, goes
         // to review, which relies on the decision carrying a plan.
         return decision.Outcome switch
         {

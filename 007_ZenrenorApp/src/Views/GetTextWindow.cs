@@ -318,9 +318,9 @@ public sealed class GetTextWindow : Window
                 Report(structured.Message ?? cleanReport);
                 return;
 
-            // couldNotLook is true for any outcome other than NeedsReview, so an outcome not named
+            // couldNotLook is true for any outcome other than Block, so an outcome not named
             // here is treated as a failure to look.
-            default: // NeedsReview or CouldNotLook — either way, the person is told and must decide
+            default: // Block or Incomplete — either way, the person is told and must decide
                 var couldNotLook = structured.Outcome != ShareGateOutcome.Block;
                 var message = ShareOverrideConfirmation.ForTextCopy(
                     "copy this text to the clipboard", structured.Plan.Candidates.Count, !couldNotLook);
@@ -362,8 +362,8 @@ public sealed class GetTextWindow : Window
         if (ShareGateServices.IsEnabled())
         {
             var structured = ShareGate.Evaluate(scanTarget, detector: null, options: null);
-            // Only Allowed and CheckIsOn pass without asking; here couldNotLook is set only for
-            // CouldNotLook itself, unlike the copy path.
+            // Only Allow and Warn pass without asking; here couldNotLook is set only for
+            // Incomplete itself, unlike the copy path.
             if (structured.Outcome is not (ShareGateOutcome.Allow or ShareGateOutcome.Warn))
             {
                 var couldNotLook = structured.Outcome == ShareGateOutcome.Incomplete;

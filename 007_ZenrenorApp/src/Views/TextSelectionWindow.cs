@@ -231,7 +231,7 @@ public sealed class TextSelectionWindow : Window
                 Report(decision.Message ?? cleanReport);
                 return;
 
-            // Any outcome other than Permit or manual review lands here, including outcomes added
+            // Any outcome other than Allow or Warn lands here, including outcomes added
             // later. Only Block counts as a real finding; every other outcome is treated as the
             // scan being unavailable.
             default:

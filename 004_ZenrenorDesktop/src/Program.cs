@@ -577,9 +577,9 @@ internal static partial class Program
     private static Window? ActiveWindow()
     {
         var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-        // Falls back to the first window when none is active, and to null when there is no desktop
-        // lifetime.
-        return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault();
+        // Falls back to the first visible window when none is active (a hidden one cannot own a dialog), and
+        // to null when there is no desktop lifetime.
+        return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
     }
 
     /// <summary>

@@ -140,7 +140,7 @@ public static class Program
         var captureStore = new CaptureStore(captureFolder);
         var macClipboard = new MacClipboardService();
         var clipboard = new ClipboardAdapter(macClipboard);
-        var router = new CaptureRouter(captureStore, clipboard);
+        var router = new CaptureRouter(captureStore, clipboard) { ClipboardGate = GateClipboardAsync };
         var session = new CaptureSession(captureBackend, windows, topology, router)
         {
             SelectionArea = () => (topology.MonitorUnderPointer() ?? topology.Primary)?.Bounds,
@@ -153,6 +153,9 @@ public static class Program
         // The lambda reads _library each time it is called, so it returns null whenever the
         // library failed to open.
         _rollingBuffer = RollingBufferHost.Create(coreGraphics, topology, captureStore, () => _library);
+
+        var recogniser = BuildRecogniser();
+        Zenrenor.App.Sharing.ShareGateServices.Recognise = recogniser;
 
         SnapApplication.Startup = new SnapStartup
         {
@@ -174,7 +177,7 @@ public static class Program
             ScreenRecording = new MacScreenRecordingPermission(),
             OpenEditorBecauseAsked = args.Contains("--editor", StringComparer.OrdinalIgnoreCase),
             Clipboard = macClipboard,
-            Recognise = BuildRecogniser(),
+            Recognise = recogniser,
             OpenInEditor = path => EditorLauncher.OpenInExistingWindowOnUiThread(path),
             OpenGallery = ShowGallery,
             OnBarReady = bar =>
@@ -291,6 +294,30 @@ public static class Program
                 RunMarker.EndedCleanly();
             }
         }
+    }
+
+    /// <summary>
+    /// The shared clipboard decision before any image reaches the real clipboard service, as the
+    /// Windows program's GateClipboardAsync.
+    /// </summary>
+    static async Task<ClipboardGateDecision> GateClipboardAsync(
+        SKBitmap bitmap, string? sourcePath, CancellationToken cancellationToken)
+    {
+        var result = await Zenrenor.App.Sharing.SharePiiGate.CheckAsync(ActiveWindow(), bitmap, sourcePath,
+                actionVerb: "copy this to the clipboard", cancellationToken: cancellationToken,
+                Zenrenor.App.Sharing.ShareDestinationKind.Clipboard)
+            .ConfigureAwait(false);
+        return result.Proceed
+            ? ClipboardGateDecision.Allow(result.Bitmap, result.Message)
+            : ClipboardGateDecision.Block(result.Message ?? "Nothing was copied.");
+    }
+
+    static Window? ActiveWindow()
+    {
+        var lifetime = Avalonia.Application.Current?.ApplicationLifetime
+            as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+        // A hidden window cannot own a dialog, so the fallback is the first visible one.
+        return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
     }
 
     static void ShowGallery()

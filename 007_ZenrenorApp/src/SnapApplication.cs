@@ -9,6 +9,7 @@ using Zenrenor.App.QuickAnnotate;
 using Zenrenor.App.Recording;
 using Zenrenor.App.Services;
 using Zenrenor.App.Settings;
+using Zenrenor.App.Sharing;
 using Zenrenor.App.Tray;
 using Zenrenor.App.Views;
 using Zenrenor.Capture;
@@ -285,7 +286,7 @@ public sealed class SnapApplication : Avalonia.Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    private SnapShell BuildShell()
+    internal SnapShell BuildShell()
     {
         var startup = Startup!;
         var shell = new SnapShell
@@ -325,6 +326,9 @@ public sealed class SnapApplication : Avalonia.Application
             Policy = startup.Policy,
             HostDiagnostics = startup.HostDiagnostics,
         };
+        // The share gate follows the user's switch in Settings, and policy can lock it on.
+        ShareGateServices.IsEnabled = () => shell.Policy.ShouldScanBeforeSharing(shell.Settings.Current.ScanBeforeSharingEnabled);
+        ShareGateServices.LockedByPolicy = () => shell.Policy.PiiGateLocked;
         // Recent entries are pruned once, before any surface reads the list.
         shell.PruneRecent();
         // The template chooser is created here, not held by the panel or the editor. Making a guide from

@@ -2,6 +2,8 @@
 // the macOS program's Program.Run wires them, fills the OS seams with the stand-ins beside it, and starts
 // Avalonia's classic desktop lifetime.
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using SkiaSharp;
 using Zenrenor.App;
 using Zenrenor.App.Editor;
@@ -9,6 +11,7 @@ using Zenrenor.App.Gallery;
 using Zenrenor.App.Recording;
 using Zenrenor.App.Services;
 using Zenrenor.App.Settings;
+using Zenrenor.App.Sharing;
 using Zenrenor.Capture;
 using Zenrenor.Capture.Recording;
 using Zenrenor.Core.Captures;
@@ -77,7 +80,7 @@ internal static class Program
         string Folder() => settings.Current.StorageFolder is { Length: > 0 } folder ? folder : CaptureStore.DefaultRootFolder();
         string captureFolder = Folder();
         var captureStore = new CaptureStore(captureFolder);
-        var router = new CaptureRouter(captureStore, seams.ImageClipboard);
+        var router = new CaptureRouter(captureStore, seams.ImageClipboard) { ClipboardGate = GateClipboardAsync };
         var session = new CaptureSession(seams.Backend, seams.Windows, seams.Topology, router)
         {
             SelectionArea = () => seams.Topology.Primary.Bounds,
@@ -158,6 +161,22 @@ internal static class Program
         {
             CrashLog.Write("The capture library could not be opened: " + ex.Message);
         }
+    }
+
+    // The share gate before a capture reaches the clipboard, as the Windows program's GateClipboardAsync.
+    static async Task<ClipboardGateDecision> GateClipboardAsync(SKBitmap bitmap, string? sourcePath, CancellationToken cancellationToken)
+    {
+        var result = await SharePiiGate.CheckAsync(ActiveWindow(), bitmap, sourcePath, actionVerb: "copy this to the clipboard",
+            cancellationToken: cancellationToken, ShareDestinationKind.Clipboard).ConfigureAwait(false);
+        return result.Proceed
+            ? ClipboardGateDecision.Allow(result.Bitmap, result.Message)
+            : ClipboardGateDecision.Block(result.Message ?? "Nothing was copied.");
+    }
+
+    static Window? ActiveWindow()
+    {
+        var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+        return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
     }
 
     static void ShowGallery() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>

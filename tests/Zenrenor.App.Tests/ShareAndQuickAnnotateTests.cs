@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
+using Zenrenor.App.Editor;
 using Zenrenor.App.QuickAnnotate;
 using Zenrenor.App.Services;
 using Zenrenor.App.Settings;
@@ -29,6 +30,8 @@ public sealed class ShareGateTests : IDisposable
         ShareGateServices.IsEnabled = () => true;
         ShareGateServices.LockedByPolicy = () => false;
         SharePiiGate.ConfigureReviewWindowForTest = null;
+        EditorWindow.ClipboardServiceOverride = null;
+        SnapApplication.Startup = null;
     }
 
     public static RecognisedText Read(params (string Word, SKRectI Box)[] words) => RecognisedText.FromLines([words.ToList()]);
@@ -69,7 +72,7 @@ public sealed class ShareGateTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task CleanOrLowConfidenceTextIsAllowedAndTheClipboardIsScannedOnlyUnderPolicy()
+    public async Task CleanOrLowConfidenceTextIsAllowedAndTheClipboardIsScannedToo()
     {
         using var document = new CaptureDocument(TestApp.Picture(200, 100));
         var scans = 0;
@@ -86,13 +89,61 @@ public sealed class ShareGateTests : IDisposable
         Assert.Contains("low confidence", doubtful.Message);
 
         text = Read(("jane.doe@example.com", EmailBox));
-        Assert.True((await SharePiiGate.CheckAsync(null, document, "copy this", kind: ShareDestinationKind.Clipboard)).Proceed);
-        Assert.Equal(2, scans);
-        ShareGateServices.LockedByPolicy = () => true;
         Assert.False((await SharePiiGate.CheckAsync(null, document, "copy this", kind: ShareDestinationKind.Clipboard)).Proceed);
-        ShareGateServices.IsEnabled = () => false;
-        Assert.True((await SharePiiGate.CheckAsync(null, document, "send this")).Proceed);
         Assert.Equal(3, scans);
+    }
+
+    [AvaloniaFact]
+    public async Task TheEditorsCopyStopsAtTheReviewAndCopiesOnlyWhatItLetsThrough()
+    {
+        ShareGateServices.Recognise = (_, _) => Task.FromResult(Read(("jane.doe@example.com", EmailBox)));
+        var clipboard = new ClipboardStandIn();
+        EditorWindow.ClipboardServiceOverride = clipboard;
+        var editor = new EditorWindow(new CaptureDocument(TestApp.Picture(200, 100)), null, null);
+        editor.Show();
+
+        SharePiiGate.ConfigureReviewWindowForTest = window =>
+        {
+            window.Opened += (_, _) => window.Close();
+            return Task.CompletedTask;
+        };
+        await editor.CopyToClipboardAsync();
+        Assert.Null(clipboard.Image);
+
+        SharePiiGate.ConfigureReviewWindowForTest = window =>
+        {
+            window.ConfirmDestruction = _ => Task.FromResult(true);
+            return window.ApplyForTest();
+        };
+        await editor.CopyToClipboardAsync();
+        Assert.NotEqual(new SKColor(220, 220, 220), clipboard.Image!.GetPixel(140, 20));
+        Assert.Equal(new SKColor(220, 220, 220), clipboard.Image.GetPixel(140, 80));
+    }
+
+    [AvaloniaFact]
+    public void TheShellBindsTheScanToTheSettingsSwitchAndThePolicyLock()
+    {
+        var settings = new SettingsStore(Path.Combine(TestApp.Folder(), "settings.json"));
+        void Start(bool locked)
+        {
+            SnapApplication.Startup = new SnapStartup
+            {
+                Session = new CaptureSession(null!, null!, null!, null!),
+                Settings = settings,
+                ScreenRecording = null!,
+                Policy = new ManagedPolicy { PiiGateLocked = locked },
+            };
+            new SnapApplication().BuildShell();
+        }
+
+        Start(locked: false);
+        Assert.True(ShareGateServices.ShouldScan(ShareDestinationKind.Clipboard));
+        Assert.False(ShareGateServices.ShouldScan(default));
+        settings.Update(s => s with { ScanBeforeSharingEnabled = false });
+        Assert.False(ShareGateServices.ShouldScan(ShareDestinationKind.Clipboard));
+
+        Start(locked: true);
+        Assert.True(ShareGateServices.ShouldScan(ShareDestinationKind.Clipboard));
     }
 
     [AvaloniaFact]
@@ -132,8 +183,13 @@ public sealed class ShareGateTests : IDisposable
     }
 }
 
-public class QuickAnnotateTests
+public class QuickAnnotateTests : IDisposable
 {
+    // A clean scan, so the copy passes the share gate.
+    public QuickAnnotateTests() => ShareGateServices.Recognise = (_, _) => Task.FromResult(RecognisedText.Empty);
+
+    public void Dispose() => ShareGateServices.Recognise = null;
+
     private static SnapShell Shell(string folder, IClipboardService? clipboard) => new()
     {
         // Quick annotate reaches only the settings, the clipboard and the exporter.

@@ -6,6 +6,7 @@ using Zenrenor.Core.Captures;
 using Zenrenor.Core.Geometry;
 using Zenrenor.Core.Library;
 using Zenrenor.Core.Presets;
+using Zenrenor.Core.Recognition;
 using Zenrenor.Core.Security;
 
 namespace Zenrenor.StandInHost.Tests;
@@ -27,7 +28,8 @@ public sealed class RegionCaptureTests
         var clipboard = new FakeClipboard();
         var settings = new SettingsStore(Path.Combine(root, "settings.json"), new PlainProtector());
         var startup = Program.Wire(settings,
-            new Seams(screen, screen, screen, clipboard, clipboard, new FakeShell(), new PlainProtector(), null), null);
+            new Seams(screen, screen, screen, clipboard, clipboard, new FakeShell(), new PlainProtector(),
+            (_, _) => Task.FromResult(RecognisedText.Empty)), null);
 
         var preset = CapturePreset.Defaults.Single(p => p.Destination == (CaptureDestination.Clipboard | CaptureDestination.Folder));
         var routed = await startup.Session.CaptureRegionAsync(new PhysicalRect(10, 20, 64, 48), preset);

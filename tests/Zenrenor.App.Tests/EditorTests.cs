@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
 using Zenrenor.App.Editor;
+using Zenrenor.Core.Destinations;
 using Zenrenor.Core.Documents;
 using Zenrenor.Core.Tools;
 
@@ -115,6 +116,23 @@ public class EditorTests
         var nowhere = Path.Combine(folder, "missing", "deeper", "x.png");
         File.WriteAllText(Path.Combine(folder, "missing"), "a file where a folder should be");
         Assert.False((await window.ExportToAsync(nowhere)).Success);
+    }
+
+    [AvaloniaFact]
+    public async Task SendingToWordPutsTheMarkedUpPictureInADocument()
+    {
+        var (window, canvas) = Open();
+        var folder = TestApp.Folder();
+        window.Destinations = new DestinationRegistry().Add(new WordDestination(() => folder));
+        Draw(window, canvas, ToolKind.Rectangle, 50, 40, 150, 120);
+
+        Assert.True((await window.SendToAsync("word")).Success);
+        using var docx = System.IO.Compression.ZipFile.OpenRead(Assert.Single(Directory.GetFiles(folder, "*.docx")));
+        using var media = new MemoryStream();
+        docx.Entries.Single(e => e.FullName.Contains("media/")).Open().CopyTo(media);
+        using var picture = SKBitmap.Decode(media.ToArray());
+        Assert.Equal((400, 300), (picture.Width, picture.Height));
+        Assert.NotEqual(new SKColor(220, 220, 220), picture.GetPixel(50, 80));
     }
 
     [AvaloniaFact]

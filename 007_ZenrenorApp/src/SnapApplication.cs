@@ -243,6 +243,16 @@ public sealed class SnapApplication : Avalonia.Application
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         bar.Announce("Get Text could not open: the capture could not be saved." + why));
                 }
+                // A preset that e-mails or prints hands the stored capture to the host's destination
+                // of that id; the registry's answer, including "no such destination", goes on the bar.
+                foreach (var (flag, id) in new[] { (CaptureDestination.Email, "email"), (CaptureDestination.Print, "printer") })
+                {
+                    if (e.Routed is { Stored: { } sent } && e.Routed.Preset.Destination.HasFlag(flag))
+                    {
+                        Avalonia.Threading.Dispatcher.UIThread.Post(async () => bar.Announce((await shell.Destinations
+                            .SendAsync(id, new Zenrenor.Core.Destinations.DestinationPayload { FilePath = sent.Path })).Message));
+                    }
+                }
                 // Its own notice, separate from the save confirmation the bar already gave, because it is a
                 // separate promise. Only when the preset asked for it, and only when it did not work.
                 if (e.Routed is { } routed && routed.Preset is { } preset

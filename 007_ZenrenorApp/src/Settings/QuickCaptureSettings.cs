@@ -50,7 +50,8 @@ public sealed record QuickCaptureSettings
         // Either of these flags means the preset chose its own destination, so the toggles below
         // are ignored and that destination goes through unchanged.
         if (preset.Destination.HasFlag(CaptureDestination.Upload) || preset.Destination.HasFlag(CaptureDestination.OpenWithApplication)
-            || preset.Destination.HasFlag(CaptureDestination.QuickAnnotate) || preset.Destination.HasFlag(CaptureDestination.GetText))
+            || preset.Destination.HasFlag(CaptureDestination.QuickAnnotate) || preset.Destination.HasFlag(CaptureDestination.GetText)
+            || preset.Destination.HasFlag(CaptureDestination.Email) || preset.Destination.HasFlag(CaptureDestination.Print))
         {
             return preset with { DelaySeconds = DelaySeconds, IncludeCursor = includeCursor };
         }

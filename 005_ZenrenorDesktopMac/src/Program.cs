@@ -159,7 +159,7 @@ public static class Program
             Session = session,
             Settings = settings,
             SendFeedback = FeedbackInbox.CanSend ? FeedbackInbox.SendAsync : null,
-            Destinations = new DestinationRegistry()
+            Destinations = new DestinationRegistry { PreSendGate = Zenrenor.App.Sharing.DestinationSendGate.CheckAsync }
                 .Add(new MacEmailDestination(macClipboard.SetText))
                 .Add(new MacPrinterDestination())
                 // Read live, so that Settings can change the editor without a restart.

@@ -90,7 +90,8 @@ internal static class Program
         {
             Session = session,
             Settings = settings,
-            Destinations = new DestinationRegistry().Add(new WordDestination(Folder, path => seams.Shell.OpenWithDefaultApplication(path))),
+            Destinations = new DestinationRegistry { PreSendGate = Zenrenor.App.Sharing.DestinationSendGate.CheckAsync }
+                .Add(new WordDestination(Folder, path => seams.Shell.OpenWithDefaultApplication(path))).AddUnbuiltCloudDestinations(),
             Exporter = new Zenrenor.Core.Export.ImageExporter(),
             Hotkeys = hotkeys,
             Platform = new XdgPlatformIntegration(),

@@ -22,7 +22,8 @@ public static class DestinationSendGate
             return null;
         }
         var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-        var owner = lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault();
+        // A hidden window cannot own the review, so the fallback is the first visible one.
+        var owner = lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
         var gate = await SharePiiGate.CheckAsync(owner, bitmap, payload.FilePath, actionVerb: "send this",
             cancellationToken: cancellationToken, ShareDestinationKind.Destination).ConfigureAwait(false);
         if (!gate.Proceed)

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
@@ -91,6 +92,24 @@ public class EditorTests
     }
 
     [AvaloniaFact]
+    public void UndoingAPixelEditAfterAnUndonePixelEditGivesThePictureBack()
+    {
+        var (window, canvas) = Open();
+        var document = window.Session.Document;
+        Draw(window, canvas, ToolKind.SelectRectangle, 50, 40, 150, 120);
+        TestApp.ButtonNamed(window, "Redact").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(SKColors.Black, document.BaseImage.GetPixel(100, 80));
+        TestApp.Press(window, PhysicalKey.Z, RawInputModifiers.Control);
+
+        Draw(window, canvas, ToolKind.SelectRectangle, 50, 40, 150, 120);
+        TestApp.ButtonNamed(window, "Cut").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(0, document.BaseImage.GetPixel(100, 80).Alpha);
+        TestApp.Press(window, PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.NotEqual(IntPtr.Zero, document.BaseImage.Handle); // a freed bitmap has no handle left to read
+        Assert.Equal(new SKColor(220, 220, 220), document.BaseImage.GetPixel(100, 80));
+    }
+
+    [AvaloniaFact]
     public async Task ExportWritesTheMarkedUpPictureInTheFormatItsNameSays()
     {
         var (window, canvas) = Open();
@@ -162,4 +181,5 @@ public class EditorTests
         Assert.True(await window.SaveProjectForTest());
         Assert.True(File.Exists(project));
     }
+
 }

@@ -22,6 +22,9 @@ public sealed class HistoryStack
     public void Execute(IUndoableCommand command)
     {
         ArgumentNullException.ThrowIfNull(command);
+        // The redo branch is let go before the command runs, while the bitmap its first command
+        // displaced is still the base image and so is kept for the new command's undo.
+        DropRedo();
         command.Do();
         Record(command);
     }
@@ -82,10 +85,15 @@ public sealed class HistoryStack
     private void Push(IUndoableCommand command)
     {
         _undo.Push(command);
-        // A new edit ends the redo branch; whatever those commands held for it is let go.
+        DropRedo();
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
+
+    // A new edit ends the redo branch; whatever those commands held for it is let go.
+    private void DropRedo()
+    {
         while (_redo.Count > 0)
             (_redo.Pop() as IDisposable)?.Dispose();
-        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     private sealed class BatchScope(HistoryStack owner) : IDisposable

@@ -6,9 +6,12 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using System.Runtime.Loader;
 using SkiaSharp;
 using Zenrenor.App.Editor;
+using Zenrenor.Core;
 using Zenrenor.Core.Documents;
+using Zenrenor.Core.Styles;
 using Zenrenor.Core.Tools;
 
 namespace Zenrenor.App.Tests;
@@ -182,4 +185,29 @@ public class EditorTests
         Assert.True(File.Exists(project));
     }
 
+    [Fact]
+    public void StylesSavedInOneRunAreInTheLibraryAtTheNextStart()
+    {
+        var root = Environment.GetEnvironmentVariable(AppPaths.DataRootVariable);
+        Environment.SetEnvironmentVariable(AppPaths.DataRootVariable, TestApp.Folder());
+        // A fresh copy of the app's assembly starts as the next run does, its static fields set up anew.
+        var nextRun = new AssemblyLoadContext("next run", isCollectible: true);
+        try
+        {
+            var saved = StyleLibrary.CreateDefault();
+            saved.Save("Purple box", ToolKind.Rectangle, ToolDefaults.For(ToolKind.Rectangle) with { Stroke = SKColors.Purple });
+            saved.SetDefault(ToolKind.Arrow, ToolDefaults.For(ToolKind.Arrow) with { Stroke = SKColors.Green });
+            StyleSerialisation.SaveLibrary(saved, AppPaths.Roaming("styles.json"));
+
+            var launcher = nextRun.LoadFromAssemblyPath(typeof(EditorLauncher).Assembly.Location).GetType(typeof(EditorLauncher).FullName!)!;
+            var styles = (StyleLibrary)launcher.GetProperty(nameof(EditorLauncher.Styles))!.GetValue(null)!;
+            Assert.Contains(styles.For(ToolKind.Rectangle), s => s.Name == "Purple box");
+            Assert.Equal(SKColors.Green, styles.Default(ToolKind.Arrow)!.Stroke);
+        }
+        finally
+        {
+            nextRun.Unload();
+            Environment.SetEnvironmentVariable(AppPaths.DataRootVariable, root);
+        }
+    }
 }

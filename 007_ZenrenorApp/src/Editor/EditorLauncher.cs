@@ -48,6 +48,13 @@ public static class EditorLauncher
         return styles;
     }
 
+    /// <summary>
+    /// Where the shared styles are kept between sessions. Static initialisers run in file order,
+    /// so this stands before SharedStyles, which reads it.
+    /// </summary>
+    public static string StylesPath { get; set; } =
+        Zenrenor.Core.AppPaths.Roaming("styles.json");
+
     /// <summary>The one place the "last used" style library gets used.</summary>
     private static readonly StyleLibrary SharedStyles = LoadSharedStyles();
 
@@ -159,6 +166,10 @@ public static class EditorLauncher
             if (Enum.TryParse<Core.Tools.ToolKind>(stored.Key, ignoreCase: true, out Core.Tools.ToolKind tool))
                 defaults[tool] = stored.Value;
         }
+        // Defaults already loaded from styles.json (where the quick-style tray saves them) are kept
+        // over those in settings, so seeding does not wipe them.
+        foreach ((Core.Tools.ToolKind tool, Core.Styles.AnnotationStyle style) in SharedStyles.Defaults)
+            defaults[tool] = style;
         SharedStyles.SeedDefaults(defaults);
 
         var lastUsed = new Dictionary<Core.Tools.ToolKind, Core.Styles.AnnotationStyle>();
@@ -221,10 +232,6 @@ public static class EditorLauncher
         try { StyleSerialisation.SaveLibrary(SharedStyles, StylesPath); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { /* unsaved styles are a nuisance, not a failure */ }
     }
-
-    /// <summary>Where the shared styles are kept between sessions.</summary>
-    public static string StylesPath { get; set; } =
-        Zenrenor.Core.AppPaths.Roaming("styles.json");
 
     private static readonly List<EditorWindow> Windows = new();
 

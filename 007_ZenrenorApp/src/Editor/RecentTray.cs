@@ -14,6 +14,7 @@ using Zenrenor.App.Services;
 using Zenrenor.App.Editor;
 using Zenrenor.Capture;
 using Zenrenor.Core.Diagnostics;
+using Zenrenor.Core.Documents;
 using Zenrenor.Core.Library;
 using SkiaSharp;
 using static Zenrenor.App.Design.Tokens;
@@ -177,6 +178,10 @@ public sealed class RecentTray : UserControl
         };
         EditorAccessibility.Label(gallery, "All captures", "Open the gallery and see every capture you have taken");
         gallery.Click += (_, _) => _openGallery?.Invoke();
+        // Also on every tile's menu; here it stays within reach while the strip is still empty.
+        var openFile = new Button { Content = "Open a file…", FontSize = 12, Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
+        EditorAccessibility.Label(openFile, "Open a file", "Add a picture to the strip, or open a saved project (.snapx) with its objects editable");
+        openFile.Click += async (_, _) => await ImportFromPickerAsync();
 
         // One title-bar: the strip's own heading, with the gallery link and
         // the size button docked to its right.
@@ -191,14 +196,17 @@ public sealed class RecentTray : UserControl
         var titleBar = new DockPanel { Height = 32 };
         DockPanel.SetDock(gallery, Dock.Right);
         DockPanel.SetDock(_sizeButton, Dock.Right);
+        DockPanel.SetDock(openFile, Dock.Right);
 
         // The gallery link is added only when there is a gallery to open; the size button is
         // always present, even on an empty strip.
         if (_openGallery is not null)
             titleBar.Children.Add(gallery);
         // Docked children take their places in the order added, so the gallery sits at the far
-        // right, the size button left of it, and the heading fills what remains.
+        // right, the size button left of it, "Open a file…" left of that, and the heading fills
+        // what remains.
         titleBar.Children.Add(_sizeButton);
+        titleBar.Children.Add(openFile);
         titleBar.Children.Add(heading);
 
         var dock = new DockPanel { LastChildFill = true };
@@ -749,7 +757,7 @@ public sealed class RecentTray : UserControl
         {
             Title = "Open a file",
             AllowMultiple = true,
-            FileTypeFilter = [FilePickerFileTypes.ImageAll]
+            FileTypeFilter = [new FilePickerFileType("Images and projects") { Patterns = [.. FilePickerFileTypes.ImageAll.Patterns!, "*" + SnapxFormat.Extension] }]
         });
         if (files.Count == 0) return;
         var paths = files
@@ -757,7 +765,11 @@ public sealed class RecentTray : UserControl
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Select(p => p!)
             .ToList();
-        await ImportPathsAsync(paths);
+        // A project opens as it was saved, its objects still editable; only pictures are copied in.
+        bool IsProject(string path) => string.Equals(Path.GetExtension(path), SnapxFormat.Extension, StringComparison.OrdinalIgnoreCase);
+        foreach (var project in paths.Where(IsProject))
+            if (EditorLauncher.OpenProject(project) is null) ImportRejected($"{Path.GetFileName(project)}: not a project that opens");
+        await ImportPathsAsync(paths.Where(p => !IsProject(p)).ToList());
     }
 
     private async Task ImportPathsAsync(IReadOnlyList<string> paths)

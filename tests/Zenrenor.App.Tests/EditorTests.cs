@@ -3,12 +3,16 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using System.Runtime.Loader;
 using SkiaSharp;
 using Zenrenor.App.Editor;
+using Zenrenor.Core;
 using Zenrenor.Core.Destinations;
 using Zenrenor.Core.Documents;
+using Zenrenor.Core.Styles;
 using Zenrenor.Core.Tools;
 
 namespace Zenrenor.App.Tests;
@@ -89,6 +93,24 @@ public class EditorTests
         TestApp.Press(window, PhysicalKey.Escape);
         Assert.Null(canvas.PendingCrop);
         Assert.Equal(400, window.Session.Document.Width);
+    }
+
+    [AvaloniaFact]
+    public void UndoingAPixelEditAfterAnUndonePixelEditGivesThePictureBack()
+    {
+        var (window, canvas) = Open();
+        var document = window.Session.Document;
+        Draw(window, canvas, ToolKind.SelectRectangle, 50, 40, 150, 120);
+        TestApp.ButtonNamed(window, "Redact").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(SKColors.Black, document.BaseImage.GetPixel(100, 80));
+        TestApp.Press(window, PhysicalKey.Z, RawInputModifiers.Control);
+
+        Draw(window, canvas, ToolKind.SelectRectangle, 50, 40, 150, 120);
+        TestApp.ButtonNamed(window, "Cut").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(0, document.BaseImage.GetPixel(100, 80).Alpha);
+        TestApp.Press(window, PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.NotEqual(IntPtr.Zero, document.BaseImage.Handle); // a freed bitmap has no handle left to read
+        Assert.Equal(new SKColor(220, 220, 220), document.BaseImage.GetPixel(100, 80));
     }
 
     [AvaloniaFact]
@@ -179,5 +201,31 @@ public class EditorTests
         Assert.False(File.Exists(project));
         Assert.True(await window.SaveProjectForTest());
         Assert.True(File.Exists(project));
+    }
+
+    [Fact]
+    public void StylesSavedInOneRunAreInTheLibraryAtTheNextStart()
+    {
+        var root = Environment.GetEnvironmentVariable(AppPaths.DataRootVariable);
+        Environment.SetEnvironmentVariable(AppPaths.DataRootVariable, TestApp.Folder());
+        // A fresh copy of the app's assembly starts as the next run does, its static fields set up anew.
+        var nextRun = new AssemblyLoadContext("next run", isCollectible: true);
+        try
+        {
+            var saved = StyleLibrary.CreateDefault();
+            saved.Save("Purple box", ToolKind.Rectangle, ToolDefaults.For(ToolKind.Rectangle) with { Stroke = SKColors.Purple });
+            saved.SetDefault(ToolKind.Arrow, ToolDefaults.For(ToolKind.Arrow) with { Stroke = SKColors.Green });
+            StyleSerialisation.SaveLibrary(saved, AppPaths.Roaming("styles.json"));
+
+            var launcher = nextRun.LoadFromAssemblyPath(typeof(EditorLauncher).Assembly.Location).GetType(typeof(EditorLauncher).FullName!)!;
+            var styles = (StyleLibrary)launcher.GetProperty(nameof(EditorLauncher.Styles))!.GetValue(null)!;
+            Assert.Contains(styles.For(ToolKind.Rectangle), s => s.Name == "Purple box");
+            Assert.Equal(SKColors.Green, styles.Default(ToolKind.Arrow)!.Stroke);
+        }
+        finally
+        {
+            nextRun.Unload();
+            Environment.SetEnvironmentVariable(AppPaths.DataRootVariable, root);
+        }
     }
 }

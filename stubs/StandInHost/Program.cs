@@ -48,6 +48,11 @@ internal static class Program
         }
         CrashLog.InstallGlobalHandlers();
         CrashFiles.Install();
+        // One copy at a time: a second start asks the running one to come forward and exits.
+        if (!OneCopy.TryClaim(Zenrenor.Core.AppPaths.Local(), () => Avalonia.Threading.Dispatcher.UIThread.Post(SnapApplication.BringFrontDoorForward)))
+        {
+            return 0;
+        }
         try
         {
             Xlib.XInitThreads();

@@ -42,7 +42,7 @@ internal static class Program
     {
         // A desktop session has these folders; a fresh home may not, and .NET then answers an empty path.
         foreach (var folder in new[] { Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData,
-            Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures })
+            Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures, Environment.SpecialFolder.DesktopDirectory })
         {
             Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create);
         }
@@ -112,6 +112,7 @@ internal static class Program
             EnumerateWebcamDevices = () => [],
             RecoverRecording = Recording.Recover,
             RecordingEditing = Recording.Editing(),
+            SendFeedback = FeedbackInbox.CanSend ? FeedbackInbox.SendAsync : null,
         };
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the OS platform integration (IPlatformIntegration): opening files, folders, links and mail hands
-// on to xdg-open; everything else answers as the app's own UnsupportedPlatformIntegration does.
+// on to xdg-open; this host has no updater, so it cannot update itself; everything else answers as the app's own
+// UnsupportedPlatformIntegration does.
 using Zenrenor.App.Services;
 
 namespace Zenrenor.StandInHost;
@@ -21,6 +22,7 @@ internal sealed class XdgPlatformIntegration : IPlatformIntegration
     public PlatformActionResult SetAutomaticUpdates(bool enabled, string? channel = null) => _unsupported.SetAutomaticUpdates(enabled, channel);
     public bool AutomaticUpdatesAnswered() => _unsupported.AutomaticUpdatesAnswered();
     public PlatformActionResult OpenScreenRecordingSettings() => _unsupported.OpenScreenRecordingSettings();
+    public bool CanUpdateItself => false;
 
     public PlatformActionResult ComposeMessage(string to, string subject, string body) =>
         MailtoLink.Build(to, subject, body) is { } link

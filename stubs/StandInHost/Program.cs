@@ -136,6 +136,7 @@ internal static class Program
             TagServices.Bind(new LibraryTags(library));
             Zenrenor.App.Editor.Dialogs.SmartRedactServices.Bind(new Zenrenor.App.Editor.Dialogs.LibraryRedaction(library));
             _thumbnails = library.Thumbnails ?? ThumbnailStore.BesideDatabase(library.DatabasePath);
+            _ = Task.Run(() => CatchUpFromDisk(library, captureFolder));
             if (seams.Recognise is { } recognise)
             {
                 new TextRecognitionQueue(library, async (path, token) =>
@@ -166,6 +167,37 @@ internal static class Program
         }
     }
 
+    // As the Windows program's LibraryHost.CatchUpFromDisk, run at start: a recording is not indexed when it is made,
+    // so the ones the library does not know yet are added. Recordings are written to the capture folder itself; its
+    // subfolders hold the library and the segments of unfinished recordings.
+    static int CatchUpFromDisk(LibraryIndex library, string captureFolder)
+    {
+        try
+        {
+            int added = 0;
+            foreach (var path in Directory.EnumerateFiles(captureFolder, "*" + LibraryMaintenance.Mp4Extension))
+            {
+                if (library.GetByPath(path) is not null)
+                {
+                    continue;
+                }
+                var file = new FileInfo(path);
+                Recording.Dimensions(path, out int width, out int height);
+                library.Upsert(CaptureRecord.FromCapture(path, new CaptureMetadata
+                {
+                    CreatedUtc = file.CreationTimeUtc, Mode = CaptureMode.Imported, Width = width, Height = height,
+                }, file.Length));
+                added++;
+            }
+            return added;
+        }
+        catch (Exception ex)
+        {
+            CrashLog.Write("The recordings in " + captureFolder + " could not be added to the library: " + ex.Message);
+            return 0;
+        }
+    }
+
     static void ShowGallery() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
     {
         if (_library is not { } index || _thumbnails is not { } thumbnails)
@@ -180,12 +212,41 @@ internal static class Program
         }
         _gallery = new GalleryWindow(index, thumbnails, SnapApplication.Shell?.EffectiveStorageFolder)
         {
-            OpenCapture = path => EditorLauncher.OpenInExistingWindow(path),
+            // A recording opens for review; anything else goes to the editor.
+            OpenCapture = path =>
+            {
+                if (string.Equals(Path.GetExtension(path), LibraryMaintenance.Mp4Extension, StringComparison.OrdinalIgnoreCase))
+                {
+                    OpenRecordingForReview(path);
+                    return;
+                }
+                EditorLauncher.OpenInExistingWindow(path);
+            },
             OpenCaptureInNewWindow = path => EditorLauncher.Open(path, null),
         };
         _gallery.Closed += (_, _) => _gallery = null;
         _gallery.Show();
     });
+
+    // As the Windows program's: the recording is probed off the UI thread, then opened in review.
+    static void OpenRecordingForReview(string path)
+    {
+        if (SnapApplication.Shell is not { } shell)
+        {
+            return;
+        }
+        _gallery?.ShowStatus("Opening recording…");
+        _ = Task.Run(() => VideoFacts.Read(path)).ContinueWith(probe => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            if (probe.IsCompletedSuccessfully && probe.Result is { } facts)
+            {
+                RecordingReviewWindow.OpenForExistingFile(shell, path, facts.Width, facts.Height, (int)Math.Round(facts.FramesPerSecond),
+                    (int)Math.Round(facts.Duration.TotalSeconds * facts.FramesPerSecond), message => _gallery?.ShowStatus(message));
+                return;
+            }
+            _gallery?.ShowStatus("This recording could not be reopened.");
+        }));
+    }
 }
 
 /// <summary>Stand-in for the OS screen-recording permission: an X server asks for none.</summary>

@@ -18,6 +18,7 @@ using Zenrenor.Core.Library;
 using Zenrenor.Core.Presets;
 using Zenrenor.Core.Recognition;
 using Zenrenor.Core.Recording;
+using Zenrenor.Core.Recording.Transcription;
 using Zenrenor.Core.Security;
 using Zenrenor.Core.Storage;
 
@@ -34,8 +35,10 @@ internal static class Program
     static LibraryIndex? _library;
     static ThumbnailStore? _thumbnails;
     static GalleryWindow? _gallery;
+    static TranscriptSidecarStore? _transcripts;
 
     internal static LibraryIndex? Library => _library;
+    internal static TranscriptSidecarStore? Transcripts => _transcripts;
 
     [STAThread]
     public static int Main(string[] args)
@@ -125,8 +128,8 @@ internal static class Program
             string indexFolder = Path.Combine(captureFolder, ".index");
             Directory.CreateDirectory(indexFolder);
             string databasePath = Path.Combine(indexFolder, "library.db");
-            var library = LibraryIndex.OpenOrRecover(databasePath, out var report, seams.Shell,
-                keyProvider: new LibraryKeyStore(databasePath, seams.KeyProtector),
+            var keys = new LibraryKeyStore(databasePath, seams.KeyProtector);
+            var library = LibraryIndex.OpenOrRecover(databasePath, out var report, seams.Shell, keyProvider: keys,
                 videoFrameDecoder: Recording.FirstFrame, videoDimensions: Recording.Dimensions);
             if (report.Recovered && report.Notice is { } notice)
             {
@@ -136,6 +139,7 @@ internal static class Program
             TagServices.Bind(new LibraryTags(library));
             Zenrenor.App.Editor.Dialogs.SmartRedactServices.Bind(new Zenrenor.App.Editor.Dialogs.LibraryRedaction(library));
             _thumbnails = library.Thumbnails ?? ThumbnailStore.BesideDatabase(library.DatabasePath);
+            _transcripts = new TranscriptSidecarStore(keys, library);
             _ = Task.Run(() => CatchUpFromDisk(library, captureFolder));
             if (seams.Recognise is { } recognise)
             {

@@ -89,15 +89,68 @@ internal static class Recording
         OpenPlayback = recording => new FrameSourcePlayback(
             new FrameSourcePlaybackEngine(at => FfmpegFrameSource.Open(recording.Path, at), recording.Duration)),
         FirstFrame = FirstFrame,
-        // The model is checked first, as the Windows program does; recordings made here carry no sound (no microphone
-        // is listed), so past that check there is nothing to hand the transcriber.
-        Transcribe = (_, _) =>
+        ReadTranscript = recording => Program.Transcripts?.TryRead(recording.Path)!,
+        Transcribe = TranscribeAsync,
+    };
+
+    // As the Windows program's TranscribeRecordingAsync: the model is checked first, the recording's sound goes to a
+    // 16 kHz WAV (ffmpeg here), the transcriber beside the host turns it into a result file, and the library keeps
+    // that and reads it back.
+    static async Task<TranscriptionRun> TranscribeAsync(FinishedRecording recording, CancellationToken cancellationToken)
+    {
+        var root = ModelTrustRoot.Whisper;
+        var modelPath = Path.Combine(AppContext.BaseDirectory, "transcriber", "models", root.FileName);
+        var modelCheck = root.Check(modelPath);
+        if (!modelCheck.Trustworthy) return Failed(modelCheck.Reason);
+        var transcriber = Path.Combine(AppContext.BaseDirectory, "transcriber", "Zenrenor.Transcriber");
+        if (!File.Exists(transcriber)) return Failed("The part of ScreenSnip that transcribes is missing from this install.");
+        if (Program.Transcripts is not { } transcripts) return Failed("The recording library is not open, so a transcript could not be stored.");
+
+        var audioPath = TranscriptionScratch.Shared.NextPath();
+        var resultPath = audioPath + ".transcript.json";
+        try
         {
-            var root = ModelTrustRoot.Whisper;
-            var check = root.Check(Path.Combine(AppContext.BaseDirectory, "transcriber", "models", root.FileName));
-            return Task.FromResult(new TranscriptionRun { Result = new TranscriptionResult { Outcome = TranscriptionOutcome.Failed,
-                Message = check.Trustworthy ? "This recording has no sound in it, so there is nothing to transcribe." : check.Reason } });
-        },
+            if (!await FfmpegAudio.TryExtract(recording.Path, audioPath, cancellationToken).ConfigureAwait(false))
+                return Failed("This recording has no sound in it, so there is nothing to transcribe.");
+
+            var result = await new TranscriptionSidecar(request => TranscriberProcess.Start(transcriber, modelPath, request))
+                .RunAsync(new TranscriptionRequest
+                {
+                    RecordingPath = recording.Path,
+                    AudioScratchPath = audioPath,
+                    TranscriptResultPath = resultPath,
+                    Timeout = TimeSpan.FromSeconds(Math.Max(60, recording.Duration.TotalSeconds * 1.5)),
+                }, cancellationToken).ConfigureAwait(false);
+
+            if (!result.Succeeded) return new TranscriptionRun { Result = result };
+            if (transcripts.AdoptResultFile(recording.Path, resultPath) is null) return Failed("The transcript could not be stored, so it has not been kept.");
+            var cues = transcripts.TryRead(recording.Path);
+            return cues is null
+                ? Failed("The transcript was stored but could not be read back, so it has not been kept.")
+                : new TranscriptionRun { Result = result, Cues = cues };
+        }
+        catch (OperationCanceledException)
+        {
+            return new TranscriptionRun { Result = new TranscriptionResult { Outcome = TranscriptionOutcome.Cancelled, Message = "Transcription was stopped." } };
+        }
+        catch (Exception ex)
+        {
+            CrashLog.Write("Transcription failed for \"" + CrashLog.RedactPath(recording.Path) + "\"", ex, recording.Path);
+            return Failed("Transcription could not be completed. You can try again.");
+        }
+        finally
+        {
+            foreach (var path in new[] { audioPath, resultPath })
+            {
+                try { if (File.Exists(path)) File.Delete(path); }
+                catch (Exception) { }
+            }
+        }
+    }
+
+    static TranscriptionRun Failed(string message) => new()
+    {
+        Result = new TranscriptionResult { Outcome = TranscriptionOutcome.Failed, Message = message },
     };
 
     internal static SKBitmap? FirstFrame(string path)

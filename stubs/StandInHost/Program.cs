@@ -21,6 +21,7 @@ using Zenrenor.Core.Library;
 using Zenrenor.Core.Presets;
 using Zenrenor.Core.Recognition;
 using Zenrenor.Core.Recording;
+using Zenrenor.Core.Recording.Transcription;
 using Zenrenor.Core.Security;
 using Zenrenor.Core.Storage;
 
@@ -37,20 +38,27 @@ internal static class Program
     static LibraryIndex? _library;
     static ThumbnailStore? _thumbnails;
     static GalleryWindow? _gallery;
+    static TranscriptSidecarStore? _transcripts;
 
     internal static LibraryIndex? Library => _library;
+    internal static TranscriptSidecarStore? Transcripts => _transcripts;
 
     [STAThread]
     public static int Main(string[] args)
     {
         // A desktop session has these folders; a fresh home may not, and .NET then answers an empty path.
         foreach (var folder in new[] { Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData,
-            Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures })
+            Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures, Environment.SpecialFolder.DesktopDirectory })
         {
             Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create);
         }
         CrashLog.InstallGlobalHandlers();
         CrashFiles.Install();
+        // One copy at a time: a second start asks the running one to come forward and exits.
+        if (!OneCopy.TryClaim(Zenrenor.Core.AppPaths.Local(), () => Avalonia.Threading.Dispatcher.UIThread.Post(SnapApplication.BringFrontDoorForward)))
+        {
+            return 0;
+        }
         try
         {
             Xlib.XInitThreads();
@@ -111,6 +119,7 @@ internal static class Program
             EnumerateWebcamDevices = () => [],
             RecoverRecording = Recording.Recover,
             RecordingEditing = Recording.Editing(),
+            SendFeedback = FeedbackInbox.CanSend ? FeedbackInbox.SendAsync : null,
         };
     }
 
@@ -123,8 +132,8 @@ internal static class Program
             string indexFolder = Path.Combine(captureFolder, ".index");
             Directory.CreateDirectory(indexFolder);
             string databasePath = Path.Combine(indexFolder, "library.db");
-            var library = LibraryIndex.OpenOrRecover(databasePath, out var report, seams.Shell,
-                keyProvider: new LibraryKeyStore(databasePath, seams.KeyProtector),
+            var keys = new LibraryKeyStore(databasePath, seams.KeyProtector);
+            var library = LibraryIndex.OpenOrRecover(databasePath, out var report, seams.Shell, keyProvider: keys,
                 videoFrameDecoder: Recording.FirstFrame, videoDimensions: Recording.Dimensions);
             if (report.Recovered && report.Notice is { } notice)
             {
@@ -134,6 +143,8 @@ internal static class Program
             TagServices.Bind(new LibraryTags(library));
             Zenrenor.App.Editor.Dialogs.SmartRedactServices.Bind(new Zenrenor.App.Editor.Dialogs.LibraryRedaction(library));
             _thumbnails = library.Thumbnails ?? ThumbnailStore.BesideDatabase(library.DatabasePath);
+            _transcripts = new TranscriptSidecarStore(keys, library);
+            _ = Task.Run(() => CatchUpFromDisk(library, captureFolder));
             if (seams.Recognise is { } recognise)
             {
                 new TextRecognitionQueue(library, async (path, token) =>
@@ -180,6 +191,37 @@ internal static class Program
         return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
     }
 
+    // As the Windows program's LibraryHost.CatchUpFromDisk, run at start: a recording is not indexed when it is made,
+    // so the ones the library does not know yet are added. Recordings are written to the capture folder itself; its
+    // subfolders hold the library and the segments of unfinished recordings.
+    static int CatchUpFromDisk(LibraryIndex library, string captureFolder)
+    {
+        try
+        {
+            int added = 0;
+            foreach (var path in Directory.EnumerateFiles(captureFolder, "*" + LibraryMaintenance.Mp4Extension))
+            {
+                if (library.GetByPath(path) is not null)
+                {
+                    continue;
+                }
+                var file = new FileInfo(path);
+                Recording.Dimensions(path, out int width, out int height);
+                library.Upsert(CaptureRecord.FromCapture(path, new CaptureMetadata
+                {
+                    CreatedUtc = file.CreationTimeUtc, Mode = CaptureMode.Imported, Width = width, Height = height,
+                }, file.Length));
+                added++;
+            }
+            return added;
+        }
+        catch (Exception ex)
+        {
+            CrashLog.Write("The recordings in " + captureFolder + " could not be added to the library: " + ex.Message);
+            return 0;
+        }
+    }
+
     static void ShowGallery() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
     {
         if (_library is not { } index || _thumbnails is not { } thumbnails)
@@ -194,12 +236,41 @@ internal static class Program
         }
         _gallery = new GalleryWindow(index, thumbnails, SnapApplication.Shell?.EffectiveStorageFolder)
         {
-            OpenCapture = path => EditorLauncher.OpenInExistingWindow(path),
+            // A recording opens for review; anything else goes to the editor.
+            OpenCapture = path =>
+            {
+                if (string.Equals(Path.GetExtension(path), LibraryMaintenance.Mp4Extension, StringComparison.OrdinalIgnoreCase))
+                {
+                    OpenRecordingForReview(path);
+                    return;
+                }
+                EditorLauncher.OpenInExistingWindow(path);
+            },
             OpenCaptureInNewWindow = path => EditorLauncher.Open(path, null),
         };
         _gallery.Closed += (_, _) => _gallery = null;
         _gallery.Show();
     });
+
+    // As the Windows program's: the recording is probed off the UI thread, then opened in review.
+    static void OpenRecordingForReview(string path)
+    {
+        if (SnapApplication.Shell is not { } shell)
+        {
+            return;
+        }
+        _gallery?.ShowStatus("Opening recording…");
+        _ = Task.Run(() => VideoFacts.Read(path)).ContinueWith(probe => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            if (probe.IsCompletedSuccessfully && probe.Result is { } facts)
+            {
+                RecordingReviewWindow.OpenForExistingFile(shell, path, facts.Width, facts.Height, (int)Math.Round(facts.FramesPerSecond),
+                    (int)Math.Round(facts.Duration.TotalSeconds * facts.FramesPerSecond), message => _gallery?.ShowStatus(message));
+                return;
+            }
+            _gallery?.ShowStatus("This recording could not be reopened.");
+        }));
+    }
 }
 
 /// <summary>Stand-in for the OS screen-recording permission: an X server asks for none.</summary>

@@ -49,6 +49,22 @@ public class LibraryTests
     }
 
     [Fact]
+    public void ReindexAndRepairLeaveTheLibrarysOwnFolderOut()
+    {
+        var folder = DocumentTests.Folder();
+        var own = Directory.CreateDirectory(Path.Combine(folder, ".index", "thumbnails")).FullName;
+        File.WriteAllBytes(Path.Combine(own, "a-1.jpg"), [1, 2, 3]);
+        using (var bitmap = new SKBitmap(8, 8))
+            File.WriteAllBytes(Path.Combine(folder, "placed.png"), bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        using var index = new LibraryIndex(Path.Combine(folder, ".index", "library.db"));
+
+        Assert.Equal(1, LibraryMaintenance.Reindex(index, folder).Added);
+        index.Upsert(new CaptureRecord { Path = Path.Combine(own, "a-1.jpg"), CreatedUtc = DateTimeOffset.UtcNow });
+        Assert.Equal(1, LibraryMaintenance.OrphanRepair(index, folder).Removed);
+        Assert.Equal(["placed.png"], index.Search(LibraryQuery.All).Select(r => r.FileName));
+    }
+
+    [Fact]
     public void SealedValuesOpenOnlyUntouchedAndUnderTheirOwnKey()
     {
         var crypto = new LibraryCrypto(new FixedKey().GetOrCreateKey());

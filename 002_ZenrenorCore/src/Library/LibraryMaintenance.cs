@@ -25,6 +25,12 @@ public static class LibraryMaintenance
     public static readonly string[] IndexedExtensions =
         [".png", ".jpg", ".jpeg", ".webp", ".bmp", ".gif", ".tif", ".tiff", ".snapx", ".mp4"];
 
+    /// <summary>
+    /// The library's own folder inside the capture folder (database, key, thumbnails). Nothing in
+    /// it is a capture, so the rebuild does not walk it and repair does not keep rows from it.
+    /// </summary>
+    private const string LibraryFolderName = ".index";
+
     // ------------------------------------------------------------------ //
     // Reindex + orphan repair
     // ------------------------------------------------------------------ //
@@ -185,6 +191,7 @@ public static class LibraryMaintenance
         // only when its volume is one of those; a volume with no present row at all looks the
         // same as an unmounted drive, whether its row count is one or 47,000.
         var reachableDrives = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        string libraryFolder = Path.Combine(rootFolder, LibraryFolderName) + Path.DirectorySeparatorChar;
         var missing = new List<CaptureRecord>();
         int offset = 0;
         IReadOnlyList<CaptureRecord> page;
@@ -199,7 +206,9 @@ public static class LibraryMaintenance
                 // One present file on a volume is enough to make every missing row on that volume
                 // eligible. For example, a.png present and b.png gone, both on D:\, means b.png
                 // gets pruned.
-                if (File.Exists(record.Path)) reachableDrives.Add(VolumeKeyFor(record.Path));
+                // A row in the library's own folder is never a capture, so it counts as missing.
+                if (File.Exists(record.Path) && !record.Path.StartsWith(libraryFolder, StringComparison.OrdinalIgnoreCase))
+                    reachableDrives.Add(VolumeKeyFor(record.Path));
                 else missing.Add(record);
             }
             // The scan only collects here; rows are removed after the paging ends, so the offsets
@@ -605,8 +614,10 @@ public static class LibraryMaintenance
                 continue;
             }
 
+            // The library's own folder is left out; its files are the library's, not captures.
             foreach (var subdirectory in subdirectories)
-                stack.Push(subdirectory);
+                if (!string.Equals(subdirectory, Path.Combine(rootFolder, LibraryFolderName), StringComparison.OrdinalIgnoreCase))
+                    stack.Push(subdirectory);
 
             string[] files;
             try

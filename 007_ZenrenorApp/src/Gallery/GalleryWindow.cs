@@ -64,6 +64,8 @@ public sealed class GalleryWindow : Window
     private readonly EventHandler _selectionChangedHandler;
     private readonly List<Button> _filterButtons = [];
     private string _activeFilterKey = "everything";
+    // A maintenance summary and the query it was shown under; the count does not replace it.
+    private (string Text, LibraryQuery Query)? _summary;
     private const string TagRowPrefix = "tag:";
     private const string DuplicateHeader = "Duplicate";
 
@@ -1284,7 +1286,7 @@ public sealed class GalleryWindow : Window
         var report = await Task.Run(() => LibraryMaintenance.Reindex(_index, _captureFolder));
         await RebuildFiltersAsync();
         _model.Reload();
-        SetStatus(report.Summary);
+        ShowSummary(report.Summary);
     }
 
     private async Task RepairOrphansAsync()
@@ -1317,7 +1319,7 @@ public sealed class GalleryWindow : Window
         // the dialog if files changed in between.
         var done = await Task.Run(() => LibraryMaintenance.OrphanRepair(_index, _captureFolder, dryRun: false));
         _model.Reload();
-        SetStatus($"{done.Removed} removed from the library.");
+        ShowSummary($"{done.Removed} removed from the library.");
     }
 
     /// <summary>
@@ -1364,7 +1366,7 @@ public sealed class GalleryWindow : Window
 
         await RebuildFiltersAsync();
         _model.Reload();
-        SetStatus($"Restored onto {report.Captures} captures and {report.Collections} collections."
+        ShowSummary($"Restored onto {report.Captures} captures and {report.Collections} collections."
                   + (report.Missing.Count == 0
                       ? ""
                       : $" {report.Missing.Count} entr{(report.Missing.Count == 1 ? "y was" : "ies were")} for files this library does not have."));
@@ -1690,7 +1692,9 @@ public sealed class GalleryWindow : Window
             : loaded < total
                 ? $"{total:N0} captures — {loaded:N0} loaded, more as you scroll"
                 : $"{total:N0} capture{(total == 1 ? "" : "s")}";
-        SetStatus(text);
+        // A maintenance summary stays until another message or a new search or filter.
+        if (_summary is { } held && held.Query != _model.Query) _summary = null;
+        _status.Text = _summary?.Text ?? text;
 
         // The empty-state panel is hit-test invisible, so while shown over the body it never
         // blocks clicks meant for the lists.
@@ -1747,7 +1751,17 @@ public sealed class GalleryWindow : Window
         };
     }
 
-    private void SetStatus(string message) => _status.Text = message;
+    private void SetStatus(string message)
+    {
+        _summary = null;
+        _status.Text = message;
+    }
+
+    private void ShowSummary(string message)
+    {
+        SetStatus(message);
+        _summary = (message, _model.Query);
+    }
 
     private void UpdateSelectionUi()
     {

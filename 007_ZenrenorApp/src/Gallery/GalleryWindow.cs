@@ -998,7 +998,7 @@ public sealed class GalleryWindow : Window
         Last30 = _index.CountMatching(LibraryQuery.All with { From = DateTimeOffset.UtcNow.AddDays(-30) }),
         Applications = _index.Applications().Take(12).Select(name => (name, _index.CountMatching(LibraryQuery.All with { AppName = name }))).ToList(),
         Tags = _index.Tags().Take(15).Select(tag => (tag.Name, tag.Count)).ToList(),
-        Flags = Enum.GetValues<ColourFlag>().Where(f => f != ColourFlag.None)
+        Flags = Enum.GetValues<ColourFlag>().Distinct().Where(f => f != ColourFlag.None)
             .Select(flag => (flag, _index.CountMatching(LibraryQuery.All with { Flag = flag }))).ToList(),
         Collections = _index.Collections().Select(c => (c.Id, c.Name, c.Count)).ToList(),
     };
@@ -1067,9 +1067,9 @@ public sealed class GalleryWindow : Window
         };
 
         var flags = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        // Every flag, including None, gets a dot. None is drawn with a border so it stays visible,
-        // and clicking it clears the flag.
-        foreach (var flag in Enum.GetValues<ColourFlag>())
+        // Every flag, including None, gets a dot, an alias's value only once. None is drawn with a
+        // border so it stays visible, and clicking it clears the flag.
+        foreach (var flag in Enum.GetValues<ColourFlag>().Distinct())
         {
             // Copied into a local so each dot's handler flags its own colour.
             var value = flag;

@@ -1163,9 +1163,9 @@ public sealed class SettingsWindow : Window
             }
         };
 
-        var modes = Enum.GetValues<CaptureMode>();
-        // The items are the raw enum values, in enum order, so the combo shows the enum names as
-        // they stand.
+        var modes = Enum.GetValues<CaptureMode>().Distinct().ToArray();
+        // The items are the raw enum values, in enum order, each value once though some have two
+        // names, so the combo shows the name ToString gives, the one the library stores.
         var mode = new ComboBox { ItemsSource = modes, SelectedItem = preset.Mode, MinWidth = 150 };
         mode.SelectionChanged += (_, _) =>
         {

@@ -54,6 +54,7 @@ internal static class Xlib
     [DllImport(Lib)] public static extern nint XOpenDisplay(string? name);
     [DllImport(Lib)] public static extern int XCloseDisplay(nint display);
     [DllImport(Lib)] public static extern nint XDefaultRootWindow(nint display);
+    [DllImport(Lib)] public static extern nint XInternAtom(nint display, string name, bool onlyIfExists);
     [DllImport(Lib)] public static extern int XDefaultScreen(nint display);
     [DllImport(Lib)] public static extern int XDisplayWidth(nint display, int screen);
     [DllImport(Lib)] public static extern int XDisplayHeight(nint display, int screen);

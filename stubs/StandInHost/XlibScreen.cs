@@ -23,6 +23,9 @@ internal sealed class XlibScreen : ICaptureBackend, IDisplayTopology, IWindowEnu
             throw new InvalidOperationException("No X display: set DISPLAY (for example run under xvfb-run).");
         }
         _root = Xlib.XDefaultRootWindow(_display);
+        // A desktop session has MULTIPLE interned; Avalonia only looks it up, and on a bare X server would
+        // offer atom 0 among the clipboard's targets, which readers such as xclip refuse.
+        Xlib.XInternAtom(_display, "MULTIPLE", false);
         _screen = ReadScreen();
     }
 

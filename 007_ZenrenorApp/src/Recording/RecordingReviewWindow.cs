@@ -1660,9 +1660,12 @@ public sealed class RecordingReviewWindow : Window
 
         try
         {
-            // The file itself, so a paste copies the recording.
+            // The file itself, so a paste copies the recording. The files format carries Avalonia
+            // storage items, as a drag out does.
+            var file = await StorageProvider.TryGetFileFromPathAsync(_recording.Path)
+                ?? throw new FileNotFoundException("The recording is not on disk.", _recording.Path);
             var data = new DataObject();
-            data.Set(DataFormats.Files, new[] { _recording.Path });
+            data.Set(DataFormats.Files, new IStorageItem[] { file });
             await clipboard.SetDataObjectAsync(data);
             Report($"Copied to the clipboard: {_recording.FileName}", good: true);
         }

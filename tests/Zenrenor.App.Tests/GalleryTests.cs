@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using SkiaSharp;
 using Zenrenor.App.Editor.Dialogs;
 using Zenrenor.App.Gallery;
@@ -84,6 +86,34 @@ public sealed class GalleryTests : IDisposable
         model.SelectAll();
         Assert.All(model.DeleteSelection(), d => Assert.False(d.Result.Removed));
         Assert.Equal(["b.png"], model.Items.Select(i => i.Record.FileName));
+    }
+
+    [AvaloniaFact]
+    public async Task TwoSelectedCapturesOpenInTheDiffWindowOlderFirst()
+    {
+        _index.Upsert(new CaptureRecord { Path = TestApp.Png(_folder, "newer.png", 240), CreatedUtc = DateTimeOffset.UtcNow, Width = 240, Height = 100 });
+        _index.Upsert(new CaptureRecord { Path = TestApp.Png(_folder, "older.png"), CreatedUtc = DateTimeOffset.UtcNow.AddDays(-1), Width = 200, Height = 100 });
+        var gallery = new GalleryWindow(_index, _index.Thumbnails!, _folder);
+        gallery.Show();
+        Control[] tiles = [];
+        await TestApp.Until(() => (tiles = gallery.GetVisualDescendants().OfType<Control>().Where(c => c.ContextMenu is not null).ToArray()).Length == 2);
+
+        void Click(Control tile, MouseButton button, RawInputModifiers keys = default)
+        {
+            var at = tile.TranslatePoint(new Point(20, 20), gallery)!.Value;
+            gallery.MouseDown(at, button, keys);
+            gallery.MouseUp(at, button, keys);
+        }
+        Click(tiles[0], MouseButton.Left);
+        Click(tiles[1], MouseButton.Left, RawInputModifiers.Control);
+        Click(tiles[0], MouseButton.Right);
+        await TestApp.Until(() => tiles[0].ContextMenu!.IsOpen);
+        var compare = tiles[0].ContextMenu!.ItemsSource!.OfType<MenuItem>().Single(m => Equals(m.Header, "Compare the two"));
+        compare.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+
+        await TestApp.Until(() => gallery.OwnedWindows.OfType<DiffWindow>().Any());
+        var summary = gallery.OwnedWindows[0].GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains(summary, t => t?.Contains("(200x100 then 240x100)") == true);
     }
 
     [Fact]

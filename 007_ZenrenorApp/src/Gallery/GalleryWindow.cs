@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Diagnostics;
+using Zenrenor.Core.Diff;
 using Zenrenor.Core.Export;
 using Zenrenor.Core.Library;
 using Zenrenor.Core.Storage;
@@ -21,6 +22,7 @@ using Zenrenor.App.Editor.Dialogs;
 using Zenrenor.App.Sharing;
 using Zenrenor.App.Views;
 using System.ComponentModel;
+using SkiaSharp;
 
 namespace Zenrenor.App.Gallery;
 
@@ -1405,6 +1407,11 @@ public sealed class GalleryWindow : Window
             // back to OpenCapture.
             openNewItem.IsVisible = OpenCaptureInNewWindow is not null;
 
+            // Offered only for exactly two captures: the diff sets one beside the other.
+            var compareItem = new MenuItem { Header = "Compare the two", IsVisible = _model.Selection.Count == 2 };
+            EditorAccessibility.Label(compareItem, "Compare the two", "Shows what changed from the older capture to the newer one.");
+            compareItem.Click += (_, _) => _ = CompareSelectedAsync();
+
             var duplicateItem = new MenuItem { Header = DuplicateHeader };
             EditorAccessibility.Label(duplicateItem, DuplicateHeader, null);
             duplicateItem.Click += (_, _) => DuplicateSelected();
@@ -1415,12 +1422,26 @@ public sealed class GalleryWindow : Window
 
             menu.ItemsSource = new System.Collections.Generic.List<Control>
             {
-                openItem, openNewItem, duplicateItem, favouriteItem, BuildTagSubmenu(),
+                openItem, openNewItem, compareItem, duplicateItem, favouriteItem, BuildTagSubmenu(),
                 new Separator(),
                 deleteItem,
             };
         };
         tile.ContextMenu = menu;
+    }
+
+    /// <summary>Opens the two selected captures in the diff window, the older one as "before".</summary>
+    private async Task CompareSelectedAsync()
+    {
+        var pair = _model.Selection.OrderBy(i => i.Record.CreatedUtc).Select(i => i.Record.Path).ToArray();
+        var diff = await Task.Run(() =>
+        {
+            using var before = SKBitmap.Decode(pair[0]);
+            using var after = SKBitmap.Decode(pair[1]);
+            return before is null || after is null ? null : RegionDiff.Compare(before, after);
+        });
+        if (diff is null) SetStatus("Only two pictures can be compared.");
+        else new DiffWindow(new RepeatComparison(pair[0], pair[1], diff)).Show(this);
     }
 
     /// <summary>
@@ -1621,10 +1642,11 @@ public sealed class GalleryWindow : Window
     {
         var modifiers = e.KeyModifiers;
         // Shift takes precedence over Control when both are held, and the event is marked handled
-        // so the ListBox's own selection does not fight the model's.
+        // so the ListBox's own selection does not fight the model's. A right press on a selected
+        // capture keeps the selection for the context menu to act on.
         if (modifiers.HasFlag(KeyModifiers.Shift)) _model.SelectRangeTo(item);
         else if (modifiers.HasFlag(KeyModifiers.Control)) _model.Toggle(item);
-        else _model.SelectOnly(item);
+        else if (!item.IsSelected || !e.GetCurrentPoint(null).Properties.IsRightButtonPressed) _model.SelectOnly(item);
         e.Handled = true;
     }
 

@@ -23,9 +23,12 @@ internal sealed class XlibScreen : ICaptureBackend, IDisplayTopology, IWindowEnu
             throw new InvalidOperationException("No X display: set DISPLAY (for example run under xvfb-run).");
         }
         _root = Xlib.XDefaultRootWindow(_display);
-        // A desktop session has MULTIPLE interned; Avalonia only looks it up, and on a bare X server would
-        // offer atom 0 among the clipboard's targets, which readers such as xclip refuse.
-        Xlib.XInternAtom(_display, "MULTIPLE", false);
+        // A desktop session has the selection atoms interned. Avalonia only looks them up, so on a bare X
+        // server its clipboard would take no selection and offer atom 0 among its targets.
+        foreach (var atom in new[] { "CLIPBOARD", "TARGETS", "MULTIPLE", "UTF8_STRING", "ATOM_PAIR", "INCR" })
+        {
+            Xlib.XInternAtom(_display, atom, false);
+        }
         _screen = ReadScreen();
     }
 

@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Zenrenor.Core.Captures;
 using Zenrenor.Core.Diagnostics;
+using Zenrenor.Core.Diff;
 using Zenrenor.Core.Export;
 using Zenrenor.Core.Library;
 using Zenrenor.Core.Storage;
@@ -21,6 +22,7 @@ using Zenrenor.App.Editor.Dialogs;
 using Zenrenor.App.Sharing;
 using Zenrenor.App.Views;
 using System.ComponentModel;
+using SkiaSharp;
 
 namespace Zenrenor.App.Gallery;
 
@@ -64,6 +66,8 @@ public sealed class GalleryWindow : Window
     private readonly EventHandler _selectionChangedHandler;
     private readonly List<Button> _filterButtons = [];
     private string _activeFilterKey = "everything";
+    // A maintenance summary and the query it was shown under; the count does not replace it.
+    private (string Text, LibraryQuery Query)? _summary;
     private const string TagRowPrefix = "tag:";
     private const string DuplicateHeader = "Duplicate";
 
@@ -996,7 +1000,7 @@ public sealed class GalleryWindow : Window
         Last30 = _index.CountMatching(LibraryQuery.All with { From = DateTimeOffset.UtcNow.AddDays(-30) }),
         Applications = _index.Applications().Take(12).Select(name => (name, _index.CountMatching(LibraryQuery.All with { AppName = name }))).ToList(),
         Tags = _index.Tags().Take(15).Select(tag => (tag.Name, tag.Count)).ToList(),
-        Flags = Enum.GetValues<ColourFlag>().Where(f => f != ColourFlag.None)
+        Flags = Enum.GetValues<ColourFlag>().Distinct().Where(f => f != ColourFlag.None)
             .Select(flag => (flag, _index.CountMatching(LibraryQuery.All with { Flag = flag }))).ToList(),
         Collections = _index.Collections().Select(c => (c.Id, c.Name, c.Count)).ToList(),
     };
@@ -1065,9 +1069,9 @@ public sealed class GalleryWindow : Window
         };
 
         var flags = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        // Every flag, including None, gets a dot. None is drawn with a border so it stays visible,
-        // and clicking it clears the flag.
-        foreach (var flag in Enum.GetValues<ColourFlag>())
+        // Every flag, including None, gets a dot, an alias's value only once. None is drawn with a
+        // border so it stays visible, and clicking it clears the flag.
+        foreach (var flag in Enum.GetValues<ColourFlag>().Distinct())
         {
             // Copied into a local so each dot's handler flags its own colour.
             var value = flag;
@@ -1284,7 +1288,7 @@ public sealed class GalleryWindow : Window
         var report = await Task.Run(() => LibraryMaintenance.Reindex(_index, _captureFolder));
         await RebuildFiltersAsync();
         _model.Reload();
-        SetStatus(report.Summary);
+        ShowSummary(report.Summary);
     }
 
     private async Task RepairOrphansAsync()
@@ -1317,7 +1321,7 @@ public sealed class GalleryWindow : Window
         // the dialog if files changed in between.
         var done = await Task.Run(() => LibraryMaintenance.OrphanRepair(_index, _captureFolder, dryRun: false));
         _model.Reload();
-        SetStatus($"{done.Removed} removed from the library.");
+        ShowSummary($"{done.Removed} removed from the library.");
     }
 
     /// <summary>
@@ -1364,7 +1368,7 @@ public sealed class GalleryWindow : Window
 
         await RebuildFiltersAsync();
         _model.Reload();
-        SetStatus($"Restored onto {report.Captures} captures and {report.Collections} collections."
+        ShowSummary($"Restored onto {report.Captures} captures and {report.Collections} collections."
                   + (report.Missing.Count == 0
                       ? ""
                       : $" {report.Missing.Count} entr{(report.Missing.Count == 1 ? "y was" : "ies were")} for files this library does not have."));
@@ -1403,6 +1407,11 @@ public sealed class GalleryWindow : Window
             // back to OpenCapture.
             openNewItem.IsVisible = OpenCaptureInNewWindow is not null;
 
+            // Offered only for exactly two captures: the diff sets one beside the other.
+            var compareItem = new MenuItem { Header = "Compare the two", IsVisible = _model.Selection.Count == 2 };
+            EditorAccessibility.Label(compareItem, "Compare the two", "Shows what changed from the older capture to the newer one.");
+            compareItem.Click += (_, _) => _ = CompareSelectedAsync();
+
             var duplicateItem = new MenuItem { Header = DuplicateHeader };
             EditorAccessibility.Label(duplicateItem, DuplicateHeader, null);
             duplicateItem.Click += (_, _) => DuplicateSelected();
@@ -1413,12 +1422,26 @@ public sealed class GalleryWindow : Window
 
             menu.ItemsSource = new System.Collections.Generic.List<Control>
             {
-                openItem, openNewItem, duplicateItem, favouriteItem, BuildTagSubmenu(),
+                openItem, openNewItem, compareItem, duplicateItem, favouriteItem, BuildTagSubmenu(),
                 new Separator(),
                 deleteItem,
             };
         };
         tile.ContextMenu = menu;
+    }
+
+    /// <summary>Opens the two selected captures in the diff window, the older one as "before".</summary>
+    private async Task CompareSelectedAsync()
+    {
+        var pair = _model.Selection.OrderBy(i => i.Record.CreatedUtc).Select(i => i.Record.Path).ToArray();
+        var diff = await Task.Run(() =>
+        {
+            using var before = SKBitmap.Decode(pair[0]);
+            using var after = SKBitmap.Decode(pair[1]);
+            return before is null || after is null ? null : RegionDiff.Compare(before, after);
+        });
+        if (diff is null) SetStatus("Only two pictures can be compared.");
+        else new DiffWindow(new RepeatComparison(pair[0], pair[1], diff)).Show(this);
     }
 
     /// <summary>
@@ -1619,10 +1642,11 @@ public sealed class GalleryWindow : Window
     {
         var modifiers = e.KeyModifiers;
         // Shift takes precedence over Control when both are held, and the event is marked handled
-        // so the ListBox's own selection does not fight the model's.
+        // so the ListBox's own selection does not fight the model's. A right press on a selected
+        // capture keeps the selection for the context menu to act on.
         if (modifiers.HasFlag(KeyModifiers.Shift)) _model.SelectRangeTo(item);
         else if (modifiers.HasFlag(KeyModifiers.Control)) _model.Toggle(item);
-        else _model.SelectOnly(item);
+        else if (!item.IsSelected || !e.GetCurrentPoint(null).Properties.IsRightButtonPressed) _model.SelectOnly(item);
         e.Handled = true;
     }
 
@@ -1690,7 +1714,9 @@ public sealed class GalleryWindow : Window
             : loaded < total
                 ? $"{total:N0} captures — {loaded:N0} loaded, more as you scroll"
                 : $"{total:N0} capture{(total == 1 ? "" : "s")}";
-        SetStatus(text);
+        // A maintenance summary stays until another message or a new search or filter.
+        if (_summary is { } held && held.Query != _model.Query) _summary = null;
+        _status.Text = _summary?.Text ?? text;
 
         // The empty-state panel is hit-test invisible, so while shown over the body it never
         // blocks clicks meant for the lists.
@@ -1747,7 +1773,17 @@ public sealed class GalleryWindow : Window
         };
     }
 
-    private void SetStatus(string message) => _status.Text = message;
+    private void SetStatus(string message)
+    {
+        _summary = null;
+        _status.Text = message;
+    }
+
+    private void ShowSummary(string message)
+    {
+        SetStatus(message);
+        _summary = (message, _model.Query);
+    }
 
     private void UpdateSelectionUi()
     {

@@ -628,10 +628,10 @@ namespace Zenrenor.Desktop
             private void Open(Task<(int, int, int, int)?> t)
             {
                 // A faulted or empty probe shows a status message instead of opening the review
-                // window. The four values are passed on in order.
+                // window. The probe gives the frame count before the frame rate; the window takes the rate first.
                 if (!t.IsFaulted && t.Result is { } bounds)
                 {
-                    RecordingReviewWindow.OpenForExistingFile(shell, path, bounds.Item1, bounds.Item2, bounds.Item3, bounds.Item4, (string message) =>
+                    RecordingReviewWindow.OpenForExistingFile(shell, path, bounds.Item1, bounds.Item2, bounds.Item4, bounds.Item3, (string message) =>
                     {
                         _gallery?.ShowStatus(message);
                     });

@@ -94,6 +94,22 @@ public static class CrashLog
         }
     }
 
+    /// <summary>Stamps a crash file written elsewhere, such as a run that died without a clean exit, so the next start announces it.</summary>
+    public static void StampCrash(string file)
+    {
+        try
+        {
+            lock (Gate)
+            {
+                Directory.CreateDirectory(Folder);
+                File.WriteAllText(CrashStampPath, file);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
     /// <summary>Marks the last crash as answered, so it is not announced again.</summary>
     public static void ClearCrashStamp()
     {

@@ -31,7 +31,7 @@ public sealed class CrashReportQueue
 
     /// <summary>
     /// Files a report for a run that ended without a clean exit: no exception was caught, so the
-    /// process was ended from outside or by a native fault.
+    /// process was ended from outside or by a native fault. The crash notice announces it.
     /// </summary>
     public void RecordUncleanShutdown(DateTimeOffset startedAt)
     {
@@ -42,6 +42,8 @@ public sealed class CrashReportQueue
             File.WriteAllText(path,
                 $"{AppVersion.Display()}{Environment.NewLine}OS: {RuntimeInformation.OSDescription}{Environment.NewLine}" +
                 $"The run that started at {startedAt.UtcDateTime:yyyy-MM-dd HH:mm:ss} UTC ended without a clean exit.{Environment.NewLine}");
+            // Stamped too, so the next start's crash notice tells of it as of any other crash.
+            Zenrenor.Core.Diagnostics.CrashLog.StampCrash(path);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

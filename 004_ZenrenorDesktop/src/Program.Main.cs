@@ -24,6 +24,7 @@ using Zenrenor.Core.Presets;
 using Zenrenor.Core.Recording;
 using Zenrenor.Core.Recording.Transcription;
 using Zenrenor.Core.Storage;
+using Zenrenor.CrashReporting;
 using Zenrenor.Updater;
 
 namespace Zenrenor.Desktop;
@@ -40,6 +41,7 @@ internal static partial class Program
     private static LibraryHost? _library;
     private static GalleryWindow? _gallery;
     private static RollingBufferHost? _rollingBuffer;
+    private static ScheduledCleanup? _cleanup;
     private static Mutex? _singleInstance;
     private static EventWaitHandle? _quitSignal;
     private static EventWaitHandle? _activationSignal;
@@ -134,12 +136,26 @@ internal static partial class Program
         }
         var policy = ManagedPolicyReader.Read().WithUpdateState(new WindowsRegistryPolicySource().Read());
 
+        // As the macOS program: the single-instance claim above means this copy owns the run marker,
+        // read before this run begins its own. Reports are sent only with consent, once, a minute after start.
+        var crashReports = new CrashReportQueue(CrashFiles.Folder, () => settings.Current.SendCrashReports,
+            () => CrashReport.UserAgentFor(AppVersion.Number(), policy.UpdateChannel, $"Windows {Environment.OSVersion.Version}"),
+            CrashReportSender.SendAsync, CrashLog.Write);
+        if (RunMarker.PreviousRunDied() is { } died)
+        {
+            crashReports.RecordUncleanShutdown(died);
+        }
+        using var crashReportTimer = new Timer(_ => _ = crashReports.SendPendingAsync(), null, TimeSpan.FromMinutes(1), Timeout.InfiniteTimeSpan);
+
         string CaptureFolder() => policy.EffectiveStorageFolder(settings.Current.StorageFolder, CaptureStore.DefaultRootFolder());
         var captureFolder = CaptureFolder();
 
         var store = new CaptureStore(captureFolder);
         var clipboard = new WindowsClipboardService();
         var router = new CaptureRouter(store, new ClipboardAdapter(clipboard)) { ClipboardGate = GateClipboardAsync };
+        // Each route reads the watermark as Settings last saved it.
+        router.Watermark = settings.Current.Watermark;
+        settings.Changed += (_, current) => router.Watermark = current.Watermark;
         var session = new CaptureSession(platform.Backend, platform.Windows, platform.Topology, router);
 
         try
@@ -152,10 +168,17 @@ internal static partial class Program
             var library = _library;
             TagServices.Bind(new LibraryTags(library.Index));
             SmartRedactServices.Bind(new LibraryRedaction(library.Index));
+            // Held in the field so its timer lives as long as the app; the last run is kept in settings.
+            _cleanup = new ScheduledCleanup(new RetentionPolicy(library.Index), () => settings.Current.LastCleanupUtc,
+                when => settings.Update(s => s with { LastCleanupUtc = when }),
+                say: deleted => Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
+                    $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
+            _cleanup.Start();
             session.Completed += (_, e) =>
             {
                 if (e.Routed?.Stored is { } stored)
                 {
+                    Zenrenor.Core.Diagnostics.UsageCounters.Count(stored.Metadata.CreatedUtc);
                     library.Record(stored);
                 }
             };
@@ -248,12 +271,16 @@ internal static partial class Program
         }
         SnapApplication.CatchPressesDuringStartup();
 
+        RunMarker.Begin();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => RunMarker.EndedCleanly();
         try
         {
             return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
         finally
         {
+            RunMarker.EndedCleanly();
+            _cleanup?.Dispose();
             _library?.Dispose();
             _platform?.Dispose();
         }

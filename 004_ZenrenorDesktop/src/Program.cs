@@ -400,6 +400,7 @@ internal static partial class Program
                     EditorLauncher.OpenInExistingWindow(path);
                 },
                 OpenCaptureInNewWindow = path => EditorLauncher.Open(path, null),
+                AutoTagSettingsForLibrary = _library.AutoTags,
             };
 
             // Readmit before Dispose: the handle is needed to lift the exclusion, and clearing the

@@ -36,6 +36,8 @@ public static class Program
     static ThumbnailStore? _thumbnails;
     static TextRecognitionQueue? _recognitionQueue;
     static GalleryWindow? _gallery;
+    static AutoTagSettings? _autoTags;
+    static ScheduledCleanup? _cleanup;
 
     static RollingBufferHost? _rollingBuffer;
 
@@ -141,6 +143,9 @@ public static class Program
         var macClipboard = new MacClipboardService();
         var clipboard = new ClipboardAdapter(macClipboard);
         var router = new CaptureRouter(captureStore, clipboard);
+        // Each route reads the watermark as Settings last saved it.
+        router.Watermark = settings.Current.Watermark;
+        settings.Changed += (_, current) => router.Watermark = current.Watermark;
         var session = new CaptureSession(captureBackend, windows, topology, router)
         {
             SelectionArea = () => (topology.MonitorUnderPointer() ?? topology.Primary)?.Bounds,
@@ -148,7 +153,7 @@ public static class Program
             FreezeWindowsWithGrab = true
         };
 
-        BuildLibraryIndexAndWireCompletion(captureFolder, session);
+        BuildLibraryIndexAndWireCompletion(captureFolder, session, settings);
 
         // The lambda reads _library each time it is called, so it returns null whenever the
         // library failed to open.
@@ -346,7 +351,8 @@ public static class Program
                         return;
                     }
                     EditorLauncher.Open(path, null);
-                }
+                },
+                AutoTagSettingsForLibrary = _autoTags
             };
             window.Closed += (_, _) => _gallery = null;
             _gallery = window;
@@ -568,7 +574,7 @@ public static class Program
     /// the caller has already resolved the capture folder. The completion handler is
     /// subscribed only when the index opens; without a library there is nothing to index.
     /// </summary>
-    static void BuildLibraryIndexAndWireCompletion(string captureFolder, CaptureSession session)
+    static void BuildLibraryIndexAndWireCompletion(string captureFolder, CaptureSession session, SettingsStore settings)
     {
         LibraryIndex? library;
         LibraryRecoveryReport report;
@@ -616,6 +622,13 @@ public static class Program
         _libraryFolder = captureFolder;
         // If the index supplies no thumbnail store, one is placed beside the database file.
         _thumbnails = opened.Thumbnails ?? ThumbnailStore.BesideDatabase(opened.DatabasePath);
+        var autoTags = _autoTags = AutoTagSettings.BesideDatabase(opened.DatabasePath);
+        // Held in the field so its timer lives as long as the app; the last run is kept in settings.
+        _cleanup = new ScheduledCleanup(new RetentionPolicy(opened), () => settings.Current.LastCleanupUtc,
+            when => settings.Update(s => s with { LastCleanupUtc = when }),
+            say: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
+                $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
+        _cleanup.Start();
         StartTextRecognitionQueue(opened);
 
         session.Completed += (_, e) =>
@@ -628,9 +641,15 @@ public static class Program
                 return;
             }
 
+            UsageCounters.Count(stored.Metadata.CreatedUtc);
             try
             {
-                opened.Upsert(CaptureRecord.FromCapture(stored.Path, stored.Metadata, stored.Bytes));
+                var id = opened.Upsert(CaptureRecord.FromCapture(stored.Path, stored.Metadata, stored.Bytes));
+                // The rules are applied to each stored capture, as the Windows program's LibraryHost does.
+                if (autoTags.Load() is { Count: > 0 } rules && opened.Get(id) is { } saved)
+                {
+                    new AutoTagger(opened, autoTags.HistoryPath).Apply(saved, rules);
+                }
             }
             catch (Exception ex)
             {

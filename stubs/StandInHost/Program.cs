@@ -20,6 +20,7 @@ using Zenrenor.Core.Recognition;
 using Zenrenor.Core.Recording;
 using Zenrenor.Core.Security;
 using Zenrenor.Core.Storage;
+using Zenrenor.CrashReporting;
 
 namespace Zenrenor.StandInHost;
 
@@ -34,6 +35,8 @@ internal static class Program
     static LibraryIndex? _library;
     static ThumbnailStore? _thumbnails;
     static GalleryWindow? _gallery;
+    static AutoTagSettings? _autoTags;
+    static ScheduledCleanup? _cleanup;
 
     internal static LibraryIndex? Library => _library;
 
@@ -48,6 +51,9 @@ internal static class Program
         }
         CrashLog.InstallGlobalHandlers();
         CrashFiles.Install();
+        // Read before this run begins its own marker; a second live copy neither reads nor writes it.
+        bool ownsRunMarker = !RunMarker.WrittenByAnotherLiveCopy();
+        var previousRunDied = ownsRunMarker ? RunMarker.PreviousRunDied() : null;
         try
         {
             Xlib.XInitThreads();
@@ -59,8 +65,22 @@ internal static class Program
             {
                 CrashLog.Write(notice);
             }
+            // As the macOS program: sent only with consent, once, a minute after start.
+            var crashReports = new CrashReportQueue(CrashFiles.Folder, () => settings.Current.SendCrashReports,
+                () => CrashReport.UserAgentFor(AppVersion.Number(), null, System.Runtime.InteropServices.RuntimeInformation.OSDescription),
+                CrashReportSender.SendAsync, CrashLog.Write);
+            if (previousRunDied is { } died)
+            {
+                crashReports.RecordUncleanShutdown(died);
+            }
+            using var crashReportTimer = new Timer(_ => _ = crashReports.SendPendingAsync(), null, TimeSpan.FromMinutes(1), Timeout.InfiniteTimeSpan);
             SnapApplication.Startup = Wire(settings, new Seams(screen, screen, screen, clipboard, clipboard, new TrashShell(),
                 protector, TesseractRecogniser.RecogniseAsync), new XlibHotkeys());
+            if (ownsRunMarker)
+            {
+                RunMarker.Begin();
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => RunMarker.EndedCleanly();
+            }
             return AppBuilder.Configure<SnapApplication>().UsePlatformDetect().WithInterFont().LogToTrace()
                 .StartWithClassicDesktopLifetime(args);
         }
@@ -78,13 +98,15 @@ internal static class Program
         string captureFolder = Folder();
         var captureStore = new CaptureStore(captureFolder);
         var router = new CaptureRouter(captureStore, seams.ImageClipboard);
+        router.Watermark = settings.Current.Watermark;
+        settings.Changed += (_, current) => router.Watermark = current.Watermark;
         var session = new CaptureSession(seams.Backend, seams.Windows, seams.Topology, router)
         {
             SelectionArea = () => seams.Topology.Primary.Bounds,
             SelectionSurfaces = () => [.. seams.Topology.Monitors.Select(m => m.Bounds)],
             FreezeWindowsWithGrab = true,
         };
-        OpenLibrary(captureFolder, session, seams);
+        OpenLibrary(captureFolder, session, seams, settings);
         Zenrenor.App.Sharing.ShareGateServices.Recognise = seams.Recognise;
         return new SnapStartup
         {
@@ -112,7 +134,7 @@ internal static class Program
 
     // The library lives in a hidden folder inside the capture folder; each stored capture is indexed, and
     // its text recognised in the background when a recogniser is at hand.
-    static void OpenLibrary(string captureFolder, CaptureSession session, Seams seams)
+    static void OpenLibrary(string captureFolder, CaptureSession session, Seams seams, SettingsStore settings)
     {
         try
         {
@@ -130,6 +152,12 @@ internal static class Program
             TagServices.Bind(new LibraryTags(library));
             Zenrenor.App.Editor.Dialogs.SmartRedactServices.Bind(new Zenrenor.App.Editor.Dialogs.LibraryRedaction(library));
             _thumbnails = library.Thumbnails ?? ThumbnailStore.BesideDatabase(library.DatabasePath);
+            var autoTags = _autoTags = AutoTagSettings.BesideDatabase(databasePath);
+            _cleanup = new ScheduledCleanup(new RetentionPolicy(library), () => settings.Current.LastCleanupUtc,
+                when => settings.Update(s => s with { LastCleanupUtc = when }),
+                say: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
+                    $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
+            _cleanup.Start();
             if (seams.Recognise is { } recognise)
             {
                 new TextRecognitionQueue(library, async (path, token) =>
@@ -144,9 +172,14 @@ internal static class Program
                 {
                     return;
                 }
+                UsageCounters.Count(stored.Metadata.CreatedUtc);
                 try
                 {
-                    library.Upsert(CaptureRecord.FromCapture(stored.Path, stored.Metadata, stored.Bytes));
+                    var id = library.Upsert(CaptureRecord.FromCapture(stored.Path, stored.Metadata, stored.Bytes));
+                    if (autoTags.Load() is { Count: > 0 } rules && library.Get(id) is { } saved)
+                    {
+                        new AutoTagger(library, autoTags.HistoryPath).Apply(saved, rules);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -176,6 +209,7 @@ internal static class Program
         {
             OpenCapture = path => EditorLauncher.OpenInExistingWindow(path),
             OpenCaptureInNewWindow = path => EditorLauncher.Open(path, null),
+            AutoTagSettingsForLibrary = _autoTags,
         };
         _gallery.Closed += (_, _) => _gallery = null;
         _gallery.Show();

@@ -3,6 +3,7 @@ using Zenrenor.App.Settings;
 using Zenrenor.Capture;
 using Zenrenor.Core;
 using Zenrenor.Core.Captures;
+using Zenrenor.Core.Diagnostics;
 using Zenrenor.Core.Geometry;
 using Zenrenor.Core.Library;
 using Zenrenor.Core.Presets;
@@ -13,8 +14,9 @@ namespace Zenrenor.StandInHost.Tests;
 /// <summary>The app as the stand-in host wires it, with in-test seams in place of X11, xclip and the Trash.</summary>
 public sealed class RegionCaptureTests
 {
-    [Fact]
-    public async Task A_region_capture_lands_in_the_store_the_clipboard_and_the_library()
+    static readonly CapturePreset Preset = CapturePreset.Defaults.Single(p => p.Destination == (CaptureDestination.Clipboard | CaptureDestination.Folder));
+
+    static (string Root, SettingsStore Settings, Zenrenor.App.Services.SnapStartup Startup, FakeClipboard Clipboard) Start()
     {
         string root = Path.Combine(Path.GetTempPath(), "zenrenor-standinhost-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
@@ -26,11 +28,15 @@ public sealed class RegionCaptureTests
         var screen = new FakeScreen();
         var clipboard = new FakeClipboard();
         var settings = new SettingsStore(Path.Combine(root, "settings.json"), new PlainProtector());
-        var startup = Program.Wire(settings,
-            new Seams(screen, screen, screen, clipboard, clipboard, new FakeShell(), new PlainProtector(), null), null);
+        return (root, settings, Program.Wire(settings,
+            new Seams(screen, screen, screen, clipboard, clipboard, new FakeShell(), new PlainProtector(), null), null), clipboard);
+    }
 
-        var preset = CapturePreset.Defaults.Single(p => p.Destination == (CaptureDestination.Clipboard | CaptureDestination.Folder));
-        var routed = await startup.Session.CaptureRegionAsync(new PhysicalRect(10, 20, 64, 48), preset);
+    [Fact]
+    public async Task A_region_capture_lands_in_the_store_the_clipboard_the_library_and_the_usage_counts()
+    {
+        var (root, _, startup, clipboard) = Start();
+        var routed = await startup.Session.CaptureRegionAsync(new PhysicalRect(10, 20, 64, 48), Preset);
 
         var stored = routed?.Stored;
         Assert.NotNull(stored);
@@ -46,6 +52,30 @@ public sealed class RegionCaptureTests
         var row = Program.Library?.GetByPath(stored.Path);
         Assert.NotNull(row);
         Assert.Equal((64, 48), (row.Width, row.Height));
+        Assert.Equal(1, UsageCounters.Read().ByDay[DateTime.UtcNow.ToString("yyyy-MM-dd")]);
+    }
+
+    [Fact]
+    public async Task The_watermark_switched_on_in_settings_stamps_the_next_capture()
+    {
+        var (_, settings, startup, _) = Start();
+        settings.Update(s => s with { Watermark = new WatermarkPreset { Enabled = true, Text = "DRAFT" } });
+
+        var routed = await startup.Session.CaptureRegionAsync(new PhysicalRect(0, 0, 200, 100), Preset);
+
+        using var file = SKBitmap.Decode(routed!.Stored!.Path);
+        Assert.Contains(file.Pixels, p => p != FakeScreen.Colour);
+    }
+
+    [Fact]
+    public async Task An_automatic_tagging_rule_tags_the_next_matching_capture()
+    {
+        var (_, _, startup, _) = Start();
+        AutoTagSettings.BesideDatabase(Program.Library!.DatabasePath).Save([new AutoTagRule { WhenTextContains = "invoice", ApplyTag = "Billing" }]);
+
+        var routed = await startup.Session.CaptureRegionAsync(new PhysicalRect(0, 0, 20, 10), Preset);
+
+        Assert.Contains("Billing", Program.Library.GetByPath(routed!.Stored!.Path)!.Tags);
     }
 
     sealed class FakeScreen : ICaptureBackend, IDisplayTopology, IWindowEnumerator
@@ -69,7 +99,8 @@ public sealed class RegionCaptureTests
             bitmap.Erase(Colour);
             return CaptureResult.Ok(bitmap, new CaptureMetadata
             {
-                CreatedUtc = DateTimeOffset.UtcNow, Mode = options.Mode, Width = region.Width, Height = region.Height, MonitorId = Screen.Id, CaptureBackend = Name
+                CreatedUtc = DateTimeOffset.UtcNow, Mode = options.Mode, Width = region.Width, Height = region.Height, MonitorId = Screen.Id, CaptureBackend = Name,
+                WindowTitle = "Quarterly invoice"
             });
         }
 

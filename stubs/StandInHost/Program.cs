@@ -24,6 +24,7 @@ using Zenrenor.Core.Recording;
 using Zenrenor.Core.Recording.Transcription;
 using Zenrenor.Core.Security;
 using Zenrenor.Core.Storage;
+using Zenrenor.CrashReporting;
 
 namespace Zenrenor.StandInHost;
 
@@ -39,6 +40,8 @@ internal static class Program
     static ThumbnailStore? _thumbnails;
     static GalleryWindow? _gallery;
     static TranscriptSidecarStore? _transcripts;
+    static AutoTagSettings? _autoTags;
+    static ScheduledCleanup? _cleanup;
 
     internal static LibraryIndex? Library => _library;
     internal static TranscriptSidecarStore? Transcripts => _transcripts;
@@ -59,6 +62,9 @@ internal static class Program
         {
             return 0;
         }
+        // Read before this run begins its own marker; a second live copy neither reads nor writes it.
+        bool ownsRunMarker = !RunMarker.WrittenByAnotherLiveCopy();
+        var previousRunDied = ownsRunMarker ? RunMarker.PreviousRunDied() : null;
         try
         {
             Xlib.XInitThreads();
@@ -70,8 +76,22 @@ internal static class Program
             {
                 CrashLog.Write(notice);
             }
+            // As the macOS program: sent only with consent, once, a minute after start.
+            var crashReports = new CrashReportQueue(CrashFiles.Folder, () => settings.Current.SendCrashReports,
+                () => CrashReport.UserAgentFor(AppVersion.Number(), null, System.Runtime.InteropServices.RuntimeInformation.OSDescription),
+                CrashReportSender.SendAsync, CrashLog.Write);
+            if (previousRunDied is { } died)
+            {
+                crashReports.RecordUncleanShutdown(died);
+            }
+            using var crashReportTimer = new Timer(_ => _ = crashReports.SendPendingAsync(), null, TimeSpan.FromMinutes(1), Timeout.InfiniteTimeSpan);
             SnapApplication.Startup = Wire(settings, new Seams(screen, screen, screen, clipboard, clipboard, new TrashShell(),
                 protector, TesseractRecogniser.RecogniseAsync), new XlibHotkeys());
+            if (ownsRunMarker)
+            {
+                RunMarker.Begin();
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => RunMarker.EndedCleanly();
+            }
             return AppBuilder.Configure<SnapApplication>().UsePlatformDetect().WithInterFont().LogToTrace()
                 .StartWithClassicDesktopLifetime(args);
         }
@@ -89,13 +109,15 @@ internal static class Program
         string captureFolder = Folder();
         var captureStore = new CaptureStore(captureFolder);
         var router = new CaptureRouter(captureStore, seams.ImageClipboard) { ClipboardGate = GateClipboardAsync };
+        router.Watermark = settings.Current.Watermark;
+        settings.Changed += (_, current) => router.Watermark = current.Watermark;
         var session = new CaptureSession(seams.Backend, seams.Windows, seams.Topology, router)
         {
             SelectionArea = () => seams.Topology.Primary.Bounds,
             SelectionSurfaces = () => [.. seams.Topology.Monitors.Select(m => m.Bounds)],
             FreezeWindowsWithGrab = true,
         };
-        OpenLibrary(captureFolder, session, seams);
+        OpenLibrary(captureFolder, session, seams, settings);
         Zenrenor.App.Sharing.ShareGateServices.Recognise = seams.Recognise;
         return new SnapStartup
         {
@@ -125,7 +147,7 @@ internal static class Program
 
     // The library lives in a hidden folder inside the capture folder; each stored capture is indexed, and
     // its text recognised in the background when a recogniser is at hand.
-    static void OpenLibrary(string captureFolder, CaptureSession session, Seams seams)
+    static void OpenLibrary(string captureFolder, CaptureSession session, Seams seams, SettingsStore settings)
     {
         try
         {
@@ -145,6 +167,12 @@ internal static class Program
             _thumbnails = library.Thumbnails ?? ThumbnailStore.BesideDatabase(library.DatabasePath);
             _transcripts = new TranscriptSidecarStore(keys, library);
             _ = Task.Run(() => CatchUpFromDisk(library, captureFolder));
+            var autoTags = _autoTags = AutoTagSettings.BesideDatabase(databasePath);
+            _cleanup = new ScheduledCleanup(new RetentionPolicy(library), () => settings.Current.LastCleanupUtc,
+                when => settings.Update(s => s with { LastCleanupUtc = when }),
+                say: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
+                    $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
+            _cleanup.Start();
             if (seams.Recognise is { } recognise)
             {
                 new TextRecognitionQueue(library, async (path, token) =>
@@ -159,9 +187,14 @@ internal static class Program
                 {
                     return;
                 }
+                UsageCounters.Count(stored.Metadata.CreatedUtc);
                 try
                 {
-                    library.Upsert(CaptureRecord.FromCapture(stored.Path, stored.Metadata, stored.Bytes));
+                    var id = library.Upsert(CaptureRecord.FromCapture(stored.Path, stored.Metadata, stored.Bytes));
+                    if (autoTags.Load() is { Count: > 0 } rules && library.Get(id) is { } saved)
+                    {
+                        new AutoTagger(library, autoTags.HistoryPath).Apply(saved, rules);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -247,6 +280,7 @@ internal static class Program
                 EditorLauncher.OpenInExistingWindow(path);
             },
             OpenCaptureInNewWindow = path => EditorLauncher.Open(path, null),
+            AutoTagSettingsForLibrary = _autoTags,
         };
         _gallery.Closed += (_, _) => _gallery = null;
         _gallery.Show();

@@ -23,6 +23,12 @@ internal static class Xlib
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct XClassHint
+    {
+        public nint res_name, res_class;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct XWindowAttributes
     {
         public int x, y, width, height, border_width, depth;
@@ -65,6 +71,7 @@ internal static class Xlib
     [DllImport(Lib)] public static extern int XTranslateCoordinates(nint display, nint from, nint to, int x, int y, out int toX, out int toY, out nint child);
     [DllImport(Lib)] public static extern int XFetchName(nint display, nint window, out nint name);
     [DllImport(Lib)] public static extern int XFree(nint data);
+    [DllImport(Lib)] public static extern int XGetClassHint(nint display, nint window, out XClassHint hint);
     [DllImport(Lib)] public static extern int XGetInputFocus(nint display, out nint focus, out int revert);
     [DllImport(Lib)] public static extern int XQueryPointer(nint display, nint window, out nint root, out nint child, out int rootX, out int rootY, out int winX, out int winY, out uint mask);
     [DllImport(Lib)] public static extern ulong XStringToKeysym(string name);

@@ -164,14 +164,50 @@ internal sealed class XlibScreen : ICaptureBackend, IDisplayTopology, IWindowEnu
             return null;
         }
         Xlib.XTranslateCoordinates(_display, handle, _root, 0, 0, out int x, out int y, out _);
-        string? title = null;
+        var (title, program) = Label(handle);
+        var bounds = new PhysicalRect(x, y, a.width, a.height);
+        return new CapturableWindow
+        {
+            Handle = handle, Bounds = bounds, VisibleBounds = bounds.Intersect(_screen.Bounds), Title = title ?? string.Empty, ProcessName = program,
+        };
+    }
+
+    // The title and the program's name (WM_CLASS). Under a window manager a top-level window is the
+    // manager's frame, and both are on the client inside it.
+    (string? Title, string? Program) Label(nint handle)
+    {
         if (Xlib.XFetchName(_display, handle, out nint name) != 0 && name != 0)
         {
-            title = Marshal.PtrToStringUTF8(name);
+            string? title = Marshal.PtrToStringUTF8(name);
             Xlib.XFree(name);
+            string? program = null;
+            if (Xlib.XGetClassHint(_display, handle, out var hint) != 0)
+            {
+                program = Marshal.PtrToStringUTF8(hint.res_name);
+                Xlib.XFree(hint.res_name);
+                Xlib.XFree(hint.res_class);
+            }
+            return (title, program);
         }
-        var bounds = new PhysicalRect(x, y, a.width, a.height);
-        return new CapturableWindow { Handle = handle, Bounds = bounds, VisibleBounds = bounds.Intersect(_screen.Bounds), Title = title ?? string.Empty };
+        if (Xlib.XQueryTree(_display, handle, out _, out _, out nint children, out uint count) == 0)
+        {
+            return (null, null);
+        }
+        try
+        {
+            for (int i = 0; i < count; i++)
+            {
+                if (Label(Marshal.ReadIntPtr(children, i * IntPtr.Size)) is { Title: not null } found)
+                {
+                    return found;
+                }
+            }
+            return (null, null);
+        }
+        finally
+        {
+            Xlib.XFree(children);
+        }
     }
 
     public IReadOnlyList<CapturableWindow> GetOwnedWindows(nint owner) => [];
@@ -186,6 +222,16 @@ internal sealed class XlibScreen : ICaptureBackend, IDisplayTopology, IWindowEnu
         lock (_gate)
         {
             Xlib.XGetInputFocus(_display, out focus, out _);
+            // The focus is on a client; its top-level window is the frame around it, if any.
+            while (Xlib.XQueryTree(_display, focus, out _, out nint parent, out nint children, out _) != 0)
+            {
+                Xlib.XFree(children);
+                if (parent == _root || parent == 0)
+                {
+                    break;
+                }
+                focus = parent;
+            }
         }
         return GetTopLevelWindows().FirstOrDefault(w => w.Handle == focus);
     }

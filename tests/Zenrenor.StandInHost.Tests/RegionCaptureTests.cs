@@ -80,8 +80,26 @@ public sealed class RegionCaptureTests
         Assert.Contains("Billing", Program.Library.GetByPath(routed!.Stored!.Path)!.Tags);
     }
 
+    [Fact]
+    public async Task A_capture_taken_while_this_program_is_in_front_does_not_name_it_as_the_source()
+    {
+        var (_, _, startup, _) = Start();
+        FakeScreen.Foreground = new CapturableWindow { Title = "Overlay", ProcessName = System.Diagnostics.Process.GetCurrentProcess().ProcessName };
+        try
+        {
+            var routed = await startup.Session.CaptureRegionAsync(new PhysicalRect(0, 0, 20, 10), Preset);
+
+            Assert.Null(routed!.Stored!.Metadata.SourceApplication);
+        }
+        finally
+        {
+            FakeScreen.Foreground = null;
+        }
+    }
+
     sealed class FakeScreen : ICaptureBackend, IDisplayTopology, IWindowEnumerator
     {
+        public static CapturableWindow? Foreground;
         public static readonly SKColor Colour = new(30, 120, 200);
         static readonly MonitorInfo Screen = new() { Id = "test", Bounds = new PhysicalRect(0, 0, 800, 600), WorkArea = new PhysicalRect(0, 0, 800, 600), IsPrimary = true };
 
@@ -112,7 +130,7 @@ public sealed class RegionCaptureTests
         public IReadOnlyList<CapturableWindow> GetOwnedWindows(nint owner) => [];
         public CapturableWindow? WindowAt(int x, int y) => null;
         public CapturableWindow? ElementAt(int x, int y) => null;
-        public CapturableWindow? GetForegroundWindow() => null;
+        public CapturableWindow? GetForegroundWindow() => Foreground;
         public bool BlocksCapture(nint window) => false;
     }
 

@@ -419,7 +419,7 @@ public sealed class CaptureSession
         if (string.IsNullOrEmpty(sourceApp)) return metadata;
 
         // Never our own windows as a capture's source.
-        if (sourceApp.Contains("jaldaRex", StringComparison.OrdinalIgnoreCase)) return metadata;
+        if (sourceApp.Equals(Process.GetCurrentProcess().ProcessName, StringComparison.OrdinalIgnoreCase)) return metadata;
 
         return metadata with
         {

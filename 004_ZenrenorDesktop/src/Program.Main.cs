@@ -168,12 +168,8 @@ internal static partial class Program
             var library = _library;
             TagServices.Bind(new LibraryTags(library.Index));
             SmartRedactServices.Bind(new LibraryRedaction(library.Index));
-            // Held in the field so its timer lives as long as the app; the last run is kept in settings.
-            _cleanup = new ScheduledCleanup(new RetentionPolicy(library.Index), () => settings.Current.LastCleanupUtc,
-                when => settings.Update(s => s with { LastCleanupUtc = when }),
-                say: deleted => Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
-                    $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
-            _cleanup.Start();
+            // Held in the field so its timer lives as long as the app.
+            _cleanup = ScheduledCleanup.StartFor(library.Index, settings);
             session.Completed += (_, e) =>
             {
                 if (e.Routed?.Stored is { } stored)

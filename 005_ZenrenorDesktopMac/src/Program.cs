@@ -142,7 +142,7 @@ public static class Program
         var captureStore = new CaptureStore(captureFolder);
         var macClipboard = new MacClipboardService();
         var clipboard = new ClipboardAdapter(macClipboard);
-        var router = new CaptureRouter(captureStore, clipboard) { ClipboardGate = GateClipboardAsync };
+        var router = new CaptureRouter(captureStore, clipboard) { ClipboardGate = Zenrenor.App.Sharing.ClipboardShareGate.CheckAsync };
         // Each route reads the watermark as Settings last saved it.
         router.Watermark = settings.Current.Watermark;
         settings.Changed += (_, current) => router.Watermark = current.Watermark;
@@ -299,30 +299,6 @@ public static class Program
                 RunMarker.EndedCleanly();
             }
         }
-    }
-
-    /// <summary>
-    /// The shared clipboard decision before any image reaches the real clipboard service, as the
-    /// Windows program's GateClipboardAsync.
-    /// </summary>
-    static async Task<ClipboardGateDecision> GateClipboardAsync(
-        SKBitmap bitmap, string? sourcePath, CancellationToken cancellationToken)
-    {
-        var result = await Zenrenor.App.Sharing.SharePiiGate.CheckAsync(ActiveWindow(), bitmap, sourcePath,
-                actionVerb: "copy this to the clipboard", cancellationToken: cancellationToken,
-                Zenrenor.App.Sharing.ShareDestinationKind.Clipboard)
-            .ConfigureAwait(false);
-        return result.Proceed
-            ? ClipboardGateDecision.Allow(result.Bitmap, result.Message)
-            : ClipboardGateDecision.Block(result.Message ?? "Nothing was copied.");
-    }
-
-    static Window? ActiveWindow()
-    {
-        var lifetime = Avalonia.Application.Current?.ApplicationLifetime
-            as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
-        // A hidden window cannot own a dialog, so the fallback is the first visible one.
-        return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
     }
 
     static void ShowGallery()
@@ -650,12 +626,8 @@ public static class Program
         // If the index supplies no thumbnail store, one is placed beside the database file.
         _thumbnails = opened.Thumbnails ?? ThumbnailStore.BesideDatabase(opened.DatabasePath);
         var autoTags = _autoTags = AutoTagSettings.BesideDatabase(opened.DatabasePath);
-        // Held in the field so its timer lives as long as the app; the last run is kept in settings.
-        _cleanup = new ScheduledCleanup(new RetentionPolicy(opened), () => settings.Current.LastCleanupUtc,
-            when => settings.Update(s => s with { LastCleanupUtc = when }),
-            say: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
-                $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
-        _cleanup.Start();
+        // Held in the field so its timer lives as long as the app.
+        _cleanup = ScheduledCleanup.StartFor(opened, settings);
         StartTextRecognitionQueue(opened);
 
         session.Completed += (_, e) =>

@@ -2,8 +2,6 @@
 // the macOS program's Program.Run wires them, fills the OS seams with the stand-ins beside it, and starts
 // Avalonia's classic desktop lifetime.
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using SkiaSharp;
 using Zenrenor.App;
 using Zenrenor.App.Editor;
@@ -108,7 +106,7 @@ internal static class Program
         string Folder() => settings.Current.StorageFolder is { Length: > 0 } folder ? folder : CaptureStore.DefaultRootFolder();
         string captureFolder = Folder();
         var captureStore = new CaptureStore(captureFolder);
-        var router = new CaptureRouter(captureStore, seams.ImageClipboard) { ClipboardGate = GateClipboardAsync };
+        var router = new CaptureRouter(captureStore, seams.ImageClipboard) { ClipboardGate = ClipboardShareGate.CheckAsync };
         router.Watermark = settings.Current.Watermark;
         settings.Changed += (_, current) => router.Watermark = current.Watermark;
         var session = new CaptureSession(seams.Backend, seams.Windows, seams.Topology, router)
@@ -168,11 +166,7 @@ internal static class Program
             _transcripts = new TranscriptSidecarStore(keys, library);
             _ = Task.Run(() => CatchUpFromDisk(library, captureFolder));
             var autoTags = _autoTags = AutoTagSettings.BesideDatabase(databasePath);
-            _cleanup = new ScheduledCleanup(new RetentionPolicy(library), () => settings.Current.LastCleanupUtc,
-                when => settings.Update(s => s with { LastCleanupUtc = when }),
-                say: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
-                    $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
-            _cleanup.Start();
+            _cleanup = ScheduledCleanup.StartFor(library, settings);
             if (seams.Recognise is { } recognise)
             {
                 new TextRecognitionQueue(library, async (path, token) =>
@@ -206,22 +200,6 @@ internal static class Program
         {
             CrashLog.Write("The capture library could not be opened: " + ex.Message);
         }
-    }
-
-    // The share gate before a capture reaches the clipboard, as the Windows program's GateClipboardAsync.
-    static async Task<ClipboardGateDecision> GateClipboardAsync(SKBitmap bitmap, string? sourcePath, CancellationToken cancellationToken)
-    {
-        var result = await SharePiiGate.CheckAsync(ActiveWindow(), bitmap, sourcePath, actionVerb: "copy this to the clipboard",
-            cancellationToken: cancellationToken, ShareDestinationKind.Clipboard).ConfigureAwait(false);
-        return result.Proceed
-            ? ClipboardGateDecision.Allow(result.Bitmap, result.Message)
-            : ClipboardGateDecision.Block(result.Message ?? "Nothing was copied.");
-    }
-
-    static Window? ActiveWindow()
-    {
-        var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-        return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
     }
 
     // As the Windows program's LibraryHost.CatchUpFromDisk, run at start: a recording is not indexed when it is made,

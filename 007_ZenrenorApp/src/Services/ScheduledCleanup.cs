@@ -1,3 +1,4 @@
+using Zenrenor.App.Settings;
 using Zenrenor.Core.Library;
 
 namespace Zenrenor.App.Services;
@@ -65,6 +66,20 @@ public sealed class ScheduledCleanup : IDisposable
             state: null,
             dueTime: Timeout.InfiniteTimeSpan,
             period: Timeout.InfiniteTimeSpan);
+    }
+
+    /// <summary>
+    /// The daily sweep a host starts where it opens the library: the last run is kept in settings, and
+    /// a sweep that sent captures to the Recycle Bin says how many on the bar.
+    /// </summary>
+    public static ScheduledCleanup StartFor(LibraryIndex library, SettingsStore settings)
+    {
+        var cleanup = new ScheduledCleanup(new RetentionPolicy(library), () => settings.Current.LastCleanupUtc,
+            when => settings.Update(s => s with { LastCleanupUtc = when }),
+            say: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
+                $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
+        cleanup.Start();
+        return cleanup;
     }
 
     /// <summary>Begin checking.</summary>

@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using SkiaSharp;
 using Zenrenor.App.Editor;
@@ -21,10 +22,7 @@ public static class DestinationSendGate
         {
             return null;
         }
-        var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-        // A hidden window cannot own the review, so the fallback is the first visible one.
-        var owner = lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
-        var gate = await SharePiiGate.CheckAsync(owner, bitmap, payload.FilePath, actionVerb: "send this",
+        var gate = await SharePiiGate.CheckAsync(Owner(), bitmap, payload.FilePath, actionVerb: "send this",
             cancellationToken: cancellationToken, ShareDestinationKind.Destination).ConfigureAwait(false);
         if (!gate.Proceed)
         {
@@ -37,5 +35,13 @@ public static class DestinationSendGate
         using var image = SKImage.FromBitmap(gate.Bitmap!);
         using var data = image.Encode(SKEncodedImageFormat.Png, 100);
         return payload with { FilePath = ClipboardScratch.Shared.Write(data.ToArray()), Bitmap = gate.Bitmap };
+    }
+
+    /// <summary>The window that owns the review: the active one, else the first visible one, since a hidden
+    /// window cannot own a dialog.</summary>
+    internal static Window? Owner()
+    {
+        var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+        return lifetime?.Windows.FirstOrDefault(w => w.IsActive) ?? lifetime?.Windows.FirstOrDefault(w => w.IsVisible);
     }
 }

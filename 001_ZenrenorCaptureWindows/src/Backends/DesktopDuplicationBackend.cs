@@ -242,13 +242,27 @@ public sealed class DesktopDuplicationBackend : ICaptureBackend, IBackendCapabil
             // same two-second window fails the capture.
             var mayReopen = true;
             // The loop waits in 100 ms acquires, so two seconds allows roughly twenty attempts.
-            // Timeouts simply retry until the deadline.
+            // Timeouts retry until the deadline. A cached duplication only delivers changes, so on a
+            // still desktop it is reopened once to get the current image.
             var deadline = DateTime.UtcNow.AddSeconds(2);
             while (DateTime.UtcNow < deadline)
             {
                 var result = duplication.AcquireNextFrame(100, out var info, out var resource);
                 if (result == DxgiErrorWaitTimeout)
                 {
+                    if (fallback is null && mayReopen && duplicationReason == "cached")
+                    {
+                        mayReopen = false;
+                        DoneWith(duplication);
+                        ForgetDuplication();
+                        var fresh = DuplicationFor(device, monitor, out duplicationReason, out _);
+                        if (fresh is null)
+                        {
+                            message = "Desktop duplication is not available for that display: " + duplicationReason;
+                            return null;
+                        }
+                        duplication = fresh;
+                    }
                     continue;
                 }
 
@@ -260,6 +274,7 @@ public sealed class DesktopDuplicationBackend : ICaptureBackend, IBackendCapabil
                         // The lost duplication is dropped from the cache first, so that
                         // DuplicationFor below opens a fresh one instead of handing back the dead
                         // one.
+                        DoneWith(duplication);
                         ForgetDuplication();
                         if (mayReopen)
                         {
@@ -334,6 +349,7 @@ public sealed class DesktopDuplicationBackend : ICaptureBackend, IBackendCapabil
         catch (COMException exception)
         {
             fallback?.Dispose();
+            DoneWith(duplication);
             ForgetDuplication();
             message = "The display capture failed: " + exception.Message;
             return null;

@@ -446,6 +446,7 @@ internal static partial class Direct3DInterop
         public uint Format;
         public uint ScanlineOrdering;
         public uint Scaling;
+        public uint Rotation;
         /// <summary>
         /// DXGI uses four-byte BOOL fields, so UnmanagedType.Bool keeps this struct the same size
         /// and layout as the native one.

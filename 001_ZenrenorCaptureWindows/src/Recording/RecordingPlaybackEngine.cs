@@ -360,6 +360,7 @@ public sealed class RecordingPlaybackEngine : IDisposable
                 }
             }
 
+            watch.Restart();
             var videoEnded = false;
             // Without audio the loop only waits for video to end.
             var audioEnded = !HasAudio;

@@ -140,6 +140,7 @@ public sealed class WasapiAudioSource : IAudioSource
         // All WASAPI objects are created, used and released inside this apartment on this one
         // thread, so no COM pointer crosses threads.
         using var apartment = ComApartment.Enter();
+        string? lostReason = null;
         try
         {
             var beforeOpen = SinceStart;
@@ -152,17 +153,21 @@ public sealed class WasapiAudioSource : IAudioSource
         catch (COMException ex) when (IsDeviceInvalidated(ex.HResult))
         {
             // Unplugged mid-capture - surfaced via DeviceLost.
-            RaiseDeviceLost("The " + DescribeKind() + " device was disconnected.");
+            lostReason = "The " + DescribeKind() + " device was disconnected.";
         }
         catch (Exception)
         {
             // The endpoint could not be activated at all (no device of this kind on this
             // machine, or a COM failure).
-            RaiseDeviceLost("The " + DescribeKind() + " device could not be opened.");
+            lostReason = "The " + DescribeKind() + " device could not be opened.";
         }
         finally
         {
             CleanUp();
+            if (lostReason is not null)
+            {
+                RaiseDeviceLost(lostReason);
+            }
         }
     }
 

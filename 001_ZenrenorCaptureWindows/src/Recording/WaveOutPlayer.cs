@@ -58,7 +58,7 @@ internal sealed class WaveOutPlayer : IDisposable
             {
                 ReapCompleted();
                 if (_disposed) return;
-                if (_outstanding.Count >= MaxOutstanding) Thread.Sleep(5);
+                if (_outstanding.Count >= MaxOutstanding) Monitor.Wait(_gate, 5);
             }
             if (_disposed) return;
             var dataPtr = Marshal.AllocHGlobal(pcm.Length);

@@ -36,6 +36,19 @@ public sealed class WebcamCaptureSource : IWebcamSource
 
     public void Start()
     {
+        Thread? previous;
+        lock (_gate)
+        {
+            if (_isRunning) return;
+            previous = _thread;
+        }
+        // A thread left behind by a Stop whose bounded join ran out must finish before a new one
+        // reuses the reader, source and apartment fields; joined outside _gate for the same reason
+        // as in Stop.
+        if (previous is not null && previous != Thread.CurrentThread)
+        {
+            previous.Join();
+        }
         lock (_gate)
         {
             if (_isRunning) return;

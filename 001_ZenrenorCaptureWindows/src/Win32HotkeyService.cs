@@ -156,6 +156,14 @@ public sealed class Win32HotkeyService : IHotkeyService, IDisposable
         {
             // A timed-out pump call comes back with error -1 and is reported as Invalid with that
             // code.
+            if (error == -1)
+            {
+                // The queued registration may still run later; a release queued behind it undoes
+                // it, and ids are never reused, so this touches nothing else.
+                _pumpWork.Add(() => Win32.UnregisterHotKey(0, nativeId));
+                Win32.PostThreadMessageW(_threadId, WmNull, 0, 0);
+            }
+
             var status = error == Win32.ErrorHotkeyAlreadyRegistered
                 ? HotkeyStatus.HeldByAnotherApplication
                 : HotkeyStatus.Invalid;
@@ -322,7 +330,7 @@ public sealed class Win32HotkeyService : IHotkeyService, IDisposable
         Win32.PostThreadMessageW(_threadId, WmNull, 0, 0);
 
         // After a timeout the closure can still run later and register the key, but the caller has
-        // already been told it failed.
+        // already been told it failed; Register queues a matching release behind it.
         if (!done.Wait(TimeSpan.FromSeconds(3)))
         {
             return (false, -1);

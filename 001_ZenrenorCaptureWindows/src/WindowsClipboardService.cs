@@ -476,8 +476,13 @@ public sealed class WindowsClipboardService : IClipboardService
             // 12.
             var rowBytes = (naturalRow + 3) & ~3L;
 
-            // The pixels start right after the header, as far in as its Size says.
+            // The pixels start after the header, as far in as its Size says, plus three colour
+            // masks when a plain BITMAPINFOHEADER uses BI_BITFIELDS.
             var declared = header.Size > 0 ? (long)header.Size : infoSize;
+            if (header.Compression == 3 && declared == infoSize)
+            {
+                declared += 12;
+            }
             if (declared < 0 || declared > dib.Length)
             {
                 return null;

@@ -42,7 +42,8 @@ public sealed class WindowsShellIntegration : IShellIntegration, IRecycleBin
                     | Shell32.FofNoConfirmation
                     | Shell32.FofSilent
                     | Shell32.FofNoErrorUi
-                    | Shell32.FofNoConfirmMkdir,
+                    | Shell32.FofNoConfirmMkdir
+                    | Shell32.FofWantNukeWarning,
             };
 
             var rc = Shell32.SHFileOperation(ref operation);
@@ -158,6 +159,7 @@ public sealed class WindowsShellIntegration : IShellIntegration, IRecycleBin
         internal const ushort FofSilent = 0x0004;
         internal const ushort FofNoErrorUi = 0x0400;
         internal const ushort FofNoConfirmMkdir = 0x0200;
+        internal const ushort FofWantNukeWarning = 0x4000;
 
         // Unicode, so the wide variant is used and the strings in the struct
         // are UTF-16 — the ANSI variant mangles any non-ASCII path.

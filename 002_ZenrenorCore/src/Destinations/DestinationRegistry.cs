@@ -100,7 +100,20 @@ public sealed class DestinationRegistry
         // is not repeated for a replacement payload.
         if (PreSendGate is not null)
         {
-            var reviewed = await PreSendGate(payload, cancellationToken).ConfigureAwait(false);
+            DestinationPayload? reviewed;
+            try
+            {
+                reviewed = await PreSendGate(payload, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                return DestinationResult.Fail($"Sending to {destination.DisplayName} was cancelled.");
+            }
+            catch (Exception ex)
+            {
+                return DestinationResult.Fail($"Nothing was sent: {ex.Message}");
+            }
+
             // Null means the gate declined, which is reported as a plain failure rather than an
             // error.
             if (reviewed is null)

@@ -76,11 +76,11 @@ public sealed class CaptureInfoObject : AnnotationObject
         text = Replace("{user}", () => Environment.UserName);
 
         // Empty fields must not leave a dangling separator behind.
-        while (text.Contains("·  ·"))
+        while (text.Contains("·  ·") || text.Contains("·    ·"))
         {
             // Looped because one pass only merges adjacent pairs: "a ·  ·  · b" needs two passes
             // to reach "a · b".
-            text = text.Replace("·  ·", "·");
+            text = text.Replace("·    ·", "·").Replace("·  ·", "·");
         }
         // Strips separators left at either end when the first or last field is empty, e.g. "·
         // Zenrenor" becomes "Zenrenor".

@@ -42,9 +42,9 @@ public sealed class CursorObject : AnnotationObject
         {
             // The same box for every shape: the pointer's footprint, the
             // highlight disc when there is one, and room for the stroke.
-            float arrowWidth = Size * 0.68f;
-            // Every shape fits a Size by 0.68×Size box from the hot spot, since no path coordinate
-            // exceeds 0.98 across (the Help oval) or 1.0 down; e.g. Size 22 gives about 15 by 22.
+            float arrowWidth = Size * 0.98f;
+            // Every shape fits a Size by 0.98×Size box from the hot spot, since no path coordinate
+            // exceeds 0.98 across (the Help oval) or 1.0 down; e.g. Size 22 gives about 22 by 22.
             var reach = new SKRect(HotSpot.X, HotSpot.Y, HotSpot.X + arrowWidth, HotSpot.Y + Size);
             if (Highlight)
             {

@@ -67,16 +67,21 @@ public sealed class MoveRegionObject : RectAnnotationObject
         if (source.Width <= 0 || source.Height <= 0) return;
 
         using SKBitmap cut = ImageEffects.CropRegion(context.Backdrop, source);
+        // What was actually read, back in document space: only the part of Rect on the backdrop.
+        var read = new SKRect(
+            (source.Left - context.OriginX) / context.Scale, (source.Top - context.OriginY) / context.Scale,
+            (source.Right - context.OriginX) / context.Scale, (source.Bottom - context.OriginY) / context.Scale);
 
         // The gap must be filled before the cut is drawn. When the destination overlaps the
         // source, filling afterwards would paint over part of the moved pixels.
-        FillVacated(canvas, context, source);
+        FillVacated(canvas, context, source, read);
 
         using var paint = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true };
-        // The cut is the device-sized crop but is drawn into the document-space Destination, so
-        // the canvas transform has to match the one ClampedDevice used. Otherwise the block is
-        // scaled on the way back.
-        canvas.DrawBitmap(cut, Destination, paint);
+        // The cut is the device-sized crop but is drawn into the part of the document-space
+        // Destination that was read, so the canvas transform has to match the one ClampedDevice
+        // used. Otherwise the block is scaled on the way back.
+        read.Offset(Offset.X, Offset.Y);
+        canvas.DrawBitmap(cut, read, paint);
 
         if (Style.HasStroke)
         {
@@ -88,7 +93,7 @@ public sealed class MoveRegionObject : RectAnnotationObject
     /// <summary>What the region leaves behind where it stood: a rectangle of
     /// <see cref="FillColour"/>, the pixels around its edge stretched across the
     /// gap, or the colour that surrounds it.</summary>
-    private void FillVacated(SKCanvas canvas, RenderContext context, SKRectI device)
+    private void FillVacated(SKCanvas canvas, RenderContext context, SKRectI device, SKRect read)
     {
         // With CopySource the original stays where it was, so there is no gap to fill.
         if (CopySource) return;                      // a patch — nothing has gone anywhere
@@ -110,7 +115,7 @@ public sealed class MoveRegionObject : RectAnnotationObject
                 // removed.
                 using (SKBitmap edge = BuildNearestPatch(context.Backdrop, device))
                 using (var paint = new SKPaint { BlendMode = SKBlendMode.Src, IsAntialias = false })
-                    canvas.DrawBitmap(edge, Rect, paint);
+                    canvas.DrawBitmap(edge, read, paint);
                 break;
 
             // Any Fill value not listed here, including one read from a newer file, falls back to

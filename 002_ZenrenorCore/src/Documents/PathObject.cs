@@ -222,8 +222,8 @@ public sealed class PathObject : AnnotationObject
         result.Close();
 
         // End caps as circles centred on the terminal joints.
-        result.AddCircle(Points[0].X, Points[0].Y, widths[0] / 2f);
-        result.AddCircle(Points[^1].X, Points[^1].Y, widths[^1] / 2f);
+        result.AddCircle(Points[0].X, Points[0].Y, widths[0] / 2f, SKPathDirection.CounterClockwise);
+        result.AddCircle(Points[^1].X, Points[^1].Y, widths[^1] / 2f, SKPathDirection.CounterClockwise);
 
         return result;
     }

@@ -50,11 +50,11 @@ public sealed class ShapeObject : RectAnnotationObject
     /// <summary>Sets the line's rect and orientation from a drag. A zero-length drag degenerates to a dot.</summary>
     public void SetLineFromDrag(SKPoint start, SKPoint end)
     {
-        // The rect is left unnormalised on purpose, so Left is always the drag's start X and the
-        // flag only has to pick Top or Bottom.
+        // The Rect setter normalises the rect, so the line always lies on one of its two diagonals
+        // and the flag only has to pick which one.
         Rect = new SKRect(start.X, start.Y, end.X, end.Y);
         // Flipped when exactly one axis runs backwards; a drag from (10,50) to (40,20) stores rect
-        // (10,50,40,20) and draws bottom-left to top-right.
+        // (10,20,40,50) and draws bottom-left to top-right.
         LineFlipped = (end.X < start.X) != (end.Y < start.Y);
     }
 

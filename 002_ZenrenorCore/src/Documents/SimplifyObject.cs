@@ -284,7 +284,7 @@ public sealed class SimplifyObject : RectAnnotationObject
             IncludeAnnotations = true
         };
 
-        using var image = ExportRasteriser.Render(document, options);
+        using var image = RenderWithoutOwnContent(document, options);
 
         // The rendered image may be padded for annotations that extend the canvas, so the rect is
         // shifted into that padded space before detection.
@@ -307,6 +307,27 @@ public sealed class SimplifyObject : RectAnnotationObject
                 return b with { Rect = r };
             })
             .ToList();
+    }
+
+    /// <summary>
+    /// Renders the document with this annotation's panel and blocks left out, so the enclosed
+    /// picture is what gets read.
+    /// </summary>
+    private SKBitmap RenderWithoutOwnContent(CaptureDocument document, RenderOptions options)
+    {
+        var blocks = Blocks;
+        var fill = FillBackground;
+        Blocks = new();
+        FillBackground = false;
+        try
+        {
+            return ExportRasteriser.Render(document, options);
+        }
+        finally
+        {
+            Blocks = blocks;
+            FillBackground = fill;
+        }
     }
 
     public void AddBlock(SKRect rect, SKColor colour) => Blocks.Add(new SimplifiedBlock

@@ -124,7 +124,11 @@ public sealed class DeleteAnnotationsCommand : IUndoableCommand
         {
             var removal = _removed[i];
             StepBookkeeping.Restore(removal.Annotation, removal.SequenceId);
-            _document.Reinsert(removal.Annotation, removal.ListIndex, removal.SequenceIndex);
+            // Steps of the same sequence that stood earlier in it but are not back yet are not
+            // counted, so the position is relative to the steps already present.
+            int pending = _removed.Take(i).Count(r => r.SequenceId is not null
+                && r.SequenceId == removal.SequenceId && r.SequenceIndex < removal.SequenceIndex);
+            _document.Reinsert(removal.Annotation, removal.ListIndex, removal.SequenceIndex - pending);
         }
     }
 }

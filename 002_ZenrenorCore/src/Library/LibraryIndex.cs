@@ -979,7 +979,7 @@ WHERE id = $id;";
                 // The rename would break the unique index on tag names when the target exists, so
                 // the two tags are merged: memberships move to the target and the source row is
                 // deleted, its capture_tags rows going with it through the cascade.
-                if (TagId(tx, to) is { } existing)
+                if (TagId(tx, to) is { } existing && existing != TagId(tx, from))
                 {
                     // OR IGNORE, because some affected captures may already carry the target.
                     using (var cmd = _connection.CreateCommand())
@@ -1861,11 +1861,14 @@ WHERE o.capture_id = $id;";
 
         long duplicateId;
         CaptureRecord? duplicate;
-        // Tags is not cleared here, so any tags the record carries from Get are copied. Favourite
-        // and flag are also taken from the record by the INSERT path.
+        // Tags, favourite and flag are cleared here, so the INSERT path gives the copy none of the
+        // original's organisation.
         duplicateId = Upsert(record with
         {
             Id = 0,
+            Tags = [],
+            Favourite = false,
+            Flag = ColourFlag.None,
             Path = copyPath,
             CreatedUtc = DateTimeOffset.UtcNow,
             Bytes = new FileInfo(copyPath).Length,
@@ -2366,6 +2369,9 @@ VALUES($id, $title, $url, $app, $searchText, $tags);";
         // Read before anything can create the meta table: on a genuinely new library this
         // is 0, and the version is how *existing* libraries are told apart from new ones.
         var foundVersion = ReadSchemaVersion();
+        // A library that predates the version key also reads 0; unlike a new one it already has a
+        // captures table, and it needs the upgrade.
+        var predatesKey = foundVersion == 0 && HasTable("captures");
 
         // Every statement uses IF NOT EXISTS, so this block runs on every open without effect on a
         // library that already has the schema.
@@ -2478,9 +2484,9 @@ CREATE VIRTUAL TABLE IF NOT EXISTS capture_text USING fts5(
   content='', tokenize='porter unicode61'
 );");
 
-        // Version 0 is a brand-new library with nothing to discard. Versions 2 and above are
-        // already current.
-        if (foundVersion is > 0 and < 2)
+        // Version 0 is a brand-new library with nothing to discard, unless it predates the
+        // version key. Versions 2 and above are already current.
+        if (foundVersion is > 0 and < 2 || predatesKey)
         {
             // Anything written before this version cannot be trusted to describe its own
             // file, so it is thrown away rather than presumed current.
@@ -2536,6 +2542,14 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value;";
             // No schema_meta at all.
             return 0;
         }
+    }
+
+    private bool HasTable(string name)
+    {
+        using var cmd = _connection.CreateCommand();
+        cmd.CommandText = "SELECT 1 FROM sqlite_master WHERE type = 'table' AND name = $name;";
+        cmd.Parameters.AddWithValue("$name", name);
+        return cmd.ExecuteScalar() is not null;
     }
 
     private void AddTranscriptTextColumnIfMissing()

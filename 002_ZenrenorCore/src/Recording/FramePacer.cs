@@ -79,9 +79,9 @@ public sealed class FramePacer : IDisposable
         // One past the slot this frame belongs on: elapsed 0 gives 1, so the frame itself
         // lands on slot 0.
         int targetSlot = (int)(sessionElapsed / FrameDuration) + 1;
-        // At least 1, so a frame arriving at or before the current slot is still written once, on
-        // the next slot, with no duplicates.
-        int gap = Math.Max(1, targetSlot - _nextSlot);
+        // Zero or less when the frame's slot has already been written; such a frame is not
+        // written, only kept as the picture to repeat.
+        int gap = targetSlot - _nextSlot;
 
         // Cap first, then write, so a capped backlog still ends at the live frame — the
         // picture that is actually on screen is never the one that gets dropped.
@@ -107,10 +107,13 @@ public sealed class FramePacer : IDisposable
         if (gap - 1 > _maxDuplicatesPerGap)
             _nextSlot = targetSlot - 1;
 
-        write(frame, _nextSlot, TimeSpan.FromTicks(FrameDuration.Ticks * _nextSlot));
-        _nextSlot++;
-        FramesEmitted++;
-        written++;
+        if (gap > 0)
+        {
+            write(frame, _nextSlot, TimeSpan.FromTicks(FrameDuration.Ticks * _nextSlot));
+            _nextSlot++;
+            FramesEmitted++;
+            written++;
+        }
 
         // The caller reuses its buffer after this returns, so the retained copy must be
         // one the pacer owns outright.

@@ -347,14 +347,24 @@ public partial class RecordingSession : IDisposable
             return;
         }
 
-        // A session still in Finalizing is not stopped again here.
-        if (State is RecordingState.Recording or RecordingState.Paused)
+        // A Stop still finalising on another thread is waited for, so the sink is released only
+        // after it returns - but not for ever: a Finish that hangs must not keep the process alive.
+        var entered = Monitor.TryEnter(_stopGate, TimeSpan.FromSeconds(30));
+        try
         {
-            Stop();
-        }
+            // A session still in Finalizing is not stopped again here.
+            if (State is RecordingState.Recording or RecordingState.Paused)
+            {
+                Stop();
+            }
 
-        // The sink is released only after any Stop above has returned.
-        _pacer.Dispose();
-        _sink.Dispose();
+            // The sink is released only after any Stop above has returned.
+            _pacer.Dispose();
+            _sink.Dispose();
+        }
+        finally
+        {
+            if (entered) Monitor.Exit(_stopGate);
+        }
     }
 }

@@ -20,6 +20,11 @@ public static class RebrandIndexMigration
     /// </summary>
     public static string? MovePath(string? path, string oldRoot, string newRoot)
     {
+        if (path is null)
+        {
+            return null;
+        }
+
         // When the path is the root itself there is no separator after it, so it is compared with
         // trailing separators stripped.
         if (string.Equals(Trim(path!), Trim(oldRoot), StringComparison.OrdinalIgnoreCase))

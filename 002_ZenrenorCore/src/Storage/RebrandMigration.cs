@@ -169,9 +169,11 @@ public static class RebrandMigration
     {
         ArgumentNullException.ThrowIfNull(source);
 
-        // Keyed case-insensitively, so two copied files differing only in case would make
-        // ToDictionary throw.
-        var copied = BuildManifest(copiedRoot, hashContents: true)
+        // Exact path first, so two copied files differing only in case stay separate entries; a
+        // case-only difference is still accepted where the disk ignores case.
+        var copiedEntries = BuildManifest(copiedRoot, hashContents: true);
+        var copied = copiedEntries.ToDictionary(e => e.RelativePath, StringComparer.Ordinal);
+        var copiedAnyCase = copiedEntries.DistinctBy(e => e.RelativePath, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(e => e.RelativePath, StringComparer.OrdinalIgnoreCase);
 
         var differences = new List<TreeDifference>();
@@ -186,7 +188,8 @@ public static class RebrandMigration
                     entry.RelativePath, "the source is a link, which is never followed - copy or remove it by hand"));
                 continue;
             }
-            if (!copied.TryGetValue(entry.RelativePath, out var onDisk))
+            if (!copied.TryGetValue(entry.RelativePath, out var onDisk)
+                && !copiedAnyCase.TryGetValue(entry.RelativePath, out onDisk))
             {
                 differences.Add(new TreeDifference(entry.RelativePath, "missing from the copy"));
                 continue;

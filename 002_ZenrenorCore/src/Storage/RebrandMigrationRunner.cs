@@ -91,6 +91,12 @@ public static class RebrandMigrationRunner
             { Collisions = collisions };
         }
 
+        // The receipt is written before anything is copied, so a run that stops or fails from here
+        // on can still be rolled back.
+        var receiptDirectory = Path.GetDirectoryName(sentinelPath);
+        if (!string.IsNullOrEmpty(receiptDirectory)) { Directory.CreateDirectory(receiptDirectory); }
+        File.WriteAllLines(ReceiptPathFor(sentinelPath), manifest.Select(e => e.RelativePath));
+
         RebrandMigration.Copy(oldRoot, newRoot, report);
 
         // What verification is allowed to see: only the files the migration was responsible for.

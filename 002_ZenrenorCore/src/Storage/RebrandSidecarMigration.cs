@@ -41,7 +41,8 @@ public static class RebrandSidecarMigration
                 } else {
                     unchanged++;
                 }
-            } catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException) {
+            } catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException
+                or UnauthorizedAccessException) {
                 // One unreadable sidecar must not stop the sweep.
                 skipped.Add(path);
             }

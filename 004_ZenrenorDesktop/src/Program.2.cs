@@ -107,10 +107,25 @@ internal static partial class Program
         }
         catch
         {
-            // Roll back so no recorder is left holding the output file: stop what has started, then free the session.
-            try { RequestStop(); } finally { recordingSession.Dispose(); }
+            // Roll back so no recorder is left holding the output file: stop what has started, release the audio and webcam, then free the session.
+            try { RequestStop(); }
+            finally
+            {
+                try
+                {
+                    DisposeIfDisposable(mixer);
+                    foreach (var source in sources) DisposeIfDisposable(source);
+                    DisposeIfDisposable(webcam);
+                }
+                finally { recordingSession.Dispose(); }
+            }
             throw;
         }
+    }
+
+    private static void DisposeIfDisposable(object? value)
+    {
+        if (value is IDisposable disposable) disposable.Dispose();
     }
 
     private static IReadOnlyList<TranscriptCue>? ReadRecordingTranscript(FinishedRecording recording) =>

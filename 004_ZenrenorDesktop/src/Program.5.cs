@@ -47,7 +47,7 @@ namespace Zenrenor.Desktop
                 // history. A version that exists but was not taken counts as Skipped.
                 UpdateAttemptOutcome outcome = ((result == null) ? UpdateAttemptOutcome.Skipped : ((!result.NothingAvailable) ? ((result.Applied || result.StagedForExit || result.AwaitingConsent) ? UpdateAttemptOutcome.Updated : UpdateAttemptOutcome.Skipped) : UpdateAttemptOutcome.UpToDate));
                 string rejection;
-                if (result.Verdict.Rejection == UpdateRejection.None)
+                if (result == null || result.Verdict.Rejection == UpdateRejection.None)
                 {
                     rejection = null;
                 }
@@ -55,13 +55,13 @@ namespace Zenrenor.Desktop
                 {
                     rejection = result.Verdict.Rejection.ToString();
                 }
-                UpdateHistory.Record(outcome, rejection, result.AvailableVersion);
+                UpdateHistory.Record(outcome, rejection, result?.AvailableVersion);
                 TimeSpan alreadyAvailable = TimeSpan.Zero;
-                bool ok = !result.NothingAvailable;
+                bool ok = result != null && !result.NothingAvailable;
                 string availableVersion;
                 // How long a version has been available is only tracked when an update exists and
                 // its version string is non-empty; otherwise it stays zero.
-                if (!result.NothingAvailable && !string.IsNullOrEmpty(availableVersion = result.AvailableVersion))
+                if (ok && !string.IsNullOrEmpty(availableVersion = result.AvailableVersion))
                     alreadyAvailable = RememberWhenWeFirstSaw(availableVersion);
                 // Staleness is judged from 1 when an update is available and 0 when not, together
                 // with how long it has been known.
@@ -69,10 +69,10 @@ namespace Zenrenor.Desktop
                 UpdateCheckStatus updateCheckStatus = new UpdateCheckStatus
                 {
                     RunningVersion = runningVersion,
-                    UpToDate = result.NothingAvailable,
+                    UpToDate = result != null && result.NothingAvailable,
                     Lateness = judgement
                 };
-                updateCheckStatus.Announcement = UpdateAnnouncement.For(judgement, result.AvailableVersion ?? string.Empty);
+                updateCheckStatus.Announcement = UpdateAnnouncement.For(judgement, result?.AvailableVersion ?? string.Empty);
                 string str;
                 // The message follows the same precedence as the outcome: latest, applied,
                 // awaiting consent, staged, then not applied.
@@ -109,7 +109,7 @@ namespace Zenrenor.Desktop
                 }
                 else
                 {
-                    str = result.Verdict.Detail;
+                    str = "The update check did not return a result.";
                 }
                 updateCheckStatus.Message = str;
                 return updateCheckStatus;

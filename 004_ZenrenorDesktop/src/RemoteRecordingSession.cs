@@ -224,6 +224,9 @@ internal sealed class RemoteRecordingSession : RecordingSession
                 if (status.Result is { } result)
                 {
                     _finished.TrySetResult(result);
+                    // A result before the ready line means the worker ended while initialising, so
+                    // Start fails with its reason instead of waiting out the timeout.
+                    _ready.TrySetException(new IOException(result.Message ?? "Recording worker ended before initialization completed."));
                     RequestAutomaticStop();
                     return;
                 }

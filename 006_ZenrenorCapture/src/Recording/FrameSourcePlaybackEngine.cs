@@ -212,9 +212,14 @@ public sealed class FrameSourcePlaybackEngine : IDisposable
 
         while (!token.IsCancellationRequested)
         {
-            if (!source.TryReadNextFrame(out var frame, out var frameTime) || frame is null)
+            if (!source.TryReadNextFrame(out var frame, out var frameTime))
             {
                 break;
+            }
+
+            if (frame is null)
+            {
+                continue;
             }
 
             // The decoder may start a key frame earlier than asked; skip anything already behind.
@@ -325,8 +330,13 @@ public sealed class FrameSourcePlaybackEngine : IDisposable
         }
 
         SKBitmap? last = null;
-        while (source.TryReadNextFrame(out var frame, out var at) && frame is not null)
+        while (source.TryReadNextFrame(out var frame, out var at))
         {
+            if (frame is null)
+            {
+                continue;
+            }
+
             last?.Dispose();
             last = frame;
 

@@ -80,6 +80,7 @@ public static class VideoGifExporter
     {
         int lastSlot = -1;
         int shownCentiseconds = 0;
+        SKBitmap? pending = null;
 
         // Kept[^1].End is a source time, and the loop compares it with sourceAt. An empty plan
         // gives zero, so the first frame ends the pass.
@@ -93,7 +94,7 @@ public static class VideoGifExporter
                 {
                     frame.Dispose();
 
-                    yield break;
+                    break;
                 }
 
                 // A null output time means this frame lies in a removed range.
@@ -120,11 +121,11 @@ public static class VideoGifExporter
 
                 // Gap-free centisecond timing between neighbouring frame delays -
                 // see Sample's comment for why playback drifts without this.
-                int startCentisecond = (int)Math.Round(100.0 * (slot + 1) / targetFramesPerSecond, MidpointRounding.AwayFromZero);
+                // The frame held from before stays on screen until this slot starts.
+                int startCentisecond = (int)Math.Round(100.0 * slot / targetFramesPerSecond, MidpointRounding.AwayFromZero);
                 // Delays are at least 1 cs, so a slot that rounds to no time still advances the
                 // running total.
                 int centiseconds = Math.Max(1, startCentisecond - shownCentiseconds);
-                shownCentiseconds += centiseconds;
 
                 // Resized into a copy rather than in place: the copy flows on to the
                 // encoder, and both the decoded frame and the copy are disposed here.
@@ -140,20 +141,44 @@ public static class VideoGifExporter
                     // emitted for it.
                     if (resized != null)
                     {
-                        // The consumer must finish with the bitmap before the iterator resumes,
-                        // because it is disposed right after.
-                        yield return new GifSourceFrame(resized, centiseconds);
+                        if (pending != null)
+                        {
+                            shownCentiseconds += centiseconds;
 
-                        resized.Dispose();
+                            // The consumer must finish with the bitmap before the iterator resumes,
+                            // because it is disposed right after.
+                            yield return new GifSourceFrame(pending, centiseconds);
+
+                            pending.Dispose();
+                        }
+
+                        pending = resized;
                     }
                 }
                 else
                 {
-                    yield return new GifSourceFrame(frame, centiseconds);
+                    if (pending != null)
+                    {
+                        shownCentiseconds += centiseconds;
 
-                    frame.Dispose();
+                        yield return new GifSourceFrame(pending, centiseconds);
+
+                        pending.Dispose();
+                    }
+
+                    pending = frame;
                 }
             }
+        }
+
+        // The last frame has no successor, so it stays until the end of its own slot.
+        if (pending != null)
+        {
+            int endCentisecond = (int)Math.Round(100.0 * (lastSlot + 1) / targetFramesPerSecond, MidpointRounding.AwayFromZero);
+
+            yield return new GifSourceFrame(pending, Math.Max(1, endCentisecond - shownCentiseconds));
+
+            pending.Dispose();
         }
     }
 
@@ -161,6 +186,7 @@ public static class VideoGifExporter
     {
         int lastSlot = -1;
         int shownCentiseconds = 0;
+        SKBitmap? pending = null;
 
         while (source.TryReadNextFrame(out var frame, out var at))
         {
@@ -179,7 +205,7 @@ public static class VideoGifExporter
                     {
                         frame.Dispose();
 
-                        yield break;
+                        break;
                     }
                 }
 
@@ -201,9 +227,9 @@ public static class VideoGifExporter
                 // centiseconds exactly, and shipping each delay as an independent
                 // round-down would bank leftover milliseconds all recording long -
                 // the GIF running measurably slower than the source.
-                int startCentisecond = (int)Math.Round(100.0 * (slot + 1) / targetFramesPerSecond, MidpointRounding.AwayFromZero);
+                // The frame held from before stays on screen until this slot starts.
+                int startCentisecond = (int)Math.Round(100.0 * slot / targetFramesPerSecond, MidpointRounding.AwayFromZero);
                 int centiseconds = Math.Max(1, startCentisecond - shownCentiseconds);
-                shownCentiseconds += centiseconds;
 
                 // Same ownership rule as the edited sample above - the resized COPY
                 // flows on, not the source's own frame.
@@ -217,18 +243,42 @@ public static class VideoGifExporter
 
                     if (resized != null)
                     {
-                        yield return new GifSourceFrame(resized, centiseconds);
+                        if (pending != null)
+                        {
+                            shownCentiseconds += centiseconds;
 
-                        resized.Dispose();
+                            yield return new GifSourceFrame(pending, centiseconds);
+
+                            pending.Dispose();
+                        }
+
+                        pending = resized;
                     }
                 }
                 else
                 {
-                    yield return new GifSourceFrame(frame, centiseconds);
+                    if (pending != null)
+                    {
+                        shownCentiseconds += centiseconds;
 
-                    frame.Dispose();
+                        yield return new GifSourceFrame(pending, centiseconds);
+
+                        pending.Dispose();
+                    }
+
+                    pending = frame;
                 }
             }
+        }
+
+        // The last frame has no successor, so it stays until the end of its own slot.
+        if (pending != null)
+        {
+            int endCentisecond = (int)Math.Round(100.0 * (lastSlot + 1) / targetFramesPerSecond, MidpointRounding.AwayFromZero);
+
+            yield return new GifSourceFrame(pending, Math.Max(1, endCentisecond - shownCentiseconds));
+
+            pending.Dispose();
         }
     }
 }

@@ -107,8 +107,8 @@ public sealed class AutoSave : IDisposable
         }
 
         // A dirty document whose changes were all undone has nothing to keep; skipping it avoids
-        // writing an empty project beside the backup.
-        if (!HasSomethingWorthKeeping(_document))
+        // writing an empty project beside the backup. An existing project is still overwritten.
+        if (!HasSomethingWorthKeeping(_document) && !File.Exists(path))
         {
             return false;
         }

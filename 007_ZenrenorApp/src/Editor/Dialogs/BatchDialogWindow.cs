@@ -493,7 +493,7 @@ public sealed class BatchDialogWindow : Window
         }
 
         _warning.IsVisible = false;
-        _run.IsEnabled = true;
+        _run.IsEnabled = !_progress.IsVisible;
         Report($"Ready: {_sources.Count} file{(_sources.Count == 1 ? "" : "s")}.");
     }
 
@@ -505,7 +505,7 @@ public sealed class BatchDialogWindow : Window
         if (_preview == null)
         {
             Preview();
-            if (_preview == null)
+            if (_preview == null || !_run.IsEnabled)
                 return;
         }
 
@@ -539,13 +539,14 @@ public sealed class BatchDialogWindow : Window
         catch (Exception ex)
         {
             _progress.IsVisible = false;
-            _run.IsEnabled = true;
+            _run.IsEnabled = _preview?.IsSafeToRun ?? true;
             Report($"The batch stopped: {ex.Message}", success: false);
             return;
         }
 
         _progress.IsVisible = false;
-        _run.IsEnabled = true;
+        // A preview taken during the run may have found a clash, which keeps Run disabled.
+        _run.IsEnabled = _preview?.IsSafeToRun ?? true;
 
         Report(result.Summary(), success: result.Failed == 0);
         if (result.Failed > 0)

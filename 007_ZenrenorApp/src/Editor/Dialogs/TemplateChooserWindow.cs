@@ -38,6 +38,7 @@ public sealed class TemplateChooserWindow : Avalonia.Controls.Window
     private readonly StackPanel _slotEditor;
     private readonly TextBlock _status;
     private readonly Views.DualPalette _palette;
+    private ComboBox? _kinds;
 
     private CaptureTemplate _template;
 
@@ -169,6 +170,7 @@ public sealed class TemplateChooserWindow : Avalonia.Controls.Window
             MinWidth = 180,
         };
         AutomationProperties.SetName(kinds, "Layout");
+        _kinds = kinds;
         kinds.SelectionChanged += (_, _) =>
         {
             // SelectedIndex can be -1 while the selection is being cleared, and casting that to
@@ -847,7 +849,16 @@ public sealed class TemplateChooserWindow : Avalonia.Controls.Window
             var json = await System.IO.File.ReadAllTextAsync(path);
             // The current template is replaced only after the file has been read and parsed. If
             // either step throws, the layout on screen stays as it was.
-            _template = GuideTemplateJson.Deserialize(json);
+            var loaded = GuideTemplateJson.Deserialize(json);
+            if (_kinds is not null)
+            {
+                _kinds.SelectedIndex = (int)loaded.Kind;
+            }
+
+            _template = loaded;
+            _title.Text = _template.Title;
+            _columns.Value = _template.Columns;
+            _columns.IsVisible = _template.Kind == TemplateKind.Grid;
             Rebuild();
             // This is reported after Rebuild so the "Opened" message is not overwritten by the
             // fill count.

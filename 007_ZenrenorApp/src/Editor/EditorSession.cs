@@ -50,6 +50,7 @@ public sealed class EditorSession
         // The selection holds objects of the old document, so it is emptied while that document is
         // still the current one.
         ClearSelection();
+        ClearPixelSelection();
         Document = document;
         Subscribe(document);
 

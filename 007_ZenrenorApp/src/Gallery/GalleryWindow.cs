@@ -172,7 +172,9 @@ public sealed class GalleryWindow : Window
         var result = await Task.Run(() => _retention.AutoRunIfConsented());
         if (result is not null && result.Ran && result.Deleted > 0)
         {
-            SetStatus($"{result.Deleted} old capture{(result.Deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.");
+            await RebuildFiltersAsync();
+            _model.Reload();
+            ShowSummary($"{result.Deleted} old capture{(result.Deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.");
         }
     }
 
@@ -547,7 +549,7 @@ public sealed class GalleryWindow : Window
             Padding = new Thickness(12),
             SelectionMode = SelectionMode.Single,
             ItemsSource = _model.Rows,
-            ItemTemplate = new FuncDataTemplate<GalleryRow>((row, _) => BuildRow(row), supportsRecycling: true),
+            ItemTemplate = new FuncDataTemplate<GalleryRow>((row, _) => BuildRow(row), supportsRecycling: false),
             ItemContainerTheme = null,
         };
         box.PropertyChanged += (_, e) =>
@@ -569,7 +571,7 @@ public sealed class GalleryWindow : Window
             Padding = new Thickness(8),
             SelectionMode = SelectionMode.Single,
             ItemsSource = _model.ListItems,
-            ItemTemplate = new FuncDataTemplate<GalleryItem>((item, _) => BuildListRow(item), supportsRecycling: true),
+            ItemTemplate = new FuncDataTemplate<GalleryItem>((item, _) => BuildListRow(item), supportsRecycling: false),
         };
         box.AttachedToVisualTree += (_, _) => HookScrolling(box, isGrid: false);
         return box;
@@ -582,10 +584,19 @@ public sealed class GalleryWindow : Window
     private void HookScrolling(ListBox box, bool isGrid)
     {
         // The ScrollViewer exists only once the ListBox template is applied, so this runs on
-        // AttachedToVisualTree. If no scroller is found, the list simply never loads more on
-        // scroll.
+        // AttachedToVisualTree. If no scroller is found yet, hooking waits until the template is
+        // applied.
         var scroller = box.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault();
-        if (scroller is null) return;
+        if (scroller is null)
+        {
+            void Retry(object? sender, TemplateAppliedEventArgs e)
+            {
+                box.TemplateApplied -= Retry;
+                HookScrolling(box, isGrid);
+            }
+            box.TemplateApplied += Retry;
+            return;
+        }
 
         scroller.ScrollChanged += (_, _) =>
         {
@@ -1277,7 +1288,12 @@ public sealed class GalleryWindow : Window
         }
 
         var result = await Task.Run(() => _retention.Run(olderThan));
-        SetStatus(result.Ran
+        if (result.Ran && result.Deleted > 0)
+        {
+            await RebuildFiltersAsync();
+            _model.Reload();
+        }
+        ShowSummary(result.Ran
             ? $"{result.Deleted} old capture{(result.Deleted == 1 ? "" : "s")} sent to the Recycle Bin."
             : result.Refusal ?? "Retention did not run.");
     }

@@ -390,6 +390,11 @@ public sealed class RecordingReviewWindow : Window
             _trimPreviews.Clear();
             _playback?.Dispose();
             _annotateCanvas?.ReleaseResources();
+            foreach (var held in _frames)
+            {
+                held.Image?.Dispose();
+            }
+            _frames.Clear();
         };
     }
 
@@ -523,7 +528,20 @@ public sealed class RecordingReviewWindow : Window
             return;
         }
 
+        if (_closed)
+        {
+            foreach (var late in frames)
+            {
+                late.Image?.Dispose();
+            }
+            return;
+        }
+
         // The new frames replace the old ones in one step, and only after the read succeeds.
+        foreach (var previous in _frames)
+        {
+            previous.Image?.Dispose();
+        }
         _frames.Clear();
         _frames.AddRange(frames);
 
@@ -609,7 +627,7 @@ public sealed class RecordingReviewWindow : Window
                 // must not repaint over it.
                 if (!_scrubber.IsScrubbing)
                 {
-                    _preview.Source = ToAvalonia(bitmap);
+                    Replace(_preview, ToAvalonia(bitmap));
                 }
             }
             finally
@@ -1630,7 +1648,7 @@ public sealed class RecordingReviewWindow : Window
             }
         }
 
-        _preview.Source = ToAvalonia(nearest.Image);
+        Replace(_preview, ToAvalonia(nearest.Image));
         _previewCaption.Text = $"Nearest frame to the playhead, at {Format(nearest.At)}.";
     }
 

@@ -270,7 +270,7 @@ public sealed class RecordingSourcePickerWindow : Window
         // caption alone.
         ToolTip.SetTip(button, help);
         button.Click += (_, _) => Pick(choice);
-        var frame = new Border { Child = button, CornerRadius = new CornerRadius(8) };
+        var frame = new Border { Child = button, CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(2) };
         _tiles.Add((choice, frame));
         return frame;
     }

@@ -102,7 +102,8 @@ public sealed class WebcamBubbleWindow : Window
         MenuItem Item(string header, WebcamBubbleCorner corner)
         {
             var item = new MenuItem { Header = header };
-            item.Click += (_, _) => Position = CornerPosition(_recordingBounds, Diameter, corner).ToWindow();
+            item.Click += (_, _) => Position = CornerPosition(_recordingBounds,
+                (int)Math.Ceiling(Diameter * RenderScaling), corner).ToWindow();
             return item;
         }
         return new ContextMenu
@@ -191,7 +192,7 @@ public sealed class WebcamBubbleWindow : Window
                 .CopyTo(new Span<byte>(destination + row * buffer.RowBytes, rowBytes));
         }
         // Writing into the locked buffer does not by itself trigger a repaint.
-        InvalidateVisual();
+        _image.InvalidateVisual();
     }
 
     /// <summary>

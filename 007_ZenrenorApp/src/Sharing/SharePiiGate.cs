@@ -160,7 +160,11 @@ public static class SharePiiGate
     {
         // Recognition runs on the thread pool so the UI thread stays free to open and drive the
         // progress window while it works.
-        var scanTask = Task.Run(() => ScanCore(recognise, bitmap, cancellationToken), cancellationToken);
+        // The scan reads its own copy of the image, released once the scan finishes, so a
+        // cancelled scan that keeps running never reads a bitmap its owner has already disposed.
+        var scanBitmap = bitmap.Copy();
+        var scanTask = Task.Run(() => ScanCore(recognise, scanBitmap, cancellationToken), cancellationToken);
+        _ = scanTask.ContinueWith(_ => scanBitmap.Dispose(), TaskScheduler.Default);
         // With a 200 ms threshold, a scan that finishes in 150 ms never shows a window, while one
         // taking 2 s shows it after about 200 ms.
         if (await Task.WhenAny(scanTask, Task.Delay(FastPathThreshold)).ConfigureAwait(true) == scanTask)

@@ -252,7 +252,7 @@ public sealed class BarDock : IDisposable
     /// Posted so placement reads the new topology on the UI thread.
     /// </summary>
     private void OnDisplaysChanged(object? sender, EventArgs e)
-        => Dispatcher.UIThread.Post(Position);
+        => Dispatcher.UIThread.Post(() => { if (_collapsed) PositionSliver(); else Position(); });
 
     /// <summary>
     /// Only the delays are refreshed here; placement and auto-hide take effect through Apply.

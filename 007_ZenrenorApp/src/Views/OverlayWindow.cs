@@ -170,6 +170,8 @@ public sealed partial class OverlayWindow : Window
         Resized += (_, _) => RestoreFullSize();
         Closed += (_, _) =>
         {
+            // A lone window closed without a selection or cancel settles as a cancel.
+            if (coordinator is null) _outcome.TrySetResult(null);
             if (compositor is { } c && AfterCloseRenderer is { } after)
                 DispatcherTimer.RunOnce(() => after(c), TimeSpan.FromMilliseconds(300));
         };

@@ -79,7 +79,7 @@ public sealed partial class SelectionOverlay : Control
             ? null
             : _edges == ScrollEdges.None
                 ? ShowFirstUseHint
-                    ? "Scrolling capture follows a page down or across as it scrolls. Nothing under this selection does that - try a browser page or a long list.   ·   Enter takes just this region as a normal capture   ·   drag again, or Esc to cancel"
+                    ? "Scrolling capture follows a page down or across as it scrolls. Nothing under this selection does that - try a browser page or a long list.   ·   drag again, or Esc to cancel"
                     : "Nothing under this selection scrolls, so there is no page to follow. Try a long page or a wide table.   ·   drag again, or Esc to cancel"
                 : ShowFirstUseHint
                     ? "Click an arrow to follow the page that way — it will be scrolled and stitched into one image.   ·   Esc cancels"

@@ -118,8 +118,9 @@ internal static class ShareGateSelfTest
         try
         {
             var box = found.Boxes[0];
-            // Samples one pixel at the centre of the first box. Black there means the drawn text
-            // survived. A centre outside the read-back image counts as not visible.
+            // Samples one pixel at the centre of the first box. Redaction paints it black, so any
+            // other colour there means the number was not covered. A centre outside the read-back
+            // image counts as not visible.
             bool stillVisible = readBack is not null && WithinBounds(readBack, box.MidX, box.MidY)
                 && readBack.GetPixel(box.MidX, box.MidY) != SKColors.Black;
             report("The tax file number is gone from what actually left the machine",

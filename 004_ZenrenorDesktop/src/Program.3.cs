@@ -505,9 +505,9 @@ internal static partial class Program
     {
         if (Avalonia.Application.Current is not SnapApplication app) return;
 
-        // When nothing new can be offered, the hint is shown without text and without an accept
-        // action being set here.
-        if (outcome.NothingAvailable || outcome.Applied || string.IsNullOrEmpty(outcome.AvailableVersion))
+        // When nothing new can be offered, or the check returned no outcome, the hint is shown
+        // without text and without an accept action being set here.
+        if (outcome is null || outcome.NothingAvailable || outcome.Applied || string.IsNullOrEmpty(outcome.AvailableVersion))
         {
             app.ShowUpdateReady(null);
             return;

@@ -82,6 +82,7 @@ public sealed class WebcamCaptureSource : IWebcamSource
         // Stored in a field so CleanUp can leave the apartment on this same thread after the MF
         // objects are released.
         _apartment = ComApartment.Enter();
+        string? lostReason = null;
         try
         {
             OpenDevice();
@@ -90,15 +91,19 @@ public sealed class WebcamCaptureSource : IWebcamSource
         catch (COMException)
         {
             // Covers both an open that fails and a disconnect during ReadSample.
-            RaiseDeviceLost("The webcam was disconnected or could not be opened.");
+            lostReason = "The webcam was disconnected or could not be opened.";
         }
         catch (Exception)
         {
-            RaiseDeviceLost("The webcam could not be opened.");
+            lostReason = "The webcam could not be opened.";
         }
         finally
         {
             CleanUp();
+            if (lostReason is not null)
+            {
+                RaiseDeviceLost(lostReason);
+            }
         }
     }
 

@@ -78,6 +78,18 @@ public sealed class WasapiAudioSource : IAudioSource
 
     public void Start()
     {
+        Thread? previous;
+        lock (_gate)
+        {
+            if (_isRunning) return;
+            previous = _thread;
+        }
+        // A thread left behind by a Stop whose bounded join ran out must finish before a new one
+        // reuses the client and device fields; joined outside _gate, as in Stop.
+        if (previous is not null && previous != Thread.CurrentThread)
+        {
+            previous.Join();
+        }
         lock (_gate)
         {
             if (_isRunning) return;

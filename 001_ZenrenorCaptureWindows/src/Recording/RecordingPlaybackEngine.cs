@@ -161,6 +161,8 @@ public sealed class RecordingPlaybackEngine : IDisposable
                 return;
 
             EnsureAudioProbed();
+            // Undoes the waveOutPause that Pause did; no effect when the output is not paused.
+            _audioOut?.Resume();
 
             // Playing from the end restarts from zero instead of ending at once.
             if ( _position >= _duration ) _position = TimeSpan.Zero;

@@ -208,7 +208,9 @@ public sealed class FrameSourcePlaybackEngine : IDisposable
             return;
         }
 
-        var wallClock = Stopwatch.StartNew();
+        // Started at the first frame that is due, so reading up to the first frame and skipping to
+        // `from` do not count as played time.
+        Stopwatch? wallClock = null;
 
         while (!token.IsCancellationRequested)
         {
@@ -229,6 +231,7 @@ public sealed class FrameSourcePlaybackEngine : IDisposable
                 continue;
             }
 
+            wallClock ??= Stopwatch.StartNew();
             var wait = frameTime - from - wallClock.Elapsed;
             if (wait > TimeSpan.Zero && token.WaitHandle.WaitOne(wait))
             {

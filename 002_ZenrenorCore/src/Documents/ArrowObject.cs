@@ -418,10 +418,14 @@ public sealed class BlurObject : RectAnnotationObject
 			? ImageEffects.Pixelate(region, CellSize * context.Scale)
 			: ImageEffects.Blur(region, Radius * context.Scale);
 
+		// What was actually read, back in document space: only the part of Rect on the backdrop.
+		var read = new SKRect(
+			(device.Left - context.OriginX) / context.Scale, (device.Top - context.OriginY) / context.Scale,
+			(device.Right - context.OriginX) / context.Scale, (device.Bottom - context.OriginY) / context.Scale);
 		// Nearest-neighbour sampling keeps the pixelation cells hard-edged when they are stretched
-		// into Rect.
+		// into the area read.
 		using var blit = new SKPaint { BlendMode = SKBlendMode.Src, FilterQuality = SKFilterQuality.None, IsAntialias = false };
-		canvas.DrawBitmap(obscured, Rect, blit);
+		canvas.DrawBitmap(obscured, read, blit);
 
 		canvas.Flush();
 		DrawEdge(canvas);

@@ -98,7 +98,7 @@ public sealed class BatchDialogWindow : Window
             CornerRadius = new CornerRadius(8),
             // Each row shows the file's name, with the full path as its tooltip.
             ItemTemplate = new FuncDataTemplate<string>(
-                (path, _) => BuildFileRow(path), supportsRecycling: true),
+                (path, _) => BuildFileRow(path), supportsRecycling: false),
         };
         AutomationProperties.SetName(_files, "Captures to process");
 

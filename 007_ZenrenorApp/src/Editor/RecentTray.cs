@@ -99,7 +99,7 @@ public sealed class RecentTray : UserControl
         _sizeButton.ItemsSource = new[] { FilmstripSize.Small, FilmstripSize.Medium, FilmstripSize.Large };
         _sizeButton.ItemTemplate = new FuncDataTemplate<FilmstripSize>(
             (size, _) => new TextBlock { Text = Describe(size), FontSize = 12 },
-            supportsRecycling: true);
+            supportsRecycling: false);
         UpdateSizeButton();
         // Setting SelectedItem from UpdateSizeButton raises this handler too; it reaches SetSize
         // with the size already held and returns at the equality check, so a programmatic update

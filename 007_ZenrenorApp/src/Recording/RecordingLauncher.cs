@@ -155,7 +155,10 @@ public sealed class RecordingLauncher
                     ?? default(WebcamBubbleShape));
                 var size = (WebcamBubbleSize)(_settings?.Current.BubbleSize
                     ?? WebcamBubbleSize.Medium);
-                var side = WebcamBubbleWindow.SideLength(size);
+                var monitor = _on ?? _monitorFor?.Invoke(boundaryBounds);
+                // The bubble is SideLength DIPs, so on screen it spans that times the monitor's scale.
+                var side = (int)Math.Ceiling(WebcamBubbleWindow.SideLength(size)
+                    * (monitor is { ScaleFactor: > 0 } m ? m.ScaleFactor : 1));
                 var bubble = new WebcamBubbleWindow(boundaryBounds, shape, size)
                 {
                     Position = WindowPlacement.ToWindow(ClampBubblePosition(

@@ -2,10 +2,12 @@ using System.IO.Compression;
 using System.Text;
 using SkiaSharp;
 using Zenrenor.Core.Batch;
+using Zenrenor.Core.Destinations;
 using Zenrenor.Core.Documents.Effects;
 using Zenrenor.Core.Documents;
 using Zenrenor.Core.Documents.Guide;
 using Zenrenor.Core.Export;
+using Zenrenor.Core.Recording;
 using Zenrenor.Core.Stitching;
 using Zenrenor.Core.Templates;
 
@@ -111,6 +113,34 @@ public class ComposeTests
             Assert.Equal(GuideExportFailure.Empty, write(empty, Path.Combine(folder, "e.out")).Failure);
             Assert.Equal(GuideExportFailure.MissingImage, write(missing, Path.Combine(folder, "m.out")).Failure);
         }
+    }
+
+    [Fact]
+    public void APacerWritesFramesArrivingFasterThanItsRateOncePerSlot()
+    {
+        using var pacer = new FramePacer(12);
+        using var frame = Solid(8, 8, SKColors.Blue);
+        var slots = new List<int>();
+
+        for (var i = 0; i < 120; i++) // two seconds offered at 60 Hz
+            pacer.Advance(frame, TimeSpan.FromSeconds(i / 60.0), (_, slot, _) => slots.Add(slot));
+
+        Assert.InRange(slots.Count, 23, 25);
+        Assert.Equal(Enumerable.Range(0, slots.Count), slots);
+    }
+
+    [Fact]
+    public async Task ASendWhoseCheckFailsComesBackAsAFailureInsteadOfThrowing()
+    {
+        var folder = DocumentTests.Folder();
+        var registry = new DestinationRegistry().Add(new WordDestination(() => folder));
+        registry.PreSendGate = (_, _) => throw new InvalidOperationException("The scanner is not installed.");
+
+        var result = await registry.SendAsync("word", new DestinationPayload { FilePath = SavePng(folder, "shot.png", SKColors.Red) });
+
+        Assert.False(result.Success);
+        Assert.Contains("The scanner is not installed.", result.Message);
+        Assert.Empty(Directory.GetFiles(folder, "*.docx"));
     }
 
     [Fact]

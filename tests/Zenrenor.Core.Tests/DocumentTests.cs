@@ -93,6 +93,19 @@ public class DocumentTests
     }
 
     [Fact]
+    public void AMoveRegionPartlyOffTheLeftEdgeIsPutDownUnstretched()
+    {
+        using var document = Sample();
+        // Of (-20,25)-(30,45) only x 0..30 is on the image, and the red box starts at x 20.
+        document.Add(new MoveRegionObject { Rect = new SKRect(-20, 25, 30, 45), Offset = new SKPoint(50, 0) });
+
+        using var flat = ExportRasteriser.Flatten(document);
+
+        Assert.Equal(SKColors.White, flat.GetPixel(65, 35));
+        Assert.True(IsRed(flat.GetPixel(75, 35)));
+    }
+
+    [Fact]
     public void ProjectSavesAndOpensAgainWithItsObjects()
     {
         using var document = Sample();
@@ -153,6 +166,23 @@ public class DocumentTests
         }
         document.History.Undo();
         Assert.Equal(new SKRect(1, 1, 6, 6), ((ShapeObject)extra).Rect);
+    }
+
+    [Fact]
+    public void UndoingADeleteOfTwoReorderedStepsPutsBackTheirNumbering()
+    {
+        using var document = Sample();
+        var sequence = document.ActiveSequence; // the sample's step, then three more
+        foreach (var x in new[] { 10, 30, 50 })
+            document.Add(new StepObject { Centre = new SKPoint(x, 10), SequenceId = sequence.Id });
+        var original = sequence.Members.ToList();
+        // The first step is brought to the front, so in paint order it now comes after the third.
+        document.History.Execute(new ReorderCommand(document, original[0], document.IndexOf(original[0]), document.Annotations.Count));
+
+        document.History.Execute(new DeleteAnnotationsCommand(document, [original[0], original[2]]));
+        document.History.Undo();
+
+        Assert.Equal(original, sequence.Members);
     }
 
     [Fact]

@@ -1,8 +1,10 @@
 using System.Text;
+using Microsoft.Data.Sqlite;
 using SkiaSharp;
 using Zenrenor.Core.Library;
 using Zenrenor.Core.Recognition;
 using Zenrenor.Core.Security;
+using Zenrenor.Core.Storage;
 
 namespace Zenrenor.Core.Tests;
 
@@ -62,6 +64,88 @@ public class LibraryTests
         index.Upsert(new CaptureRecord { Path = Path.Combine(own, "a-1.jpg"), CreatedUtc = DateTimeOffset.UtcNow });
         Assert.Equal(1, LibraryMaintenance.OrphanRepair(index, folder).Removed);
         Assert.Equal(["placed.png"], index.Search(LibraryQuery.All).Select(r => r.FileName));
+    }
+
+    [Fact]
+    public void ACaseOnlyTagRenameKeepsTheTagAndADuplicateStartsWithoutTheOriginalsOrganisation()
+    {
+        var folder = DocumentTests.Folder();
+        using var index = new LibraryIndex(Path.Combine(folder, "library.db"));
+        var path = Path.Combine(folder, "a.png");
+        File.WriteAllBytes(path, [1, 2, 3]);
+        var id = index.Upsert(new CaptureRecord { Path = path, CreatedUtc = DateTimeOffset.UtcNow });
+        index.AddTag(id, "foo");
+        index.SetFavourite(id, true);
+        index.SetFlag(id, ColourFlag.Red);
+
+        index.RenameTag("foo", "Foo");
+        var copy = index.Duplicate(id).Capture!;
+
+        Assert.Equal(["Foo"], index.Get(id)!.Tags);
+        Assert.Empty(copy.Tags);
+        Assert.False(copy.Favourite);
+        Assert.Equal(ColourFlag.None, copy.Flag);
+    }
+
+    [Fact]
+    public void ALibraryFromBeforeTheSchemaVersionKeyOpensWithItsCaptures()
+    {
+        var database = Path.Combine(DocumentTests.Folder(), "library.db");
+        using (var old = new SqliteConnection($"Data Source={database};Pooling=False"))
+        {
+            old.Open();
+            using var create = old.CreateCommand();
+            // The captures table as it stood before content_length and content_modified_ticks.
+            create.CommandText = """
+                CREATE TABLE captures(
+                  id              INTEGER PRIMARY KEY,
+                  path            TEXT    NOT NULL,
+                  created_utc     TEXT    NOT NULL,
+                  app_name        TEXT,
+                  app_exe         TEXT,
+                  window_title    TEXT,
+                  url             TEXT,
+                  monitor_id      TEXT,
+                  width           INTEGER NOT NULL DEFAULT 0,
+                  height          INTEGER NOT NULL DEFAULT 0,
+                  dpi             INTEGER NOT NULL DEFAULT 96,
+                  bytes           INTEGER NOT NULL DEFAULT 0,
+                  capture_mode    TEXT    NOT NULL DEFAULT 'Region',
+                  has_annotations INTEGER NOT NULL DEFAULT 0,
+                  favourite       INTEGER NOT NULL DEFAULT 0,
+                  flag            INTEGER NOT NULL DEFAULT 0,
+                  thumb_path      TEXT,
+                  ocr_state       TEXT    NOT NULL DEFAULT 'pending',
+                  duration_ms     INTEGER
+                );
+                INSERT INTO captures(path, created_utc) VALUES('/old/a.png', '2020-01-02T03:04:05.0000000Z');
+                """;
+            create.ExecuteNonQuery();
+        }
+
+        using var index = new LibraryIndex(database);
+
+        Assert.Equal(["a.png"], index.Search(LibraryQuery.All).Select(r => r.FileName));
+    }
+
+    [Fact]
+    public void AMigrationStoppedAfterCopyingRollsBackItsCopyAndKeepsTheUsersOwnFile()
+    {
+        var folder = DocumentTests.Folder();
+        var (oldRoot, newRoot) = (Path.Combine(folder, "old"), Path.Combine(folder, "new"));
+        var sentinel = Path.Combine(folder, "state", "migrated");
+        Directory.CreateDirectory(Path.Combine(oldRoot, "2024"));
+        File.WriteAllText(Path.Combine(oldRoot, "2024", "shot.png"), "capture");
+        Directory.CreateDirectory(newRoot);
+        File.WriteAllText(Path.Combine(newRoot, "mine.png"), "the user's own");
+
+        Assert.Throws<OperationCanceledException>(() => RebrandMigrationRunner.Run(oldRoot, newRoot, sentinel,
+            phase => { if (phase == MigrationPhase.Copied) throw new OperationCanceledException("closed mid-way"); }));
+        Assert.True(File.Exists(Path.Combine(newRoot, "2024", "shot.png")));
+
+        Assert.True(RebrandMigrationRunner.RollBack(oldRoot, newRoot, sentinel));
+        Assert.Equal([Path.Combine(newRoot, "mine.png")], Directory.GetFileSystemEntries(newRoot));
+        Assert.True(File.Exists(Path.Combine(oldRoot, "2024", "shot.png")));
     }
 
     [Fact]

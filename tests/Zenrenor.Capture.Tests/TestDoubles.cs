@@ -55,7 +55,8 @@ internal sealed class FakeSink : IVideoSink
     public void Dispose() { }
 }
 
-/// <summary>Hands out solid frames of the given colours at the given times.</summary>
+/// <summary>Hands out solid frames of the given colours at the given times; <see cref="SKColor.Empty"/> is a read
+/// that succeeds without a picture, as a decoder's can.</summary>
 internal sealed class FakeSource(params (SKColor Colour, double Seconds)[] frames) : IVideoFrameSource
 {
     private int _next;
@@ -71,9 +72,10 @@ internal sealed class FakeSource(params (SKColor Colour, double Seconds)[] frame
         timestamp = default;
         if (_next >= frames.Length) return false;
         var (colour, seconds) = frames[_next++];
+        timestamp = TimeSpan.FromSeconds(seconds);
+        if (colour == SKColor.Empty) return true;
         frame = new SKBitmap(8, 8);
         frame.Erase(colour);
-        timestamp = TimeSpan.FromSeconds(seconds);
         return true;
     }
 

@@ -75,6 +75,32 @@ public class VideoEditingTests
     }
 
     [Fact]
+    public void GifFramesAreShownUntilTheNextFrameIsDue()
+    {
+        var path = TempPath("uneven.gif");
+
+        Assert.True(VideoGifExporter.Export(new FakeSource((Red, 0), (Green, 0.5), (Blue, 0.6)), path, 8, 8, 10, trim: null).Success);
+
+        using var codec = SKCodec.Create(path);
+        Assert.Equal([500, 100, 100], codec.FrameInfo.Select(f => f.Duration)); // milliseconds
+    }
+
+    [Fact]
+    public async Task PlaybackCarriesOnPastAReadWithoutAPictureAndEndsAfterTheLastFrame()
+    {
+        var shown = new List<SKColor>();
+        var ended = new TaskCompletionSource<int>();
+        using var engine = new FrameSourcePlaybackEngine(_ => new FakeSource((Red, 0), (SKColor.Empty, 0.05), (Blue, 0.1)), S(0.2));
+        engine.FrameReady += frame => { lock (shown) shown.Add(frame.GetPixel(4, 4)); frame.Dispose(); };
+        engine.Ended += () => { lock (shown) ended.TrySetResult(shown.Count); };
+
+        engine.Play();
+
+        Assert.Equal(2, await ended.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal([Red, Blue], shown);
+    }
+
+    [Fact]
     public void BurnInPaintsAnnotationsOnlyWhileTheyAreActive()
     {
         var sink = new FakeSink();

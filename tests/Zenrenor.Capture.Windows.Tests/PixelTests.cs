@@ -89,6 +89,21 @@ public class PixelReadingTests
     }
 
     [Fact]
+    public void ABitfieldsClipboardDibIsReadPastItsThreeColourMasks()
+    {
+        var header = new Win32.BitmapInfoHeader { Size = 40, Width = 1, Height = 1, Planes = 1, BitCount = 32, Compression = 3 };
+        var dib = new byte[40 + 12 + 4];
+        MemoryMarshal.Write(dib, in header);
+        // Red, green and blue masks, then one blue BGRA pixel.
+        byte[] masksAndPixel = [0, 0, 255, 0, 0, 255, 0, 0, 255, 0, 0, 0, 255, 0, 0, 255];
+        masksAndPixel.CopyTo(dib, 40);
+
+        using var bitmap = WindowsClipboardService.DecodeDib(dib)!;
+
+        Assert.Equal(SKColors.Blue, bitmap.GetPixel(0, 0));
+    }
+
+    [Fact]
     public void TheFileDropBufferIsAWideDropFilesHeaderThenTheDoubleNullTerminatedPath()
     {
         var buffer = WindowsClipboardService.BuildDropFilesBuffer(@"C:\a.png");

@@ -12,6 +12,7 @@ using Zenrenor.App.Editor;
 using Zenrenor.Core;
 using Zenrenor.Core.Destinations;
 using Zenrenor.Core.Documents;
+using Zenrenor.Core.History;
 using Zenrenor.Core.Styles;
 using Zenrenor.Core.Tools;
 
@@ -201,6 +202,30 @@ public class EditorTests
         Assert.False(File.Exists(project));
         Assert.True(await window.SaveProjectForTest());
         Assert.True(File.Exists(project));
+    }
+
+    [AvaloniaFact]
+    public void AutoSaveWritesASavedCaptureEmptiedOfMarkupButNotAFreshEmptyOne()
+    {
+        var folder = TestApp.Folder();
+        var document = new CaptureDocument(TestApp.Picture(200, 100)) { SourcePath = TestApp.Png(folder, "shot.png") };
+        using var autoSave = new AutoSave(document);
+        var box = new ShapeObject { Rect = new SKRect(10, 10, 50, 50) };
+        document.Add(box);
+        Assert.True(autoSave.SaveNow());
+
+        document.History.Execute(new DeleteAnnotationsCommand(document, [box]));
+        autoSave.SaveNow();
+        using (var reopened = SnapxFormat.Load(Path.Combine(folder, "shot.snapx")))
+            Assert.Empty(reopened.Annotations);
+
+        var fresh = new CaptureDocument(TestApp.Picture(200, 100)) { SourcePath = TestApp.Png(folder, "fresh.png") };
+        using var freshSave = new AutoSave(fresh);
+        var undone = new ShapeObject { Rect = new SKRect(10, 10, 50, 50) };
+        fresh.Add(undone);
+        fresh.Remove(undone);
+        Assert.False(freshSave.SaveNow());
+        Assert.False(File.Exists(Path.Combine(folder, "fresh.snapx")));
     }
 
     [Fact]

@@ -116,6 +116,28 @@ public sealed class GalleryTests : IDisposable
         Assert.Contains(summary, t => t?.Contains("(200x100 then 240x100)") == true);
     }
 
+    [AvaloniaFact]
+    public async Task ScrollingTheGridToItsEndLoadsTheCapturesPastTheFirstPage()
+    {
+        var picture = File.ReadAllBytes(TestApp.Png(_folder, "picture.png", 20, 10));
+        _index.UpsertRange(Enumerable.Range(0, GalleryViewModel.PageSize + 1).Select(i =>
+        {
+            var path = Path.Combine(_folder, $"shot-{i}.png");
+            File.WriteAllBytes(path, picture);
+            return new CaptureRecord { Path = path, CreatedUtc = DateTimeOffset.UtcNow.AddMinutes(-i), Width = 20, Height = 10 };
+        }).ToList());
+        var gallery = new GalleryWindow(_index, _index.Thumbnails!, _folder);
+        gallery.Show();
+        var grid = gallery.GetVisualDescendants().OfType<ListBox>().Single(b => b.ItemsSource is IEnumerable<GalleryRow>);
+        int Loaded() => ((IEnumerable<GalleryRow>)grid.ItemsSource!).Sum(r => r.Items.Count);
+        await TestApp.Until(() => Loaded() == GalleryViewModel.PageSize);
+
+        var scroller = grid.GetVisualDescendants().OfType<ScrollViewer>().First();
+        scroller.Offset = new Vector(0, scroller.Extent.Height);
+
+        await TestApp.Until(() => Loaded() == GalleryViewModel.PageSize + 1);
+    }
+
     [Fact]
     public void SearchTermsSplitQuotedTagsAndToggleThemCaseBlind()
     {

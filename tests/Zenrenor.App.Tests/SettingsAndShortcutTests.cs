@@ -1,8 +1,12 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 using SkiaSharp;
 using Zenrenor.App.Services;
 using Zenrenor.App.Settings;
+using Zenrenor.App.Views;
 using Zenrenor.Capture;
+using Zenrenor.Core.Geometry;
 using Zenrenor.Core.Input;
 using Zenrenor.Core.Presets;
 using Zenrenor.Core.Security;
@@ -260,5 +264,19 @@ public class ShortcutTests
         hotkeys.Taken.Add(key);
         Assert.Null(new ShortcutBinder(hotkeys).WatchEscapeBriefly(() => { }));
         Assert.Equal(2, hotkeys.Unregistered.Count);
+    }
+
+    [AvaloniaFact]
+    public void ALoneRegionOverlayClosedByTheSystemEndsTheSelectionWithNoRegion()
+    {
+        using var desktop = new Bitmap(TestApp.Png(TestApp.Folder(), "desktop.png"));
+        var overlay = new OverlayWindow(desktop, new PhysicalRect(0, 0, 200, 100), windowProbe: null);
+        overlay.Show();
+
+        overlay.Close();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(overlay.Outcome.IsCompleted);
+        Assert.Null(overlay.Outcome.Result);
     }
 }

@@ -5,7 +5,7 @@ using SkiaSharp;
 namespace Zenrenor.Capture.Mac;
 
 /// <summary>
-/// Grab a point-aligned outset of the selection, then cut the requested rect back out (#86)
+/// Grab a point-aligned outset of the selection, then cut the requested rect back out
 /// before the editor or encoder ever sees it.
 /// </summary>
 /// <remarks>

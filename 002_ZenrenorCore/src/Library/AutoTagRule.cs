@@ -1,7 +1,7 @@
 namespace Zenrenor.Core.Library;
 
 /// <summary>
-/// One source-app auto-tag rule (#145): when a finished capture's source application OR its
+/// One source-app auto-tag rule: when a finished capture's source application OR its
 /// window title contains <see cref="WhenTextContains"/> (case-insensitively), the capture is
 /// filed under <see cref="ApplyTag"/>.
 /// </summary>

@@ -8,7 +8,7 @@ namespace Zenrenor.Core.Presets;
 /// one click re-runs the whole chain. These seed the capture bar.
 ///
 /// <para>
-/// <see cref="Hotkey"/> is the preset's <strong>in-app</strong> global hotkey (#98), and it never
+/// <see cref="Hotkey"/> is the preset's <strong>in-app</strong> global hotkey, and it never
 /// collides with Windows' own Win+Shift+S. Clipboard and Save-file snips stay reachable from
 /// the capture bar.
 /// </para>
@@ -110,7 +110,7 @@ public sealed record CapturePreset
             Name = "Capture anything",
             Mode = CaptureMode.Region,
             Destination = CaptureDestination.Editor,
-            // PrtSc with no modifiers (#103): the same drag as every other snip, landing in
+            // PrtSc with no modifiers: the same drag as every other snip, landing in
             // the editor.
             Hotkey = new Hotkey(HotkeyModifiers.None, HotkeyKey.PrintScreen),
         },

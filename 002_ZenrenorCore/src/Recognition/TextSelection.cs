@@ -46,10 +46,10 @@ public sealed record TextSpan
 }
 
 /// <summary>
-/// Hit-testing over the recognised layer — the read-only half of "text on a layer" (#30): map a
+/// Hit-testing over the recognised layer — the read-only half of "text on a layer": map a
 /// point on the screenshot back to the text under it, for highlighting, tooltips and copy. This
 /// rides alongside the annotation model as its own layer (a recognised layer index makes no
-/// edits), added by #106.
+/// edits).
 ///
 /// Everything here is pure: it answers "which words are at this point" and leaves painting the
 /// highlight to the host, which aims any <see cref="Markup.MarkupStyle{TAnchor, TContribution}"/>
@@ -153,7 +153,7 @@ public static class TextSelection
     }
 
     /// <summary>
-    /// The whole layer as a span — used by the "All text" ribbon action (#111) to give a click
+    /// The whole layer as a span — used by the "All text" ribbon action to give a click
     /// with nothing selected something to act on. <see cref="TextSpan.Empty"/> when the layer
     /// has no words at all.
     /// </summary>

@@ -147,8 +147,7 @@ public interface IPlatformIntegration
     /// Reads whether the one-time "open at login, default on" application has
     /// already been decided — by this app, or by the person. <see
     /// cref="OpenAtLoginDefaultCheck.AlreadyDecided"/> means hands off, which
-    /// is how a second copy of the default entry is structurally impossible
-    /// (issue #229).
+    /// is how a second copy of the default entry is structurally impossible.
     /// </summary>
     OpenAtLoginDefaultCheck CheckOpenAtLoginDefault() => OpenAtLoginDefaultCheck.NotApplicable;
 

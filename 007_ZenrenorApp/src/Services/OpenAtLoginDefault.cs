@@ -3,7 +3,7 @@ using Zenrenor.App.Settings;
 namespace Zenrenor.App.Services;
 
 /// <summary>
-/// Decides and applies open-at-login-on-by-default (issue #229): on a fresh
+/// Decides and applies open-at-login-on-by-default: on a fresh
 /// install where the platform can start the app at login, the entry is turned
 /// on once, and never again after that — one decision per settings file,
 /// hands off for ever after, so there is never a second entry.

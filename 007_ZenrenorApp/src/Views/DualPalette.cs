@@ -7,7 +7,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Zenrenor.App.Design;
 
-// Issue #16 — dual light and dark themes.
+// Dual light and dark themes.
 //
 // Resolves the page, panel, field and text brushes once, from the application's actual
 // theme variant at the time it is built.

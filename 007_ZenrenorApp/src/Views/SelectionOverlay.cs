@@ -91,7 +91,7 @@ public sealed partial class SelectionOverlay : Control
     /// <summary>
     /// Releases every transient the overlay holds - a finished drag - whatever stage it was at, so
     /// a shutter press while the arrows are showing begins a new selection instead of reopening
-    /// the old one (#636).
+    /// the old one.
     /// </summary>
     public void ClearSelection()
     {
@@ -109,10 +109,10 @@ public sealed partial class SelectionOverlay : Control
         InvalidateVisual();
     }
 
-    /// <summary>The target ladder level in force, for restoring it across a fresh overlay (#546).</summary>
+    /// <summary>The target ladder level in force, for restoring it across a fresh overlay.</summary>
     public int TargetLevel { get; private set; }
 
-    /// <summary>Plain description of the ladder item under the cursor (#546), for the status pip.</summary>
+    /// <summary>Plain description of the ladder item under the cursor, for the status pip.</summary>
     public string? TargetDescription { get; private set; }
 
     public double Scale
@@ -152,7 +152,7 @@ public sealed partial class SelectionOverlay : Control
         }
 
         _dragStart = point;
-        // The very first press of a drag (#757): tell listeners where it began, as a 1x1 region at
+        // The very first press of a drag: tell listeners where it began, as a 1x1 region at
         // the physical press point. It only marks the spot - not a region to capture.
         if (SelectionStarted is not null)
         {
@@ -186,13 +186,13 @@ public sealed partial class SelectionOverlay : Control
     }
 
     // When set, a drag stops at this surface's edges, and ClampedAtEdge turns on so the hint
-    // says why the selection stops growing (#418).
+    // says why the selection stops growing.
     public bool ClampToSurface { get; set; }
     public bool ClampedAtEdge { get; private set; }
 
     /// <summary>
     /// True while the pointer is on another surface: this one then leaves out its hover outline,
-    /// crosshair, loupe and hint, so only one screen shows them at a time (#331).
+    /// crosshair, loupe and hint, so only one screen shows them at a time.
     /// </summary>
     public bool PointerElsewhere
     {
@@ -244,7 +244,7 @@ public sealed partial class SelectionOverlay : Control
         }
         else if (_awaitingEdge)
         {
-            // Hovering an arrow badges it and swaps the crosshair for a pointing hand (#379), so
+            // Hovering an arrow badges it and swaps the crosshair for a pointing hand, so
             // the edges read as the choices they are rather than decoration at the corners.
             _hoveredArrow = ArrowAt(_cursor)?.Edge;
             Cursor = new Avalonia.Input.Cursor(_hoveredArrow is null ? StandardCursorType.Cross : StandardCursorType.Hand);
@@ -274,7 +274,7 @@ public sealed partial class SelectionOverlay : Control
         // with a slight wobble still snaps to the hovered target rather than taking a sliver.
         if (!_hasSelection || _selection.Width < 3 || _selection.Height < 3)
         {
-            // A bare click snaps to whatever the hover ladder is sitting on now (#546).
+            // A bare click snaps to whatever the hover ladder is sitting on now.
             if (_hoverWindow is { IsEmpty: false } hover)
             {
                 Commit(hover);
@@ -404,7 +404,7 @@ public sealed partial class SelectionOverlay : Control
     }
 
     /// <summary>
-    /// Looks up the target under a physical point (#546): the level in force from the ladder probe,
+    /// Looks up the target under a physical point: the level in force from the ladder probe,
     /// or the single window from the window probe when no ladder is supplied.
     /// </summary>
     private void RefreshTarget(int x, int y)
@@ -441,7 +441,7 @@ public sealed partial class SelectionOverlay : Control
     }
 
     /// <summary>
-    /// Steps the target ladder (#546) by the given number of levels at the same physical point,
+    /// Steps the target ladder by the given number of levels at the same physical point,
     /// never below level 0, the window under the cursor.
     /// </summary>
     public void StepTarget(int delta)

@@ -7,10 +7,10 @@ using Zenrenor.Core.Styles;
 namespace Zenrenor.App.Settings;
 
 /// <summary>
-/// Everything the v3 spec calls "persisted user state" — single versioned document.
+/// All persisted user state — single versioned document.
 /// Window placement, theme, bar position, presets, picked colours, recent paths, first-run
-/// flag, PrintScreen-rebind tracking, shortcut overrides, storage folder (§9) and the
-/// opt-in access decision (§8.3 — default OFF, the "just works" local capture).
+/// flag, PrintScreen-rebind tracking, shortcut overrides, storage folder and the
+/// opt-in access decision (default OFF, the "just works" local capture).
 /// </summary>
 public sealed record AppSettings
 {
@@ -51,7 +51,7 @@ public sealed record AppSettings
     /// </summary>
     public bool PrintScreenReleasedByUs { get; init; }
 
-    /// <summary>Covers the capture menu's delayed groups (§3.2: 3, 5, 10 s).</summary>
+    /// <summary>Covers the capture menu's delayed groups (3, 5, 10 s).</summary>
     public bool ShowCountdown { get; init; } = true;
 
     /// <summary>
@@ -122,7 +122,7 @@ public sealed record AppSettings
 
     public WebcamBubbleSize BubbleSize { get; init; } = WebcamBubbleSize.Medium;
 
-    /// <summary>User presets; null or empty means the §3.4 defaults.</summary>
+    /// <summary>User presets; null or empty means the default presets.</summary>
     public IReadOnlyList<CapturePreset> Presets { get; init; }
 
     /// <summary>Eyedropper "last colours" — most-recent-first, newest wins, "clear" wipes it (DESIGN §22.1).</summary>
@@ -131,7 +131,7 @@ public sealed record AppSettings
     /// <summary>Rebound shortcuts keyed by <see cref="ShortcutAction"/> name.</summary>
     public IReadOnlyDictionary<string, Hotkey> ShortcutOverrides { get; init; } = new Dictionary<string, Hotkey>();
 
-    /// <summary>Recent captures, newest first, capped by the recents spec.</summary>
+    /// <summary>Recent captures, newest first, capped in number.</summary>
     public IReadOnlyList<RecentCapture> Recent { get; init; } = [];
 
     /// <summary>Last editor position so it reopens where you left it (losing it to the void feels buggy).</summary>
@@ -147,12 +147,12 @@ public sealed record AppSettings
     /// <summary>
     /// The last style each annotation tool actually left on the canvas, keyed by
     /// <c>Tool.Kind</c> — what a fresh document's style options start from in place of
-    /// the spec's built-in defaults. Persisted so the look of someone who closes the app
+    /// the built-in defaults. Persisted so the look of someone who closes the app
     /// and reopens it the next day is exactly what they last drew with.
     /// </summary>
     public IReadOnlyDictionary<string, AnnotationStyle> LastUsedToolStyles { get; init; } = new Dictionary<string, AnnotationStyle>();
 
-    /// <summary>30-day capture cleanup (§9.2): last run, so it runs at most once per startup.</summary>
+    /// <summary>30-day capture cleanup: last run, so it runs at most once per startup.</summary>
     public DateTimeOffset? LastCleanupUtc { get; init; }
 
     /// <summary>Capture widget face (DESIGN §3.2, resolved decision 9): "buttons" (default) or "orb".</summary>

@@ -640,8 +640,7 @@ public sealed partial class CropDocumentCommand : IUndoableCommand, IDisposable
 
     private SKPoint[]? ClipForRegion(AnnotationObject a)
     {
-        var clip = a.ClipForCrop(_region);
-        return clip;
+        return a.ClipForCrop(_region);
     }
 }
 

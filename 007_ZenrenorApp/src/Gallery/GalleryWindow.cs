@@ -984,9 +984,8 @@ public sealed class GalleryWindow : Window
         _filters.Children.Add(Heading("Flag"));
         foreach (var (flag, count) in counts.Flags)
         {
-            var flag2 = flag;
             _filters.Children.Add(FilterButton(GalleryTheme.NameOf(flag), $"flag:{flag}", "●", count,
-                () => Narrow(q => q with { Flag = flag2 }), glyphBrush: GalleryTheme.ForFlag(flag)));
+                () => Narrow(q => q with { Flag = flag }), glyphBrush: GalleryTheme.ForFlag(flag)));
         }
 
         if (counts.Collections.Count > 0)

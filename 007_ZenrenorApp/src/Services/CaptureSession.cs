@@ -90,8 +90,7 @@ public sealed class CaptureSession
         if (!FreezeWindowsWithGrab) return _windows;
 
         // A new copy on every call, so each opening of the overlay freezes the list as it is then.
-        var frozen = new FrozenWindowList(_windows);
-        return frozen;
+        return new FrozenWindowList(_windows);
     }
 
     /// <summary>

@@ -144,8 +144,7 @@ internal sealed class OverlayCoordinator
 
         // Close only after the current callback has returned.
         Dispatcher.UIThread.Post(CloseAll);
-        var settled = _outcome.TrySetResult(outcome);
-        return settled;
+        return _outcome.TrySetResult(outcome);
     }
 
     public bool Fail(string message) => Finish(new CoordinatedOutcome(-1, null, null, message));

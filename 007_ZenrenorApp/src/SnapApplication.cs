@@ -1213,9 +1213,9 @@ public sealed class SnapApplication : Avalonia.Application
         if (CrashLog.LastCrash() is { } crash)
         {
             // A crash from today shows the time; an older one shows day and month.
-            var when = crash.Item1.Date == DateTime.Today
-                ? $"at {crash.Item1:HH:mm} today"
-                : $"on {crash.Item1:d MMMM}";
+            var when = crash.When.Date == DateTime.Today
+                ? $"at {crash.When:HH:mm} today"
+                : $"on {crash.When:d MMMM}";
             _tray.ShowCrashNotice("ScreenSnip stopped unexpectedly " + when + " - save a support file");
         }
         else if (UpdateHistory.Read() is { ConsecutiveRefusals: >= RefusalsWorthSaying } trouble)

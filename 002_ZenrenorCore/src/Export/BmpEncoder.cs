@@ -91,7 +91,7 @@ public sealed class BmpEncoder : IImageEncoder
 
         // The pixel data starts right after the two headers, at byte 54. For example, a 5×2 image
         // has 32 bytes of pixels, making a file of 86 bytes.
-        WriteFileHeader(writer, 14 + InfoHeaderSize, imageSize);
+        WriteFileHeader(writer, FileHeaderSize + InfoHeaderSize, imageSize);
 
         writer.Write(InfoHeaderSize);                      // biSize
         writer.Write(buffer.Width);                        // biWidth

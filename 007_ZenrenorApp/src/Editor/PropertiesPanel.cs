@@ -77,7 +77,7 @@ public sealed class PropertiesPanel : UserControl
             Content = new StackPanel { Children = { heading, tabs, _styleContent, _arrange, Sections } },
         };
         ShowArrange(false);
-        Width = 344;
+        Width = Tokens.InspectorWidth;
         Background = _palette.Chrome;
 
         session.ToolChanged += (_, _) =>

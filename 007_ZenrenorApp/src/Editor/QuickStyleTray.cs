@@ -222,7 +222,7 @@ public sealed class QuickStyleTray : UserControl
         end.Children.Add(_unstyleable);
 
         _surface = new Border { Padding = new Avalonia.Thickness(12), BorderThickness = new Avalonia.Thickness(0, 0, 0, 1), Child = end };
-        Width = 344;
+        Width = Design.Tokens.InspectorWidth;
         Content = _surface;
 
         // The swatches preview the active tool, so they follow tool and selection changes.

@@ -21,7 +21,7 @@ internal static class ToolButtonFactory
     {
         Border iconHost = new()
         {
-            Width = 26, Height = 26,
+            Width = Tokens.ToolStripIcon, Height = Tokens.ToolStripIcon,
             HorizontalAlignment = HorizontalAlignment.Center
         };
         TextBlock label = new()
@@ -64,7 +64,7 @@ internal static class ToolButtonFactory
         Button button = new()
         {
             Content = frame.Decorative(),
-            Width = 76, Height = 60,
+            Width = Tokens.ToolStripButton, Height = Tokens.ToolStripButtonHeight,
             Padding = new Thickness(0),
             CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(0),
@@ -164,7 +164,7 @@ internal static class ToolButtonFactory
     {
         Border iconHost = new()
         {
-            Width = 26, Height = 26,
+            Width = Tokens.ToolStripIcon, Height = Tokens.ToolStripIcon,
             HorizontalAlignment = HorizontalAlignment.Center
         };
         // Unlike a tool label, this has no MaxWidth, so it is bounded only by the 76-wide button
@@ -201,7 +201,7 @@ internal static class ToolButtonFactory
         Button button = new()
         {
             Content = frame.Decorative(),
-            Width = 76, Height = 60,
+            Width = Tokens.ToolStripButton, Height = Tokens.ToolStripButtonHeight,
             Padding = new Thickness(0),
             CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(0),
@@ -230,7 +230,7 @@ internal static class ToolButtonFactory
         visual.Underline.Background = selected ? palette.Accent : Brushes.Transparent;
         visual.Label.Foreground = glyph;
         // Unlike a tool, a command's glyph is drawn without a chrome plate.
-        visual.IconHost.Child = Design.ToolIcons.For(icon, 26, glyph);
+        visual.IconHost.Child = Design.ToolIcons.For(icon, Tokens.ToolStripIcon, glyph);
     }
 
     /// <summary>Accent marks the active tool, and the glyph is drawn with
@@ -252,7 +252,7 @@ internal static class ToolButtonFactory
         // accent when the tool is selected and chrome otherwise, so the plate blends into the
         // button.
         visual.IconHost.Child = Design.ToolIcons.For(
-            tool, 26, glyph, activeStyle,
+            tool, Tokens.ToolStripIcon, glyph, activeStyle,
             selected ? palette.AccentSoft : palette.Chrome);
     }
 }
@@ -299,7 +299,7 @@ public sealed class ToolPalette : UserControl
             WrapPanel row = new()
             {
                 Orientation = Orientation.Horizontal,
-                MaxWidth = Columns * 76
+                MaxWidth = Columns * Tokens.ToolStripButton
             };
             foreach (ToolKind tool in group.Tools)
             {

@@ -37,7 +37,7 @@ public sealed class ScheduledCleanup : IDisposable
     private readonly Func<DateTimeOffset?> _readLastRun;
     private readonly Action<DateTimeOffset> _writeLastRun;
     private readonly Func<bool> _isAGoodMoment;
-    private readonly Action<int>? _say;
+    private readonly Action<int>? _announceDeleted;
     private readonly System.Threading.Timer _timer;
     private int _ticking;
     private bool _disposed;
@@ -51,13 +51,13 @@ public sealed class ScheduledCleanup : IDisposable
         Func<DateTimeOffset?> readLastRun,
         Action<DateTimeOffset> writeLastRun,
         Func<bool>? isAGoodMoment = null,
-        Action<int>? say = null)
+        Action<int>? announceDeleted = null)
     {
         _retention = retention;
         _readLastRun = readLastRun;
         _writeLastRun = writeLastRun;
         _isAGoodMoment = isAGoodMoment ?? InUse.IsAGoodMoment;
-        _say = say;
+        _announceDeleted = announceDeleted;
 
         // The timer is created stopped, with an infinite due time and period, so nothing runs
         // until Start is called.
@@ -76,7 +76,7 @@ public sealed class ScheduledCleanup : IDisposable
     {
         var cleanup = new ScheduledCleanup(new RetentionPolicy(library), () => settings.Current.LastCleanupUtc,
             when => settings.Update(s => s with { LastCleanupUtc = when }),
-            say: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
+            announceDeleted: deleted => Avalonia.Threading.Dispatcher.UIThread.Post(() => SnapApplication.Bar?.Announce(
                 $"{deleted} old capture{(deleted == 1 ? "" : "s")} sent to the Recycle Bin automatically.")));
         cleanup.Start();
         return cleanup;
@@ -123,7 +123,7 @@ public sealed class ScheduledCleanup : IDisposable
             _writeLastRun(now);
 
             // The user is told only when retention actually ran and deleted at least one item.
-            if (result?.Ran == true && result.Deleted > 0) _say?.Invoke(result.Deleted);
+            if (result?.Ran == true && result.Deleted > 0) _announceDeleted?.Invoke(result.Deleted);
         }
         catch (Exception)
         {

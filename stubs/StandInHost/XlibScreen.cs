@@ -159,13 +159,13 @@ internal sealed class XlibScreen : ICaptureBackend, IDisplayTopology, IWindowEnu
 
     CapturableWindow? Describe(nint handle)
     {
-        if (Xlib.XGetWindowAttributes(_display, handle, out var a) == 0 || a.map_state != Xlib.IsViewable || a.width <= 1 || a.height <= 1)
+        if (Xlib.XGetWindowAttributes(_display, handle, out var attributes) == 0 || attributes.map_state != Xlib.IsViewable || attributes.width <= 1 || attributes.height <= 1)
         {
             return null;
         }
         Xlib.XTranslateCoordinates(_display, handle, _root, 0, 0, out int x, out int y, out _);
         var (title, program) = Label(handle);
-        var bounds = new PhysicalRect(x, y, a.width, a.height);
+        var bounds = new PhysicalRect(x, y, attributes.width, attributes.height);
         return new CapturableWindow
         {
             Handle = handle, Bounds = bounds, VisibleBounds = bounds.Intersect(_screen.Bounds), Title = title ?? string.Empty, ProcessName = program,

@@ -557,14 +557,14 @@ internal sealed class RealDuplicationSource : IDuplicationSource
                             {
                                 // This one result code is reported as a duplicate use by this
                                 // application. Every other failure is described from its HRESULT.
-                                reason = duplicateResult == unchecked((int)0x80070057)
+                                reason = duplicateResult == EInvalidArg
                                     ? "desktop duplication for this output is already in use by this application"
                                     : Direct3DInterop.DescribeHResult(duplicateResult);
                                 // Only the listed result codes make the refusal transient. Any
                                 // other failed DuplicateOutput is reported as lasting.
-                                transientRefusal = duplicateResult is unchecked((int)0x80070005)
-                                    or unchecked((int)0x80070057) or unchecked((int)0x887A0022)
-                                    or unchecked((int)0x887A0026) or unchecked((int)0x887A0028);
+                                transientRefusal = duplicateResult is EAccessDenied
+                                    or EInvalidArg or DxgiErrorNotCurrentlyAvailable
+                                    or DxgiErrorAccessLost or DxgiErrorSessionDisconnected;
                                 return null;
                             }
 

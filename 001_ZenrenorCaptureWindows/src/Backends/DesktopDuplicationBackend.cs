@@ -25,10 +25,6 @@ namespace Zenrenor.Capture.Windows.Backends;
 /// </summary>
 public sealed class DesktopDuplicationBackend : ICaptureBackend, IBackendCapabilities, IDisposable
 {
-    private const int DxgiErrorWaitTimeout = unchecked((int)0x887A0027);
-    private const int DxgiErrorAccessLost = unchecked((int)0x887A0026);
-    private const int DxgiErrorSessionDisconnected = unchecked((int)0x887A0028);
-
     private readonly IDisplayTopology _topology;
     private readonly IDuplicationSource _duplicationSource;
     private GraphicsDevice? _device;

@@ -40,16 +40,16 @@ internal sealed class GraphicsDevice : IDisposable
 
         // Hardware first, then WARP as a software fallback so a display without a
         // usable GPU stack still produces frames rather than nothing.
-        foreach (var (type, label) in new[] { ((uint)1, "hardware"), ((uint)5, "WARP software rasteriser") })
+        foreach (var (type, label) in new[] { (Direct3DInterop.DriverTypeHardware, "hardware"), (Direct3DInterop.DriverTypeWarp, "WARP software rasteriser") })
         {
             var created = Direct3DInterop.D3D11CreateDevice(
                 adapter: 0,
                 driverType: type,
                 software: 0,
-                flags: 0x20u, // BGRA support
+                flags: Direct3DInterop.CreateDeviceBgraSupport,
                 featureLevels: 0,
                 featureLevelCount: 0,
-                sdkVersion: 7u,
+                sdkVersion: Direct3DInterop.D3D11SdkVersion,
                 out var device,
                 out _,
                 out var context);
@@ -243,9 +243,9 @@ internal sealed class GraphicsDevice : IDisposable
             Format = sourceDescription.Format,
             SampleCount = sourceDescription.SampleCount,
             SampleQuality = sourceDescription.SampleQuality,
-            Usage = 3u, // staging
+            Usage = Direct3DInterop.D3D11UsageStaging,
             BindFlags = 0,
-            CPUAccessFlags = 0x20000u, // CPU read
+            CPUAccessFlags = Direct3DInterop.D3D11CpuAccessRead,
             MiscFlags = 0
         };
 
@@ -269,7 +269,7 @@ internal sealed class GraphicsDevice : IDisposable
             int mapped;
             // Map type 1 requests read access, matching the staging texture's CPU read flag.
             if ((mapped = context.Map(stagingTexture, subresource: 0,
-                                          1u, mapFlags: 0,
+                                          Direct3DInterop.D3D11MapRead, mapFlags: 0,
                                           out var mapping)) != 0)
             {
                 error = "The frame copy could not be read back: " +

@@ -77,7 +77,7 @@ public sealed class Mp4SinkWriterRecorder : IVideoSink, IAudioSink
         try
         {
             // MF_VERSION, full startup.
-            MF.Check(MF.MFStartup(0x00020070, 0), nameof(MF.MFStartup));
+            MF.Check(MF.MFStartup(), nameof(MF.MFStartup));
             _mfStarted = true;
 
             string? directory = Path.GetDirectoryName(Path.GetFullPath(format.OutputPath));

@@ -9,8 +9,6 @@ using Zenrenor.Core.Recording;
 
 public sealed class WebcamCaptureSource : IWebcamSource
 {
-    private const uint MFVersion = 0x00020070;
-
     private readonly object _gate = new();
     private Thread? _thread;
     private volatile bool _stopRequested;
@@ -110,7 +108,7 @@ public sealed class WebcamCaptureSource : IWebcamSource
     private void OpenDevice()
     {
         // Balanced by MFShutdown in CleanUp, and only when this call succeeded.
-        MF.Check(MF.MFStartup(MFVersion, MF.MFStartupFull), "MFStartup");
+        MF.Check(MF.MFStartup(), "MFStartup");
         _mfStarted = true;
 
         MF.Check(MF.MFCreateAttributes(out var deviceAttrs, 2), "MFCreateAttributes(device)");

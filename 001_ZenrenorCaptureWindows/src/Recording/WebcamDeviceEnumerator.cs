@@ -7,8 +7,6 @@ using Zenrenor.Core.Recording;
 
 public sealed class WebcamDeviceEnumerator
 {
-    private const uint MFVersion = 0x00020070;
-
     public IReadOnlyList<WebcamDevice> Enumerate()
     {
         ComApartment? apartment = null;
@@ -20,7 +18,7 @@ public sealed class WebcamDeviceEnumerator
             apartment = ComApartment.Enter();
 
             // Startup is balanced by shutdown in finally, but only when it succeeded.
-            if (MF.MFStartup(MFVersion, MF.MFStartupFull) < 0)
+            if (MF.MFStartup() < 0)
                 return Array.Empty<WebcamDevice>();
             mfStartupSucceeded = true;
 

@@ -156,7 +156,7 @@ public sealed partial class WindowsGraphicsCaptureBackend : ICaptureBackend, ICa
         // TakePrepared can match it.
         nint handle = Win32.MonitorFromPoint(
             new Win32.Point(monitor.Bounds.X + monitor.Bounds.Width / 2, monitor.Bounds.Y + monitor.Bounds.Height / 2),
-            unchecked((uint)Win32.MonitorDefaultToNearest));
+            Win32.MonitorDefaultToNearest);
         if (handle == 0) return;
 
         lock (_prepGate)
@@ -429,7 +429,7 @@ public sealed partial class WindowsGraphicsCaptureBackend : ICaptureBackend, ICa
     {
         nint handle = Win32.MonitorFromPoint(
             new Win32.Point(monitor.Bounds.X + monitor.Bounds.Width / 2, monitor.Bounds.Y + monitor.Bounds.Height / 2),
-            unchecked((uint)Win32.MonitorDefaultToNearest));
+            Win32.MonitorDefaultToNearest);
         if (handle == 0) return BackendFailures.TargetGone("That display could not be identified.");
 
         // The item is the long-lived one cached per monitor, not created or closed on every capture.

@@ -389,7 +389,7 @@ public sealed partial class WindowsGraphicsCaptureBackend : ICaptureBackend, ICa
         // An application that opted out of capture produces a black surface, not its content.
         // Refuse rather than saving a black rectangle.
         if (Win32.GetWindowDisplayAffinity(windowHandle, out uint affinity)
-            && affinity is 1u or 0x11u)
+            && affinity is Win32.WdaMonitor or Win32.WdaExcludeFromCapture)
             return CaptureResult.Fail(CaptureFailure.ExcludedByApplication,
                 "This window blocks screen capture, so there is nothing to save. Applications do this to protect content such as video or banking screens.");
 

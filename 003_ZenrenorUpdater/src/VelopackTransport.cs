@@ -308,7 +308,7 @@ public sealed partial class VelopackTransport : IUpdateTransport, System.IDispos
                     return null;
                 }
 
-                if (new FileInfo(path).Length > 4096)
+                if (new FileInfo(path).Length > RolloutPlan.MaxJsonLength)
                 {
                     return null;
                 }
@@ -324,7 +324,7 @@ public sealed partial class VelopackTransport : IUpdateTransport, System.IDispos
                 return null;
             }
 
-            if (response.Content.Headers.ContentLength is { } declared && declared > 4096)
+            if (response.Content.Headers.ContentLength is { } declared && declared > RolloutPlan.MaxJsonLength)
             {
                 return null;
             }
@@ -337,7 +337,7 @@ public sealed partial class VelopackTransport : IUpdateTransport, System.IDispos
             while ((read = await stream.ReadAsync(buffer, cancel).ConfigureAwait(false)) > 0)
             {
                 bounded.Write(buffer, 0, read);
-                if (bounded.Length > 4096)
+                if (bounded.Length > RolloutPlan.MaxJsonLength)
                 {
                     return null;
                 }

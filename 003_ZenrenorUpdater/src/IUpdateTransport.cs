@@ -2,7 +2,7 @@ namespace Zenrenor.Updater;
 
 /// <summary>
 /// Where a verified package comes <i>from</i>, separated from what an update <i>means</i>
-/// (2.md §3.1), so that the transport can be recorded and replayed in tests without a network.
+/// so that the transport can be recorded and replayed in tests without a network.
 /// </summary>
 /// <remarks>
 /// Different apps reach different feeds: MITERIO-Connect asks PowerShell how far it has got, MITERIO-Snap
@@ -32,7 +32,7 @@ public interface IUpdateTransport
     /// </summary>
     /// <remarks>
     /// A separate method rather than a second output of <see cref="DownloadAsync"/>, because the
-    /// package and its signature are deliberately separate evidence (2.md sec.5.6): if a local
+    /// package and its signature are deliberately separate evidence: if a local
     /// cache both holds the package and supplies its signature out of its own store, the two
     /// degenerate into one.
     /// </remarks>
@@ -46,7 +46,7 @@ public interface IUpdateTransport
 
     /// <summary>
     /// Lets a verified package be applied the next time the user restarts, without starting an
-    /// apply now (2.md section 1.7).
+    /// apply now.
     /// </summary>
     /// <remarks>
     /// Unlike <see cref="ApplyAsync"/> this never opens a window, so the caller may be anywhere:
@@ -70,7 +70,7 @@ public interface IUpdateTransport
     /// <item>A release that <i>failed startup</i> has a running version nobody offers any more,
     /// so "still wanted = the running version" keeps the very thing that just broke booting.</item>
     /// <item>A machine that is <i>behind</i> legitimately runs a version older than the one the
-    /// feed offers, and the staged catch-up is still wanted (2.md §1.7).</item>
+    /// feed offers, and the staged catch-up is still wanted.</item>
     /// <item><c>null</c> is not "the newest is installed" either: substituting the running version
     /// would silently disable this check the moment the feed is unreachable, while the user is
     /// told a restart is pending.</item>

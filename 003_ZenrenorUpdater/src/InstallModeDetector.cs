@@ -4,7 +4,7 @@ namespace Zenrenor.Updater;
 
 /// <summary>
 /// Works out how this copy of Snap was installed, so the right updater is used instead of two
-/// updaters fighting over approximately the same files (2.md §1).
+/// updaters fighting over approximately the same files.
 /// </summary>
 /// <remarks>
 /// Installing the MSI <i>over</i> a Squirrel install does not remove or disable the app's Squirrel

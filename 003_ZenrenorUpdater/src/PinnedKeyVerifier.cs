@@ -25,7 +25,7 @@ public sealed class PinnedKeyVerifier
     /// </summary>
     /// <remarks>
     /// An unpinned build must report <see cref="UpdateRejection.NoPinnedKey"/>, which is the
-    /// predicate that forces self-update off, rather than a generic rejection (2.md §4).
+    /// predicate that forces self-update off, rather than a generic rejection.
     /// </remarks>
     public bool HasTrustRoot => _pinnedKeys.Count > 0;
 

@@ -7,7 +7,7 @@ namespace Zenrenor.Updater;
 /// The public half of the update signing keys compiled into this build.
 /// </summary>
 /// <remarks>
-/// Values are base64-encoded <c>SubjectPublicKeyInfo</c> DER (2.md §4). Filling this in is what
+/// Values are base64-encoded <c>SubjectPublicKeyInfo</c> DER. Filling this in is what
 /// gives every app its fixed point for the trust chain to hold from. A build with no keys stays
 /// on today's behaviour rather than refusing to run at all.
 /// </remarks>

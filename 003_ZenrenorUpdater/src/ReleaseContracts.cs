@@ -1,8 +1,8 @@
 namespace Zenrenor.Updater;
 
 /// <summary>
-/// What an application run is <i>entitled</i> to believe about the release it is verifying
-/// (2.md §3.1). These values ride ahead of the transport rather than being parsed out of it: the
+/// What an application run is <i>entitled</i> to believe about the release it is verifying.
+/// These values ride ahead of the transport rather than being parsed out of it: the
 /// transport's own feed can be exactly what is being attacked.
 /// </summary>
 public sealed record ExpectedRelease
@@ -17,13 +17,13 @@ public sealed record ExpectedRelease
     public required string Version { get; init; }
 
     /// <summary>
-    /// The package's file name, which is what the manifest names (2.md §3.3: the signed manifest
+    /// The package's file name, which is what the manifest names (the signed manifest
     /// covers the file name, not only size and hash).
     /// </summary>
     public required string FileName { get; init; }
 
     /// <summary>
-    /// The version already running, for the downgrade/replay check (2.md §1.7). Inside the signed
+    /// The version already running, for the downgrade/replay check. Inside the signed
     /// manifest, a perfectly genuine old release is still a downgrade.
     /// </summary>
     public required string RunningVersion { get; init; }
@@ -31,7 +31,7 @@ public sealed record ExpectedRelease
 
 /// <summary>
 /// What a transport learned from its feed, unverified. Exists so that a network path can never
-/// hand the updater something it could mistake for a verified fact (2.md §1.4).
+/// hand the updater something it could mistake for a verified fact.
 /// </summary>
 public sealed record OfferedRelease
 {

@@ -11,8 +11,8 @@ namespace Zenrenor.Updater;
 /// <remarks>
 /// Without this the window slides: <c>now</c> is the time of the current check, so a laggard
 /// still inside their window has that window reset every time they look, and never reaches a
-/// later step. The start must be fixed once, at the first check that saw a release, and never move
-/// (proposal sec.3.7). Keyed by version because a new release should get its own window rather
+/// later step. The start must be fixed once, at the first check that saw a release, and never move.
+/// Keyed by version because a new release should get its own window rather
 /// than inherit the remainder of the previous one.
 /// </remarks>
 public sealed class RolloutHoldJournal : IRolloutHoldJournal

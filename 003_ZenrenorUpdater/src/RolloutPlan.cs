@@ -5,7 +5,7 @@ namespace Zenrenor.Updater;
 
 /// <summary>
 /// What the feed says about how much of the audience should be moved to the offered release
-/// right now (2.md section 3.7).
+/// right now.
 /// </summary>
 /// <remarks>
 /// Missing, unreadable, unparseable, oversized and non-conforming documents all collapse to
@@ -19,8 +19,8 @@ public sealed record RolloutPlan
     /// What is published alongside each channel's feed, e.g. <c>rollout.disconnect.json</c>.
     /// </summary>
     /// <remarks>
-    /// Deliberately outside the version-scoped half of the feed namespace
-    /// (<c>2.md section 1.8</c>): this file has to exist and be overwritten before a release,
+    /// Deliberately outside the version-scoped half of the feed namespace:
+    /// this file has to exist and be overwritten before a release,
     /// not inside one's own directory.
     /// </remarks>
     public static string FileNameFor(string channel) => "rollout." + channel + ".json";
@@ -45,8 +45,7 @@ public sealed record RolloutPlan
     /// Reads a <c>rollout.&lt;channel&gt;.json</c> document, or returns <c>null</c>.
     /// </summary>
     /// <remarks>
-    /// <c>null</c> means there is no plan, and no machine may apply one it cannot see
-    /// (<c>2.md section 3.7</c>).
+    /// <c>null</c> means there is no plan, and no machine may apply one it cannot see.
     /// </remarks>
     public static RolloutPlan? TryParse(string json)
     {

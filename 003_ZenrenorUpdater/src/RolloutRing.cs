@@ -7,7 +7,7 @@ namespace Zenrenor.Updater;
 /// Which part of the audience a machine falls in when only some of it is being offered a release.
 /// </summary>
 /// <remarks>
-/// 2.md section 3.7 asks for cohorts that are stable between checks (so a machine is not pushed in
+/// Cohorts have to be stable between checks (so a machine is not pushed in
 /// and out of a release by its own next poll) and nested as the fraction grows (so a step from
 /// 10% to 50% does not withdraw anything from the 10% that already has it).
 /// Nesting is what an interval test gives for free: a machine in the first 10 slots is in both

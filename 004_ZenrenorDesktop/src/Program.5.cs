@@ -33,7 +33,7 @@ namespace Zenrenor.Desktop
 {
     internal static partial class Program
     {
-        private sealed partial class an
+        private sealed partial class UpdateCheck
         {
             internal async Task<UpdateCheckStatus> CheckForUpdatesAsync(CancellationToken cancel)
             {
@@ -759,13 +759,13 @@ namespace Zenrenor.Desktop
             }
         }
 
-        private sealed partial class bw
+        private sealed partial class OverlayTimingRun
         {
-            public bool warm;
+            public bool Warm;
 
-            public int trials;
+            public int Trials;
 
-            public string path;
+            public string ReportPath;
         }
     }
 }

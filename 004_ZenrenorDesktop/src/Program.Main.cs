@@ -240,7 +240,7 @@ internal static partial class Program
                 ReadTranscript = ReadRecordingTranscript,
                 Transcribe = TranscribeRecordingAsync,
             },
-            CheckForUpdate = new an().CheckForUpdatesAsync,
+            CheckForUpdate = new UpdateCheck().CheckForUpdatesAsync,
             SendFeedback = FeedbackInbox.CanSend ? FeedbackInbox.SendAsync : null,
             DeveloperShot = DeveloperShots.Enabled() ? PhotographEveryWindow : null,
             HostDiagnostics = () => [.. ReadInstallLines(), DescribeUpdatePolicy()],
@@ -325,11 +325,11 @@ internal static partial class Program
             case "--drive-editor": DriveEditor(path); break;
             case "--drive-gallery": DriveGallery(path); break;
             case "--time-overlay":
-                var timing = new bw
+                var timing = new OverlayTimingRun
                 {
-                    warm = Has(args, "--warm"),
-                    trials = int.TryParse(ValueOf(args, "--trials"), out var trials) && trials > 0 ? trials : 5,
-                    path = ValueOf(args, mode) ?? Path.Combine(Path.GetTempPath(), "snap-overlay-timing.txt"),
+                    Warm = Has(args, "--warm"),
+                    Trials = int.TryParse(ValueOf(args, "--trials"), out var trials) && trials > 0 ? trials : 5,
+                    ReportPath = ValueOf(args, mode) ?? Path.Combine(Path.GetTempPath(), "snap-overlay-timing.txt"),
                 };
                 _ = timing.RunAsync(session);
                 break;
@@ -461,11 +461,11 @@ internal static partial class Program
         }
     }
 
-    private sealed partial class bw
+    private sealed partial class OverlayTimingRun
     {
         /// <summary>
-        /// Times the region overlay and the editor opening, <see cref="trials"/> times each, with the
-        /// machine's load beside them, writes the report to <see cref="path"/> and ends the app.
+        /// Times the region overlay and the editor opening, <see cref="Trials"/> times each, with the
+        /// machine's load beside them, writes the report to <see cref="ReportPath"/> and ends the app.
         /// </summary>
         internal async Task RunAsync(CaptureSession session)
         {
@@ -473,7 +473,7 @@ internal static partial class Program
             try
             {
                 await Task.Delay(1200).ConfigureAwait(false);
-                if (warm)
+                if (Warm)
                 {
                     await Dispatcher.UIThread.InvokeAsync(() => OverlayWindow.TimeOneOpenAsync(session));
                 }
@@ -482,7 +482,7 @@ internal static partial class Program
                 var overlays = new List<double>();
                 var editors = new List<double>();
                 var loads = new List<MachineLoad.Reading>();
-                for (var i = 0; i < trials; i++)
+                for (var i = 0; i < Trials; i++)
                 {
                     loads.Add(MachineLoad.Sample());
                     var overlay = await Dispatcher.UIThread.InvokeAsync(() => OverlayWindow.TimeOneOpenAsync(session));
@@ -495,9 +495,9 @@ internal static partial class Program
                         + $"at {overlay.Width}x{overlay.Height}; editor {editor.ShowMs:0} ms; {loads[^1]}");
                 }
 
-                lines.Add($"Median: overlay {Median(overlays):0} ms, editor {Median(editors):0} ms over {trials} trial(s){(warm ? ", after one warm-up" : "")}.");
+                lines.Add($"Median: overlay {Median(overlays):0} ms, editor {Median(editors):0} ms over {Trials} trial(s){(Warm ? ", after one warm-up" : "")}.");
                 lines.Add(MachineLoad.Verdict(loads));
-                File.WriteAllLines(path, lines);
+                File.WriteAllLines(ReportPath, lines);
                 foreach (var line in lines) Console.WriteLine(line);
             }
             catch (Exception ex)

@@ -73,45 +73,45 @@ namespace Zenrenor.Desktop
                     Lateness = judgement
                 };
                 updateCheckStatus.Announcement = UpdateAnnouncement.For(judgement, result?.AvailableVersion ?? string.Empty);
-                string str;
+                string message;
                 // The message follows the same precedence as the outcome: latest, applied,
                 // awaiting consent, staged, then not applied.
                 if (result != null)
                 {
                     if (result.NothingAvailable)
                     {
-                        str = "You are on the latest version (" + runningVersion + ").";
+                        message = "You are on the latest version (" + runningVersion + ").";
                     }
                     else if (result.Applied)
                     {
-                        str = "Updated to " + result.AvailableVersion + " - it takes effect when the app restarts.";
+                        message = "Updated to " + result.AvailableVersion + " - it takes effect when the app restarts.";
                     }
                     else if (result.AwaitingConsent)
                     {
-                        str = $"Update {result.AvailableVersion} is downloaded and checked. Choose \"Update to {result.AvailableVersion} now\" from the tray to install it, or it lands next time you start the app.";
+                        message = $"Update {result.AvailableVersion} is downloaded and checked. Choose \"Update to {result.AvailableVersion} now\" from the tray to install it, or it lands next time you start the app.";
                     }
                     else if (result.StagedForExit)
                     {
-                        str = "Update " + result.AvailableVersion + " is ready - it lands when you close the app.";
+                        message = "Update " + result.AvailableVersion + " is ready - it lands when you close the app.";
                     }
                     else
                     {
                         string notApplied = result.AvailableVersion;
                         if (notApplied != null && notApplied.Length > 0)
                         {
-                            str = "Version " + notApplied + " exists but was not applied: " + result.Verdict.Detail;
+                            message = "Version " + notApplied + " exists but was not applied: " + result.Verdict.Detail;
                         }
                         else
                         {
-                            str = result.Verdict.Detail;
+                            message = result.Verdict.Detail;
                         }
                     }
                 }
                 else
                 {
-                    str = "The update check did not return a result.";
+                    message = "The update check did not return a result.";
                 }
-                updateCheckStatus.Message = str;
+                updateCheckStatus.Message = message;
                 return updateCheckStatus;
             }
         }
@@ -233,12 +233,12 @@ namespace Zenrenor.Desktop
                 {
                     // The search box is recognised by its watermark text. A missing box throws
                     // instead of letting the search silently do nothing.
-                    TextBox obj = gallery.GetVisualDescendants().OfType<TextBox>().FirstOrDefault((TextBox t) => t.Watermark?.StartsWith("Search titles") ?? false);
-                    if (obj == null)
+                    TextBox searchBox = gallery.GetVisualDescendants().OfType<TextBox>().FirstOrDefault((TextBox t) => t.Watermark?.StartsWith("Search titles") ?? false);
+                    if (searchBox == null)
                     {
                         throw new InvalidOperationException("The search box was not found.");
                     }
-                    obj.Text = text;
+                    searchBox.Text = text;
                 });
             }
 
@@ -358,7 +358,7 @@ namespace Zenrenor.Desktop
                 VideoSinkResult result;
                 try
                 {
-                    Exception ex = null;
+                    Exception cleanupFailure = null;
                     try
                     {
                         // Sources are stopped before the session so no more frames or audio arrive
@@ -366,9 +366,9 @@ namespace Zenrenor.Desktop
                         // instead of stopping the save.
                         stopSources?.Invoke();
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ex = ex3;
+                        cleanupFailure = ex;
                     }
                     // A null session means the session was never built, which is reported as a
                     // cancelled start.
@@ -379,14 +379,14 @@ namespace Zenrenor.Desktop
                         // the recording ended.
                         result = result with { Message = reason };
                     }
-                    if (ex != null)
+                    if (cleanupFailure != null)
                     {
-                        result = result with { Message = result.Message + " Source cleanup failed: " + ex.Message };
+                        result = result with { Message = result.Message + " Source cleanup failed: " + cleanupFailure.Message };
                     }
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    result = VideoSinkResult.Fail("Recording could not be saved: " + ex4.Message) with { OutputPath = request.Output };
+                    result = VideoSinkResult.Fail("Recording could not be saved: " + ex.Message) with { OutputPath = request.Output };
                 }
                 // The output path is always the requested one, whichever branch built the result.
                 result = result with { OutputPath = request.Output };
@@ -547,9 +547,9 @@ namespace Zenrenor.Desktop
                         created => loop = created,
                         OnSessionBuilt);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    InitiateStop("Recording could not start: " + ex2.Message);
+                    InitiateStop("Recording could not start: " + ex.Message);
                 }
             }
 
@@ -678,13 +678,13 @@ namespace Zenrenor.Desktop
                 ICaptureBackend backend = _platform.Backend;
                 // The direction picks both the capture mode and the capture method, so they always
                 // agree.
-                bool flag = request.Direction == ScrollAxis.Horizontal;
+                bool horizontal = request.Direction == ScrollAxis.Horizontal;
                 CaptureOptions options = CaptureOptions.Default with
                 {
-                    Mode = (flag ? CaptureMode.ScrollingHorizontal : CaptureMode.ScrollingVertical)
+                    Mode = (horizontal ? CaptureMode.ScrollingHorizontal : CaptureMode.ScrollingVertical)
                 };
                 ScrollCaptureService scrollCaptureService = new ScrollCaptureService(backend, ScrollCaptureService.DefaultDrivers(backend, request.Region, options));
-                ScrollCaptureResult scrollCaptureResult = (flag ? scrollCaptureService.CaptureHorizontal(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken) : scrollCaptureService.CaptureVertical(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken));
+                ScrollCaptureResult scrollCaptureResult = (horizontal ? scrollCaptureService.CaptureHorizontal(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken) : scrollCaptureService.CaptureVertical(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken));
                 ScrollingCaptureOutcome outcome;
                 switch (scrollCaptureResult.Status)
                 {

@@ -613,25 +613,25 @@ namespace Zenrenor.Desktop
 
             public SnapShell shell;
 
-            internal (int, int, int, int)? Probe()
+            internal (int Width, int Height, int FrameCount, int FramesPerSecond)? Probe()
             {
                 return ProbeRecording(path);
             }
 
-            internal void OnProbed(Task<(int, int, int, int)?> t)
+            internal void OnProbed(Task<(int Width, int Height, int FrameCount, int FramesPerSecond)?> probe)
             {
                 // The probe finishes off the UI thread, so opening the window is posted back to
                 // it.
-                Dispatcher.UIThread.Post(() => Open(t));
+                Dispatcher.UIThread.Post(() => Open(probe));
             }
 
-            private void Open(Task<(int, int, int, int)?> t)
+            private void Open(Task<(int Width, int Height, int FrameCount, int FramesPerSecond)?> probe)
             {
                 // A faulted or empty probe shows a status message instead of opening the review
                 // window. The probe gives the frame count before the frame rate; the window takes the rate first.
-                if (!t.IsFaulted && t.Result is { } bounds)
+                if (!probe.IsFaulted && probe.Result is { } recording)
                 {
-                    RecordingReviewWindow.OpenForExistingFile(shell, path, bounds.Item1, bounds.Item2, bounds.Item4, bounds.Item3, (string message) =>
+                    RecordingReviewWindow.OpenForExistingFile(shell, path, recording.Width, recording.Height, recording.FramesPerSecond, recording.FrameCount, (string message) =>
                     {
                         _gallery?.ShowStatus(message);
                     });

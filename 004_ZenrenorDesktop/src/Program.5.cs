@@ -137,7 +137,7 @@ namespace Zenrenor.Desktop
                 PlaceSampleMarks(value);
                 window = EditorLauncher.Show(value);
                 // Any save warning is answered with Save, so driven runs never wait on a dialog.
-                window.ConfirmRetainedContent = (SaveWarning _) => Task.FromResult(SaveDecision.Save);
+                window.ConfirmRetainedContent = _ => Task.FromResult(SaveDecision.Save);
                 ExcludeFromCaptures(window);
             }
 
@@ -151,7 +151,7 @@ namespace Zenrenor.Desktop
             {
                 // The Copy button is found by its automation name, not by its position in the
                 // tree.
-                Button button = window.GetVisualDescendants().OfType<Button>().FirstOrDefault((Button candidate) => AutomationProperties.GetName(candidate) == "Copy");
+                Button button = window.GetVisualDescendants().OfType<Button>().FirstOrDefault(candidate => AutomationProperties.GetName(candidate) == "Copy");
                 if (button == null)
                 {
                     return false;
@@ -213,7 +213,7 @@ namespace Zenrenor.Desktop
             internal Task<bool> HasTextAsync(string expected)
             {
                 // Reads the visual tree on the UI thread and looks for an exact text match.
-                return Dispatcher.UIThread.InvokeAsync(() => gallery.GetVisualDescendants().OfType<TextBlock>().Any((TextBlock t) => t.Text == expected)).GetTask();
+                return Dispatcher.UIThread.InvokeAsync(() => gallery.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == expected)).GetTask();
             }
 
             internal Task<bool> ShowsThreeCapturesAsync()
@@ -233,7 +233,7 @@ namespace Zenrenor.Desktop
                 {
                     // The search box is recognised by its watermark text. A missing box throws
                     // instead of letting the search silently do nothing.
-                    TextBox searchBox = gallery.GetVisualDescendants().OfType<TextBox>().FirstOrDefault((TextBox t) => t.Watermark?.StartsWith("Search titles") ?? false);
+                    TextBox searchBox = gallery.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.Watermark?.StartsWith("Search titles") ?? false);
                     if (searchBox == null)
                     {
                         throw new InvalidOperationException("The search box was not found.");
@@ -631,7 +631,7 @@ namespace Zenrenor.Desktop
                 // window. The probe gives the frame count before the frame rate; the window takes the rate first.
                 if (!probe.IsFaulted && probe.Result is { } recording)
                 {
-                    RecordingReviewWindow.OpenForExistingFile(shell, path, recording.Width, recording.Height, recording.FramesPerSecond, recording.FrameCount, (string message) =>
+                    RecordingReviewWindow.OpenForExistingFile(shell, path, recording.Width, recording.Height, recording.FramesPerSecond, recording.FrameCount, message =>
                     {
                         _gallery?.ShowStatus(message);
                     });

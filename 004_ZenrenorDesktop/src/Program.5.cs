@@ -143,8 +143,7 @@ namespace Zenrenor.Desktop
 
             internal async Task<bool> IsRecentStripSettledAsync()
             {
-                Dispatcher uIThread = Dispatcher.UIThread;
-                return await uIThread.InvokeAsync(() => window.RecentStripSettled);
+                return await Dispatcher.UIThread.InvokeAsync(() => window.RecentStripSettled);
             }
 
             internal bool ClickCopyButton()
@@ -266,13 +265,11 @@ namespace Zenrenor.Desktop
 
             internal void OpenGallery()
             {
-                GalleryDriveContext target = drive;
-                GalleryWindow galleryWindow = new GalleryWindow(drive.index, thumbnails, drive.folder)
+                drive.gallery = new GalleryWindow(drive.index, thumbnails, drive.folder)
                 {
                     Width = 1240.0,
                     Height = 820.0
                 };
-                target.gallery = galleryWindow;
                 ExcludeFromCaptures(drive.gallery);
                 drive.gallery.Show();
             }
@@ -454,20 +451,18 @@ namespace Zenrenor.Desktop
                     if (!warningSent && deadline.WarnBeforeStopping)
                     {
                         warningSent = true;
-                        RecordingWorkerStatus recordingWorkerStatus = new RecordingWorkerStatus
+                        PublishStatus(new RecordingWorkerStatus
                         {
                             // Minutes are rounded up, so 4.2 minutes left reads as "5 minutes".
                             Warning = $"Recording will stop and save in {Math.Ceiling(deadline.Remaining.TotalMinutes)} minutes."
-                        };
-                        PublishStatus(recordingWorkerStatus);
+                        });
                     }
                     if (session != null)
                     {
                         // The output folder gets exactly one trailing separator before the
                         // free-space query, whichever separator it ended with.
                         string root = Path.GetDirectoryName(request.Output).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-                        bool num = GetDiskFreeSpaceEx(root, out ulong freeBytesAvailable, out ulong totalNumberOfBytes, out ulong totalNumberOfFreeBytes);
-                        if (!num)
+                        if (!GetDiskFreeSpaceEx(root, out ulong freeBytesAvailable, out _, out _))
                         {
                             throw new IOException("Recording output free space could not be checked.");
                         }

@@ -68,12 +68,12 @@ internal static partial class Program
                 bool recogniserPresent = Zenrenor.App.Sharing.ShareGateServices.Recognise is not null;
                 var drive = new EditorDriveContext
                 {
-                    samplePath = Path.Combine(folder, "editor-sample.png"),
-                    exportPath = Path.Combine(folder, "editor-export.png"),
-                    projectPath = Path.Combine(folder, "editor-project.snapx"),
+                    SamplePath = Path.Combine(folder, "editor-sample.png"),
+                    ExportPath = Path.Combine(folder, "editor-export.png"),
+                    ProjectPath = Path.Combine(folder, "editor-project.snapx"),
                 };
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.OpenSampleEditor);
-                EditorWindow window = drive.window;
+                EditorWindow window = drive.Window;
 
                 Report("Editor opened with a real document", $"{window.Session.Document.Width}x{window.Session.Document.Height}, {window.Session.Document.Annotations.Count} annotation(s)", window.Session.Document.Annotations.Count >= 4);
 
@@ -139,7 +139,7 @@ internal static partial class Program
                 }
 
                 // The native save-file picker needs real input, so the export is written straight to a known path.
-                string exportPath = drive.exportPath;
+                string exportPath = drive.ExportPath;
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.ExportSample);
 
                 using (SkiaSharp.SKBitmap? exported = File.Exists(exportPath) ? SkiaSharp.SKBitmap.Decode(exportPath) : null)
@@ -149,7 +149,7 @@ internal static partial class Program
 
                 Console.WriteLine("  NOTE: the native save-file picker was not driven, and neither were Email, Print, drag-out or the library's export aftercare - the picker and drag-out need real input, Email and Print have no wired caller yet, and aftercare would file a throwaway image into the user's real library.");
 
-                string projectPath = drive.projectPath;
+                string projectPath = drive.ProjectPath;
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.SaveProject);
                 bool projectSaved = await PollAsync(drive.ProjectSavedAsync, timeoutMs: 10000);
 
@@ -197,7 +197,7 @@ internal static partial class Program
             Console.WriteLine(new string('-', 62));
 
             string folder = Path.Combine(Path.GetTempPath(), "180DSnap-drivegallery-" + Guid.NewGuid().ToString("N"));
-            drive.folder = folder;
+            drive.Folder = folder;
             Directory.CreateDirectory(folder);
 
             try
@@ -206,7 +206,7 @@ internal static partial class Program
 
                 string libraryFolder = Path.Combine(folder, "library.db");
                 // The key file this drive writes lands in its own throwaway folder, never the real library's.
-                var index = drive.index = new LibraryIndex(libraryFolder, null, null, new Zenrenor.Core.Security.LibraryKeyStore(libraryFolder, new Zenrenor.Capture.Windows.Security.DpapiLibraryKeyProtector()));
+                var index = drive.Index = new LibraryIndex(libraryFolder, null, null, new Zenrenor.Core.Security.LibraryKeyStore(libraryFolder, new Zenrenor.Capture.Windows.Security.DpapiLibraryKeyProtector()));
                 Zenrenor.Core.Library.ThumbnailStore thumbnails = index.Thumbnails!;
 
                 var seeded = new[] { "alpha-invoice", "beta-report", "gamma-dashboard" };
@@ -232,7 +232,7 @@ internal static partial class Program
                     index.CountMatching(new LibraryQuery()) == seeded.Length);
 
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-                    new GalleryOpenContext { thumbnails = thumbnails, drive = drive }.OpenGallery);
+                    new GalleryOpenContext { Thumbnails = thumbnails, Drive = drive }.OpenGallery);
 
                 // The check reads the status line on the UI thread. A change to its wording fails
                 // this check.
@@ -258,11 +258,11 @@ internal static partial class Program
 
                 drive.Report("Clearing the search restores the grid", restored ? $"back to {seeded.Length} captures" : "expected status not seen within 15 s", restored);
 
-                await PhotographAsync(drive.gallery, shotPath, "the gallery");
+                await PhotographAsync(drive.Gallery, shotPath, "the gallery");
             }
             catch (Exception ex)
             {
-                drive.failures++;
+                drive.Failures++;
                 Console.Error.WriteLine("Gallery drive crashed: " + ex);
             }
             finally
@@ -270,12 +270,12 @@ internal static partial class Program
                 // The window closes before the index is disposed, so the gallery stops using it
                 // first.
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(drive.CloseGallery);
-                drive.index?.Dispose();
+                drive.Index?.Dispose();
                 TryDeleteFolder(folder);
 
                 Console.WriteLine(new string('-', 62));
-                Console.WriteLine($"Gallery drive complete: {drive.failures} failure(s).");
-                int exit = drive.failures == 0 ? 0 : 1;
+                Console.WriteLine($"Gallery drive complete: {drive.Failures} failure(s).");
+                int exit = drive.Failures == 0 ? 0 : 1;
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(exit));
             }
@@ -542,7 +542,7 @@ internal static partial class Program
         }
 
         // The context holds what the timers, the capture callbacks and the command loop share.
-        var worker = new RecordingWorkerContext { outputGate = new object() };
+        var worker = new RecordingWorkerContext { OutputGate = new object() };
         RecordingWorkerRequest? request;
         int beginStarted = 0;
 
@@ -552,7 +552,7 @@ internal static partial class Program
         {
             pipe.Connect(15000);
             using var reader = new StreamReader(pipe, leaveOpen: true);
-            worker.writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+            worker.Writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
 
             try
             {
@@ -587,15 +587,15 @@ internal static partial class Program
                     return 2;
                 }
 
-                worker.request = request;
-                worker.target = new Zenrenor.Core.Recording.RecordingTarget
+                worker.Request = request;
+                worker.Target = new Zenrenor.Core.Recording.RecordingTarget
                 {
                     Kind = request.Kind,
                     Region = request.Region,
                     WindowHandle = (nint)request.Window,
                     MonitorId = request.Monitor,
                 };
-                worker.settings = new Zenrenor.App.Settings.AppSettings
+                worker.Settings = new Zenrenor.App.Settings.AppSettings
                 {
                     CaptureSystemAudio = request.SystemAudio,
                     CaptureMicrophone = request.Microphone,
@@ -604,10 +604,10 @@ internal static partial class Program
                     WebcamDeviceId = request.WebcamId,
                 };
                 long now = Stopwatch.GetTimestamp();
-                worker.deadline = new Zenrenor.Core.Recording.RecordingDeadline(TimeSpan.FromMinutes(request.MaxMinutes), null);
+                worker.Deadline = new Zenrenor.Core.Recording.RecordingDeadline(TimeSpan.FromMinutes(request.MaxMinutes), null);
                 // The heartbeat clock starts now, so the 15-second quiet window begins before the
                 // first "heartbeat" line arrives.
-                worker.heartbeat = now;
+                worker.Heartbeat = now;
 
                 using var limitTimer = new Timer(worker.Supervise, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
                 using var statusTimer = new Timer(worker.PublishProgress, null, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(100));
@@ -621,7 +621,7 @@ internal static partial class Program
                 {
                     if (line == "heartbeat")
                     {
-                        Volatile.Write(ref worker.heartbeat, Stopwatch.GetTimestamp());
+                        Volatile.Write(ref worker.Heartbeat, Stopwatch.GetTimestamp());
                     }
                     else if (line == "begin")
                     {
@@ -632,18 +632,18 @@ internal static partial class Program
                         }
                         // Building the pipeline can take a while, so the quiet window restarts at
                         // "begin".
-                        Volatile.Write(ref worker.heartbeat, Stopwatch.GetTimestamp());
+                        Volatile.Write(ref worker.Heartbeat, Stopwatch.GetTimestamp());
                         Task.Run(worker.StartRecording);
                     }
                     else if (line == "pause")
                     {
-                        Volatile.Write(ref worker.manualPause, 1);
-                        worker.session?.Pause();
+                        Volatile.Write(ref worker.ManualPause, 1);
+                        worker.Session?.Pause();
                     }
                     else if (line == "resume")
                     {
-                        Volatile.Write(ref worker.manualPause, 0);
-                        worker.session?.Resume();
+                        Volatile.Write(ref worker.ManualPause, 0);
+                        worker.Session?.Resume();
                     }
                     else if (line == "stop")
                     {
@@ -665,7 +665,7 @@ internal static partial class Program
             }
             finally
             {
-                worker.writer?.Dispose();
+                worker.Writer?.Dispose();
             }
         }
     }

@@ -118,39 +118,39 @@ namespace Zenrenor.Desktop
 
         private sealed class EditorDriveContext
         {
-            public string samplePath;
+            public string SamplePath;
 
-            public EditorWindow window;
+            public EditorWindow Window;
 
-            public string exportPath;
+            public string ExportPath;
 
-            public string projectPath;
+            public string ProjectPath;
 
             internal void OpenSampleEditor()
             {
                 SKBitmap image = DrawEditorDriveSample();
-                SavePng(image, samplePath);
+                SavePng(image, SamplePath);
                 CaptureDocument value = new CaptureDocument(image)
                 {
-                    SourcePath = samplePath
+                    SourcePath = SamplePath
                 };
                 PlaceSampleMarks(value);
-                window = EditorLauncher.Show(value);
+                Window = EditorLauncher.Show(value);
                 // Any save warning is answered with Save, so driven runs never wait on a dialog.
-                window.ConfirmRetainedContent = _ => Task.FromResult(SaveDecision.Save);
-                ExcludeFromCaptures(window);
+                Window.ConfirmRetainedContent = _ => Task.FromResult(SaveDecision.Save);
+                ExcludeFromCaptures(Window);
             }
 
             internal async Task<bool> IsRecentStripSettledAsync()
             {
-                return await Dispatcher.UIThread.InvokeAsync(() => window.RecentStripSettled);
+                return await Dispatcher.UIThread.InvokeAsync(() => Window.RecentStripSettled);
             }
 
             internal bool ClickCopyButton()
             {
                 // The Copy button is found by its automation name, not by its position in the
                 // tree.
-                Button button = window.GetVisualDescendants().OfType<Button>().FirstOrDefault(candidate => AutomationProperties.GetName(candidate) == "Copy");
+                Button button = Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(candidate => AutomationProperties.GetName(candidate) == "Copy");
                 if (button == null)
                 {
                     return false;
@@ -162,7 +162,7 @@ namespace Zenrenor.Desktop
             internal string DescribeVisibleText()
             {
                 // Non-blank text of every TextBlock, with duplicates removed, joined with " | ".
-                return string.Join(" | ", (from t in from t in window.GetVisualDescendants().OfType<TextBlock>()
+                return string.Join(" | ", (from t in from t in Window.GetVisualDescendants().OfType<TextBlock>()
                                            select t.Text
                                            where !string.IsNullOrWhiteSpace(t)
                                            select t).Distinct());
@@ -170,41 +170,41 @@ namespace Zenrenor.Desktop
 
             internal void ExportSample()
             {
-                ExportRasteriser.SaveTo(window.Session.Document, exportPath, SKEncodedImageFormat.Png, 95);
+                ExportRasteriser.SaveTo(Window.Session.Document, ExportPath, SKEncodedImageFormat.Png, 95);
             }
 
             internal void SaveProject()
             {
-                window.Session.Document.ProjectPath = projectPath;
-                window.SaveProjectForTest();
+                Window.Session.Document.ProjectPath = ProjectPath;
+                Window.SaveProjectForTest();
             }
 
             internal Task<bool> ProjectSavedAsync()
             {
                 // A project counts as saved only when the file exists and is not empty.
-                return Task.FromResult(File.Exists(projectPath) && new FileInfo(projectPath).Length > 0);
+                return Task.FromResult(File.Exists(ProjectPath) && new FileInfo(ProjectPath).Length > 0);
             }
         }
 
         private sealed class GalleryDriveContext
         {
-            public int failures;
+            public int Failures;
 
-            public GalleryWindow gallery;
+            public GalleryWindow Gallery;
 
-            public LibraryIndex index;
+            public LibraryIndex Index;
 
-            public string folder;
+            public string Folder;
 
             /// <summary>
-            /// Each failed check increases failures; the name is padded to 46 characters so the
+            /// Each failed check increases Failures; the name is padded to 46 characters so the
             /// details line up.
             /// </summary>
             internal void Report(string name, string detail, bool ok)
             {
                 if (!ok)
                 {
-                    failures++;
+                    Failures++;
                 }
                 Console.WriteLine($"[{(ok ? "PASS" : "FAIL")}] {name,-46} {detail}");
             }
@@ -212,7 +212,7 @@ namespace Zenrenor.Desktop
             internal Task<bool> HasTextAsync(string expected)
             {
                 // Reads the visual tree on the UI thread and looks for an exact text match.
-                return Dispatcher.UIThread.InvokeAsync(() => gallery.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == expected)).GetTask();
+                return Dispatcher.UIThread.InvokeAsync(() => Gallery.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == expected)).GetTask();
             }
 
             internal Task<bool> ShowsThreeCapturesAsync()
@@ -223,7 +223,7 @@ namespace Zenrenor.Desktop
             internal Task<bool> HasThreeExportsAsync()
             {
                 // Counts JPG files in all subfolders; three or more passes.
-                return Task.FromResult(Directory.EnumerateFiles(folder, "*.jpg", SearchOption.AllDirectories).Count() >= 3);
+                return Task.FromResult(Directory.EnumerateFiles(Folder, "*.jpg", SearchOption.AllDirectories).Count() >= 3);
             }
 
             internal async Task SearchAsync(string text)
@@ -232,7 +232,7 @@ namespace Zenrenor.Desktop
                 {
                     // The search box is recognised by its watermark text. A missing box throws
                     // instead of letting the search silently do nothing.
-                    TextBox searchBox = gallery.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.Watermark?.StartsWith("Search titles") ?? false);
+                    TextBox searchBox = Gallery.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.Watermark?.StartsWith("Search titles") ?? false);
                     if (searchBox == null)
                     {
                         throw new InvalidOperationException("The search box was not found.");
@@ -253,69 +253,69 @@ namespace Zenrenor.Desktop
 
             internal void CloseGallery()
             {
-                gallery?.Close();
+                Gallery?.Close();
             }
         }
 
         private sealed class GalleryOpenContext
         {
-            public ThumbnailStore thumbnails;
+            public ThumbnailStore Thumbnails;
 
-            public GalleryDriveContext drive;
+            public GalleryDriveContext Drive;
 
             internal void OpenGallery()
             {
-                drive.gallery = new GalleryWindow(drive.index, thumbnails, drive.folder)
+                Drive.Gallery = new GalleryWindow(Drive.Index, Thumbnails, Drive.Folder)
                 {
                     Width = 1240.0,
                     Height = 820.0
                 };
-                ExcludeFromCaptures(drive.gallery);
-                drive.gallery.Show();
+                ExcludeFromCaptures(Drive.Gallery);
+                Drive.Gallery.Show();
             }
         }
 
         private sealed class RecordingWorkerContext
         {
-            public object outputGate;
+            public object OutputGate;
 
-            public StreamWriter writer;
+            public StreamWriter Writer;
 
-            public int ending;
+            public int Ending;
 
-            public long stopAt;
+            public long StopAt;
 
-            public Action stopSources;
+            public Action StopSources;
 
-            public RecordingSession session;
+            public RecordingSession Session;
 
-            public RecordingWorkerRequest request;
+            public RecordingWorkerRequest Request;
 
-            public long heartbeat;
+            public long Heartbeat;
 
-            public RecordingDeadline deadline;
+            public RecordingDeadline Deadline;
 
-            public RecordingFrameLoop loop;
+            public RecordingFrameLoop Loop;
 
-            public RecordingAudioMonitor monitor;
+            public RecordingAudioMonitor Monitor;
 
-            public bool warningSent;
+            public bool WarningSent;
 
-            public int publishingStatus;
+            public int PublishingStatus;
 
-            public string audioLost;
+            public string AudioLost;
 
-            public string webcamLost;
+            public string WebcamLost;
 
-            public WebcamFrame latestWebcam;
+            public WebcamFrame LatestWebcam;
 
-            public RecordingTarget target;
+            public RecordingTarget Target;
 
-            public AppSettings settings;
+            public AppSettings Settings;
 
-            public IWebcamSource webcam;
+            public IWebcamSource Webcam;
 
-            public int manualPause;
+            public int ManualPause;
 
             /// <summary>
             /// Serialises writes so status lines from timers, callbacks and the final stop never
@@ -323,9 +323,9 @@ namespace Zenrenor.Desktop
             /// </summary>
             internal void PublishStatus(RecordingWorkerStatus status)
             {
-                lock (outputGate)
+                lock (OutputGate)
                 {
-                    writer.WriteLine(JsonSerializer.Serialize(status));
+                    Writer.WriteLine(JsonSerializer.Serialize(status));
                 }
             }
 
@@ -336,11 +336,11 @@ namespace Zenrenor.Desktop
             /// </summary>
             internal void InitiateStop(string reason = null)
             {
-                if (Interlocked.Exchange(ref ending, 1) != 0)
+                if (Interlocked.Exchange(ref Ending, 1) != 0)
                 {
                     return;
                 }
-                Volatile.Write(ref stopAt, Stopwatch.GetTimestamp());
+                Volatile.Write(ref StopAt, Stopwatch.GetTimestamp());
                 // Stopping runs off the calling thread, so a timer or device callback never blocks
                 // on session shutdown.
                 Task.Run(() => FinishStop(reason));
@@ -361,7 +361,7 @@ namespace Zenrenor.Desktop
                         // Sources are stopped before the session so no more frames or audio arrive
                         // while it finalises. A cleanup failure is kept and added to the message
                         // instead of stopping the save.
-                        stopSources?.Invoke();
+                        StopSources?.Invoke();
                     }
                     catch (Exception ex)
                     {
@@ -369,7 +369,7 @@ namespace Zenrenor.Desktop
                     }
                     // A null session means the session was never built, which is reported as a
                     // cancelled start.
-                    result = session?.Stop() ?? VideoSinkResult.Fail("Recording was cancelled before it started.");
+                    result = Session?.Stop() ?? VideoSinkResult.Fail("Recording was cancelled before it started.");
                     if (reason != null)
                     {
                         // A stop reason replaces the session's own message, so the user sees why
@@ -383,15 +383,15 @@ namespace Zenrenor.Desktop
                 }
                 catch (Exception ex)
                 {
-                    result = VideoSinkResult.Fail("Recording could not be saved: " + ex.Message) with { OutputPath = request.Output };
+                    result = VideoSinkResult.Fail("Recording could not be saved: " + ex.Message) with { OutputPath = Request.Output };
                 }
                 // The output path is always the requested one, whichever branch built the result.
-                result = result with { OutputPath = request.Output };
+                result = result with { OutputPath = Request.Output };
                 try
                 {
                     // Dispose failures are ignored so the final status is still published and the
                     // process still exits.
-                    session?.Dispose();
+                    Session?.Dispose();
                 }
                 catch (Exception)
                 {
@@ -417,51 +417,51 @@ namespace Zenrenor.Desktop
                 {
                     // Once a stop has begun, the only remaining job is to force an exit with code
                     // 3 if saving takes more than 25 seconds.
-                    if (Volatile.Read(ref ending) != 0)
+                    if (Volatile.Read(ref Ending) != 0)
                     {
-                        if (Stopwatch.GetElapsedTime(Volatile.Read(ref stopAt)) > TimeSpan.FromSeconds(25.0))
+                        if (Stopwatch.GetElapsedTime(Volatile.Read(ref StopAt)) > TimeSpan.FromSeconds(25.0))
                             Environment.Exit(3);
                         return;
                     }
                     // The heartbeat is a Stopwatch timestamp refreshed by the controlling side; 15
                     // seconds with no refresh ends the recording rather than leaving it running
                     // unattended.
-                    if (Stopwatch.GetElapsedTime(Volatile.Read(ref heartbeat)) > TimeSpan.FromSeconds(15.0))
+                    if (Stopwatch.GetElapsedTime(Volatile.Read(ref Heartbeat)) > TimeSpan.FromSeconds(15.0))
                     {
                         InitiateStop("Recording stopped: its controls or application stopped responding.");
                         return;
                     }
-                    if (deadline.Expired)
+                    if (Deadline.Expired)
                     {
                         InitiateStop("Recording saved at its automatic duration limit (including pauses).");
                         return;
                     }
-                    if (loop != null && loop.SinceProgress > TimeSpan.FromSeconds(20.0))
+                    if (Loop != null && Loop.SinceProgress > TimeSpan.FromSeconds(20.0))
                     {
                         InitiateStop("Recording stopped: capture or encoding stopped responding.");
                         return;
                     }
-                    if (monitor?.HasStalledSource ?? false)
+                    if (Monitor?.HasStalledSource ?? false)
                     {
                         InitiateStop("Recording stopped: a selected audio device stopped responding.");
                         return;
                     }
-                    // The warning is published once per worker; warningSent keeps later ticks from
+                    // The warning is published once per worker; WarningSent keeps later ticks from
                     // repeating it.
-                    if (!warningSent && deadline.WarnBeforeStopping)
+                    if (!WarningSent && Deadline.WarnBeforeStopping)
                     {
-                        warningSent = true;
+                        WarningSent = true;
                         PublishStatus(new RecordingWorkerStatus
                         {
                             // Minutes are rounded up, so 4.2 minutes left reads as "5 minutes".
-                            Warning = $"Recording will stop and save in {Math.Ceiling(deadline.Remaining.TotalMinutes)} minutes."
+                            Warning = $"Recording will stop and save in {Math.Ceiling(Deadline.Remaining.TotalMinutes)} minutes."
                         });
                     }
-                    if (session != null)
+                    if (Session != null)
                     {
                         // The output folder gets exactly one trailing separator before the
                         // free-space query, whichever separator it ended with.
-                        string root = Path.GetDirectoryName(request.Output).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+                        string root = Path.GetDirectoryName(Request.Output).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                         if (!GetDiskFreeSpaceEx(root, out ulong freeBytesAvailable, out _, out _))
                         {
                             throw new IOException("Recording output free space could not be checked.");
@@ -497,24 +497,24 @@ namespace Zenrenor.Desktop
             {
                 // Re-entry guard: a timer tick that arrives while the previous publish is still
                 // writing is skipped instead of queuing behind it.
-                if (Interlocked.Exchange(ref publishingStatus, 1) != 0)
+                if (Interlocked.Exchange(ref PublishingStatus, 1) != 0)
                 {
                     return;
                 }
                 try
                 {
-                    if (Volatile.Read(ref ending) == 0 && session != null)
+                    if (Volatile.Read(ref Ending) == 0 && Session != null)
                     {
                         PublishStatus(new RecordingWorkerStatus
                         {
-                            State = session.State,
-                            Frames = session.FramesWritten,
-                            ElapsedTicks = session.Elapsed.Ticks,
-                            SystemLevel = monitor?.SystemAudioLevel ?? 0f,
-                            MicrophoneLevel = monitor?.MicrophoneLevel ?? 0f,
-                            AudioLost = Interlocked.Exchange(ref audioLost, null),
-                            WebcamLost = Interlocked.Exchange(ref webcamLost, null),
-                            WebcamFrame = Interlocked.Exchange(ref latestWebcam, null)
+                            State = Session.State,
+                            Frames = Session.FramesWritten,
+                            ElapsedTicks = Session.Elapsed.Ticks,
+                            SystemLevel = Monitor?.SystemAudioLevel ?? 0f,
+                            MicrophoneLevel = Monitor?.MicrophoneLevel ?? 0f,
+                            AudioLost = Interlocked.Exchange(ref AudioLost, null),
+                            WebcamLost = Interlocked.Exchange(ref WebcamLost, null),
+                            WebcamFrame = Interlocked.Exchange(ref LatestWebcam, null)
                         });
                     }
                 }
@@ -526,7 +526,7 @@ namespace Zenrenor.Desktop
                 }
                 finally
                 {
-                    Volatile.Write(ref publishingStatus, 0);
+                    Volatile.Write(ref PublishingStatus, 0);
                 }
             }
 
@@ -537,9 +537,9 @@ namespace Zenrenor.Desktop
                     // The platform is created before the session is built. Any failure here or
                     // during the build becomes a stop with the start error as its reason.
                     _platform = WindowsCapturePlatform.Create(true);
-                    BuildLocalRecordingSession(target, settings, request.Output,
+                    BuildLocalRecordingSession(Target, Settings, Request.Output,
                         reason => InitiateStop(reason),
-                        created => loop = created,
+                        created => Loop = created,
                         OnSessionBuilt);
                 }
                 catch (Exception ex)
@@ -554,31 +554,31 @@ namespace Zenrenor.Desktop
             /// </summary>
             private void OnSessionBuilt(RecordingSession ownedSession, Action ownedStop, RecordingAudioMonitor ownedMonitor, IWebcamSource ownedWebcam)
             {
-                session = ownedSession;
-                stopSources = ownedStop;
-                monitor = ownedMonitor;
-                webcam = ownedWebcam;
-                if (request.Webcam && webcam == null)
+                Session = ownedSession;
+                StopSources = ownedStop;
+                Monitor = ownedMonitor;
+                Webcam = ownedWebcam;
+                if (Request.Webcam && Webcam == null)
                 {
-                    Interlocked.Exchange(ref webcamLost, "Selected webcam is unavailable; video recording continues without it.");
+                    Interlocked.Exchange(ref WebcamLost, "Selected webcam is unavailable; video recording continues without it.");
                 }
-                if (Volatile.Read(ref ending) != 0)
+                if (Volatile.Read(ref Ending) != 0)
                 {
                     throw new OperationCanceledException();
                 }
                 // A pause requested before the session existed is applied now.
-                if (Volatile.Read(ref manualPause) != 0)
+                if (Volatile.Read(ref ManualPause) != 0)
                 {
-                    session.Pause();
+                    Session.Pause();
                 }
-                if (monitor != null)
+                if (Monitor != null)
                 {
-                    monitor.DeviceLost += OnAudioDeviceLost;
+                    Monitor.DeviceLost += OnAudioDeviceLost;
                 }
-                if (webcam != null)
+                if (Webcam != null)
                 {
-                    webcam.FrameCaptured += OnWebcamFrame;
-                    webcam.DeviceLost += OnWebcamDeviceLost;
+                    Webcam.FrameCaptured += OnWebcamFrame;
+                    Webcam.DeviceLost += OnWebcamDeviceLost;
                 }
             }
 
@@ -586,31 +586,31 @@ namespace Zenrenor.Desktop
             {
                 // A lost audio device pauses audio only; video continues and the reason is
                 // reported on the next progress publish.
-                session.SetAudioPaused(paused: true);
-                Interlocked.Exchange(ref audioLost, reason);
+                Session.SetAudioPaused(paused: true);
+                Interlocked.Exchange(ref AudioLost, reason);
             }
 
             private void OnWebcamFrame(object sender, WebcamFrame frame)
             {
                 // Only the newest resized frame is kept; frames not yet published are overwritten.
-                Interlocked.Exchange(ref latestWebcam, ResizeWebcamPreview(frame));
+                Interlocked.Exchange(ref LatestWebcam, ResizeWebcamPreview(frame));
             }
 
             private void OnWebcamDeviceLost(object sender, string reason)
             {
-                Interlocked.Exchange(ref webcamLost, reason);
+                Interlocked.Exchange(ref WebcamLost, reason);
             }
         }
 
         private sealed class RecordingReopenContext
         {
-            public string path;
+            public string RecordingPath;
 
-            public SnapShell shell;
+            public SnapShell Shell;
 
             internal (int Width, int Height, int FrameCount, int FramesPerSecond)? Probe()
             {
-                return ProbeRecording(path);
+                return ProbeRecording(RecordingPath);
             }
 
             internal void OnProbed(Task<(int Width, int Height, int FrameCount, int FramesPerSecond)?> probe)
@@ -626,7 +626,7 @@ namespace Zenrenor.Desktop
                 // window. The probe gives the frame count before the frame rate; the window takes the rate first.
                 if (!probe.IsFaulted && probe.Result is { } recording)
                 {
-                    RecordingReviewWindow.OpenForExistingFile(shell, path, recording.Width, recording.Height, recording.FramesPerSecond, recording.FrameCount, message =>
+                    RecordingReviewWindow.OpenForExistingFile(Shell, RecordingPath, recording.Width, recording.Height, recording.FramesPerSecond, recording.FrameCount, message =>
                     {
                         _gallery?.ShowStatus(message);
                     });
@@ -638,13 +638,13 @@ namespace Zenrenor.Desktop
 
         private sealed class DestinationSettingsContext
         {
-            public SettingsStore settings;
+            public SettingsStore Settings;
 
             internal Zenrenor.Desktop.Destinations.PrintSettings GetPrintSettings()
             {
                 return new Zenrenor.Desktop.Destinations.PrintSettings
                 {
-                    PrinterName = settings.Current.PrinterName
+                    PrinterName = Settings.Current.PrinterName
                 };
             }
 
@@ -653,7 +653,7 @@ namespace Zenrenor.Desktop
             /// </summary>
             internal string GetExternalEditorPath()
             {
-                string externalEditorPath = settings.Current.ExternalEditorPath;
+                string externalEditorPath = Settings.Current.ExternalEditorPath;
                 if (!string.IsNullOrWhiteSpace(externalEditorPath))
                 {
                     return externalEditorPath;
@@ -664,22 +664,22 @@ namespace Zenrenor.Desktop
 
         private sealed class ScrollingCaptureContext
         {
-            public ScrollingCaptureRequest request;
+            public ScrollingCaptureRequest Request;
 
-            public CancellationToken cancellationToken;
+            public CancellationToken CancellationToken;
 
             internal ScrollingCapture CaptureScrolling()
             {
                 ICaptureBackend backend = _platform.Backend;
                 // The direction picks both the capture mode and the capture method, so they always
                 // agree.
-                bool horizontal = request.Direction == ScrollAxis.Horizontal;
+                bool horizontal = Request.Direction == ScrollAxis.Horizontal;
                 CaptureOptions options = CaptureOptions.Default with
                 {
                     Mode = (horizontal ? CaptureMode.ScrollingHorizontal : CaptureMode.ScrollingVertical)
                 };
-                ScrollCaptureService scrollCaptureService = new ScrollCaptureService(backend, ScrollCaptureService.DefaultDrivers(backend, request.Region, options));
-                ScrollCaptureResult scrollCaptureResult = (horizontal ? scrollCaptureService.CaptureHorizontal(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken) : scrollCaptureService.CaptureVertical(request.Region, request.AnchorX, request.AnchorY, null, null, cancellationToken));
+                ScrollCaptureService scrollCaptureService = new ScrollCaptureService(backend, ScrollCaptureService.DefaultDrivers(backend, Request.Region, options));
+                ScrollCaptureResult scrollCaptureResult = (horizontal ? scrollCaptureService.CaptureHorizontal(Request.Region, Request.AnchorX, Request.AnchorY, null, null, CancellationToken) : scrollCaptureService.CaptureVertical(Request.Region, Request.AnchorX, Request.AnchorY, null, null, CancellationToken));
                 ScrollingCaptureOutcome outcome;
                 switch (scrollCaptureResult.Status)
                 {
@@ -715,42 +715,42 @@ namespace Zenrenor.Desktop
 
         private sealed class RecordingSourcesContext
         {
-            public RecordingFrameLoop frameLoop;
+            public RecordingFrameLoop FrameLoop;
 
-            public AudioMixer mixer;
+            public AudioMixer Mixer;
 
-            public List<WasapiAudioSource> sources;
+            public List<WasapiAudioSource> Sources;
 
-            public WebcamCaptureSource webcam;
+            public WebcamCaptureSource Webcam;
 
-            public Action<string> stopped;
+            public Action<string> Stopped;
 
-            public RecordingSession recordingSession;
+            public RecordingSession RecordingSession;
 
             internal void DisposeFrameLoop()
             {
-                frameLoop?.Dispose();
+                FrameLoop?.Dispose();
             }
 
             internal void DisposeMixer()
             {
-                mixer?.Dispose();
+                Mixer?.Dispose();
             }
 
             internal void DisposeWebcam()
             {
-                webcam?.Dispose();
+                Webcam?.Dispose();
             }
 
             internal void OnSourceLost(object sender, string reason)
             {
                 // Any lost source calls the stopped callback with its reason.
-                stopped(reason);
+                Stopped(reason);
             }
 
             internal void OnAudioChunk(object sender, byte[] chunk)
             {
-                recordingSession.OfferAudioChunk(chunk);
+                RecordingSession.OfferAudioChunk(chunk);
             }
         }
 

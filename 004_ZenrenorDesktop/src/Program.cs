@@ -442,7 +442,7 @@ internal static partial class Program
         {
             return;
         }
-        var reopen = new RecordingReopenContext { path = path, shell = shell };
+        var reopen = new RecordingReopenContext { RecordingPath = path, Shell = shell };
         // The status is set before the probe starts, and replaced when it finishes, so the user
         // sees something during a slow decode.
         _gallery?.ShowStatus("Opening recording…");
@@ -592,7 +592,7 @@ internal static partial class Program
         Zenrenor.Capture.IClipboardService clipboard)
     {
         var registry = new DestinationRegistry();
-        var current = new DestinationSettingsContext { settings = settings };
+        var current = new DestinationSettingsContext { Settings = settings };
 
         // The printer comes from settings, not a hardcoded name.
         registry.Add(new Desktop.Destinations.EmailDestination(clipboard.SetText));
@@ -795,7 +795,7 @@ internal static partial class Program
     private static Task<Zenrenor.App.Services.ScrollingCapture> RunScrollingCapture(
         Zenrenor.App.Services.ScrollingCaptureRequest request,
         CancellationToken cancellationToken)
-        => Task.Run(new ScrollingCaptureContext { request = request, cancellationToken = cancellationToken }
+        => Task.Run(new ScrollingCaptureContext { Request = request, CancellationToken = cancellationToken }
             .CaptureScrolling, cancellationToken);
 
     /// <summary>

@@ -87,26 +87,26 @@ internal static class GpuMemoryTrim
             // Each step is null-propagated, so any field or property missing in this Avalonia
             // build ends in the "no D3D11 device" reason rather than an exception.
             var server = typeof(Compositor).GetField("_server", Any)?.GetValue(compositor);
-            var ri = server?.GetType().GetProperty("RenderInterface", Any)?.GetValue(server);
-            var lazy = ri?.GetType().GetField("_gpuContext", Any)?.GetValue(ri);
+            var renderInterface = server?.GetType().GetProperty("RenderInterface", Any)?.GetValue(server);
+            var lazy = renderInterface?.GetType().GetField("_gpuContext", Any)?.GetValue(renderInterface);
             var value = lazy?.GetType().GetProperty("Value", Any)?.GetValue(lazy);
             var display = value?.GetType().GetProperty("Display", Any)?.GetValue(value);
             var getDevice = display?.GetType().GetMethod("GetDirect3DDevice", Any);
             var ptr = getDevice?.Invoke(display, null) is nint p ? p : 0;
             if (ptr == 0) return "no D3D11 device (display " + (display?.GetType().Name ?? "none") + ")";
-            // QueryInterface adds a reference to v3, which the finally below releases, whether or
+            // QueryInterface adds a reference to dxgiDevice3, which the finally below releases, whether or
             // not the trim succeeds.
-            if (Marshal.QueryInterface(ptr, in DxgiDevice3, out var v3) != 0 || v3 == 0) return "the device is not IDXGIDevice3";
+            if (Marshal.QueryInterface(ptr, in DxgiDevice3, out var dxgiDevice3) != 0 || dxgiDevice3 == 0) return "the device is not IDXGIDevice3";
             try
             {
-                var vtbl = Marshal.ReadIntPtr(v3);
+                var vtbl = Marshal.ReadIntPtr(dxgiDevice3);
                 // Slot 17 of the IDXGIDevice3 vtable is Trim. The IUnknown, IDXGIObject,
                 // IDXGIDevice, IDXGIDevice1 and IDXGIDevice2 methods come first.
-                var fn = Marshal.ReadIntPtr(vtbl, 17 * IntPtr.Size);
-                Marshal.GetDelegateForFunctionPointer<TrimFn>(fn)(v3);
+                var trimFunction = Marshal.ReadIntPtr(vtbl, 17 * IntPtr.Size);
+                Marshal.GetDelegateForFunctionPointer<TrimFn>(trimFunction)(dxgiDevice3);
                 return "trimmed";
             }
-            finally { Marshal.Release(v3); }
+            finally { Marshal.Release(dxgiDevice3); }
         }
         catch (Exception ex)
         {

@@ -197,14 +197,14 @@ internal static partial class Program
         }
     }
 
-    private static IReadOnlyList<RecordingFrame> ReadRecordingFrames(FinishedRecording recording, IReadOnlyList<TimeSpan> at)
+    private static IReadOnlyList<RecordingFrame> ReadRecordingFrames(FinishedRecording recording, IReadOnlyList<TimeSpan> instants)
     {
-        if (at.Count == 0) return Array.Empty<RecordingFrame>();
+        if (instants.Count == 0) return Array.Empty<RecordingFrame>();
 
         // The wanted instants may arrive in any order and with repeats; sorting lets a single
         // forward pass answer them all, and the result comes back in sorted order rather than the
         // caller's order.
-        var due = at.OrderBy(t => t).ToList();
+        var due = instants.OrderBy(t => t).ToList();
         var frames = new List<RecordingFrame>(due.Count);
         using var decoder = Mp4SourceReaderDecoder.Open(recording.Path, recording.Width, recording.Height, false);
 
@@ -212,19 +212,19 @@ internal static partial class Program
         // call returns False and the read runs from the start.
         if (due[0] > TimeSpan.Zero) _ = decoder.TrySeekTo(due[0]);
 
-        var due_i = 0;
-        while (due_i < due.Count && decoder.TryReadNextFrame(out var bitmap, out var at2))
+        var next = 0;
+        while (next < due.Count && decoder.TryReadNextFrame(out var bitmap, out var timestamp))
         {
             // The frames labelled before the instant it wants are read past, not returned.
-            if (at2 < due[due_i]) { bitmap.Dispose(); continue; }
+            if (timestamp < due[next]) { bitmap.Dispose(); continue; }
 
             // Every wanted instant this frame is the answer for is answered by the same bitmap: a duplicate asked for is delivered, not retimed.
-            while (due_i < due.Count && at2 >= due[due_i])
+            while (next < due.Count && timestamp >= due[next])
             {
                 // The same bitmap object is added once per instant it answers, so a caller
                 // disposing each entry must allow for repeats.
-                frames.Add(new RecordingFrame(at2, bitmap));
-                due_i++;
+                frames.Add(new RecordingFrame(timestamp, bitmap));
+                next++;
             }
         }
 

@@ -191,26 +191,26 @@ internal static partial class Program
     {
         // Scale everything off the document's size: the marks were laid out
         // for a 760 by 460 sample.
-        var scale = document.Width / 760f;
-        var unit = document.Height / 460f;
+        var scaleX = document.Width / 760f;
+        var scaleY = document.Height / 460f;
 
         document.Add(new ShapeObject
         {
             Kind = ShapeKind.Rectangle,
-            Rect = SkiaSharp.SKRect.Create(40 * scale, 168 * unit, 520 * scale, 34 * unit),
+            Rect = SkiaSharp.SKRect.Create(40 * scaleX, 168 * scaleY, 520 * scaleX, 34 * scaleY),
             Style = ToolDefaults.For(ToolKind.Shape, document.Width, document.Height),
         });
 
         document.Add(new ArrowObject
         {
-            Start = new SkiaSharp.SKPoint(600 * scale, 120 * unit),
-            End = new SkiaSharp.SKPoint(430 * scale, 176 * unit),
+            Start = new SkiaSharp.SKPoint(600 * scaleX, 120 * scaleY),
+            End = new SkiaSharp.SKPoint(430 * scaleX, 176 * scaleY),
             Style = ToolDefaults.For(ToolKind.Arrow, document.Width, document.Height),
         });
 
         document.Add(new BlurObject
         {
-            Rect = SkiaSharp.SKRect.Create(232 * scale, 210 * unit, 268 * scale, 26 * unit),
+            Rect = SkiaSharp.SKRect.Create(232 * scaleX, 210 * scaleY, 268 * scaleX, 26 * scaleY),
             Mode = ObscureMode.Blur,
             Style = ToolDefaults.For(ToolKind.Blur, document.Width, document.Height),
         });
@@ -219,7 +219,7 @@ internal static partial class Program
         var steps = document.ActiveSequence;
         document.Add(new StepObject
         {
-            Centre = new SkiaSharp.SKPoint(70 * scale, 352 * unit),
+            Centre = new SkiaSharp.SKPoint(70 * scaleX, 352 * scaleY),
             SequenceId = steps.Id,
             Style = ToolDefaults.For(ToolKind.Step, document.Width, document.Height),
         });

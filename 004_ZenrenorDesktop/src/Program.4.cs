@@ -30,7 +30,7 @@ internal static partial class Program
         {
             Console.Error.WriteLine(stale);
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(2));
+                Lifetime()?.Shutdown(2));
             return;
         }
 
@@ -171,7 +171,7 @@ internal static partial class Program
                 Console.WriteLine($"Editor drive complete: {failures} failure(s).");
                 int exit = failures == 0 ? 0 : 1;
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
-                    ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(exit));
+                    Lifetime()?.Shutdown(exit));
             }
         });
     }
@@ -185,7 +185,7 @@ internal static partial class Program
         {
             Console.Error.WriteLine(stale);
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(2));
+                Lifetime()?.Shutdown(2));
             return;
         }
 
@@ -277,7 +277,7 @@ internal static partial class Program
                 Console.WriteLine($"Gallery drive complete: {drive.Failures} failure(s).");
                 int exit = drive.Failures == 0 ? 0 : 1;
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
-                    ((Avalonia.Controls.ApplicationLifetimes.IControlledApplicationLifetime)Lifetime())?.Shutdown(exit));
+                    Lifetime()?.Shutdown(exit));
             }
         });
     }

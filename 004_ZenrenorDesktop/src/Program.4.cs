@@ -90,7 +90,7 @@ internal static partial class Program
                 }
                 else
                 {
-                    using SkiaSharp.SKBitmap sampleBitmap = BuildRedactionSample().Item1;
+                    using SkiaSharp.SKBitmap sampleBitmap = BuildRedactionSample().Bitmap;
                     Zenrenor.App.Sharing.ShareGateBitmapResult verdict = await Zenrenor.App.Sharing.SharePiiGate.CheckAsync(
                         null, sampleBitmap, null, "share this", default,
                         Zenrenor.App.Sharing.ShareDestinationKind.Email);

@@ -515,7 +515,7 @@ internal static partial class Program
 
         // An offer is applied in place only when the updater is waiting for consent and supplied
         // an apply action. Otherwise the hint falls back to a download link.
-        if (outcome != null && outcome.AwaitingConsent && outcome.ApplyNow != null)
+        if (outcome.AwaitingConsent && outcome.ApplyNow != null)
         {
             app.AcceptUpdate = () => _ = ApplyOnDemand(outcome);
             app.ShowUpdateReady("Update to " + outcome.AvailableVersion + " now");

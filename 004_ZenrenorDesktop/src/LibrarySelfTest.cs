@@ -126,7 +126,7 @@ internal static class LibrarySelfTest
             var hitsAfterReopen = library.Search(new LibraryQuery { Text = Marker });
             report("Search still finds it after closing and reopening the library", $"{hitsAfterReopen.Count} row(s) for \"{Marker}\" post-reopen", hitsAfterReopen.Count == 1);
 
-            // Phase 2: bind the real library redaction aftercare and check that a redaction drops
+            // Bind the real library redaction aftercare and check that a redaction drops
             // what the library had recognised, its search hits and its thumbnail.
             var savedText = SmartRedactServices.Text;
             // The process-wide seams are saved so the finally block can restore them, leaving the

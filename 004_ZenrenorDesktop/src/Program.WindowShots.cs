@@ -14,9 +14,14 @@ using Zenrenor.Capture.Windows;
 using Zenrenor.Core.Diagnostics;
 using Zenrenor.CrashReporting;
 using Velopack;
-using Zenrenor.Updater;
 using Zenrenor.App.Services;
 using Zenrenor.App.Views;
+using Avalonia.Threading;
+using Zenrenor.App.Gallery;
+using Zenrenor.App.Recording;
+using Zenrenor.App.QuickAnnotate;
+using Zenrenor.Capture.Windows.Recording;
+using Zenrenor.Core.Recording;
 
 namespace Zenrenor.Desktop;
 
@@ -495,82 +500,254 @@ internal static partial class Program
         Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
     }
 
-    /// <summary>
-    /// Tells the user there is an update, through the tray hint rather than a
-    /// blocking dialog. Where the update can be applied on request, accepting
-    /// the hint applies it; otherwise it opens the download page of the
-    /// build's channel. With nothing available, nothing is offered.
-    /// </summary>
-    private static void TellTheUser(UpdateOutcome outcome)
-    {
-        if (Avalonia.Application.Current is not SnapApplication app) return;
+    private static void CaptureOwnBar(Avalonia.Controls.Window bar, string path) =>
+        CaptureOwnWindow(() => bar, path, "the bar");
 
-        // When nothing new can be offered, or the check returned no outcome, the hint is shown
-        // without text and without an accept action being set here.
-        if (outcome is null || outcome.NothingAvailable || outcome.Applied || string.IsNullOrEmpty(outcome.AvailableVersion))
+    private static void CaptureDesktopProof(string path)
+    {
+        // A stale build stops with exit code 2 instead of capturing, so an old binary never
+        // produces a reference image.
+        if (BinaryIsOlderThanSource(out var staleWarning))
         {
-            app.ShowUpdateReady(null);
+            Console.Error.WriteLine(staleWarning);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => (Avalonia.Application.Current?.ApplicationLifetime as
+                Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown(2));
             return;
         }
 
-        // An offer is applied in place only when the updater is waiting for consent and supplied
-        // an apply action. Otherwise the hint falls back to a download link.
-        if (outcome.AwaitingConsent && outcome.ApplyNow != null)
+        // The gallery is opened and given time to render before the desktop is captured; the shutdown is held until the capture is written.
+        _ = Task.Run(async () =>
         {
-            app.AcceptUpdate = () => _ = ApplyOnDemand(outcome);
-            app.ShowUpdateReady("Update to " + outcome.AvailableVersion + " now");
-            return;
-        }
+            // The first delay lets the application finish starting before the gallery opens; the
+            // second lets the gallery render before the desktop is captured.
+            await Task.Delay(1200);
+            ShowGallery();
+            await Task.Delay(1800);
 
-        var channel = new Zenrenor.Updater.WindowsRegistryPolicySource().Read().Channel;
-        // The channel is normalised before it is used to build a page name. DownloadPage treats
-        // "stable" as the index page.
-        channel = Zenrenor.Updater.UpdateChannels.Normalise(channel);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (Avalonia.Application.Current?.ApplicationLifetime is
+                        Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
+                {
+                    foreach (var window in desktop.Windows.Where(w => w.IsVisible))
+                    {
+                        Console.WriteLine($"On screen: {window.GetType().Name} \"{window.Title}\" at {window.Position.X},{window.Position.Y} size {window.Bounds.Width:0}x{window.Bounds.Height:0}");
+                    }
+                }
+            });
 
-        app.AcceptUpdate = () => SnapApplication.Shell?.Platform.OpenLink(DownloadPage(channel));
+            // The capture runs off the UI thread while windows stay on screen; shutdown is posted
+            // only after the file is written or the failure reported.
+            using var shot = _platform!.Backend.CaptureRegion(_platform.Topology.VirtualDesktop,
+                CaptureOptions.Default with { Mode = CaptureMode.RegionToClipboard });
+            var exit = 0;
+            if (shot.Success)
+            {
+                var directory = Path.GetDirectoryName(Path.GetFullPath(path));
+                if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
+                using var image = SkiaSharp.SKImage.FromBitmap(shot.Bitmap);
+                using var data = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+                using var file = File.Create(path);
+                data.SaveTo(file);
+                Console.WriteLine($"Captured the desktop via {_platform.Backend.Name}: {shot.Bitmap.Width}x{shot.Bitmap.Height} -> {path}");
+                if (_platform.CaptureFallbackWarning is { } fallback) Console.WriteLine("Backend fallback: " + fallback);
+            }
+            else
+            {
+                Console.Error.WriteLine("Could not capture the desktop: " + shot.Message);
+                // Exit code 2 marks a failed capture, the same code used for the stale build.
+                exit = 2;
+            }
 
-        app.ShowUpdateReady(outcome.StagedForExit
-            ? $"Version {outcome.AvailableVersion} installs when you quit"
-            : $"Get version {outcome.AvailableVersion}");
+            await Dispatcher.UIThread.InvokeAsync(() => (Avalonia.Application.Current?.ApplicationLifetime as
+                Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown(exit));
+        });
     }
 
-    /// <summary>
-    /// Applies the update after the user picks the tray hint - no second dialog.
-    /// </summary>
-    private static async Task ApplyOnDemand(UpdateOutcome outcome)
+    private static double Median(IEnumerable<double> values)
     {
-        var app = Avalonia.Application.Current as SnapApplication;
-        if (app is null) return;
-
-        try
-        {
-            app.ShowUpdateReady("Installing " + outcome.AvailableVersion + "...");
-            // The install text is shown first, so the user sees progress while ApplyNow runs.
-            // ConfigureAwait(true) keeps execution on the calling context afterwards.
-            await outcome.ApplyNow!(CancellationToken.None).ConfigureAwait(true);
-        }
-        catch (Exception ex)
-        {
-            CrashLog.Write($"Update {outcome.AvailableVersion} was asked for and failed to apply: {ex}");
-            // A failed apply is logged with its full exception. The hint then changes to say the
-            // update will install on the next start.
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                app.ShowUpdateReady("Could not install " + outcome.AvailableVersion
-                                    + " - it will be installed when you next start the app"));
-        }
+        var sorted = values.OrderBy(v => v).ToList();
+        // An empty sequence gives 0 rather than throwing. With an even count the two middle values
+        // are averaged: 1, 3, 5, 9 gives 4.
+        if (sorted.Count == 0) return 0;
+        return sorted.Count % 2 == 1 ? sorted[sorted.Count / 2] : (sorted[sorted.Count / 2 - 1] + sorted[sorted.Count / 2]) / 2.0;
     }
 
-    /// <summary>
-    /// Where a check that cannot apply anything sends people: the download
-    /// page of the build's channel.
-    /// </summary>
-    internal static string DownloadPage(string channel)
+    private static void CaptureQuickAnnotateWindow(string path, string samplePath)
     {
-        return channel == "stable"
-            ? "https://downloads.capturetool.example/index.html"
-            : $"https://downloads.capturetool.example/{channel}.html";
+        CaptureOwnWindow(() =>
+        {
+            var shell = SnapApplication.Shell;
+            if (shell is null) return null;
+            var document = new CaptureDocument(LoadOrDrawSample(samplePath), null) { SourcePath = samplePath };
+            PlaceSampleMarks(document);
+            return QuickAnnotateLauncher.Show(document, QuickAnnotateHost.ServicesFor(shell), 1400, 900);
+        }, path, "the quick annotate bar");
     }
 
-    private static IClassicDesktopStyleApplicationLifetime? Lifetime() =>
-        Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+    private static void CaptureGalleryWindow(string path, bool dark)
+    {
+        CaptureOwnWindow(() =>
+        {
+            if (_library is null)
+            {
+                CrashLog.Write("--capture-gallery ran before the library existed, so there was no gallery to open.");
+                return null;
+            }
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            var gallery = new GalleryWindow(_library.Index, _library.Thumbnails, SnapApplication.Shell?.EffectiveStorageFolder, null);
+            // Each diagnostic window is kept out of the app's own captures before it is shown.
+            ExcludeFromCaptures(gallery);
+            gallery.Show();
+            return gallery;
+        }, path, "the gallery");
+    }
+
+    // Opens the editor on the sample image with a given tool active -- the toolbar-and-canvas reference screenshot.
+    private static void CaptureEditorWindow(string path, string samplePath, string? tool, bool dark, bool editing = false)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var document = new CaptureDocument(LoadOrDrawSample(samplePath), null) { SourcePath = samplePath };
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            Zenrenor.Core.Documents.CalloutObject? callout = null;
+            if (editing)
+            {
+                var rect = SkiaSharp.SKRect.Create(document.Width * 0.52f, document.Height * 0.58f, document.Width * 0.34f, document.Height * 0.18f);
+                var graphic = new CalloutObject { Text = "Retry the payment here" };
+                graphic.Rect = rect; graphic.Tail = new SkiaSharp.SKPoint(document.Width * 0.18f, document.Height * 0.30f);
+                graphic.Style = Zenrenor.Core.Tools.ToolDefaults.For(Zenrenor.Core.Tools.ToolKind.Callout);
+                callout = graphic; document.Add(callout);
+            }
+            var window = new EditorWindow(document, null, null, null, null);
+            ExcludeFromCaptures(window);
+            window.Show();
+            // A tool name that does not parse, in any case, is ignored and the editor opens with
+            // no tool chosen.
+            if (tool is not null && Enum.TryParse<Zenrenor.Core.Tools.ToolKind>(tool, true, out var kind))
+            {
+                window.Session.SetTool(kind);
+            }
+            if (callout is not null)
+            {
+                window.Session.Select(callout, false);
+                // Text editing starts at Loaded priority, once the window has laid out, so the
+                // callout has a place on screen to edit in.
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => window.BeginTextEditing(callout, null), Avalonia.Threading.DispatcherPriority.Loaded);
+            }
+            return window;
+        }, path, "the editor (" + (tool ?? "no tool") + ", " + (dark ? "dark" : "light") + (editing ? ", editing text" : "") + ")");
+    }
+
+    // Opens the recording review window on a fresh sample clip, shows it, and saves a screenshot, optionally forcing the dark theme.
+    private static void CaptureRecordingReviewWindow(string path, bool dark)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var shell = SnapApplication.Shell;
+            var recordingEditing = shell?.RecordingEditing;
+            if (recordingEditing is null) return null;
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            var recording = RecordASampleClip();
+            var window = new RecordingReviewWindow(shell!, recordingEditing, recording, null);
+            ExcludeFromCaptures(window);
+            window.Show();
+            return window;
+        }, path, "the recording review window (" + (dark ? "dark" : "light") + ")");
+    }
+
+    // Opens the GIF export dialog on the sample clip, stretched to seventy-five seconds, shows it, and saves a screenshot, optionally
+    // forcing the dark theme.
+    private static void CaptureGifExportDialog(string path, bool dark)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var recordingEditing = SnapApplication.Shell?.RecordingEditing;
+            if (recordingEditing is null) return null;
+            var app = Avalonia.Application.Current;
+            if (app is not null) app.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
+            // Only the reported duration is stretched to 75 seconds; the file itself still holds
+            // the two-second clip.
+            var recording = RecordASampleClip() with { Duration = TimeSpan.FromSeconds(75) };
+            var range = VideoEditPlan.Whole(recording.Duration);
+            var dialog = new GifExportDialog(recording, range, recordingEditing, null, null);
+            ExcludeFromCaptures(dialog);
+            dialog.Show();
+            return dialog;
+        }, path, "the GIF export dialog (" + (dark ? "dark" : "light") + ")");
+    }
+
+    // Writes a small two-second clip through the real recorder -- a red bar growing along the frame, with a frame counter -- and
+    // returns it.
+    private static FinishedRecording RecordASampleClip()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"jaldaRex-review-sample-{Guid.NewGuid():N}.mp4");
+        using (var recorder = new Mp4SinkWriterRecorder())
+        {
+            recorder.Start(new VideoSinkFormat { OutputPath = path, Width = 640, Height = 360, FramesPerSecond = 15 });
+            // Thirty frames at 15 per second make the two seconds reported below; the bar grows 18
+            // pixels a frame, from 58 to 580 pixels wide, inside the 640-wide frame.
+            for (var i = 0; i < 30; i++)
+            {
+                using var frame = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(640, 360, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque));
+                using var canvas = new SkiaSharp.SKCanvas(frame);
+                canvas.Clear(new SkiaSharp.SKColor(29, 32, 38));
+                using var fill = new SkiaSharp.SKPaint { Color = new SkiaSharp.SKColor(229, 72, 74), IsAntialias = true };
+                canvas.DrawRect(new SkiaSharp.SKRect(40, 150, 40 + (i + 1) * 18, 210), fill);
+                using var label = new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.White, IsAntialias = true, TextSize = 28 };
+                canvas.DrawText("frame " + (i + 1), 40, 120, label);
+
+                // The canvas is flushed so every draw has reached the bitmap before the recorder
+                // reads it.
+                canvas.Flush();
+                recorder.WriteFrame(frame, TimeSpan.FromSeconds(i / 15.0));
+            }
+
+            recorder.Finish();
+        }
+
+        return new FinishedRecording { Path = path, Width = 640, Height = 360, FramesPerSecond = 15, Duration = TimeSpan.FromSeconds(2) };
+    }
+
+    // Opens the editor with its crop overlay already created over the sample image, shows it, and saves a screenshot.
+    private static void CaptureCropOverlay(string path)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var document = new CaptureDocument(LoadOrDrawSample(null), null);
+            PlaceSampleMarks(document);
+            var window = EditorLauncher.Show(document);
+            window.ShowCropForDiagnostics(SkiaSharp.SKRect.Create(120, 80, 430, 290));
+            return window;
+        }, path, "the crop overlay");
+    }
+
+    private static void CaptureTemplateChooser(string path)
+    {
+        CaptureOwnWindow(() =>
+        {
+            var shell = SnapApplication.Shell;
+            if (shell is null) return null;
+            var chooser = new Zenrenor.App.Editor.Dialogs.TemplateChooserWindow(shell.Exporter, null, null);
+            ExcludeFromCaptures(chooser);
+            chooser.Show();
+            return chooser;
+        }, path, "the template chooser");
+    }
+
+    // Shows the rolling buffer's own disclosure and saves a screenshot.
+    private static void CaptureRollingBufferConsent(string path)
+    {
+        CaptureOwnWindow(() =>
+        {
+            if (_rollingBuffer is null) return null;
+            var view = new RollingBufferConsentWindow(_rollingBuffer.Buffer, null);
+            ExcludeFromCaptures(view);
+            view.Show();
+            return view;
+        }, path, "the rolling buffer disclosure");
+    }
 }

@@ -65,7 +65,7 @@ public sealed class FramePacer : IDisposable
     /// re-emitting the previous frame for any slots the capture skipped.
     ///
     /// Returns the number of frames actually written — the captured frame plus any
-    /// duplicates.
+    /// duplicates, or none when the frame's slot has already been written.
     /// </summary>
     public int Advance(
         SKBitmap frame,

@@ -136,7 +136,7 @@ public static class RebrandMigrationRunner
         }
 
         // Zero remaining rows under the old root is the condition for switching over; any other
-        // count throws without writing the receipt or sentinel.
+        // count throws without writing the sentinel.
         if (indexRewrite is not null && RebrandIndexMigration.RowsStillUnder(newIndex, oldRoot) != 0)
         {
             throw new InvalidOperationException(
@@ -147,10 +147,6 @@ public static class RebrandMigrationRunner
         // which is still intact. Writing it earlier would strand a user with half a library.
         var sentinelDirectory = Path.GetDirectoryName(sentinelPath);
         if (!string.IsNullOrEmpty(sentinelDirectory)) { Directory.CreateDirectory(sentinelDirectory); }
-
-        // The receipt: written before the sentinel, so a migration killed between the two still
-        // leaves *something* that knows which files were ours.
-        File.WriteAllLines(ReceiptPathFor(sentinelPath), manifest.Select(e => e.RelativePath));
 
         File.WriteAllText(sentinelPath,
             $"Migrated {manifest.Count} files, verified by SHA256, {DateTimeOffset.Now:O}");

@@ -9,6 +9,8 @@ using Avalonia.VisualTree;
 using System.Runtime.Loader;
 using SkiaSharp;
 using Zenrenor.App.Editor;
+using Zenrenor.App.Services;
+using Zenrenor.App.Settings;
 using Zenrenor.Core;
 using Zenrenor.Core.Destinations;
 using Zenrenor.Core.Documents;
@@ -252,5 +254,48 @@ public class EditorTests
             nextRun.Unload();
             Environment.SetEnvironmentVariable(AppPaths.DataRootVariable, root);
         }
+    }
+
+    [Fact]
+    public void SavedTemplatesAndPickedColoursLoadWhenTheLauncherIsSetUpBeforeTheShell()
+    {
+        var settings = Path.Combine(TestApp.Folder(), "settings.json");
+        new SettingsStore(settings).Update(s => s with
+        {
+            WatermarkTemplates = [new Zenrenor.Core.Captures.WatermarkTemplate { Name = "Client" }],
+            PickedColours = [new PickedColour("#123456")],
+        });
+        var nextRun = new AssemblyLoadContext("next run", isCollectible: true);
+        try
+        {
+            var app = nextRun.LoadFromAssemblyPath(typeof(EditorLauncher).Assembly.Location);
+            var launcher = app.GetType(typeof(EditorLauncher).FullName!)!;
+            launcher.GetProperty(nameof(EditorLauncher.StylesPath))!.GetValue(null);
+            var shell = Activator.CreateInstance(app.GetType(typeof(SnapShell).FullName!)!)!;
+            shell.GetType().GetProperty(nameof(SnapShell.Settings))!.SetValue(shell,
+                Activator.CreateInstance(app.GetType(typeof(SettingsStore).FullName!)!, settings, null));
+            app.GetType(typeof(SnapApplication).FullName!)!.GetProperty(nameof(SnapApplication.Shell))!.SetValue(null, shell);
+
+            var templates = (Zenrenor.Core.Captures.WatermarkTemplateBook)launcher.GetProperty(nameof(EditorLauncher.WatermarkTemplates))!.GetValue(null)!;
+            var colours = (PickedColourBook)launcher.GetProperty(nameof(EditorLauncher.PickedColours))!.GetValue(null)!;
+            Assert.Equal(["Client"], templates.All.Select(t => t.Name));
+            Assert.Equal(["#123456"], colours.All.Select(c => c.Hex));
+        }
+        finally
+        {
+            nextRun.Unload();
+        }
+    }
+
+    [AvaloniaFact]
+    public void EachPaletteSwatchIsAnnouncedByItsOwnColourName()
+    {
+        var (window, _) = Open();
+        window.Session.SetTool(ToolKind.Rectangle);
+        Dispatcher.UIThread.RunJobs();
+
+        var names = window.GetVisualDescendants().OfType<Button>().Select(Avalonia.Automation.AutomationProperties.GetName).ToList();
+        Assert.Contains("Yellow", names);
+        Assert.Contains("Orange", names);
     }
 }

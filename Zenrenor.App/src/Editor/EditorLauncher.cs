@@ -123,10 +123,14 @@ public static class EditorLauncher
         };
         return book;
     }
-    public static Core.Captures.WatermarkTemplateBook WatermarkTemplates { get; } = LoadWatermarkTemplates();
+    // Loaded on first use rather than with the static fields, which may run before the shell
+    // exists and would then find no saved list to start from.
+    public static Core.Captures.WatermarkTemplateBook WatermarkTemplates => _watermarkTemplates ??= LoadWatermarkTemplates();
+    private static Core.Captures.WatermarkTemplateBook? _watermarkTemplates;
 
-    /// <summary>Colours picked with the eyedropper, kept across sessions.</summary>
-    public static PickedColourBook PickedColours { get; } = LoadPickedColours();
+    /// <summary>Colours picked with the eyedropper, kept across sessions. Loaded on first use, as the templates are.</summary>
+    public static PickedColourBook PickedColours => _pickedColours ??= LoadPickedColours();
+    private static PickedColourBook? _pickedColours;
 
     private static PickedColourBook LoadPickedColours()
     {

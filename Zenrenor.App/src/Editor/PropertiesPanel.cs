@@ -1661,10 +1661,10 @@ public sealed class PropertiesPanel : UserControl
         if (colour == Avalonia.Media.Colors.White) return "White";
         if (colour == Avalonia.Media.Colors.Black) return "Black";
         // The first match wins, so the order of these tests matters. 0xE5484A passes the red test;
-        // 0x3FA96B fails the red, orange and yellow tests and is named green. Anything unmatched
-        // is named by its hex code.
+        // 0xF59E0B is orange and 0xF5C242, too green for orange, is yellow; 0x3FA96B fails the red,
+        // orange and yellow tests and is named green. Anything unmatched is named by its hex code.
         return colour.R > 200 && colour.G < 110 && colour.B < 110 ? "Red"
-            : colour.R > 220 && colour.G > 140 && colour.B < 80 ? "Orange"
+            : colour.R > 220 && colour.G is > 140 and <= 180 && colour.B < 80 ? "Orange"
             : colour.R > 220 && colour.G > 180 && colour.B < 110 ? "Yellow"
             : colour.G > 140 && colour.R < 120 ? "Green"
             : colour.B > 180 && colour.R < 120 ? "Blue"

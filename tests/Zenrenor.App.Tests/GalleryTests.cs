@@ -173,6 +173,13 @@ public sealed class GalleryTests : IDisposable
             Assert.Equal((50, 25), (codec.Info.Width, codec.Info.Height));
         });
         Assert.Equal(2, _index.CountMatching(LibraryQuery.All with { Mode = CaptureMode.BatchOutput }));
+
+        var tall = _index.Get(_index.Upsert(new CaptureRecord { Path = TestApp.Png(_folder, "tall.png", 100, 200), CreatedUtc = DateTimeOffset.UtcNow }))!;
+        var upright = Path.Combine(_folder, "upright");
+        await GalleryBulkOperations.Create(new CaptureStore(Path.Combine(_folder, "store")), _index,
+            new BatchRecipe { OutputFolder = upright, MaximumEdge = 50 }).ApplyBatchEffect!([tall], default);
+        using var shrunk = SKBitmap.Decode(Directory.GetFiles(upright).Single());
+        Assert.Equal((25, 50), (shrunk.Width, shrunk.Height));
     }
 
     [AvaloniaFact]

@@ -51,7 +51,7 @@ public sealed record BatchRecipe
         {
             // This step only shrinks, so a shot already within the edge keeps its size rather than
             // being enlarged.
-            yield return new BatchResizeStep { Width = MaximumEdge, ShrinkOnly = true };
+            yield return new BatchResizeStep { LongestEdge = MaximumEdge, ShrinkOnly = true };
         }
         else if (Math.Abs(ScalePercent - 100) > 0.01)
         {

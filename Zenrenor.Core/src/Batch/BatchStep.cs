@@ -53,6 +53,12 @@ public sealed class BatchResizeStep : BatchStep
     /// <summary>Target height in pixels. With only a width, the height follows to keep the ratio.</summary>
     public int Height { get; init; }
 
+    /// <summary>
+    /// The longest edge in pixels, the other edge following to keep the ratio. Above zero it wins over
+    /// <see cref="Width"/>, <see cref="Height"/> and <see cref="Percent"/>.
+    /// </summary>
+    public int LongestEdge { get; init; }
+
     /// <summary>Percentage of the source size. Used when <see cref="Width"/> and <see cref="Height"/> are both zero.</summary>
     public double Percent { get; init; } = 100;
 
@@ -60,7 +66,8 @@ public sealed class BatchResizeStep : BatchStep
     public bool ShrinkOnly { get; init; } = true;
 
     public override string DisplayName
-        => Width <= 0 && Height <= 0
+        => LongestEdge > 0 ? $"Resize the longest edge to {LongestEdge}"
+            : Width <= 0 && Height <= 0
             ? $"Resize to {Percent:0.#}%"
             : $"Resize to {(Width > 0 ? (object)Width : "auto")}x{(Height > 0 ? (object)Height : "auto")}";
 
@@ -77,6 +84,14 @@ public sealed class BatchResizeStep : BatchStep
     /// <summary>The pixel size the step will produce.</summary>
     public (int Width, int Height) TargetSize(int sourceWidth, int sourceHeight)
     {
+        if (LongestEdge > 0 && sourceHeight > sourceWidth)
+        {
+            return (Math.Max(1, (int)Math.Round(sourceWidth * (double)LongestEdge / sourceHeight)), LongestEdge);
+        }
+        if (LongestEdge > 0)
+        {
+            return (LongestEdge, Math.Max(1, (int)Math.Round(sourceHeight * (double)LongestEdge / sourceWidth)));
+        }
         if (Width > 0 && Height > 0) return (Width, Height);
         if (Width > 0)
         {

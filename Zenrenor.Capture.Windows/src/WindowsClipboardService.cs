@@ -499,8 +499,10 @@ public sealed class WindowsClipboardService : IClipboardService
                 return null;
             }
 
-            var bitmap = new SKBitmap(new SKImageInfo(width, (int)height, SKColorType.Bgra8888, SKAlphaType.Premul));
+            // A DIB's alpha is straight, not premultiplied.
+            var bitmap = new SKBitmap(new SKImageInfo(width, (int)height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
             var pixels = bitmap.GetPixelSpan();
+            var anyAlpha = false;
 
             for (var row = 0; row < height; row++)
             {
@@ -525,6 +527,20 @@ public sealed class WindowsClipboardService : IClipboardService
                         // opaque.
                         destinationBase[destination + 3] =
                             bytesPerPixel == 4 ? source[sourcePixel + 3] : (byte)0xFF;
+                        anyAlpha |= destinationBase[destination + 3] != 0;
+                    }
+                }
+            }
+
+            // A 32 bit DIB whose fourth byte is zero throughout leaves that byte unused, as most
+            // programs do, so the image is opaque rather than wholly transparent.
+            if (!anyAlpha)
+            {
+                fixed (byte* opaque = &pixels.GetPinnableReference())
+                {
+                    for (var alpha = 3; alpha < pixels.Length; alpha += 4)
+                    {
+                        opaque[alpha] = 0xFF;
                     }
                 }
             }

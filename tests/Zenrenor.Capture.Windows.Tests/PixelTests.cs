@@ -104,6 +104,22 @@ public class PixelReadingTests
     }
 
     [Fact]
+    public void AThirtyTwoBitClipboardDibIsOpaqueWhenItsFourthByteIsUnusedAndStraightWhenItCarriesAlpha()
+    {
+        var header = new Win32.BitmapInfoHeader { Size = 40, Width = 1, Height = 1, Planes = 1, BitCount = 32 };
+        var dib = new byte[40 + 4];
+        MemoryMarshal.Write(dib, in header);
+        dib[42] = 200;
+
+        using (var unused = WindowsClipboardService.DecodeDib(dib)!)
+            Assert.Equal(new SKColor(200, 0, 0), unused.GetPixel(0, 0));
+
+        dib[43] = 128;
+        using var straight = WindowsClipboardService.DecodeDib(dib)!;
+        Assert.Equal(new SKColor(200, 0, 0, 128), straight.GetPixel(0, 0));
+    }
+
+    [Fact]
     public void TheFileDropBufferIsAWideDropFilesHeaderThenTheDoubleNullTerminatedPath()
     {
         var buffer = WindowsClipboardService.BuildDropFilesBuffer(@"C:\a.png");

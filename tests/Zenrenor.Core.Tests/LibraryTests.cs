@@ -149,6 +149,22 @@ public class LibraryTests
     }
 
     [Fact]
+    public void AStampedPngStampedAgainHoldsOnlyTheNewDensity()
+    {
+        using var bitmap = new SKBitmap(4, 4);
+        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+
+        var twice = PngDensity.Stamp(PngDensity.Stamp(png.ToArray(), 144), 192);
+
+        var text = Encoding.Latin1.GetString(twice);
+        var at = text.IndexOf("pHYs", StringComparison.Ordinal);
+        Assert.Equal(at, text.LastIndexOf("pHYs", StringComparison.Ordinal));
+        Assert.Equal(7559, (twice[at + 4] << 24) | (twice[at + 5] << 16) | (twice[at + 6] << 8) | twice[at + 7]);
+        using var decoded = SKBitmap.Decode(twice);
+        Assert.Equal(4, decoded.Width);
+    }
+
+    [Fact]
     public void SealedValuesOpenOnlyUntouchedAndUnderTheirOwnKey()
     {
         var crypto = new LibraryCrypto(new FixedKey().GetOrCreateKey());

@@ -59,12 +59,33 @@ public static class PngDensity
         // The CRC covers both the type and the payload, but not the length.
         WriteBigEndian(chunk, 8 + payload.Length, (int)CaptureFileTags.Crc32.Of(type, payload));
 
-        var result = new byte[png.Length + chunk.Length];
+        // An existing pHYs chunk is left out, so the file holds only the new one. It must come
+        // before the image data, so the search stops at IDAT (or IEND), the only chunks after the
+        // IHDR whose name starts with 'I'.
+        var found = png.Length;
+        var removed = 0;
+        for (var at = offset; at + 8 <= png.Length && png[at + 4] != (byte)'I';)
+        {
+            var length = (png[at] << 24) | (png[at + 1] << 16) | (png[at + 2] << 8) | png[at + 3];
+            if (length < 0 || length > png.Length - at - 12)
+            {
+                break;
+            }
+            if (png[at + 4] == (byte)'p' && png[at + 5] == (byte)'H' && png[at + 6] == (byte)'Y' && png[at + 7] == (byte)'s')
+            {
+                found = at;
+                removed = 12 + length;
+                break;
+            }
+            at += 12 + length;
+        }
+
+        var result = new byte[png.Length - removed + chunk.Length];
         Buffer.BlockCopy(png, 0, result, 0, offset);
         Buffer.BlockCopy(chunk, 0, result, offset, chunk.Length);
-        // Everything after the IHDR, an existing pHYs included, is copied on unchanged, so a file
-        // that already holds one ends up holding two.
-        Buffer.BlockCopy(png, offset, result, offset + chunk.Length, png.Length - offset);
+        // Everything else after the IHDR is copied on unchanged.
+        Buffer.BlockCopy(png, offset, result, offset + chunk.Length, found - offset);
+        Buffer.BlockCopy(png, found + removed, result, found + chunk.Length, png.Length - found - removed);
         return result;
     }
 

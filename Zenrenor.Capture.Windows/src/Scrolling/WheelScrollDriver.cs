@@ -50,8 +50,10 @@ internal sealed class WheelScrollSession : MeasuredScrollSession
     protected override void DriveVertical(int requestedPixels)
     {
         // Convert the remaining distance into whole wheel notches, send them in one burst, and let
-        // the caller's settle delay cover the smooth scroll animation that follows.
-        var notches = Math.Clamp((int)Math.Round(Math.Abs(requestedPixels) / Math.Max(1d, _pixelsPerNotch)), 1, MaximumNotchesPerScroll);
+        // the caller's settle delay cover the smooth scroll animation that follows. The cap holds
+        // only forward: RestoreOriginalPosition, the one caller that scrolls back, must go back
+        // the whole way at once.
+        var notches = Math.Clamp((int)Math.Round(Math.Abs(requestedPixels) / Math.Max(1d, _pixelsPerNotch)), 1, requestedPixels > 0 ? MaximumNotchesPerScroll : int.MaxValue);
 
         // A negative wheel delta scrolls content down, so a positive request sends -120 per notch.
         var delta = requestedPixels > 0 ? -120 : 120;
@@ -74,7 +76,7 @@ internal sealed class WheelScrollSession : MeasuredScrollSession
 
     protected override void DriveHorizontal(int requestedPixels)
     {
-        var notches = Math.Clamp((int)Math.Round(Math.Abs(requestedPixels) / Math.Max(1d, _pixelsPerNotchHorizontal)), 1, MaximumNotchesPerScroll);
+        var notches = Math.Clamp((int)Math.Round(Math.Abs(requestedPixels) / Math.Max(1d, _pixelsPerNotchHorizontal)), 1, requestedPixels > 0 ? MaximumNotchesPerScroll : int.MaxValue);
         // The horizontal wheel uses the opposite sign: a positive request sends +120 to move
         // right.
         var delta = requestedPixels > 0 ? 120 : -120;

@@ -161,7 +161,8 @@ public static class BulkSharePiiGate
             return BulkShareGateResult.Allow();
         }
 
-        // A scan error allows the copy and passes the scan's own message on for the status line.
+        // Low-confidence finds allow the copy and pass the scan's own warning on for the status
+        // line, as the single-capture gate does; a scan that did not finish is asked about below.
         if (decision.Outcome == ShareGateOutcome.Warn)
         {
             return BulkShareGateResult.Allow(decision.Message);

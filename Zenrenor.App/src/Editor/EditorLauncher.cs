@@ -123,8 +123,10 @@ public static class EditorLauncher
         };
         return book;
     }
-    // Loaded on first use rather than with the static fields, which may run before the shell
-    // exists and would then find no saved list to start from.
+    /// <summary>
+    /// Saved watermark templates, kept across sessions. Loaded on first use rather than with the
+    /// static fields, which may run before the shell exists and would then find no saved list.
+    /// </summary>
     public static Core.Captures.WatermarkTemplateBook WatermarkTemplates => _watermarkTemplates ??= LoadWatermarkTemplates();
     private static Core.Captures.WatermarkTemplateBook? _watermarkTemplates;
 

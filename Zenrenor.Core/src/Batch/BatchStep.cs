@@ -84,13 +84,12 @@ public sealed class BatchResizeStep : BatchStep
     /// <summary>The pixel size the step will produce.</summary>
     public (int Width, int Height) TargetSize(int sourceWidth, int sourceHeight)
     {
-        if (LongestEdge > 0 && sourceHeight > sourceWidth)
-        {
-            return (Math.Max(1, (int)Math.Round(sourceWidth * (double)LongestEdge / sourceHeight)), LongestEdge);
-        }
+        // The longest edge is the height of a portrait image and the width of any other.
         if (LongestEdge > 0)
         {
-            return (LongestEdge, Math.Max(1, (int)Math.Round(sourceHeight * (double)LongestEdge / sourceWidth)));
+            return sourceHeight > sourceWidth
+                ? new BatchResizeStep { Height = LongestEdge }.TargetSize(sourceWidth, sourceHeight)
+                : new BatchResizeStep { Width = LongestEdge }.TargetSize(sourceWidth, sourceHeight);
         }
         if (Width > 0 && Height > 0) return (Width, Height);
         if (Width > 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using Zenrenor.Core.Library;
 
 namespace Zenrenor.Core.Storage;
@@ -66,12 +67,12 @@ public static class PngDensity
         var removed = 0;
         for (var at = offset; at + 8 <= png.Length && png[at + 4] != (byte)'I';)
         {
-            var length = (png[at] << 24) | (png[at + 1] << 16) | (png[at + 2] << 8) | png[at + 3];
+            var length = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at));
             if (length < 0 || length > png.Length - at - 12)
             {
                 break;
             }
-            if (png[at + 4] == (byte)'p' && png[at + 5] == (byte)'H' && png[at + 6] == (byte)'Y' && png[at + 7] == (byte)'s')
+            if (png.AsSpan(at + 4, 4).SequenceEqual(type))
             {
                 found = at;
                 removed = 12 + length;
